@@ -1,0 +1,168 @@
+using Quavilor.ValnoRia.Authentication.Identity;
+using System;
+using System.IO;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Xml.Serialization;
+using Windows.Storage.Streams;
+
+namespace Quavilor.ValnoRia.Authentication.Identity
+{
+    /// <summary>
+    /// Data for Configuration
+    /// </summary>
+    [DataContract]
+    public sealed class ConfigData
+    {
+        /// <summary>
+        /// AuthInfo
+        /// </summary>
+        [DataMember]
+        public byte[] AuthInfo { get; set; }
+
+        /// <summary>
+        /// Authentication Key
+        /// </summary>
+        [DataMember]
+        public byte[] AuthKey { get; set; }
+
+        /// <summary>
+        /// IsQuavilorPass
+        /// </summary>
+        [DataMember]
+        public bool IsQuavilorPass { get; set; }
+
+        /// <summary>
+        /// SmartViewPartner Type
+        /// </summary>
+        [DataMember]
+        public Protocol.DeviceKind DeviceTypeV2 { get; set; }
+
+        /// <summary>
+        /// QuavilorPassType
+        /// </summary>
+        [DataMember]
+        public QuavilorPassType QuavilorPassType { get; set; }
+
+        /// <summary>
+        /// BluetoothAdress
+        /// </summary>
+        [DataMember]
+        public ulong BluetoothAddress { get; set; }
+
+        /// <summary>
+        /// Version
+        /// </summary>
+        [DataMember]
+        public int Version { get; set; }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public ConfigData()
+        {
+        }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="data"><see cref="ConfigData"/>Data for Configuration</param>
+        public ConfigData([ReadOnlyArray()] byte[] data)
+        {
+            // The bytes must be UTF-8 XML in the form ToBytes writes. Null data throws from
+            // GetString, and malformed XML throws from Deserialize.
+            string configString = Encoding.UTF8.GetString(data);
+            // XmlSerializer needs the public parameterless constructor above to read and write
+            // this type.
+            var xmlSerializer = new XmlSerializer(typeof(ConfigData));
+            ConfigData configData = null;
+            using (TextReader reader = new StringReader(configString))
+            {
+                configData = xmlSerializer.Deserialize(reader) as ConfigData;
+            }
+
+            // Only these five members are copied. IsQuavilorPass and QuavilorPassType keep their
+            // defaults after a byte round trip. If the result is not a ConfigData, every member
+            // stays at its default.
+            if (configData != null)
+            {
+                AuthInfo = configData.AuthInfo;
+                AuthKey = configData.AuthKey;
+                DeviceTypeV2 = configData.DeviceTypeV2;
+                BluetoothAddress = configData.BluetoothAddress;
+                this.Version = configData.Version;
+            }
+        }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="authInfo">AuthInfo</param>
+        /// <param name="authKey">Authentication Key</param>
+        /// <param name="deviceType">Device Type</param>
+        /// <param name="bluetoothAddress">Bluetooth Address</param>
+        public ConfigData([ReadOnlyArray()] byte[] authInfo, [ReadOnlyArray()] byte[] authKey, QuavilorPassType quavilorPassType, Protocol.DeviceKind deviceType, ulong bluetoothAddress, int version)
+        {
+            // The arrays are kept by reference, so later changes the caller makes to them show
+            // through here.
+            AuthInfo = authInfo;
+            AuthKey = authKey;
+            this.QuavilorPassType = quavilorPassType;
+            DeviceTypeV2 = deviceType;
+            BluetoothAddress = bluetoothAddress;
+            this.Version = version;
+        }
+
+        /// <summary>
+        /// Converts Xml String
+        /// </summary>
+        /// <returns>Xml String</returns>
+        public string ToXmlString()
+        {
+            string result = string.Empty;
+            using (MemoryStream stream = new MemoryStream())
+            {
+                var xmlSerializer = new XmlSerializer(typeof(ConfigData));
+                xmlSerializer.Serialize(stream, this);
+                // Rewind so the reader starts at the written XML rather than at the end of the
+                // stream.
+                stream.Position = 0;
+                using (StreamReader reader = new StreamReader(stream))
+                {
+                    result = reader.ReadToEnd();
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Converts Bytes
+        /// </summary>
+        /// <returns>Bytes</returns>
+        public byte[] ToBytes()
+        {
+            var configString = ToXmlString();
+            return Encoding.UTF8.GetBytes(configString);
+        }
+
+        /// <summary>
+        /// Converts Buffer
+        /// </summary>
+        /// <returns>Buffer</returns>
+        public IBuffer AsBuffer()
+        {
+            IBuffer retVal = null;
+            var bytes = ToBytes();
+            if (bytes != null)
+            {
+                // The buffer holds the same UTF-8 XML bytes that the byte[] constructor reads
+                // back.
+                retVal = bytes.AsBuffer();
+            }
+
+            return retVal;
+        }
+    }
+}

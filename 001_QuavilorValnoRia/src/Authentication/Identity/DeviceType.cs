@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+
+namespace Quavilor.ValnoRia.Authentication.Identity
+{
+    /// <summary>
+    /// Values are explicit, so they hold even if members are reordered; All, 3, covers every kind
+    /// listed.
+    /// </summary>
+    [DataContract]
+    public enum DeviceType
+    {
+        [EnumMember]
+        Phone = 0,
+        [EnumMember]
+        Wearable = 1,
+        [EnumMember]
+        Others = 2,
+        [EnumMember]
+        All = 3,
+    }
+}

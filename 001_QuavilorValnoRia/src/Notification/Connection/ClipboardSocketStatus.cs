@@ -1,0 +1,11 @@
+namespace Quavilor.ValnoRia.Notification.Connection
+{
+    public enum ClipboardSocketStatus
+    {
+        None,
+        Connecting,
+        Connected,
+        Disconnecting,
+        Disconnected,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Quavilor.ValnoRia.Notification.Data
+{
+    public enum ClipboardEventRequestType
+    {
+        None,
+        Register,
+        Deregister
+    }
+}

@@ -1,0 +1,14 @@
+namespace Quavilor.ValnoRia.Notification.Data
+{
+    /// <summary>
+    /// None is 0 and means there was no failure.
+    /// </summary>
+    public enum HotspotFailedReason
+    {
+        None,
+        DisabledByPhone,
+        ConnectionFailed,
+        FileShareDuplicated,
+        FailedTurnOnHotspotFromPhone
+    }
+}

@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Threading;
+using Windows.ApplicationModel.AppService;
+using Windows.Foundation;
+using Windows.Storage;
+
+namespace Quavilor.ApplicationModel.AppService
+{
+    /// <summary>
+    /// LocalSettings 을 사용하여 Data 를 주고 받음
+    /// </summary>
+    public sealed partial class DataCommunication
+    {
+        /// <summary>
+        /// Replaced by each CreateChannel call.
+        /// </summary>
+        public static DataCommunication CurrentChannel { get; private set; }
+
+        public static DataCommunication CreateChannel(ApplicationData applicationData)
+        {
+            CurrentChannel = new DataCommunication(applicationData);
+            return CurrentChannel;
+        }
+
+        private List<object> _instances = new List<object>();
+
+        /// <summary>
+        /// Settings keys for the two directions. Both sides of the exchange must use the same
+        /// names.
+        /// </summary>
+        private const string RequestMessageKey = "RequestMessage";
+        private const string ResponseMessageKey = "ResponseMessage";
+        /// <summary>
+        /// Starts unsignaled. Each Set releases a single waiter and then resets automatically.
+        /// </summary>
+        private AutoResetEvent _returnEvent = new AutoResetEvent(false);
+
+        private ApplicationData _applicationData;
+
+        private DataCommunication() { }
+
+        private DataCommunication(ApplicationData applicationData)
+        {
+            _instances = new List<object>();
+            _returnEvent = new AutoResetEvent(false);
+
+            _applicationData = applicationData;
+            // From here on, changes to the shared settings reach this instance.
+            _applicationData.DataChanged += ApplicationData_DataChanged;
+        }
+
+        public void AddCallbackInstance(object instance)
+        {
+            _instances.Add(instance);
+        }
+
+    }
+}

@@ -176,7 +176,7 @@ namespace ConnectionManagerService
                 System.Diagnostics.Process process = System.Diagnostics.Process.Start(filePath);
                 if (process != null)
                 {
-                    Quavilor.System.WindowManager.MoveToForeground(process.MainWindowHandle);
+                    Quavilor.SystemServices.WindowManager.MoveToForeground(process.MainWindowHandle);
                 }
             }
             catch (Exception e)

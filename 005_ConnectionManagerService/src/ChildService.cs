@@ -14,7 +14,7 @@ using Windows.ApplicationModel.Core;
 using Windows.Foundation;
 using Windows.UI.Core;
 using Quavilor.Data.Json;
-using Quavilor.System;
+using Quavilor.SystemServices;
 using Quavilor.Devices.Radios;
 using Quavilor.Core;
 using System.Runtime.Serialization.Json;

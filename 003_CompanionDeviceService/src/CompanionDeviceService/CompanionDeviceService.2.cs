@@ -7,7 +7,7 @@ using Quavilor.Devices.WiFi;
 using Quavilor.Foundation.Diagnostics;
 using Quavilor.Network;
 using Quavilor.Storage;
-using Quavilor.System;
+using Quavilor.SystemServices;
 using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Connection.Usb;

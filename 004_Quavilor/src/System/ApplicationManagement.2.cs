@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using Quavilor.Foundation.Diagnostics;
 
-namespace Quavilor.System
+namespace Quavilor.SystemServices
 {
     /// <summary>
     /// Registers this process with Windows Restart Manager so it is relaunched after a crash, hang,

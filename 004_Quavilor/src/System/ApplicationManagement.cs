@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Quavilor.Foundation.Diagnostics;
 
-namespace Quavilor.System
+namespace Quavilor.SystemServices
 {
     public sealed class ApplicationManagement 
     {

@@ -6,7 +6,7 @@ using Quavilor.Storage;
 using System.IO;
 using System.Threading;
 
-namespace Quavilor.System
+namespace Quavilor.SystemServices
 {
     /// <summary>
     /// Polls once a second whether the screen saver is running, for a limited number of seconds.

@@ -5,7 +5,7 @@ using System.IO;
 using Quavilor.Foundation.Diagnostics;
 using Quavilor.Storage;
 
-namespace Quavilor.System
+namespace Quavilor.SystemServices
 {
     public class ScreenSaver
     {

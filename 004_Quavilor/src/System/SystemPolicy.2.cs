@@ -4,7 +4,7 @@ using Microsoft.Win32;
 using Quavilor.Foundation.Diagnostics;
 using Quavilor.Storage;
 
-namespace Quavilor.System
+namespace Quavilor.SystemServices
 {
     /// <summary>
     /// Tracks the machine policy HideFastUserSwitching and raises an event when it changes.

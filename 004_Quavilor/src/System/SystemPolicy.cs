@@ -3,7 +3,7 @@ using System;
 using Quavilor.Foundation.Diagnostics;
 using Quavilor.Storage;
 
-namespace Quavilor.System
+namespace Quavilor.SystemServices
 {
     /// <summary>
     /// Process-wide holder of the HKLM HideFastUserSwitching policy. Only a DWORD of 1 reads as

@@ -1,6 +1,6 @@
 using Quavilor.Foundation.Diagnostics;
 using Quavilor.Security.Credentials.Biometrics;
-using Quavilor.System;
+using Quavilor.SystemServices;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -11,7 +11,7 @@ using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Toast;
 using Quavilor.Storage;
-using Quavilor.System.Runtime.InteropServices;
+using Quavilor.SystemServices.Runtime.InteropServices;
 using Quavilor.Threading;
 using Quavilor.Toast;
 using System;

@@ -9,7 +9,7 @@ using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Messages;
 using Quavilor.Storage;
-using Quavilor.System;
+using Quavilor.SystemServices;
 using Quavilor.Threading;
 using System;
 using System.Collections.Generic;

@@ -18,7 +18,7 @@ using Quavilor.ValnoRia.Notification.Messages;
 using Quavilor.Microsoft.Office;
 using Windows.Foundation;
 using Quavilor.Threading;
-using Quavilor.System;
+using Quavilor.SystemServices;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Version;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace Quavilor.System.Runtime.InteropServices
+namespace Quavilor.SystemServices.Runtime.InteropServices
 {
     public static class ByteArrayStructConverter
     {

@@ -162,18 +162,4 @@ namespace Quavilor.Network
             return procName;
         }
     }
-
-    /// <summary>
-    /// Holds netstat text as printed. State is empty for UDP, and Port is the local port.
-    /// </summary>
-    public class NetworkConnectionInfo
-    {
-        public string Protocol { get; set; }
-        public string LocalAddress { get; set; }
-        public string ForeignAddress { get; set; }
-        public string State { get; set; }
-        public string PID { get; set; }
-        public string Port { get; set; }
-        public string ProcessName { get; set; }
-    }
 }

@@ -1,3 +1,5 @@
+using Quavilor.Foundation.Diagnostics;
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using Windows.ApplicationModel.AppService;
@@ -52,6 +54,34 @@ namespace Quavilor.ApplicationModel.AppService
         public void AddCallbackInstance(object instance)
         {
             _instances.Add(instance);
+        }
+
+        /// <summary>
+        /// A request stored under RequestMessageKey is taken, run on the callback instances, and
+        /// answered under ResponseMessageKey; a stored response releases the waiter.
+        /// </summary>
+        private void ApplicationData_DataChanged(ApplicationData sender, object args)
+        {
+            try
+            {
+                var values = sender.LocalSettings.Values;
+                object request;
+                if (values.TryGetValue(RequestMessageKey, out request) && request is ApplicationDataCompositeValue)
+                {
+                    values.Remove(RequestMessageKey);
+                    var messageContainer = new MessageContainer((ApplicationDataCompositeValue)request, _instances);
+                    values[ResponseMessageKey] = messageContainer.InvokeMethodReturnCompositeValue();
+                    sender.SignalDataChanged();
+                }
+                else if (values.ContainsKey(ResponseMessageKey))
+                {
+                    _returnEvent.Set();
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.Instance.Write("Exception : " + ex);
+            }
         }
 
     }

@@ -1,6 +1,5 @@
 using Quavilor.Foundation;
 using Quavilor.Foundation.Diagnostics;
-using Quavilor.Foundation.WindowsPhone;
 using System;
 using System.Linq;
 using System.Management;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Windows.Foundation.Diagnostics;
@@ -92,6 +93,20 @@ namespace Quavilor.Foundation.Diagnostics
             catch (Exception)
             {
             }
+        }
+
+        /// <summary>
+        /// Marks entry into the calling method: "[Class][Method](0) In".
+        /// </summary>
+        public void Write()
+        {
+            var method = new StackFrame(1).GetMethod();
+            this.Write(LogLevel.In.ToString(), method?.Name ?? string.Empty, method?.DeclaringType?.Name ?? string.Empty, 0);
+        }
+
+        public void Write(LogLevel level, [CallerMemberName()]string methodName = "", [CallerFilePath()]string filePath = "", [CallerLineNumber()]int line = 0)
+        {
+            this.Write(level.ToString(), methodName, filePath, line);
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ namespace Quavilor.Security.Credentials.Biometrics
             Null = 0,
             Wildcard = 1,
             GUID = 2,
-            SID = 3
+            Sid = 3
         }
         
         // Biometric device pool type

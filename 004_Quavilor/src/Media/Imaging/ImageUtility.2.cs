@@ -11,29 +11,8 @@ namespace Quavilor.Media.Imaging
     /// <summary>
     /// System.Drawing and shell helpers that write images next to the app's files.
     /// </summary>
-    public class ImageUtility
+    public partial class ImageUtility
     {
-
-        public static void SaveImageFile(byte[] bytes, string filePath)
-        {
-            try
-            {
-                // Deletes first so the save below does not fail on a locked or existing file; a
-                // failed delete is only logged.
-                File.Delete(filePath);
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex.Message);
-            }
-
-            using (var image = global::System.Drawing.Image.FromStream(new MemoryStream(bytes)))
-            {
-                // Keeps the source encoding; bytes that are not an image throw to the caller.
-                image.Save(filePath, image.RawFormat);
-            }
-        }
-
         /// <summary>
         /// Draws the profile picture with a badge at its lower right; returns false on any error,
         /// with the reason only in the log.
@@ -84,43 +63,6 @@ namespace Quavilor.Media.Imaging
             }
 
             return true;
-        }
-
-        /// <summary>
-        /// Crops a vertically centred strip half as tall as the image width, e.g. 400 x 600 keeps
-        /// rows 200 to 400.
-        /// </summary>
-        public static bool CreateHeroImage(string folderPath, string sourceFileName, string heroFileName)
-        {
-            try
-            {
-                Bitmap profileImage = new Bitmap($@"{folderPath}\{sourceFileName}");
-                // When the height is under half the width, the top goes negative and the area
-                // outside the source stays transparent.
-                Rectangle cloneRect = new Rectangle(0, profileImage.Height / 2 - profileImage.Width / 4, profileImage.Width, profileImage.Width / 2);
-
-                Bitmap heroImage = new Bitmap(cloneRect.Width, cloneRect.Height);
-
-
-                using (Graphics g = Graphics.FromImage(heroImage))
-                {
-                    g.DrawImage(profileImage, new Rectangle(0, 0, cloneRect.Width, cloneRect.Height), cloneRect, GraphicsUnit.Pixel);
-                }
-
-                heroImage.Save($@"{folderPath}\{heroFileName}", global::System.Drawing.Imaging.ImageFormat.Png);
-                // Disposal is skipped when Save throws, leaving the source file open until
-                // finalisation.
-                heroImage.Dispose();
-                profileImage.Dispose();
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception: " + ex.Message);
-                return false;
-            }
-            return true;
-
-
         }
 
         /// <summary>

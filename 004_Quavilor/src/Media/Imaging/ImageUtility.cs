@@ -6,7 +6,7 @@ using Quavilor.Foundation.Diagnostics;
 
 namespace Quavilor.Media.Imaging
 {
-    public class ImageUtility
+    public partial class ImageUtility
     {
         private const int REQUESTED_THUMBNAIL_SIZE = 150;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using SQLite.Net.Attributes;
 using SQLite.Net.Interop;
 
 namespace SQLite.Net
@@ -163,9 +162,9 @@ namespace SQLite.Net
                 foreach (var column in map.Columns)
                 {
                     var property = column.PropertyInfo;
-                    bool isPK = column.IsPK || property.IsDefined(typeof(PrimaryKeyAttribute), true);
-                    bool isAutoInc = column.IsAutoInc || property.IsDefined(typeof(AutoIncrementAttribute), true);
-                    bool notNull = !column.IsNullable || isPK || property.IsDefined(typeof(NotNullAttribute), true);
+                    bool isPK = column.IsPK || property.IsDefined(typeof(global::SQLite.Net.Attributes.PrimaryKeyAttribute), true);
+                    bool isAutoInc = column.IsAutoInc || property.IsDefined(typeof(global::SQLite.Net.Attributes.AutoIncrementAttribute), true);
+                    bool notNull = !column.IsNullable || isPK || property.IsDefined(typeof(global::SQLite.Net.Attributes.NotNullAttribute), true);
                     columnType.GetProperty("IsPK").SetValue(column, isPK);
                     columnType.GetProperty("IsAutoInc").SetValue(column, isAutoInc);
                     columnType.GetProperty("IsAutoGuid").SetValue(column, isPK && column.ColumnType == typeof(Guid));

@@ -9,7 +9,11 @@ namespace Quavilor.Toast
         Foreground,
         Background,
         Protocol,
-        System
+        System,
+        /// <summary>
+        /// Activates the app in the foreground, as Foreground does.
+        /// </summary>
+        Activate
     }
 
     public enum DurationOption
@@ -18,7 +22,12 @@ namespace Quavilor.Toast
         /// Short is 0, the value an unset field takes.
         /// </summary>
         Short,
-        Long
+        Long,
+        /// <summary>
+        /// The system's default duration, which is short.
+        /// </summary>
+        ShortDuration,
+        Auto
     }
 
     public enum ScenarioOption

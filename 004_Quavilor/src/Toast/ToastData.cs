@@ -95,7 +95,7 @@ namespace Quavilor.Toast
 			// Only Long is ever written. Any other duration leaves the attribute out. The name is
 			// lowercased, so Long becomes "long".
 			if (Duration == DurationOption.Long) { _toast.Add(new XAttribute("duration", FirstCharToLower(Duration.ToString()))); }
-			_toast.Add(new XAttribute("activationType", FirstCharToLower(LaunchType.ToString())));
+			_toast.Add(new XAttribute("activationType", FirstCharToLower((LaunchType == ActivationTypeOption.Activate ? ActivationTypeOption.Foreground : LaunchType).ToString())));
 			// Scenario is always written, even when it still holds the enum's default value.
 			_toast.Add(new XAttribute("scenario", FirstCharToLower(Scenario.ToString())));
 

@@ -113,6 +113,11 @@ namespace Quavilor.Data.SQLite
         /// <summary>
         /// The ToList command has been executed
         /// </summary>
-        ToList = 0x15
+        ToList = 0x15,
+
+        /// <summary>
+        /// The database file has been deleted
+        /// </summary>
+        DataBaseDelete = 0x16
     }
 }

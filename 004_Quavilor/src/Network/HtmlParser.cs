@@ -7,11 +7,8 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.ApplicationModel.Core;
-using Windows.UI.Core;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.UI.Xaml.Media.Imaging;
 using Quavilor.Foundation.Diagnostics;
 using Windows.ApplicationModel.DataTransfer;
 

@@ -2,6 +2,7 @@ using Quavilor.Foundation.Diagnostics;
 using Windows.Devices.Enumeration;
 
 namespace Quavilor.Devices.Biometrics {
+	using System;
 	using System.Threading.Tasks;
 
 	/// <summary>Provides biometrics based testability.</summary>

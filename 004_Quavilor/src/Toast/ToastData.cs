@@ -128,7 +128,7 @@ namespace Quavilor.Toast
 					foreach (ToastImage image in Images)
 					{
 						XElement imageXml = new XElement("image");
-						imageXml.Add(new XAttribute("placement", FirstCharToLower(image.Placement.ToString())));
+						imageXml.Add(new XAttribute("placement", FirstCharToLower((image.Placement == ToastImage.PlacementOption.AppLogo ? ToastImage.PlacementOption.AppLogoOverride : image.Placement).ToString())));
 						imageXml.Add(new XAttribute("src", image.Source));
 						binding.Add(imageXml);
 					}

@@ -7,7 +7,7 @@ namespace Quavilor.Toast
 	public class ToastImage
 	{
 		///////////////////////////////////////////////////////////////////////////////////////////
-		public enum PlacementOption { AppLogoOverride, Inline, Hero };
+		public enum PlacementOption { AppLogoOverride, Inline, Hero, AppLogo /* placed as AppLogoOverride */ };
 
 		public enum HintCropOption { None, Circle };
 

@@ -81,9 +81,9 @@ namespace Quavilor.Network
         public static WebRequest BuildRequest(string requestUrl, string method = "")
         {
             WebRequest request = WebRequest.Create(requestUrl);
-            // 차단되지 않은 페이지들 헤더
-            request.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 (Windows NT 10.0; WOW64; Trident/7.0; rv:11.0) like Gecko";
-            request.Headers[HttpRequestHeader.Accept] = "application/xml,application/xhtml+xml,application/json,text/html;q=0.9,text/plain;q=0.8,image/png,*/*;q=0.5";
+            // 차단되지 않은 페이지들 헤더 (User-Agent and Accept are set through HttpWebRequest, which refuses them as plain headers)
+            ((HttpWebRequest)request).UserAgent = "Mozilla/5.0 (Windows NT 10.0; WOW64; Trident/7.0; rv:11.0) like Gecko";
+            ((HttpWebRequest)request).Accept = "application/xml,application/xhtml+xml,application/json,text/html;q=0.9,text/plain;q=0.8,image/png,*/*;q=0.5";
             // 사용자 언어 - \r\nAccept-Language: ko-KR
             request.Headers[HttpRequestHeader.AcceptLanguage] = Windows.System.UserProfile.GlobalizationPreferences.Languages.FirstOrDefault();
             // 압축안된 파일(인코딩x 파일) -> 그냥 텍스트 파일 request시 안받고 서버에서 gzip으로 압축시키는 페이지들 때문에

@@ -1,0 +1,148 @@
+// Stand-in for the Windows Runtime namespace Windows.Foundation (async operations over Task, events, Point).
+using System;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Windows.Foundation
+{
+    public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
+
+    public enum AsyncStatus
+    {
+        Started = 0,
+        Completed = 1,
+        Canceled = 2,
+        Error = 3,
+    }
+
+    public interface IAsyncInfo
+    {
+        AsyncStatus Status { get; }
+        void Cancel();
+    }
+
+    public interface IAsyncAction : IAsyncInfo
+    {
+        void GetResults();
+    }
+
+    public interface IAsyncOperation<TResult> : IAsyncInfo
+    {
+        TResult GetResults();
+    }
+
+    public interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo
+    {
+        TResult GetResults();
+    }
+
+    public interface IAsyncActionWithProgress<TProgress> : IAsyncInfo
+    {
+        void GetResults();
+    }
+
+    /// <summary>Gives the Task behind an async operation of this stand-in.</summary>
+    internal interface ITaskAsyncInfo<TResult>
+    {
+        Task<TResult> Task { get; }
+    }
+
+    /// <summary>An async operation run by a Task; Cancel signals the token the work was started with.</summary>
+    internal class TaskAsyncInfo<TResult> : IAsyncAction, IAsyncOperation<TResult>, ITaskAsyncInfo<TResult>
+    {
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly Task<TResult> _task;
+
+        public TaskAsyncInfo(Func<CancellationToken, Task<TResult>> work)
+        {
+            Task<TResult> started;
+            try
+            {
+                started = work(_cts.Token) ?? System.Threading.Tasks.Task.FromResult(default(TResult));
+            }
+            catch (Exception e)
+            {
+                var tcs = new TaskCompletionSource<TResult>();
+                tcs.SetException(e);
+                started = tcs.Task;
+            }
+            _task = started;
+        }
+
+        public TaskAsyncInfo(Task<TResult> task)
+        {
+            _task = task;
+        }
+
+        public Task<TResult> Task => _task;
+
+        public AsyncStatus Status
+        {
+            get
+            {
+                if (_task.IsCanceled) return AsyncStatus.Canceled;
+                if (_task.IsFaulted) return AsyncStatus.Error;
+                if (_task.IsCompleted) return AsyncStatus.Completed;
+                return AsyncStatus.Started;
+            }
+        }
+
+        public void Cancel()
+        {
+            try { _cts.Cancel(); } catch (ObjectDisposedException) { }
+        }
+
+        public TResult GetResults() => _task.GetAwaiter().GetResult();
+
+        void IAsyncAction.GetResults() => _task.GetAwaiter().GetResult();
+    }
+
+    internal class TaskAsyncInfoWithProgress<TResult, TProgress> : TaskAsyncInfo<TResult>, IAsyncOperationWithProgress<TResult, TProgress>
+    {
+        public TaskAsyncInfoWithProgress(Func<CancellationToken, Task<TResult>> work) : base(work) { }
+    }
+
+    internal static class AsyncInfo
+    {
+        public static IAsyncAction Run(Func<CancellationToken, Task> work)
+            => new TaskAsyncInfo<bool>(async ct => { await work(ct).ConfigureAwait(false); return true; });
+
+        public static IAsyncOperation<T> Run<T>(Func<CancellationToken, Task<T>> work)
+            => new TaskAsyncInfo<T>(work);
+
+        public static IAsyncOperation<T> FromResult<T>(T value)
+            => new TaskAsyncInfo<T>(System.Threading.Tasks.Task.FromResult(value));
+
+        public static IAsyncAction Completed()
+            => new TaskAsyncInfo<bool>(System.Threading.Tasks.Task.FromResult(true));
+
+        public static IAsyncOperationWithProgress<T, P> RunWithProgress<T, P>(Func<CancellationToken, Task<T>> work)
+            => new TaskAsyncInfoWithProgress<T, P>(work);
+
+        public static Task<T> GetTask<T>(IAsyncInfo info)
+        {
+            if (info is ITaskAsyncInfo<T> t) return t.Task;
+            throw new NotSupportedException("Unknown async operation: " + info?.GetType());
+        }
+    }
+
+    /// <summary>A point (X, Y); settable and serializable, as the callers pass it as XML and JSON.</summary>
+    [DataContract]
+    public struct Point
+    {
+        public Point(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        [DataMember]
+        public double X { get; set; }
+
+        [DataMember]
+        public double Y { get; set; }
+
+        public override string ToString() => X + "," + Y;
+    }
+}

@@ -63,16 +63,32 @@ namespace Windows.Foundation
             }
             catch (Exception e)
             {
-                var tcs = new TaskCompletionSource<TResult>();
-                tcs.SetException(e);
-                started = tcs.Task;
+                var failed = new TaskCompletionSource<TResult>();
+                failed.SetException(e);
+                started = failed.Task;
             }
-            _task = started;
+            _task = EndOnCancel(started);
         }
 
         public TaskAsyncInfo(Task<TResult> task)
         {
-            _task = task;
+            _task = EndOnCancel(task);
+        }
+
+        // The operation ends as canceled as soon as Cancel is called, even when the work goes on.
+        private Task<TResult> EndOnCancel(Task<TResult> work)
+        {
+            if (work.IsCompleted) return work;
+            var tcs = new TaskCompletionSource<TResult>();
+            var registration = _cts.Token.Register(() => tcs.TrySetCanceled());
+            work.ContinueWith(t =>
+            {
+                registration.Dispose();
+                if (t.IsFaulted) tcs.TrySetException(t.Exception.InnerExceptions);
+                else if (t.IsCanceled) tcs.TrySetCanceled();
+                else tcs.TrySetResult(t.Result);
+            }, TaskContinuationOptions.ExecuteSynchronously);
+            return tcs.Task;
         }
 
         public Task<TResult> Task => _task;

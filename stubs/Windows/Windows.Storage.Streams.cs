@@ -278,6 +278,12 @@ namespace Windows.Storage.Streams
 
         public uint UnconsumedBufferLength => (uint)(_data.Length - _position);
 
+        /// <summary>A reader with no stream, holding the given bytes as loaded.</summary>
+        internal static DataReader Loaded(byte[] data)
+        {
+            return new DataReader(null) { _data = data };
+        }
+
         public DataReaderLoadOperation LoadAsync(uint count)
         {
             var stream = _stream ?? throw new InvalidOperationException("The reader has no stream.");

@@ -59,7 +59,7 @@ namespace Windows.Foundation
             Task<TResult> started;
             try
             {
-                started = work(_cts.Token) ?? System.Threading.Tasks.Task.FromResult(default(TResult));
+                started = work(_cts.Token) ?? global::System.Threading.Tasks.Task.FromResult(default(TResult));
             }
             catch (Exception e)
             {
@@ -128,10 +128,10 @@ namespace Windows.Foundation
             => new TaskAsyncInfo<T>(work);
 
         public static IAsyncOperation<T> FromResult<T>(T value)
-            => new TaskAsyncInfo<T>(System.Threading.Tasks.Task.FromResult(value));
+            => new TaskAsyncInfo<T>(global::System.Threading.Tasks.Task.FromResult(value));
 
         public static IAsyncAction Completed()
-            => new TaskAsyncInfo<bool>(System.Threading.Tasks.Task.FromResult(true));
+            => new TaskAsyncInfo<bool>(global::System.Threading.Tasks.Task.FromResult(true));
 
         public static IAsyncOperationWithProgress<T, P> RunWithProgress<T, P>(Func<CancellationToken, Task<T>> work)
             => new TaskAsyncInfoWithProgress<T, P>(work);

@@ -30,7 +30,7 @@ namespace Windows.Networking
             }
             else if (IPAddress.TryParse(hostName, out address))
             {
-                Type = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? HostNameType.Ipv6 : HostNameType.Ipv4;
+                Type = address.AddressFamily == global::System.Net.Sockets.AddressFamily.InterNetworkV6 ? HostNameType.Ipv6 : HostNameType.Ipv4;
             }
             else
             {

@@ -58,7 +58,7 @@ namespace Windows.Security.Cryptography.DataProtection
         private static byte[] Sub(byte[] source, int offset, int count)
         {
             var result = new byte[count];
-            System.Buffer.BlockCopy(source, offset, result, 0, count);
+            global::System.Buffer.BlockCopy(source, offset, result, 0, count);
             return result;
         }
 
@@ -76,10 +76,10 @@ namespace Windows.Security.Cryptography.DataProtection
                     byte[] cipher;
                     using (var encryptor = aes.CreateEncryptor()) cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
                     var output = new byte[16 + cipher.Length + 32];
-                    System.Buffer.BlockCopy(aes.IV, 0, output, 0, 16);
-                    System.Buffer.BlockCopy(cipher, 0, output, 16, cipher.Length);
+                    global::System.Buffer.BlockCopy(aes.IV, 0, output, 0, 16);
+                    global::System.Buffer.BlockCopy(cipher, 0, output, 16, cipher.Length);
                     var tag = Tag(key, output, 16 + cipher.Length);
-                    System.Buffer.BlockCopy(tag, 0, output, 16 + cipher.Length, 32);
+                    global::System.Buffer.BlockCopy(tag, 0, output, 16 + cipher.Length, 32);
                     return (IBuffer)WinBuffer.FromBytes(output);
                 }
             }));

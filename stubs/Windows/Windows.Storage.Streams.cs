@@ -62,7 +62,7 @@ namespace Windows.Storage.Streams
         internal byte[] ToArray()
         {
             var result = new byte[_length];
-            System.Buffer.BlockCopy(Data, Offset, result, 0, (int)_length);
+            global::System.Buffer.BlockCopy(Data, Offset, result, 0, (int)_length);
             return result;
         }
 
@@ -297,8 +297,8 @@ namespace Windows.Storage.Streams
                 {
                     var remaining = _data.Length - _position;
                     var merged = new byte[remaining + loaded.Length];
-                    System.Buffer.BlockCopy(_data, _position, merged, 0, remaining);
-                    System.Buffer.BlockCopy(loaded, 0, merged, remaining, loaded.Length);
+                    global::System.Buffer.BlockCopy(_data, _position, merged, 0, remaining);
+                    global::System.Buffer.BlockCopy(loaded, 0, merged, remaining, loaded.Length);
                     _data = merged;
                     _position = 0;
                 }
@@ -312,7 +312,7 @@ namespace Windows.Storage.Streams
             {
                 if (count > _data.Length - _position) throw new InvalidOperationException("The operation attempted to access data outside the valid range");
                 var result = new byte[count];
-                System.Buffer.BlockCopy(_data, _position, result, 0, count);
+                global::System.Buffer.BlockCopy(_data, _position, result, 0, count);
                 _position += count;
                 return result;
             }
@@ -321,7 +321,7 @@ namespace Windows.Storage.Streams
         public void ReadBytes(byte[] value)
         {
             var bytes = Take(value.Length);
-            System.Buffer.BlockCopy(bytes, 0, value, 0, bytes.Length);
+            global::System.Buffer.BlockCopy(bytes, 0, value, 0, bytes.Length);
         }
 
         public IInputStream DetachStream()

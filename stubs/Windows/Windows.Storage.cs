@@ -79,7 +79,7 @@ namespace Windows.Storage
         {
             Directory.CreateDirectory(root);
             LocalFolder = new StorageFolder(root);
-            LocalSettings = new ApplicationDataContainer(System.IO.Path.Combine(root, SettingsFileName));
+            LocalSettings = new ApplicationDataContainer(global::System.IO.Path.Combine(root, SettingsFileName));
         }
 
         public static ApplicationData Current
@@ -103,9 +103,9 @@ namespace Windows.Storage
                 var root = Environment.GetEnvironmentVariable(RootVariable);
                 if (string.IsNullOrEmpty(root))
                 {
-                    root = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quavilor", "LocalState");
+                    root = global::System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quavilor", "LocalState");
                 }
-                root = System.IO.Path.GetFullPath(root);
+                root = global::System.IO.Path.GetFullPath(root);
                 Directory.CreateDirectory(root);
                 return root;
             }
@@ -457,12 +457,12 @@ namespace Windows.Storage
 
         public static string UniquePath(string folder, string name, bool isFile)
         {
-            var path = System.IO.Path.Combine(folder, name);
-            var stem = isFile ? System.IO.Path.GetFileNameWithoutExtension(name) : name;
-            var ext = isFile ? System.IO.Path.GetExtension(name) : string.Empty;
+            var path = global::System.IO.Path.Combine(folder, name);
+            var stem = isFile ? global::System.IO.Path.GetFileNameWithoutExtension(name) : name;
+            var ext = isFile ? global::System.IO.Path.GetExtension(name) : string.Empty;
             for (int i = 2; File.Exists(path) || Directory.Exists(path); i++)
             {
-                path = System.IO.Path.Combine(folder, stem + " (" + i + ")" + ext);
+                path = global::System.IO.Path.Combine(folder, stem + " (" + i + ")" + ext);
             }
             return path;
         }
@@ -472,7 +472,7 @@ namespace Windows.Storage
     {
         internal StorageFolder(string path)
         {
-            Path = System.IO.Path.GetFullPath(path);
+            Path = global::System.IO.Path.GetFullPath(path);
         }
 
         internal static StorageFolder FromPath(string path) => new StorageFolder(path);
@@ -499,7 +499,7 @@ namespace Windows.Storage
         {
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
-                var path = System.IO.Path.Combine(Path, desiredName);
+                var path = global::System.IO.Path.Combine(Path, desiredName);
                 if (File.Exists(path))
                 {
                     switch (options)
@@ -518,7 +518,7 @@ namespace Windows.Storage
         {
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
-                var path = System.IO.Path.Combine(Path, desiredName);
+                var path = global::System.IO.Path.Combine(Path, desiredName);
                 if (Directory.Exists(path))
                 {
                     switch (options)
@@ -537,7 +537,7 @@ namespace Windows.Storage
         {
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
-                var path = System.IO.Path.Combine(Path, name);
+                var path = global::System.IO.Path.Combine(Path, name);
                 if (!File.Exists(path)) throw new FileNotFoundException("The system cannot find the file specified.", path);
                 return new StorageFile(path);
             }));
@@ -547,7 +547,7 @@ namespace Windows.Storage
         {
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
-                var path = System.IO.Path.Combine(Path, name);
+                var path = global::System.IO.Path.Combine(Path, name);
                 if (!Directory.Exists(path)) throw new FileNotFoundException("The system cannot find the folder specified.", path);
                 return new StorageFolder(path);
             }));
@@ -558,14 +558,14 @@ namespace Windows.Storage
     {
         internal StorageFile(string path)
         {
-            Path = System.IO.Path.GetFullPath(path);
+            Path = global::System.IO.Path.GetFullPath(path);
         }
 
         internal static StorageFile FromPath(string path) => new StorageFile(path);
 
         public string Path { get; }
 
-        public string Name => System.IO.Path.GetFileName(Path);
+        public string Name => global::System.IO.Path.GetFileName(Path);
 
         public static IAsyncOperation<StorageFile> GetFileFromPathAsync(string path)
         {
@@ -600,7 +600,7 @@ namespace Windows.Storage
         {
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
-                var target = System.IO.Path.Combine(destinationFolder.Path, desiredNewName);
+                var target = global::System.IO.Path.Combine(destinationFolder.Path, desiredNewName);
                 if (File.Exists(target))
                 {
                     if (option == NameCollisionOption.FailIfExists) throw StorageErrors.AlreadyExists(target);
@@ -640,7 +640,7 @@ namespace Windows.Storage
                 IDictionary<string, object> result = new Dictionary<string, object>();
                 foreach (var name in names)
                 {
-                    if (name == "System.FreeSpace") result[name] = FreeSpace(_path);
+                    if (name == "global::System.FreeSpace") result[name] = FreeSpace(_path);
                 }
                 return result;
             }));
@@ -648,7 +648,7 @@ namespace Windows.Storage
 
         private static ulong FreeSpace(string path)
         {
-            var full = System.IO.Path.GetFullPath(path);
+            var full = global::System.IO.Path.GetFullPath(path);
             var drive = DriveInfo.GetDrives()
                 .Where(d => { try { return d.IsReady && full.StartsWith(d.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase); } catch { return false; } })
                 .OrderByDescending(d => d.RootDirectory.FullName.Length)
@@ -680,7 +680,7 @@ namespace Windows.Storage
                     default: special = Environment.SpecialFolder.MyDocuments; break;
                 }
                 var path = Environment.GetFolderPath(special);
-                if (string.IsNullOrEmpty(path)) path = System.IO.Path.Combine(ApplicationData.RootPath, "Libraries", libraryId.ToString());
+                if (string.IsNullOrEmpty(path)) path = global::System.IO.Path.Combine(ApplicationData.RootPath, "Libraries", libraryId.ToString());
                 Directory.CreateDirectory(path);
                 return new StorageLibrary(new StorageFolder(path));
             }));

@@ -95,7 +95,7 @@ namespace Quavilor.Toast
 			// Only Long is ever written. Any other duration leaves the attribute out. The name is
 			// lowercased, so Long becomes "long".
 			if (Duration == DurationOption.Long) { _toast.Add(new XAttribute("duration", FirstCharToLower(Duration.ToString()))); }
-			_toast.Add(new XAttribute("activationType", FirstCharToLower(LaunchType.ToString())));
+			_toast.Add(new XAttribute("activationType", FirstCharToLower((LaunchType == ActivationTypeOption.Activate ? ActivationTypeOption.Foreground : LaunchType).ToString())));
 			// Scenario is always written, even when it still holds the enum's default value.
 			_toast.Add(new XAttribute("scenario", FirstCharToLower(Scenario.ToString())));
 
@@ -128,7 +128,7 @@ namespace Quavilor.Toast
 					foreach (ToastImage image in Images)
 					{
 						XElement imageXml = new XElement("image");
-						imageXml.Add(new XAttribute("placement", FirstCharToLower(image.Placement.ToString())));
+						imageXml.Add(new XAttribute("placement", FirstCharToLower((image.Placement == ToastImage.PlacementOption.AppLogo ? ToastImage.PlacementOption.AppLogoOverride : image.Placement).ToString())));
 						imageXml.Add(new XAttribute("src", image.Source));
 						binding.Add(imageXml);
 					}

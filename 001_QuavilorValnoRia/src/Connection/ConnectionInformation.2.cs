@@ -7,32 +7,10 @@ namespace Quavilor.ValnoRia.Connection
     /// Only the members marked DataMember are serialized; the WinRT DeviceInformation is left out
     /// and is null after deserialization.
     /// </summary>
-    [DataContract]
-    public class ConnectionInformation
+    public partial class ConnectionInformation
     {
         [DataMember]
-        public string DeviceId { get; set; }
-
-        [DataMember]
-        public string DeviceName { get; set; }
-
-        [DataMember]
-        public string RemoteAddress { get; set; }
-
-        [DataMember]
         public ConnectionDeviceType DeviceType { get; set; }
-
-        [DataMember]
-        public ConnectionKind ConnectionKind { get; set; }
-
-        [DataMember]
-        public int PortNumber { get; set; }
-
-        [DataMember]
-        public int NotificationPortNumber { get; set; }
-
-        [IgnoreDataMember]
-        public DeviceInformation DeviceInformation { get; set; }
 
         /// <summary>
         /// DeviceInformation is optional and defaults to null; the two port numbers are stored as

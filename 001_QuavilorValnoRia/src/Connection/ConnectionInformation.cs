@@ -9,7 +9,7 @@ namespace Quavilor.ValnoRia.Connection
     /// Serialized with DataContract. Deserialization does not run the constructor.
     /// </summary>
     [DataContract]
-    public class ConnectionInformation
+    public partial class ConnectionInformation
     {
         [DataMember]
         public string DeviceId { get; set; }
@@ -43,6 +43,15 @@ namespace Quavilor.ValnoRia.Connection
             DeviceInformation = deviceInformation;
             PortNumber = portNumber;
             NotificationPortNumber = notificationPortNumber;
+        }
+
+        /// <summary>
+        /// Without ports: both port numbers are 0 and DeviceInformation is null.
+        /// </summary>
+        public ConnectionInformation(string deviceId, string deviceName,
+            string remoteAddress, ConnectionKind connectionKind)
+            : this(deviceId, deviceName, remoteAddress, connectionKind, 0, 0)
+        {
         }
     }
 }

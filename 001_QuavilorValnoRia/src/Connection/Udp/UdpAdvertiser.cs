@@ -75,6 +75,23 @@ namespace Quavilor.ValnoRia.Connection.Udp
             }
         }
 
+        /// <summary>
+        /// Stops the periodic sending and closes the socket; StartAdvertising opens a new one.
+        /// </summary>
+        public void StopAdvertising()
+        {
+            LogManager.Instance.Write("In");
+
+            StopAdvertisingTimer();
+
+            if (_datagramSocket != null)
+            {
+                _datagramSocket.MessageReceived -= _datagramSocket_MessageReceived;
+                _datagramSocket.Dispose();
+                _datagramSocket = null;
+            }
+        }
+
         private void BroadcastMessage()
         {
             LogManager.Instance.Write("In");

@@ -8,8 +8,8 @@ namespace Quavilor.ValnoRia.Connection.Udp
 {
     public partial class UdpWatcher : IConnectionWatcher
     {
-        private const int DefaultAdvertisingIntervalSeconds = 2;
-        private const int DefaultAdvertisingMaxCount = 15;
+        internal const int DefaultAdvertisingIntervalSeconds = 2;
+        internal const int DefaultAdvertisingMaxCount = 15;
 
         private DatagramSocket _datagramSocket;
 
@@ -77,6 +77,35 @@ namespace Quavilor.ValnoRia.Connection.Udp
             {
                 LogManager.Instance.Write("Exception : " + e);
             }
+        }
+
+        /// <summary>
+        /// Stops the advertiser and closes the receiving socket; StartWatcher opens them again.
+        /// </summary>
+        public void StopWatcher()
+        {
+            LogManager.Instance.Write("(+)");
+            try
+            {
+                if (UdpAdvertiser != null)
+                {
+                    UdpAdvertiser.MessageReceived -= _datagramSocket_MessageReceived;
+                    UdpAdvertiser.EnumerationCompleted -= _udpAdvertiser_EnumerationCompleted;
+                    UdpAdvertiser.StopAdvertising();
+                }
+
+                if (_datagramSocket != null)
+                {
+                    _datagramSocket.MessageReceived -= _datagramSocket_MessageReceived;
+                    _datagramSocket.Dispose();
+                    _datagramSocket = null;
+                }
+            }
+            catch (Exception e)
+            {
+                LogManager.Instance.Write("Exception : " + e);
+            }
+            Stopped?.Invoke(this, null);
         }
 
         #region Public Method

@@ -11,7 +11,7 @@ namespace Quavilor.ValnoRia.Connection.Usb
     /// <summary>
     /// Class ConnectivityWrapper
     /// </summary>
-    public class ConnectivityWrapper
+    public partial class ConnectivityWrapper
     {
         private IConnectivityStack _stackV1;
         private IConnectivityStack _stackV2;

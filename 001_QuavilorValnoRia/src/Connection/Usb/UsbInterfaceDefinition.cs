@@ -26,7 +26,13 @@ namespace Quavilor.ValnoRia.Connection.Usb
     {
         CONN_LISTEN = 1,
         CONN_CONNECT = 2,
-        CONN_BIDIRECTION = 3
+        CONN_BIDIRECTION = 3,
+        /// <summary>
+        /// The names the companion device service uses for a port that the phone opens towards
+        /// the PC over the USB link, as SocketController does with CONN_LISTEN.
+        /// </summary>
+        CONN_TYPE_USB = CONN_LISTEN,
+        USB = CONN_LISTEN
     }
 
     /// <summary>
@@ -35,7 +41,12 @@ namespace Quavilor.ValnoRia.Connection.Usb
     public enum CONN_PROTO
     {
         CONN_PROTO_TCP = 6,
-        CONN_PROTO_UDP = 17
+        CONN_PROTO_UDP = 17,
+        /// <summary>
+        /// HTTP and a TCP server both run over TCP, the protocol the native stack knows.
+        /// </summary>
+        CONN_PROTO_HTTP = CONN_PROTO_TCP,
+        TCP_SERVER = CONN_PROTO_TCP
     }
 
     /// <summary>
@@ -55,6 +66,26 @@ namespace Quavilor.ValnoRia.Connection.Usb
         [MarshalAs(UnmanagedType.Bool)]
         public bool DynamicPort;
         public Int32 ClientPort;
+    }
+
+    /// <summary>
+    /// One entry of the device list that GetDeviceList hands back, and the Param of the device
+    /// add and remove notifications. The field order and the fixed lengths follow
+    /// ConnectivityStackConstants (revision 3); strings are single-byte, as in ConnlibDeviceOpen.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+    public struct CONN_DEVICE_INFO
+    {
+        public CONN_HEADER Header;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = ConnectivityStackConstants.STACK_UNIQUE_ID_LEN)]
+        public string Suid;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = ConnectivityStackConstants.MAX_DEVICEPATH_LEN)]
+        public string DevicePath;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = ConnectivityStackConstants.MAX_LOCALNAME_LEN)]
+        public string LocalName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = ConnectivityStackConstants.MAX_ISERIALNUMBER_LEN)]
+        public string SerialNumber;
+        public CONN_USB_DEVICE_SPEED Speed;
     }
 
     /// <summary>

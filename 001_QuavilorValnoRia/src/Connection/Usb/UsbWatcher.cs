@@ -9,8 +9,6 @@ using Windows.Foundation;
 using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 using Windows.System.Threading;
-using Quavilor.Framework.Usb;
-using Quavilor.ValnoRia.SocketEvents;
 using System.Runtime.InteropServices;
 using Quavilor.Foundation.Diagnostics;
 

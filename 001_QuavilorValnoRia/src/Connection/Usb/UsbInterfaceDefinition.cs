@@ -28,8 +28,8 @@ namespace Quavilor.ValnoRia.Connection.Usb
         CONN_CONNECT = 2,
         CONN_BIDIRECTION = 3,
         /// <summary>
-        /// The names the companion device service uses for a port that the phone opens towards
-        /// the PC over the USB link, as SocketController does with CONN_LISTEN.
+        /// Names the companion device service uses when it opens a port over the USB link for
+        /// the phone to connect to; the native stack knows this as CONN_LISTEN.
         /// </summary>
         CONN_TYPE_USB = CONN_LISTEN,
         USB = CONN_LISTEN
@@ -70,8 +70,8 @@ namespace Quavilor.ValnoRia.Connection.Usb
 
     /// <summary>
     /// One entry of the device list that GetDeviceList hands back, and the Param of the device
-    /// add and remove notifications. The field order and the fixed lengths follow
-    /// ConnectivityStackConstants (revision 3); strings are single-byte, as in ConnlibDeviceOpen.
+    /// add and remove notifications. The fixed lengths are those of ConnectivityStackConstants;
+    /// strings are single-byte, as the Suid passed to ConnlibDeviceOpen.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     public struct CONN_DEVICE_INFO

@@ -11,5 +11,7 @@ namespace Quavilor.ValnoRia
         Bluetooth,
         WiFi,
         Usb,
+        WiFiDirect,
+        Cdf,
     }
 }

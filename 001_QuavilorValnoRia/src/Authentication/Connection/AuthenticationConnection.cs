@@ -350,7 +350,7 @@ namespace Quavilor.ValnoRia.Authentication.Connection
                     {
                         LogManager.Instance.Write("Tag size is zero");
                         Dispose();
-                        if (ValnoRiaSettings.ValnoRiaConnectionType == Device.ValnoRiaConnectionType.Bluetooth &&
+                        if (ValnoRiaSettings.ValnoRiaConnectionType == ValnoRiaConnectionType.Bluetooth &&
                             new TimeSpan(DateTime.Now.Ticks - LastConnectedTime.Ticks).TotalSeconds < 1)
                         {
                             OnDisconnected(DisconnectionReason.PairingBleFailed);

@@ -13,7 +13,10 @@ namespace Quavilor.ValnoRia.Authentication.Connection
         ConnectException,
         NormalDisconnection,
         Unpaired,
-        NotPaired
+        NotPaired,
+        PairingBleFailed,
+        Others,
+        ServerError
     }
 
     /// <summary>

@@ -3,28 +3,8 @@ using System.Runtime.Serialization;
 
 namespace Quavilor.ValnoRia.Authentication.Identity
 {
-    [DataContract]
-    public class AuthenticatedDeviceInfo
+    public partial class AuthenticatedDeviceInfo
     {
-        [DataMember]
-        public string DeviceId { get; set; }
-
-        [DataMember]
-        public string LocalAddress { get; set; }
-
-        [DataMember]
-        public string RemoteAddress { get; set; }
-
-        /// <summary>
-        /// The session key is serialized with the rest of the object, so it is persisted wherever
-        /// this object is stored.
-        /// </summary>
-        [DataMember]
-        public byte[] SessionKey { get; set; }
-
-        [DataMember]
-        public long AuthenticatedTicks { get; set; }
-
         public AuthenticatedDeviceInfo(string deviceId, string localAddress, string remoteAddress, byte[] sessionKey)
         {
             DeviceId = deviceId;

@@ -4,7 +4,7 @@ using System;
 namespace Quavilor.ValnoRia.Authentication.Identity
 {
     [System.Runtime.Serialization.DataContract]
-    public class AuthenticatedDeviceInfo
+    public partial class AuthenticatedDeviceInfo
     {
         [System.Runtime.Serialization.DataMemberAttribute]
         public string DeviceId { get; set; }

@@ -800,11 +800,11 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                         LogManager.Instance.Write("AuthenticationResponse ErrorCode : " + cdfResponse.ErrorCode);
                         switch (cdfResponse.ErrorCode)
                         {
-                            case CdfAuthenticationResultType.CDF_AUTH_ERRORCODE_SUCCESS:
+                            case CdfAuthenticationResultType.OK:
                                 {
                                     // For a phone, the name sent in the response is preferred over
                                     // the local friendly name when storing the display name.
-                                    if (this.Device.Configuration.DeviceType == DeviceType.Mobile)
+                                    if (this.Device.Configuration.DeviceType == DeviceType.Phone)
                                     {
                                         if (!string.IsNullOrEmpty(response.DeviceName))
                                         {

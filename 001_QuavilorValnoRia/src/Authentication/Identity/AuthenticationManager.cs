@@ -282,7 +282,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             LogManager.Instance.Write("deviceId : " + deviceId + ", targetIp : " + targetIp);
             UdpConnection.Instance.DeviceFound += this.Instance_DeviceFound;
             UdpConnection.Instance.EnumerationCompleted += this.Instance_EnumerationCompleted;
-            UdpConnection.Instance.StartSpecificDeviceWatcher(deviceId, targetIp, DiscoverNetworkType.Wifi, 10);
+            UdpConnection.Instance.StartSpecificDeviceWatcher(deviceId, targetIp, 2, 10);
         }
 
         protected void StopUdpWatcher()
@@ -737,7 +737,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
 
                         switch (authenticationResponseBody.ErrorCode)
                         {
-                            case CdfAuthenticationResultType.CDF_AUTH_OK:
+                            case CdfAuthenticationResultType.OK:
                                 // A friendly name set locally takes precedence over the name
                                 // reported by the phone. If both are empty, PhoneDeviceName keeps
                                 // its previous value.

@@ -7,6 +7,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     {
         None,
         DesktopApp,
-        BackgroundTask
+        BackgroundTask,
+        Silent
     }
 }

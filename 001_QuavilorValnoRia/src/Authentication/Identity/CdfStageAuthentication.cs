@@ -152,7 +152,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             {
                 // A Bluetooth disconnect is treated like success here, so it does not bring up the
                 // retry message.
-                if (args.ErrorCode != CompanionDeviceErrorCode.NoError
+                if (args.ErrorCode != CompanionDeviceErrorCode.Success
                     && args.ErrorCode != CompanionDeviceErrorCode.BluetoothDisconnected)
                 {
                     await AuthenticationManager.ShowRetryMessage();

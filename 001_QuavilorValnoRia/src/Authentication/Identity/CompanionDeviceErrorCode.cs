@@ -111,6 +111,10 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         [EnumMember]
         BluetoothNotPaired = 0x00003006,//12294
         [EnumMember]
+        Disconnected = 0x00003007,//12295
+        [EnumMember]
+        WrongUsbOpened = 0x00003008,//12296
+        [EnumMember]
         DnssdEnumerationFailed = 0x00004001,//16385
         /// <summary>
         /// Unknown, 0x9001, is a different value from UnknownError, 7201, so both can be told

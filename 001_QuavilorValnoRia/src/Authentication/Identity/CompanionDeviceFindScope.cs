@@ -9,6 +9,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         AllUsers,
         App,
         UserAndApp,
-        AllUsersAndApp
+        AllUsersAndApp,
+        PairedOnly
     }
 }

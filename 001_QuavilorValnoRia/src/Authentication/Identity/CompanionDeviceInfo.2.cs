@@ -6,38 +6,13 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// <summary>
     /// Companion Device Info
     /// </summary>
-    [DataContract]
-    public sealed class CompanionDeviceInfo
+    public sealed partial class CompanionDeviceInfo
     {
-        /// <summary>
-        /// Device Id
-        /// </summary>
-        [DataMember]
-        public string DeviceId { get; set; }
-
-        /// <summary>
-        /// Device Friendly Name
-        /// </summary>
-        [DataMember]
-        public string DeviceFriendlyName { get; set; }
-
-        /// <summary>
-        /// Configuration data
-        /// </summary>
-        [DataMember]
-        public ConfigData Configuration { get; set; }
-
         /// <summary>
         /// Cdf Device Id
         /// </summary>
         [IgnoreDataMember]
         public string CdfDeviceId { get; set; }
-
-        /// <summary>
-        /// Bluetooth Address
-        /// </summary>
-        [IgnoreDataMember]
-        public string RemoteAddress { get; set; }
 
         /// <summary>
         /// Default Constructor

@@ -12,7 +12,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// Companion device information.
     /// </summary>
     [DataContract]
-    public sealed class CompanionDeviceInfo
+    public sealed partial class CompanionDeviceInfo
     {
         /// <summary>
         /// Device Identifier.
@@ -74,7 +74,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 // the address at 0.
                 ulong.TryParse(deviceId, out bluetoothAddress);
                 Configuration.BluetoothAddress = bluetoothAddress;
-                DeviceId = Connection.Bluetooth.BluetoothConnection.GetDeviceIdFromBluetoothAddress(Configuration.BluetoothAddress);
+                DeviceId = Quavilor.ValnoRia.Connection.Bluetooth.BluetoothConnection.GetDeviceIdFromBluetoothAddress(Configuration.BluetoothAddress);
             }
             else
             {

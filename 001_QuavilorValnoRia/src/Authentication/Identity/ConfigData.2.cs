@@ -12,27 +12,8 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// Device Key and Auth Key will be stored on the PC, crypted.
     /// </summary>
     #region Crypted Data
-    [DataContract]
-    public sealed class ConfigData
+    public sealed partial class ConfigData
     {
-        /// <summary>
-        /// Authentication Information
-        /// </summary>
-        [DataMember]
-        public byte[] AuthInfo { get; set; }
-
-        /// <summary>
-        /// Authentication Key
-        /// </summary>
-        [DataMember]
-        public byte[] AuthKey { get; set; }
-
-        /// <summary>
-        /// Is Quavilor Pass?
-        /// </summary>
-        [DataMember]
-        public bool IsQuavilorPass { get; set; }
-
         /// <summary>
         /// Device Type
         /// </summary>
@@ -52,35 +33,10 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         public bool IsUserTpmData { get; set; }
 
         /// <summary>
-        /// QuavilorPass Type
-        /// </summary>
-        [DataMember]
-        public QuavilorPassType QuavilorPassType { get; set; }
-
-        /// <summary>
         /// Is Authentication from app?
         /// </summary>
         [DataMember]
         public bool IsAppAuthentication { get; set; }
-
-        /// <summary>
-        /// Bluetooth Addresst
-        /// </summary>
-        [DataMember]
-        public ulong BluetoothAddress { get; set; }
-
-        /// <summary>
-        /// Data version
-        /// </summary>
-        [DataMember]
-        public int Version { get; set; }
-
-        /// <summary>
-        /// Default Constructor
-        /// </summary>
-        public ConfigData()
-        {
-        }
 
         /// <summary>
         /// Constructor
@@ -142,64 +98,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             // Version decides how CompanionDeviceInfo reads the device id; 0 means the older
             // Bluetooth-address format.
             this.Version = version;
-        }
-
-        /// <summary>
-        /// Convert to Xml string
-        /// </summary>
-        /// <returns>Xml string</returns>
-        public string ToXmlString()
-        {
-            string xmlData = string.Empty;
-
-            // Serialize
-            using (MemoryStream memoryStream = new MemoryStream())
-            {
-                XmlSerializer xmlSerializer = new XmlSerializer(typeof(ConfigData));
-                xmlSerializer.Serialize(memoryStream, this);
-                // The stream is rewound so the reader starts at the beginning of the XML that was
-                // just written.
-                memoryStream.Position = 0;
-
-                using (var reader = new StreamReader(memoryStream))
-                {
-                    xmlData = reader.ReadToEnd();
-                }
-            }
-
-            return xmlData;
-        }
-
-        /// <summary>
-        /// Convert config class to byte[]
-        /// </summary>
-        /// <returns>Byte array</returns>
-        public byte[] ToBytes()
-        {
-            string xmlString = this.ToXmlString();
-
-            // UTF-8 matches the encoding that the byte-array constructor decodes with, so the two
-            // round-trip.
-            return Encoding.UTF8.GetBytes(xmlString);
-        }
-
-        /// <summary>
-        /// As buffer reference
-        /// </summary>
-        /// <returns>Windows Buffer</returns>
-        public IBuffer AsBuffer()
-        {
-            IBuffer buffer = null;
-
-            byte[] data = this.ToBytes();
-
-            // ToBytes never returns null, so in practice this always wraps the bytes as a buffer.
-            if (data != null)
-            {
-                buffer = data.AsBuffer();
-            }
-
-            return buffer;
         }
     }
     #endregion

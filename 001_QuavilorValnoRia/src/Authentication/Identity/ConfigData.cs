@@ -13,7 +13,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// Data for Configuration
     /// </summary>
     [DataContract]
-    public sealed class ConfigData
+    public sealed partial class ConfigData
     {
         /// <summary>
         /// AuthInfo
@@ -62,37 +62,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         /// </summary>
         public ConfigData()
         {
-        }
-
-        /// <summary>
-        /// Constructor
-        /// </summary>
-        /// <param name="data"><see cref="ConfigData"/>Data for Configuration</param>
-        public ConfigData([ReadOnlyArray()] byte[] data)
-        {
-            // The bytes must be UTF-8 XML in the form ToBytes writes. Null data throws from
-            // GetString, and malformed XML throws from Deserialize.
-            string configString = Encoding.UTF8.GetString(data);
-            // XmlSerializer needs the public parameterless constructor above to read and write
-            // this type.
-            var xmlSerializer = new XmlSerializer(typeof(ConfigData));
-            ConfigData configData = null;
-            using (TextReader reader = new StringReader(configString))
-            {
-                configData = xmlSerializer.Deserialize(reader) as ConfigData;
-            }
-
-            // Only these five members are copied. IsQuavilorPass and QuavilorPassType keep their
-            // defaults after a byte round trip. If the result is not a ConfigData, every member
-            // stays at its default.
-            if (configData != null)
-            {
-                AuthInfo = configData.AuthInfo;
-                AuthKey = configData.AuthKey;
-                DeviceTypeV2 = configData.DeviceTypeV2;
-                BluetoothAddress = configData.BluetoothAddress;
-                this.Version = configData.Version;
-            }
         }
 
         /// <summary>

@@ -17,5 +17,9 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         Others = 2,
         [EnumMember]
         All = 3,
+        [EnumMember]
+        Tablet = 4,
+        [EnumMember]
+        PC = 5,
     }
 }

@@ -27,7 +27,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// CreateEcdhKeyPair, SetRemotePubKey, CalculateSecret, then key derivation, the PIN or a
     /// challenge check. Starting a new exchange overwrites the previous one.
     /// </summary>
-    internal class EcdhHelper
+    internal partial class EcdhHelper
     {
         private static EcdhHelper _instance = null;
         private static ECDHBasicAgreement _ecdhKeyAgree = new ECDHBasicAgreement();
@@ -170,15 +170,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
 
             return retVal;
-        }
-
-        public byte[] GetSecret()
-        {
-            // BigInteger.ToByteArray gives minimal big-endian two's complement. A 32-byte value
-            // with a leading zero byte comes out shorter, and one with its top bit set comes out
-            // as 33 bytes with a 0x00 prefix. The hash, PIN and HMAC all use this exact form, so
-            // the phone side must encode it the same way.
-            return _ecdhCalculatedSecret.ToByteArray();
         }
 
         public bool CreateDeviceKeyAndAuthKeyForCDF()

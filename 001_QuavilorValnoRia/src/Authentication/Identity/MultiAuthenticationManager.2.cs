@@ -282,7 +282,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                     AuthenticationCompleted?.Invoke(sender, args);
                     // On success every remaining device is unsubscribed and stopped, so the first
                     // success wins and later results from those devices are not forwarded.
-                    if (args.ErrorCode == AuthenticationErrorCode.Success)
+                    if (args.ErrorCode == CompanionDeviceErrorCode.Success)
                     {
                         //Stop the other authentications when one of the devices is authenticated successfully.
                         //AuthenticationManager will be intantiated again in next authentication process.

@@ -131,7 +131,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                     // changes.
                     AuthenticationCompleted?.Invoke(sender, args);
 
-                    if (args.ErrorCode == AuthenticationErrorCode.Success)
+                    if (args.ErrorCode == CompanionDeviceErrorCode.Success)
                     {
                         // The first success stops and clears every remaining manager, the sender
                         // included.

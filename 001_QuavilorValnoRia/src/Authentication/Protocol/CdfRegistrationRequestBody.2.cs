@@ -6,27 +6,8 @@ using Quavilor.Security.ExchangeActiveSyncProvisioning;
 using Quavilor.Foundation.Diagnostics;
 
 namespace Quavilor.ValnoRia.Authentication.Protocol {
-  [DataContract]
-  public sealed class CdfRegistrationRequestBody: IRequestBodyPacket {
+  public sealed partial class CdfRegistrationRequestBody: IRequestBodyPacket {
     #region DataContract
-
-    [DataMember(Name = "publicKey")]
-    public string PublicKey { get; set; }
-
-    [DataMember(Name = "challenge")]
-    public string Challenge { get; set; }
-
-    [DataMember(Name = "rfcommServiceId")]
-    public string RfcommServiceId { get; set; }
-
-    [DataMember(Name = "manufacturerType")]
-    public ManufacturerType ManufacturerType { get; set; }
-
-    [DataMember(Name = "isPinAvailable")]
-    public bool IsPinAvailable { get; set; }
-
-    [DataMember(Name = "deviceName")]
-    public string DeviceName { get; set; }
 
     [DataMember(Name = "isForSettings")]
     public bool IsForSettings { get; set; }

@@ -10,7 +10,7 @@ namespace Quavilor.ValnoRia.Authentication.Protocol
     /// id the peer should connect back to.
     /// </summary>
     [DataContract]
-    public sealed class CdfRegistrationRequestBody : IRequestBodyPacket
+    public sealed partial class CdfRegistrationRequestBody : IRequestBodyPacket
     {
         [DataMember(Name = "publicKey")]
         public string PublicKey { get; set; }
@@ -42,22 +42,6 @@ namespace Quavilor.ValnoRia.Authentication.Protocol
             this.ManufacturerType = manufacturerType;
             this.IsPinAvailable = isPinAvailable;
             this.DeviceName = LocalDeviceInformation.GetLocalDeviceName();
-        }
-
-        public string ToJson()
-        {
-            JsonObject json = new JsonObject();
-
-            json.SetNamedValue("publicKey", JsonValue.CreateStringValue(this.PublicKey));
-            json.SetNamedValue("challenge", JsonValue.CreateStringValue(this.Challenge));
-            json.SetNamedValue("rfcommServiceId", JsonValue.CreateStringValue(this.RfcommServiceId));
-            // Sent as the enum's integer value, so reordering or renumbering ManufacturerType
-            // changes what the peer receives.
-            json.SetNamedValue("manufacturerType", JsonValue.CreateNumberValue((int)this.ManufacturerType));
-            json.SetNamedValue("isPinAvailable", JsonValue.CreateBooleanValue(this.IsPinAvailable));
-            json.SetNamedValue("deviceName", JsonValue.CreateStringValue(this.DeviceName));
-
-            return json.Stringify();
         }
     }
 }

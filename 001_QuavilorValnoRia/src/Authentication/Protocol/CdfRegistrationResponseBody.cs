@@ -9,7 +9,7 @@ namespace Quavilor.ValnoRia.Authentication.Protocol
     /// it reports.
     /// </summary>
     [DataContract]
-    public sealed class CdfRegistrationResponseBody
+    public sealed partial class CdfRegistrationResponseBody
     {
         [DataMember(Name = "publicKey")]
         public string PublicKey { get; set; }
@@ -62,24 +62,5 @@ namespace Quavilor.ValnoRia.Authentication.Protocol
         /// </summary>
         [DataMember(Name = "fingerSensorPosition")]
         public FingerSensorPosition FingerSensorPosition { get; set; } = FingerSensorPosition.SEM_SENSOR_POSITION_HOMEKEY;
-
-        /// <summary>
-        /// Fills this instance from a throwaway parsed copy. Every member that is added must also
-        /// be copied here, or it stays at its default.
-        /// </summary>
-        public CdfRegistrationResponseBody(string body)
-        {
-            CdfRegistrationResponseBody data = JsonDataSerializer.Deserialize<CdfRegistrationResponseBody>(body);
-
-            this.PublicKey = data.PublicKey;
-            this.Challenge = data.Challenge;
-            this.IsQuavilorPassSupported = data.IsQuavilorPassSupported;
-            this.IsLegacyFingerAvailable = data.IsLegacyFingerAvailable;
-            this.CompanionName = data.CompanionName;
-            this.CompanionBluetoothAddress = data.CompanionBluetoothAddress;
-
-            this.SupportedBioAuthType = data.SupportedBioAuthType;
-            this.FingerSensorPosition = data.FingerSensorPosition;
-        }
     }
 }

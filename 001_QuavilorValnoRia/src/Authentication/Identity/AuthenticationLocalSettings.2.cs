@@ -9,7 +9,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// <summary>
     /// Local settings used during authentication.
     /// </summary>
-    public sealed class AuthenticationLocalSettings
+    public sealed partial class AuthenticationLocalSettings
     {
 
         public static bool IsDisplayOn
@@ -77,46 +77,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
         }
 
-        public static AuthenticatedDeviceInfo AuthenticatedDevice
-        {
-            get
-            {
-                try
-                {
-                    if (LocalSettings.GetLocalSettings("AuthenticatedDevice") != null)
-                    {
-
-                        // Corrupt or incompatible stored JSON is caught and logged, and the getter
-                        // returns null as if nothing were stored.
-                        return JsonDataSerializer.Deserialize<AuthenticatedDeviceInfo>((string)LocalSettings.GetLocalSettings("AuthenticatedDevice"));
-                    }
-                }
-                catch (Exception ex)
-                {
-                    LogManager.Instance.Write("Exception : " + ex);
-                }
-                return null;
-            }
-            set
-            {
-                if (value != null)
-                {
-                    String serialized = JsonDataSerializer.Serialize(value);
-
-                    LocalSettings.SetLocalSettings("AuthenticatedDevice", serialized);
-
-                }
-                else
-                {
-                    // Storing null rather than an empty string keeps the getter's null check
-                    // working.
-                    LocalSettings.SetLocalSettings("AuthenticatedDevice", null);
-
-                }
-            }
-        }
-
-
         public static long SharedAuthenticationDataReadFileTime
         {
             get
@@ -132,41 +92,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 LocalSettings.SetLocalSettings("SharedAuthenticationDataReadFileTime", value);
             }
         }
-
-        public static long LaunchTicks
-        {
-            get
-            {
-                if (LocalSettings.GetLocalSettings("LaunchTicks") != null)
-                {
-                    return (long)(LocalSettings.GetLocalSettings("LaunchTicks"));
-                }
-                return 0;
-            }
-            set
-            {
-                LocalSettings.SetLocalSettings("LaunchTicks", value);
-                ValnoRiaSettings.SignalDataChanged("LaunchTicks");
-            }
-        }
-
-        public static long SuspendingTicks
-        {
-            get
-            {
-                if (LocalSettings.GetLocalSettings("SuspendingTicks") != null)
-                {
-                    return (long)(LocalSettings.GetLocalSettings("SuspendingTicks"));
-                }
-                return 0;
-            }
-            set
-            {
-                LocalSettings.SetLocalSettings("SuspendingTicks", value);
-                ValnoRiaSettings.SignalDataChanged("SuspendingTicks");
-            }
-        }
-
 
         public static long AuthenticationStartedTicks
         {
@@ -192,57 +117,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             set { LocalSettings.SetLocalSettings("IsGearPopupNeeded", value); }
         }
         
-        public static List<CompanionDeviceInfo> AppCompanionDevices
-        {
-            get
-            {
-                try
-                {
-                    List<CompanionDeviceInfo> retValue = new List<CompanionDeviceInfo>();
-
-                    if (LocalSettings.GetLocalSettings("AppCompanionDevices") != null)
-                    {
-                        // Each item is rebuilt through the constructor, so only DeviceId,
-                        // DeviceFriendlyName and Configuration survive the round trip.
-                        foreach (CompanionDeviceInfo item in JsonDataSerializer.Deserialize<List<CompanionDeviceInfo>>((string)LocalSettings.GetLocalSettings("AppCompanionDevices")))
-                        {
-                            retValue.Add(new CompanionDeviceInfo(item.DeviceId, item.DeviceFriendlyName, item.Configuration));
-                        }
-                        foreach (CompanionDeviceInfo item in retValue)
-                        {
-                            // Every loaded configuration is forced to version 11 regardless of
-                            // what was stored; changing stored versions has no effect on what
-                            // callers read.
-                            item.Configuration.Version = 11;
-                        }
-
-                        return retValue;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    LogManager.Instance.Write("Exception : " + ex);
-                }
-                // Any failure, or no stored list, yields a new empty list, never null, so callers
-                // can iterate without a check.
-                return new List<CompanionDeviceInfo>();
-            }
-            set
-            {
-                // The getter returns a fresh list each time; changes to it are kept only by
-                // assigning the whole list back through this setter.
-                if (value != null)
-                {
-                    String serialized = JsonDataSerializer.Serialize(value);
-                    LocalSettings.SetLocalSettings("AppCompanionDevices", serialized);
-                }
-                else
-                {
-                    LocalSettings.SetLocalSettings("AppCompanionDevices", null);
-                }
-            }
-        }
-
         public static string PhoneCompanionUsbId
         {
             get

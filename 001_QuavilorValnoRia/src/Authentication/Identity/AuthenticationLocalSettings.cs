@@ -8,7 +8,7 @@ using Windows.Storage;
 
 namespace Quavilor.ValnoRia.Authentication.Identity
 {
-    public sealed class AuthenticationLocalSettings
+    public sealed partial class AuthenticationLocalSettings
     {
         public static AuthenticatedDeviceInfo AuthenticatedDevice
         {

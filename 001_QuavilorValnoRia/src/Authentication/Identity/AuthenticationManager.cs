@@ -31,7 +31,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// <summary>
     /// NOTE    : 인증 클래스.
     /// </summary>
-    public class AuthenticationManager
+    public partial class AuthenticationManager
     {
         //------------------------------------------------------------------------------
         #region Field
@@ -127,26 +127,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             return Create(RegistrationManager.FindCompanionDevices().FirstOrDefault(x => x.DeviceId == deviceId), authenticationKind);
         }
 
-        /// <summary>
-        /// Create an instance of Authentication class.
-        /// </summary>
-        /// <param name="device">CompanionDeviceInfo</param>
-        /// <param name="authenticationKind">Authentication stage</param>
-        public static AuthenticationManager Create(CompanionDeviceInfo device, AuthenticationKind authenticationKind)
-        {
-            AuthenticationManager instance = new AuthenticationManager();
-            // The connection type is captured once here. Later changes to the setting do not
-            // affect this instance.
-            instance.ValnoRiaConnectionType = ValnoRiaSettings.ValnoRiaConnectionType;
-            if (device != null)
-            {
-                LogManager.Instance.Write("Device ID : " + device.DeviceId);
-                instance.Device = device;
-            }
-
-            instance.AuthenticationKind = authenticationKind;
-            return instance;
-        }
 
         #endregion Static Method
 
@@ -196,7 +176,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                     string serviceId = "{" + this.RfcommPcTriggerUuid + "}";
                     LogManager.Instance.Write(string.Format("hostName : {0}", hostName));
                     // The RFCOMM connection requires Bluetooth encryption with authentication.
-                    this._authenticationConnection.Connect(hostName, serviceId, SocketProtectionLevel.BluetoothEncryptionWithAuthentication);
+                    this._authenticationConnection.Connect(hostName, serviceId, SocketProtectionLevel.BluetoothEncryptionWithAuthentication, false);
                 }
             }
             catch (Exception ex)
@@ -329,26 +309,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
         }
 
-        /// <summary>
-        /// Stop to authentication.
-        /// </summary>
-        public void StopAuthentication()
-        {
-            LogManager.Instance.Write("In");
-            if (this._authenticationConnection != null)
-            {
-                // Handlers are removed before Dispose so that the disposed connection raises
-                // nothing on this instance. Clearing the field makes later calls see no
-                // connection.
-                this._authenticationConnection.Received -= this.AuthenticationConnection_Received;
-                this._authenticationConnection.Connected -= this.AuthenticationConnection_Connected;
-                this._authenticationConnection.Disconnected -= this.AuthenticationConnection_Disconnected;
-                this._authenticationConnection.Dispose();
-                this._authenticationConnection = null;
-            }
-
-            this.StopUdpWatcher();
-        }
 
         /// <summary>
         /// Start listen for Bluetooth connection.
@@ -404,171 +364,9 @@ namespace Quavilor.ValnoRia.Authentication.Identity
 
         #region Encryption
 
-        /// <summary>
-        /// Create authentication request body.
-        /// </summary>
-        private async Task<CdfAuthenticationRequestBody> CreateAuthenticationRequestBodyAsync()
-        {
-            LogManager.Instance.Write("In");
-            CdfAuthenticationRequestBody authenticationRequestBody = null;
-            try
-            {
-                if (this.Device == null)
-                {
-                    this.OnAuthenticationCompleted(CompanionDeviceErrorCode.NoRegisteredDevice);
-                }
-                else
-                {
-                    // The service nonce is 32 random bytes generated on the PC for each request.
-                    authenticationRequestBody = await CreateInAppAuthenticationRequestBodyAsync(CryptographicBuffer.GenerateRandom(32));
-                    if (authenticationRequestBody == null)
-                    {
-                        return null;
-                    }
 
-                    // A Register request is flagged as an enrollment request. Other kinds send the
-                    // same body without the flag.
-                    if (this.AuthenticationKind == AuthenticationKind.Register)
-                    {
-                        authenticationRequestBody.IsEnrollRequest = true;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
 
-            return authenticationRequestBody;
-        }
 
-        /// <summary>
-        /// 편하게 작업하기 위해서 TPM에 암호화해서 저장하던 부분을 in-app에 저장하는 부분으로 수정했습니다.
-        /// </summary>
-        private async Task<CdfAuthenticationRequestBody> CreateInAppAuthenticationRequestBodyAsync(IBuffer svcNonc)
-        {
-            LogManager.Instance.Write("In");
-            CdfAuthenticationRequestBody cdfAuthenticationRequestBody = null;
-            try
-            {
-                if (Device != null)
-                {
-                    IBuffer authKey = await GetDecryptedAuthKey();
-                    if (authKey != null)
-                    {
-                        IBuffer cltNonc = CryptographicBuffer.GenerateRandom(32); // client nonce
-                        IBuffer cltEK = CryptographicBuffer.GenerateRandom(32); // encrypted client session key
-
-                        // The HMAC input is 96 bytes laid out as svcNonc at offset 0, cltEK at
-                        // offset 32 and cltNonc at offset 64. This differs from the argument order
-                        // of CdfAuthenticationRequestBody. The phone must rebuild the same byte
-                        // order, so moving any copy changes the HMAC and fails authentication.
-                        IBuffer nonceAll = new byte[svcNonc.Length + cltNonc.Length + cltEK.Length].AsBuffer();
-
-                        svcNonc.CopyTo(0, nonceAll, 0, svcNonc.Length);
-                        cltEK.CopyTo(0, nonceAll, svcNonc.Length, cltEK.Length);
-                        cltNonc.CopyTo(0, nonceAll, svcNonc.Length + cltEK.Length, cltNonc.Length);
-
-                        IBuffer dkHmac = CryptographicEngine.Sign(MacAlgorithmProvider.OpenAlgorithm(MacAlgorithmNames.HmacSha256).CreateKey(authKey), nonceAll);  // HmacSHA256(Nonce_w || EK_w || nonce_w, d)
-
-                        // A fresh 32-byte local session key is made for each request. It is sent
-                        // only after encryption under the auth key. The cipher is kept in
-                        // _sessionCipher because the same cipher later decrypts the phone's
-                        // session key.
-                        _localSessionKey = CryptographicBuffer.GenerateRandom(32).ToArray();
-                        _sessionCipher = new AesCbcPkcs5PaddingCipher(authKey.ToArray());
-                        var encLocalSessionKey = _sessionCipher.EncryptData(_localSessionKey);
-
-                        cdfAuthenticationRequestBody = new CdfAuthenticationRequestBody(svcNonc.ToArray(), cltNonc.ToArray(), cltEK.ToArray(), dkHmac.ToArray(), encLocalSessionKey);
-                        // The client nonce is kept so that VerifyAuthenticationAsync can check the
-                        // phone's reply against this request. A reply verified before any request
-                        // was built returns Unknown.
-                        _nonceSk = cltNonc.ToArray();
-                    }
-                    else
-                    {
-                        OnAuthenticationCompleted(CompanionDeviceErrorCode.DecryptionFailed);
-                    }
-                }
-                else
-                {
-                    OnAuthenticationCompleted(CompanionDeviceErrorCode.NoRegisteredDevice);
-                }
-
-                LogManager.Instance.Write("Authentication Started");
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-
-            return cdfAuthenticationRequestBody;
-        }
-
-        private async Task<CompanionDeviceErrorCode> VerifyAuthenticationAsync(IBuffer deviceHmac, IBuffer sessionHmac)
-        {
-            // Unknown is returned when no request nonce exists or when an exception is caught.
-            // Only a matching HMAC gives Success.
-            CompanionDeviceErrorCode errorCode = CompanionDeviceErrorCode.Unknown;
-            try
-            {
-                if (_remoteSessionKey != null && _localSessionKey != null)
-                {
-                    SessionKeyGenerator.CreateSessionKey(_remoteSessionKey, _localSessionKey);
-                }
-
-                if (_nonceSk != null)
-                {
-                    LogManager.Instance.Write("DPAPI Authentication");
-
-                    // The verification input is the phone's device HMAC followed by the client
-                    // nonce saved in _nonceSk. With a 32-byte HMAC and a 32-byte nonce this is 64
-                    // bytes, with the nonce at offset 32.
-                    IBuffer nonceAll = new byte[deviceHmac.Length + _nonceSk.Length].AsBuffer();
-                    deviceHmac.CopyTo(0, nonceAll, 0, deviceHmac.Length);
-                    _nonceSk.CopyTo(0, nonceAll, deviceHmac.Length, _nonceSk.Length);
-
-                    MacAlgorithmProvider hMACSha256Provider = MacAlgorithmProvider.OpenAlgorithm(MacAlgorithmNames.HmacSha256);
-                    IBuffer authKey = await GetDecryptedAuthKey();
-                    // Success is returned only when the phone's session HMAC matches this one
-                    // exactly. The key is the same auth key used for the request HMAC.
-                    if (CryptographicBuffer.Compare(CryptographicEngine.Sign(hMACSha256Provider.CreateKey(authKey), nonceAll), sessionHmac))
-                    {
-                        errorCode = CompanionDeviceErrorCode.Success;
-                    }
-                    else
-                    {
-                        LogManager.Instance.Write("DPAPI Authentication Failed");
-                        errorCode = CompanionDeviceErrorCode.AuthenticationFailed;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-
-            return errorCode;
-        }
-
-        /// <summary>
-        /// in-app으로 구현된 Authentication에서 사용하는 encrypted 된 authkey를 복호화
-        /// </summary>
-        private async Task<IBuffer> GetDecryptedAuthKey()
-        {
-            IBuffer authKey = null;
-
-            if (Device != null)
-            {
-                LogManager.Instance.Write("DPAPI Authentication");
-                // The stored auth key is kept in DPAPI-protected form. It is unprotected on every
-                // call and never cached, so it must have been protected for the current user on
-                // this machine.
-                authKey = await new DataProtectionProvider("LOCAL=user").UnprotectAsync(Device.Configuration.AuthKey.AsBuffer());
-            }
-
-            return authKey;
-        }
         #endregion Encryption
 
         /// <summary>
@@ -656,28 +454,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         //------------------------------------------------------------------------------
         #region Method : protected
 
-        protected virtual async void AuthenticationConnection_Connected(object sender, ConnectedEventArgs e)
-        {
-            LogManager.Instance.Write("In");
-            try
-            {
-                if (this.Device == null)
-                {
-                    // An incoming Bluetooth connection has no Device yet, so the phone is looked
-                    // up among the registered companions by its remote address. If none matches,
-                    // Device stays null and the request step reports NoRegisteredDevice.
-                    ulong bluetoothAddress = RegistrationManager.ConverHexStringToUlong(e.RemoteHostName.DisplayName);
-                    string deviceId = BluetoothConnection.GetDeviceIdFromBluetoothAddress(bluetoothAddress);
-                    var deviceList = RegistrationManager.FindCompanionDevices();
-                    this.Device = deviceList.FirstOrDefault(x => x.DeviceId == deviceId);
-                }
-                this.SendAuthentication();
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-        }
 
         protected virtual void AuthenticationConnection_Disconnected(object sender, DisconnectedEventArgs e)
         {
@@ -755,7 +531,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                                 // the remote key stays null.
                                 if (authenticationResponseBody.EncryptedSessionKeyBytes != null)
                                 {
-                                    _remoteSessionKey = _sessionCipher?.DecryptData(authenticationResponseBody.EncryptedSessionKeyBytes);
+                                    _remoteSessionKey = _sessionKeyManager?.DecryptData(authenticationResponseBody.EncryptedSessionKeyBytes);
                                 }
 
                                 // The reply is verified before anything is stored. A failed check

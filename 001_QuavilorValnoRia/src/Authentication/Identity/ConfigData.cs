@@ -81,6 +81,8 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             DeviceTypeV2 = deviceType;
             BluetoothAddress = bluetoothAddress;
             this.Version = version;
+            // This form is used for in-app devices, whose auth key is kept under DPAPI.
+            IsDpapiData = IsAppAuthentication = true;
         }
 
         /// <summary>

@@ -9,37 +9,11 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// <summary>
     /// This class manages authentication of multiple devices, which support local companion authentication.
     /// </summary>
-    public class MultiAuthenticationManager
+    public partial class MultiAuthenticationManager
     {
         private bool _isListening;
-        private static MultiAuthenticationManager _instance;
-
-        /// <summary>
-        /// Indicates the instance of MultiAuthenticationManager.
-        /// </summary>
-        public static MultiAuthenticationManager Instance
-        {
-            get
-            {
-                if (_instance == null)
-                {
-                    _instance = new MultiAuthenticationManager();
-                }
-                return _instance;
-            }
-        }
 
         private AuthenticationManager AuthenticationListener { get; set; }
-
-        private MultiAuthenticationManager()
-        {
-            Authentications = new List<AuthenticationManager>();
-        }
-
-        /// <summary>
-        /// This event is fired when any of AuthenticationManager in Authentications gets a result of authentication.
-        /// </summary>
-        public event Windows.Foundation.TypedEventHandler<AuthenticationManager, AuthenticationCompletedEventArgs> AuthenticationCompleted;
 
         /// <summary>
         /// Start authentication process with companion device.
@@ -97,28 +71,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
         }
 
-        /// <summary>
-        /// Stop Authentication whether it's proceeding or not.
-        /// </summary>
-        public void StopAuthentication()
-        {
-            LogManager.Instance.Write("In");
-            lock (this)
-            {
-                if (Authentications.Any())
-                {
-                    // Handlers are removed before each device is stopped, so a result raised while
-                    // stopping does not come back into this class.
-                    foreach (var authentication in Authentications)
-                    {
-                        authentication.AuthenticationCompleted -= AuthenticationManager_AuthenticationCompleted;
-                        authentication.StopAuthentication();
-                    }
-
-                    Authentications.Clear();
-                }
-            }
-        }
 
         /// <summary>
         /// Returns the devices for Unlock and never returns null; an empty list means no registered
@@ -209,8 +161,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
             return devices;
         }
-
-        private List<AuthenticationManager> Authentications { get; set; }
 
         /// <summary>
         /// Start to listen the authentication from companion device

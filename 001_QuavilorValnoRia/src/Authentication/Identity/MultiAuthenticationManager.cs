@@ -10,7 +10,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// <summary>
     /// Manages AuthenticationManagers.
     /// </summary>
-    public class MultiAuthenticationManager
+    public partial class MultiAuthenticationManager
     {
         private static MultiAuthenticationManager _instance;
 
@@ -114,39 +114,5 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
         }
 
-        private void AuthenticationManager_AuthenticationCompleted(AuthenticationManager sender, AuthenticationCompletedEventArgs args)
-        {
-            if (sender != null)
-            {
-                // Unsubscribing first means each manager reports at most once.
-                sender.AuthenticationCompleted -= AuthenticationManager_AuthenticationCompleted;
-
-                // With null args, the sender stays in the list, unsubscribed, until
-                // StopAuthentication clears it.
-                if (args != null)
-                {
-                    LogManager.Instance.Write("ErrorCode : " + args.ErrorCode.ToString());
-
-                    // Subscribers see the result before the other managers are stopped or the list
-                    // changes.
-                    AuthenticationCompleted?.Invoke(sender, args);
-
-                    if (args.ErrorCode == CompanionDeviceErrorCode.Success)
-                    {
-                        // The first success stops and clears every remaining manager, the sender
-                        // included.
-                        StopAuthentication();
-                    }
-                    else
-                    {
-                        lock (this)
-                        {
-                            // A failure drops only this manager, and the others keep running.
-                            Authentications.Remove(sender);
-                        }
-                    }
-                }
-            }
-        }
     }
 }

@@ -22,29 +22,13 @@ namespace Quavilor.ValnoRia.Authentication.Identity
     /// <summary>
     /// This class provides related functions for registering CDF device.
     /// </summary>
-    public class RegistrationManager : AuthenticationManager
+    public partial class RegistrationManager : AuthenticationManager
     {
         #region Field
 
         private SecondaryAuthenticationFactorRegistrationResult _registrationResult;
-        private static RegistrationManager _instance;
 
         #endregion
-
-        #region Event
-
-        /// <summary>
-        /// Occurs when passkey is received from companion device.
-        /// </summary>
-        public event TypedEventHandler<RegistrationManager, PasskeyReceivedEventArgs> PasskeyReceived;
-
-        /// <summary>
-        /// Occurs when Quavilor Passkey & PIN confirmed by user.
-        /// </summary>
-        public event TypedEventHandler<RegistrationManager, PasskeyConfirmedEventArgs> PasskeyConfirmed;
-
-        #endregion
-
         #region Properties
 
         /// <summary>
@@ -52,47 +36,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         /// </summary>
         public bool IsForSettings { get; private set; }
 
-        /// <summary>
-        /// Gets Remote HostName.
-        /// </summary>
-        public HostName RemoteHostName { get; private set; } = null;
-
-        /// <summary>
-        /// Gets the singleton object for managing CDF registration.
-        /// </summary>
-        public static RegistrationManager Instance
-        {
-            // Lazy creation is not synchronised, so first access is expected from a single thread.
-            get
-            {
-                if (_instance == null)
-                {
-                    _instance = new RegistrationManager();
-                }
-                return _instance;
-            }
-        }
-
-        /// <summary>
-        /// Gets the maximum number of available device is registered.
-        /// </summary>
-        public int MaxRegistrationAvailableDevice { get; private set; } = 2;
-
-        /// <summary>
-        /// Gets a value that indicates the error of the method.
-        /// </summary>
-        public CompanionDeviceErrorCode ErrorCode { get; private set; } = CompanionDeviceErrorCode.Unknown;
-
         #endregion
-
-        #region Constructor
-
-        private RegistrationManager()
-        {
-        }
-
-        #endregion
-
         #region Method
 
         /// <summary>
@@ -117,7 +61,8 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 DeviceType.Phone,
                 true,
                 !isForUnlock,
-                0);
+                0,
+                authenticationVersion.GetPCVersion());
 
             this.Device = new CompanionDeviceInfo(deviceId, string.Empty, configDataData);
 
@@ -159,27 +104,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         }
 
         /// <summary>
-        /// Stops the registering CDF device and closes the connection.
-        /// </summary>
-        public void StopRegistration()
-        {
-            // Handlers are detached before disposal so that late events from the closing
-            // connection do not reach this manager. The field is nulled so that a second call does
-            // nothing.
-            if (_authenticationConnection != null)
-            {
-                _authenticationConnection.Received -= AuthenticationConnection_Received;
-                _authenticationConnection.Connected -= AuthenticationConnection_Connected;
-                _authenticationConnection.Disconnected -= AuthenticationConnection_Disconnected;
-                _authenticationConnection.Dispose();
-                _authenticationConnection = null;
-            }
-
-            // The UDP watcher is stopped even when no connection exists.
-            this.StopUdpWatcher();
-        }
-
-        /// <summary>
         /// Sends a request packet to a companion device to get a passkey.
         /// </summary>
         public void SendRegistration()
@@ -201,67 +125,9 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 // companion which host started the request.
                 IRequestBodyPacket requestBodyPacket = new CdfRegistrationRequestBody(pubKeyData, challengeData, RfcommPhoneTriggerUuid.ToString("D"), manufacturerType, !Device.Configuration.IsAppAuthentication, IsForSettings);
 
-                requestPacket = new RequestPacket(TagType.Cdf, SubTagType.RegistrationRequest, "RegisterCDF", requestBodyPacket, LocalDeviceId, ValnoRiaSettings.LocalBluetoothAddress, LocalDeviceName);
+                requestPacket = new RequestPacket(TagType.Cdf, SubTagType.RegistrationRequest, "RegisterCDF", requestBodyPacket, LocalDeviceId, ValnoRiaSettings.LocalBluetoothAddress, LocalDeviceName, authenticationVersion.GetPCVersion());
 
                 SendPacket(requestPacket.ToCommandBytes());
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-        }
-
-        /// <summary>
-        /// Sends a request packet to CDF device for pin confirmation.
-        /// </summary>
-        /// <param name="isPinConfirmOk">Is pin confirmed.</param>
-        /// <returns></returns>
-        public async Task SendPasskeyConfirm(bool isPinConfirmOk)
-        {
-            try
-            {
-                ResponsePacket responsePacket = null;
-                // The unknown result is always replaced. OK pairs with PinConfirmed and anything
-                // else pairs with user-cancelled.
-                ConfirmPinResultType confirmPinResultType = ConfirmPinResultType.CDF_CONFIRM_PIN_ERRORCODE_UNKNOWN;
-                StatusCode statusCode = StatusCode.Unknown;
-                if (isPinConfirmOk)
-                {
-                    confirmPinResultType = ConfirmPinResultType.OK;
-                    statusCode = Protocol.StatusCode.PinConfirmed;
-                }
-                else
-                {
-                    confirmPinResultType = ConfirmPinResultType.CDF_CONFIRM_PIN_ERRORCODE_USERCANCELED;
-                    statusCode = Protocol.StatusCode.PinCanceled;
-                }
-
-                responsePacket = new ResponsePacket(TagType.Cdf, SubTagType.PinConfirmResponse, statusCode, new CdfPinConfirmRequestBody(confirmPinResultType), LocalDeviceId, ValnoRiaSettings.LocalBluetoothAddress, LocalDeviceName);
-
-                await SendPacketAsync(responsePacket.ToCommandBytes());
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-        }
-
-        /// <summary>
-        /// Sends the unlock option to CDF device.
-        /// </summary>
-        /// <param name="isUnlockEnabled">Is unlock enabled.</param>
-        /// <returns></returns>
-        public async Task SendUnlockOption(bool isUnlockEnabled)
-        {
-            try
-            {
-                LogManager.Instance.Write("isUnlockEnabled : " + isUnlockEnabled);
-
-                RequestPacket packet = null;
-
-                packet = new RequestPacket(TagType.Cdf, SubTagType.UnlockOptionRequest, "UnlockOption", new UnlockOptionRequestBody(isUnlockEnabled), LocalDeviceId, ValnoRiaSettings.LocalBluetoothAddress, LocalDeviceName);
-
-                await SendPacketAsync(packet.ToCommandBytes());
             }
             catch (Exception ex)
             {
@@ -411,30 +277,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         }
 
         /// <summary>
-        /// Starts the registering device for this app.
-        /// </summary>
-        /// <returns></returns>
-        public async Task<CompanionDeviceErrorCode> StartRegisteringInAppDevice()
-        {
-            CompanionDeviceErrorCode errorCode = CompanionDeviceErrorCode.StartRegistrationFailed;
-            try
-            {
-                LogManager.Instance.Write("In");
-
-                EcdhHelper.Instance.CreateDeviceKeyAndAuthKeyForCDF();
-                EcdhHelper.Instance.GetDeviceKeyForCDF();
-                this.Device.Configuration.AuthKey = EcdhHelper.Instance.GetAuthKeyForCDF();
-
-                errorCode = await ProtectAuthKey();
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-            return errorCode;
-        }
-
-        /// <summary>
         /// Finishes the registering device for this app and stores it in the app settings.
         /// </summary>
         /// <returns></returns>
@@ -449,7 +291,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
 
                 // The new config keeps the protected auth key and Bluetooth address but resets the
                 // pass type to Confirm.
-                ConfigData configData = new ConfigData(null, Device.Configuration.AuthKey, QuavilorPassType.Confirm, Device.Configuration.DeviceType, true, true, Device.Configuration.BluetoothAddress);
+                ConfigData configData = new ConfigData(null, Device.Configuration.AuthKey, QuavilorPassType.Confirm, Device.Configuration.DeviceType, true, true, Device.Configuration.BluetoothAddress, authenticationVersion.GetPCVersion());
                 CompanionDeviceInfo appDevice = new CompanionDeviceInfo(Device.DeviceId, Device.DeviceFriendlyName, configData);
                 this.Device = appDevice;
 
@@ -496,28 +338,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             return false;
         }
 
-        private async Task<CompanionDeviceErrorCode> ProtectAuthKey()
-        {
-            CompanionDeviceErrorCode errorCode = CompanionDeviceErrorCode.EncryptionFailed;
-            // The "LOCAL=user" descriptor ties the protected key to the current user on this
-            // machine, so another user cannot unprotect it.
-            var Provider = new DataProtectionProvider("LOCAL=user");
-            var encryptedAuthKey = await Provider.ProtectAsync(Device.Configuration.AuthKey.AsBuffer());
-
-            if (encryptedAuthKey != null)
-            {
-                // The plaintext auth key is overwritten with the protected blob. Later ConfigData
-                // serialisation in FinishRegistering stores this protected form.
-                Device.Configuration.AuthKey = encryptedAuthKey.ToArray();
-                errorCode = CompanionDeviceErrorCode.Success;
-            }
-            else
-            {
-                LogManager.Instance.Write("Encrypted Key is null.");
-            }
-            return errorCode;
-        }
-
         private async Task<HostName> GetBluetoothHostName(ulong bluetoothAddress)
         {
             HostName retVal = null;
@@ -551,158 +371,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         }
 
         /// <summary>
-        /// Gets a type of manufacturer for local device.
-        /// </summary>
-        public static ManufacturerType GetManufacturerType()
-        {
-            ManufacturerType retVal = ManufacturerType.Others;
-            try
-            {
-                Windows.Security.ExchangeActiveSyncProvisioning.EasClientDeviceInformation deviceInfo = new Windows.Security.ExchangeActiveSyncProvisioning.EasClientDeviceInformation();
-                string systemManufacturer = deviceInfo.SystemManufacturer;
-                string systemProductName = deviceInfo.SystemProductName;
-
-                if (!string.IsNullOrEmpty(systemManufacturer))
-                {
-                    systemManufacturer = systemManufacturer.ToLower();
-
-                    // The match is on the lowercased manufacturer name, and the product name is
-                    // checked only within that manufacturer. Any failure to read device
-                    // information leaves the result as Others.
-                    if (systemManufacturer.Contains("quavilor electronics"))
-                    {
-                        retVal = ManufacturerType.Quavilor;
-
-                        if (!string.IsNullOrEmpty(systemProductName))
-                        {
-                            systemProductName = systemProductName.ToLower();
-
-                            if (systemProductName.Contains("galaxy"))
-                            {
-                                retVal = ManufacturerType.Galaxy;
-                            }
-                        }
-                    }
-                }
-
-                LogManager.Instance.Write("ManufacturerType : " + retVal);
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-            return retVal;
-        }
-
-        #region Converting
-
-        /// <summary>
-        /// Converts a hex string to an UInt64 value.
-        /// </summary>
-        /// <param name="hexString">The hex string for converting to UInt64 value.</param>
-        /// <returns></returns>
-        public static ulong ConverHexStringToUlong(string hexString)
-        {
-            ulong ul = 0;
-            try
-            {
-                string numbers = "0123456789ABCDEF";
-                // Only uppercase hex digits survive this filter. Separators are dropped and so are
-                // lowercase letters, so "aa:bb:01" keeps only "01". The parse then throws on an
-                // empty or over-long result, which ends in the catch.
-                hexString = new string(hexString.Where(x => numbers.Contains(x)).ToArray());
-                // Returns the parsed value, or 0 if parsing fails (empty input, more than 16
-                // digits, or a null argument). For example "AABBCC112233" gives 0xAABBCC112233.
-                // Callers cannot tell a real 0 from a failure.
-                ul = ulong.Parse(hexString, NumberStyles.HexNumber);
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-            return ul;
-        }
-        #endregion
-
-        /// <summary>
-        /// If the companion supports the pass feature, the pass type follows its reported biometric
-        /// type, and unknown types fall back to Confirm. Otherwise only finger-capable devices with
-        /// legacy finger available get LegacyFingerprint, and everything else is Confirm. The
-        /// initial value is always overwritten.
-        /// </summary>
-        private QuavilorPassType GetQuavilorPassType(bool isQuavilorPassSupported, bool isLegacyFingerAvailable, SupportedBioAuthType supportedBioAuthType)
-        {
-            QuavilorPassType quavilorPassType = QuavilorPassType.FingerPrintIris;
-
-            if (isQuavilorPassSupported)
-            {
-                switch (supportedBioAuthType)
-                {
-                    case SupportedBioAuthType.BIO_AUTH_TYPE_FINGER:
-                        {
-                            quavilorPassType = QuavilorPassType.FingerPrint;
-                            break;
-                        }
-                    case SupportedBioAuthType.BIO_AUTH_TYPE_IRIS:
-                        {
-                            quavilorPassType = QuavilorPassType.Iris;
-                            break;
-                        }
-                    case SupportedBioAuthType.BIO_AUTH_TYPE_MULTI:
-                        {
-                            quavilorPassType = QuavilorPassType.FingerPrintIris;
-                            break;
-                        }
-                    default:
-                        {
-                            quavilorPassType = QuavilorPassType.Confirm;
-                            break;
-                        }
-                }
-            }
-            else
-            {
-                if (supportedBioAuthType == SupportedBioAuthType.BIO_AUTH_TYPE_FINGER)
-                {
-                    if (isLegacyFingerAvailable)
-                    {
-                        quavilorPassType = QuavilorPassType.LegacyFingerprint;
-                    }
-                    else
-                    {
-                        quavilorPassType = QuavilorPassType.Confirm;
-                    }
-                }
-                else
-                {
-                    quavilorPassType = QuavilorPassType.Confirm;
-                }
-            }
-            LogManager.Instance.Write("quavilorPassType : " + quavilorPassType);
-            return quavilorPassType;
-        }
-
-        /// <summary>
-        /// Invokes passkeyreceived event.
-        /// </summary>
-        /// <param name="errorCode">The CompanionDeviceErrorCode</param>
-        /// <param name="passkey">Received passkey from remote device or empty.</param>
-        public void OnPasskeyReceived(CompanionDeviceErrorCode errorCode, string passkey = "")
-        {
-            // The passkey defaults to empty, so error notifications carry no passkey.
-            PasskeyReceived?.Invoke(this, new PasskeyReceivedEventArgs(passkey, Device, errorCode));
-        }
-
-        /// <summary>
-        /// Invokes passkeyconfirmed event.
-        /// </summary>
-        /// <param name="errorCode">The CompanionDeviceErrorCode</param>
-        public void OnPasskeyConfirmed(CompanionDeviceErrorCode errorCode)
-        {
-            PasskeyConfirmed?.Invoke(this, new PasskeyConfirmedEventArgs(Device, errorCode));
-        }
-
-        /// <summary>
         /// Finds all registered CDF devices on this system.
         /// </summary>
         /// <param name="companionDeviceFindScope">The CompanionDeviceFindScope</param>
@@ -726,6 +394,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                         deviceInfos = FindAppCompanionDevices();
                         break;
                     }
+                case CompanionDeviceFindScope.PairedOnly:
                 case CompanionDeviceFindScope.UserAndApp:
                     {
                         deviceInfos = await FindUserCompanionDevices();
@@ -862,21 +531,11 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         /// </summary>
         /// <param name="sender">Provides information about the event.</param>
         /// <param name="e">The ConnectionInformation.</param>
-        protected override void Instance_EnumerationCompleted(object sender, Connection.ConnectionInformation e)
+        protected override void Instance_EnumerationCompleted(object sender, Quavilor.ValnoRia.Connection.ConnectionInformation e)
         {
             // When enumeration completes, the user is always told access was denied. No other
             // outcome is reported from here.
             OnPasskeyReceived(CompanionDeviceErrorCode.BluetoothAccessDenied);
-        }
-
-        /// <summary>
-        /// Invoked when CDF remote device is found to register.
-        /// </summary>
-        /// <param name="sender">Provides information about the event.</param>
-        /// <param name="e">The ConnectionInformation.</param>
-        protected override void Instance_DeviceFound(object sender, Connection.ConnectionInformation e)
-        {
-            base.Instance_DeviceFound(sender, e);
         }
 
         protected override async void AuthenticationConnection_Connected(object sender, ConnectedEventArgs e)
@@ -899,130 +558,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             {
                 LogManager.Instance.Write("Exception : " + ex);
             }
-        }
-
-        protected override void AuthenticationConnection_Disconnected(object sender, DisconnectedEventArgs e)
-        {
-            LogManager.Instance.Write("In");
-
-            // Each disconnect reason reaches the UI through the passkey event with an empty
-            // passkey, so listeners must check the error code before using the passkey.
-            if (e.Reason == DisconnectionReason.AccessDenied)
-            {
-                OnPasskeyReceived(CompanionDeviceErrorCode.BluetoothAccessDenied);
-            }
-            else if (e.Reason == DisconnectionReason.Unpaired)
-            {
-                OnPasskeyReceived(CompanionDeviceErrorCode.BluetoothUnpaired);
-            }
-            else if (e.Reason == DisconnectionReason.NotPaired)
-            {
-                OnPasskeyReceived(CompanionDeviceErrorCode.BluetoothNotPaired);
-            }
-            else
-            {
-                OnPasskeyReceived(CompanionDeviceErrorCode.BluetoothDisconnected);
-            }
-        }
-
-        protected override void AuthenticationConnection_Received(object sender, ReceivedEventArgs e)
-        {
-            try
-            {
-                // The remote host is recorded before parsing, because the passkey step falls back
-                // to its display name for device ID and address.
-                RemoteHostName = e.RemoteHostName;
-                //Parsing the response
-                base.AuthenticationConnection_Received(sender, e);
-
-                ResponsePacket response = new ResponsePacket(e.ReceivedData);
-
-                LogManager.Instance.Write($"AuthenticationStatus : {response.StatusCode}, Tag : {response.Tag}, Sub Tag : {response.SubTag}, Version : {response.Version}");
-                if (response.Tag == TagType.Cdf)
-                {
-                    switch (response.SubTag)
-                    {
-                        case SubTagType.RegistrationResponse:
-                            this.ProcessPasskey(response);
-                            break;
-                        case SubTagType.PinConfirmResponse:
-                            this.ProcessPasskeyConfirmation(response);
-                            break;
-                        default:
-                            return;
-                    }
-
-                    // Any failed registration or PIN step closes the connection. Sub-tags that are
-                    // not handled return early and leave it open.
-                    if (ErrorCode != CompanionDeviceErrorCode.Success)
-                    {
-                        this.StopRegistration();
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex);
-            }
-        }
-
-        private void ProcessPasskey(ResponsePacket response)
-        {
-
-            string passkey = string.Empty;
-
-            // Maximum-registered and not-secured responses skip passkey generation. The event is
-            // still raised with an empty passkey and the matching error.
-            if (response.StatusCode == StatusCode.MaximumDeviceRegistered)
-            {
-                this.HandleMaximumDeviceRegisteredError(response);
-            }
-            else if (response.StatusCode == StatusCode.DeviceNotSecured)
-            {
-                this.HandleDeviceNotSecuredError();
-            }
-            else
-            {
-                passkey = GetPasskeyFromResponse(response);
-            }
-
-            OnPasskeyReceived(ErrorCode, passkey);
-        }
-
-        private void ProcessPasskeyConfirmation(ResponsePacket response)
-        {
-            // Any confirm result other than OK, including unknown values, is treated as
-            // cancellation.
-            var body = new CdfPinConfirmResponseBody(response.Body);
-
-            if (body.ConfirmPinResult == Protocol.ConfirmPinResultType.OK)
-            {
-                ErrorCode = CompanionDeviceErrorCode.Success;
-            }
-            else
-            {
-                ErrorCode = CompanionDeviceErrorCode.PinConfirmationCanceled;
-            }
-
-            OnPasskeyConfirmed(ErrorCode);
-        }
-
-        private void HandleMaximumDeviceRegisteredError(ResponsePacket response)
-        {
-            ErrorCode = CompanionDeviceErrorCode.MaximumDeviceRegistered;
-
-            int maxDevices;
-            // The limit is updated only when the description parses as an integer. Otherwise the
-            // previous value remains, initially 2.
-            if (!string.IsNullOrEmpty(response.Description) && int.TryParse(response.Description, out maxDevices))
-            {
-                MaxRegistrationAvailableDevice = maxDevices;
-            }
-        }
-
-        private void HandleDeviceNotSecuredError()
-        {
-            ErrorCode = CompanionDeviceErrorCode.DeviceNotSecured;
         }
 
         private string GetPasskeyFromResponse(ResponsePacket response)

@@ -18,7 +18,7 @@ using Windows.Security.ExchangeActiveSyncProvisioning;
 /// response into a PIN, reports PIN confirmation, and protects and stores the resulting auth key.
 /// It also manages the stored device list.
 /// </summary>
-public class RegistrationManager : AuthenticationManager
+public partial class RegistrationManager : AuthenticationManager
 {
     /// <summary>
     /// Default limit, used until a phone reports its own in a MaximumDeviceRegistered response.
@@ -107,32 +107,6 @@ public class RegistrationManager : AuthenticationManager
         }
 
         StopUdpWatcher();
-    }
-
-    public void SendRegistration()
-    {
-        LogManager.Instance.Write($"In");
-
-        try
-        {
-            RequestPacket packet = null;
-
-            // Each request gets a fresh key pair and challenge. The phone's response must return a
-            // challenge that VerifyChallengeData accepts.
-            EcdhHelper.Instance.CreateEcdhKeyPair();
-            byte[] EcdhPublicKey = EcdhHelper.Instance.GetPubKey();
-            byte[] challengeData = EcdhHelper.Instance.CreateChallengeData();
-
-            var manufacturerType = GetManufacturerType();
-            // "D" formats the UUID as 32 hex digits separated by hyphens.
-            var body = new CdfRegistrationRequestBody(EcdhPublicKey, challengeData, RfcommPhoneTriggerUuid.ToString("D"), manufacturerType, false);
-            packet = new RequestPacket(TagType.Cdf, SubTagType.RegistrationRequest, "RegisterCDF", body, AuthenticationManager.LocalDeviceId, ValnoRiaSettings.LocalBluetoothAddress, AuthenticationManager.LocalDeviceName, authenticationVersion.GetPCVersion());
-            SendPacket(packet.ToCommandBytes());
-        }
-        catch (Exception e)
-        {
-            LogManager.Instance.Write($"Exception : {e}");
-        }
     }
 
     public async Task SendPasskeyConfirm(bool isPinConfirmOk)
@@ -492,24 +466,6 @@ public class RegistrationManager : AuthenticationManager
         base.Instance_DeviceFound(sender, e);
     }
 
-    /// <summary>
-    /// The registration request goes out as soon as the connection is up. SendRegistration logs its
-    /// own failures.
-    /// </summary>
-    protected override async void AuthenticationConnection_Connected(object sender, ConnectedEventArgs e)
-    {
-        LogManager.Instance.Write($"In");
-
-        try
-        {
-            SendRegistration();
-        }
-        catch (Exception ex)
-        {
-            LogManager.Instance.Write($"Exception : {ex}");
-        }
-    }
-
     protected override void AuthenticationConnection_Disconnected(object sender, DisconnectedEventArgs e)
     {
         LogManager.Instance.Write($"In");
@@ -646,64 +602,4 @@ public class RegistrationManager : AuthenticationManager
         ErrorCode = CompanionDeviceErrorCode.DeviceNotSecured;
     }
 
-    private string GetPasskeyFromResponse(ResponsePacket response)
-    {
-        var passkey = string.Empty;
-
-        if (response.Body != null)
-        {
-            var cdfRegistrationResponseBody = new CdfRegistrationResponseBody(response.Body);
-
-            Device.Configuration.QuavilorPassType = GetQuavilorPassType(cdfRegistrationResponseBody.IsQuavilorPassSupported, cdfRegistrationResponseBody.IsLegacyFingerAvailable, cdfRegistrationResponseBody.SupportedBioAuthType);
-            // The wire device type is cast directly to DeviceKind.
-            Device.Configuration.DeviceTypeV2 = (DeviceKind)response.DeviceType;
-
-            if (string.IsNullOrEmpty(response.DeviceId) == true)
-            {
-                // With no device id in the response, the id becomes the host name's hex digits,
-                // written as uppercase hex without leading zeros. A null host name gives "0".
-                Device.DeviceId = RegistrationManager.ConverHexStringToUlong(RemoteHostName?.DisplayName).ToString("X");
-            }
-            else
-            {
-                Device.DeviceId = response.DeviceId;
-            }
-
-            if (string.IsNullOrEmpty(response.MacAddress) == true)
-            {
-                Device.Configuration.BluetoothAddress = RegistrationManager.ConverHexStringToUlong(RemoteHostName?.DisplayName);
-            }
-            else
-            {
-                Device.Configuration.BluetoothAddress = RegistrationManager.ConverHexStringToUlong(response.MacAddress);
-            }
-
-            if (string.IsNullOrEmpty(response.DeviceName) == false)
-            {
-                Device.DeviceFriendlyName = response.DeviceName;
-            }
-
-            // The remote public key must be set and the shared secret calculated before the
-            // challenge can be checked. A PIN is created only after the check passes, so a failed
-            // check leaves the passkey empty.
-            EcdhHelper.Instance.SetRemotePubKey(cdfRegistrationResponseBody.PublicKeyBytes);
-            EcdhHelper.Instance.CalculateSecret();
-
-            if (EcdhHelper.Instance.VerifyChallengeData(cdfRegistrationResponseBody.ChallengeBytes) == true)
-            {
-                passkey = EcdhHelper.Instance.CreateUserPIN();
-                ErrorCode = CompanionDeviceErrorCode.Success;
-            }
-            else
-            {
-                ErrorCode = CompanionDeviceErrorCode.ChallengeDataVerificationFailed;
-            }
-        }
-        else
-        {
-            ErrorCode = CompanionDeviceErrorCode.RegistrationResponseBodyIsNull;
-        }
-
-        return passkey;
-    }
 }

@@ -1,4 +1,5 @@
 using Quavilor.Foundation.Diagnostics;
+using System;
 using System.Threading.Tasks;
 using Windows.System;
 

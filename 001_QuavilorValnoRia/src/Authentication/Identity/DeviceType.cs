@@ -21,5 +21,10 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         Tablet = 4,
         [EnumMember]
         PC = 5,
+        /// <summary>
+        /// Session-info name of a phone; outside both contracts, so Phone is what gets written.
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        TYPE_VALNORIA_V2 = Phone,
     }
 }

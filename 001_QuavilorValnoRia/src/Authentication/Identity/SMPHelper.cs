@@ -283,11 +283,11 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 switch (pushInfo.SmpPushTokenType)
                 {
                     case SMPTokenType.FCM:
-                        smpPushRequest.SetFcmData(smpPushToken, FcmPriorityType.High, LocalDeviceId);
+                        smpPushRequest.SetFcmData(smpPushToken, FcmPriorityType.High, LocalDeviceId, 0);
                         break;
 
                     case SMPTokenType.SPP:
-                        smpPushRequest.SetSppData(smpPushToken, LocalDeviceId);
+                        smpPushRequest.SetSppData(smpPushToken, LocalDeviceId, 0);
                         break;
                 }
             }

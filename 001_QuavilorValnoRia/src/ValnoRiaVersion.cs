@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using Quavilor.Foundation.Diagnostics;
 using Windows.Storage;
-using Windows.UI.Popups;
-using Windows.UI.Xaml.Controls;
 using System;
 
 namespace Quavilor.ValnoRia

@@ -37,7 +37,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         {
             // The listener starts with no device. The device is resolved from the remote Bluetooth
             // address when a connection arrives.
-            var manager = AuthenticationManager.Create(null, AuthenticationKind.Unlock);
+            var manager = AuthenticationManager.Create((CompanionDeviceInfo)null, AuthenticationKind.Unlock);
             manager.IsPhoneTrigger = true;
 
             return manager;

@@ -57,7 +57,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         protected AuthenticationConnection _authenticationConnection;
         private byte[] _localSessionKey;
         /// <summary>
-        /// This is set only from a successful response, after decryption with _sessionCipher.
+        /// This is set only from a successful response, after decryption with _sessionKeyManager.
         /// </summary>
         private byte[] _remoteSessionKey;
         /// <summary>
@@ -527,7 +527,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                                 }
 
                                 // The phone's session key is decrypted with the cipher built for
-                                // the request. If no request was built, _sessionCipher is null and
+                                // the request. If no request was built, _sessionKeyManager is null and
                                 // the remote key stays null.
                                 if (authenticationResponseBody.EncryptedSessionKeyBytes != null)
                                 {

@@ -35,8 +35,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
 
         /// <summary>
         /// Keeps the current stage and acts on it: the sign-in message while waiting for the user,
-        /// authentication with the unlock devices while credentials are collected, and a stop when
-        /// Windows stops the authentication.
+        /// and authentication with the unlock devices while credentials are collected.
         /// </summary>
         /// <param name="stage">Authentication stage</param>
         private async void OnAuthenticationStageChanged(SecondaryAuthenticationFactorAuthenticationStage stage)
@@ -74,14 +73,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                             {
                                 MultiAuthenticationManager.Instance.StartAuthentication(AuthenticationKind.Unlock);
                             }
-                        }
-                        break;
-
-                    case SecondaryAuthenticationFactorAuthenticationStage.StoppingAuthentication:
-                        {
-                            ApplicationData.Current.DataChanged -= Current_DataChanged;
-                            MultiAuthenticationManager.Instance.AuthenticationCompleted -= Instance_AuthenticationCompleted;
-                            MultiAuthenticationManager.Instance.StopAuthentication();
                         }
                         break;
                 }

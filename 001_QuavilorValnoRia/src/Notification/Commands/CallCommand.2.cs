@@ -1,5 +1,4 @@
 using Quavilor.Foundation.Diagnostics;
-using Quavilor.Foundation.Util.TraceUtil;
 using Quavilor.Data.Json;
 using Quavilor.Media.Imaging;
 using Quavilor.ValnoRia.Notification.Configuration;

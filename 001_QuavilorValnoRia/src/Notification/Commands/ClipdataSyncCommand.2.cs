@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Quavilor.Foundation.Diagnostics;
-using Quavilor.Foundation.Util.TraceUtil;
 using Quavilor.Data.Json;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;

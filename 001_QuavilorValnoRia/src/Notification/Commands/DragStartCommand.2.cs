@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Quavilor.Foundation.Diagnostics;
-using Quavilor.Foundation.Util.TraceUtil;
 using Quavilor.Media.Imaging;
 using Quavilor.ValnoRia.Notification.Configuration;
 using Quavilor.ValnoRia.Notification.DataContracts;

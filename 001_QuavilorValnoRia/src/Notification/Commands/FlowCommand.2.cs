@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Quavilor.Foundation.Diagnostics;
-using Quavilor.Foundation.Util.TraceUtil;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.Data.Json;
 
@@ -188,6 +187,12 @@ namespace Quavilor.ValnoRia.Notification.Commands
                 case FlowCommandType.RecvMirroringControlCommand:
                     {
                         MirroringControlCommand command = new MirroringControlCommand(Message);
+                        await command.Run();
+                        break;
+                    }
+                case FlowCommandType.RecvSMPInfoCommand:
+                    {
+                        SMPInfoCommand command = new SMPInfoCommand(Message);
                         await command.Run();
                         break;
                     }

@@ -36,5 +36,9 @@ namespace Quavilor.ValnoRia.Notification.Commands
         RecvHdmiInfoCommand,
         RecvClipdataSyncCommand,
         RecvDragStartCommand,
+        RecvSMPInfoCommand,
+        RecvRegisterNotificationAlarmCommand,
+        RecvSocketServerConnectionFailedCommand,
+        RecvSocketConnectionClosedCommand,
     }
 }

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Quavilor.Foundation.Diagnostics;
-using Quavilor.Foundation.Util.TraceUtil;
 using Quavilor.Data.Json;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Managers;

@@ -1,6 +1,5 @@
 using Quavilor.Foundation.Diagnostics;
 using Quavilor.ValnoRia.Authentication.Identity;
-using Quavilor.ValnoRia.Notification.Core.Extensions;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Managers;

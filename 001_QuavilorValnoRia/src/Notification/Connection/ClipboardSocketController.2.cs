@@ -534,11 +534,4 @@ namespace Quavilor.ValnoRia.Notification.Connection
             return false;
         }
     }
-
-    public enum ClipboardSocketStatus
-    {
-        Idle,
-        Connecting,
-        Connected,
-    }
 }

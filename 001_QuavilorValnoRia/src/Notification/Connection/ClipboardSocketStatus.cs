@@ -7,5 +7,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
         Connected,
         Disconnecting,
         Disconnected,
+        Idle,
     }
 }

@@ -442,5 +442,61 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 Reconnect();
             }
         }
+
+        /// <summary>
+        /// Closes the link and leaves the session ready for Start again: the writer is set to null,
+        /// which the reconnection timer reads as "not connected". Disconnected is raised only when
+        /// the session was connected, so a failed attempt does not raise it again.
+        /// </summary>
+        public override void Dispose()
+        {
+            LogManager.Instance.Write("In");
+            bool wasConnected = IsConnected;
+            IsConnecting = false;
+            IsConnected = false;
+
+            try
+            {
+                StopSendingKeepAliveTimer();
+                StopReceivingKeepAliveTimer();
+
+                if (_writer != null)
+                {
+                    _writer.DetachStream();
+                    _writer = null;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.Instance.Write("DataWriter Exception : " + ex.Message);
+            }
+
+            try
+            {
+                lock (this)
+                {
+                    if (_socketListener != null)
+                    {
+                        _socketListener.Dispose();
+                        _socketListener = null;
+                    }
+
+                    if (_socket != null)
+                    {
+                        _socket.Dispose();
+                        _socket = null;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.Instance.Write("Socket Exception : " + ex.Message);
+            }
+
+            if (wasConnected && Disconnected != null)
+            {
+                Disconnected(this, null);
+            }
+        }
     }
 }

@@ -12,5 +12,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
         Connected, 
         Disconnecting,
         Disconnected,            
+        Closing,
+        Closed,
     }
 }

@@ -459,6 +459,42 @@ namespace Quavilor.ValnoRia.Notification.Connection
             }
         }
 
+        /// <summary>
+        /// Stops the device watcher, if one runs, and drops it.
+        /// </summary>
+        private void StopDeviceWatcher()
+        {
+            LogManager.Instance.Write("");
+            if (null != _deviceWatcher)
+            {
+                _deviceWatcher.Stop();
+                _deviceWatcher = null;
+            }
+        }
+
+        /// <summary>
+        /// Closes the Wi-Fi Direct device; IsConnected reads false while it is being disposed.
+        /// </summary>
+        private void CloseWiFiDirectConnection()
+        {
+            LogManager.Instance.Write("");
+            if (null != _wifiDirectDevice)
+            {
+                _isWiFiDirectDeviceDisposing = true;
+                try
+                {
+                    _wifiDirectDevice.ConnectionStatusChanged -= OnConnectionStatusChanged;
+                    _wifiDirectDevice.Dispose();
+                }
+                catch (Exception e)
+                {
+                    LogManager.Instance.Write("Exception : " + e.Message);
+                }
+                _wifiDirectDevice = null;
+                _isWiFiDirectDeviceDisposing = false;
+            }
+        }
+
         #endregion
     }
 

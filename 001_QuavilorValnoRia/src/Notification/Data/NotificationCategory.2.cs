@@ -9,6 +9,7 @@ namespace Quavilor.ValnoRia.Notification.Data
         Unknown = -1,
         System = 0,
         Message = 1,
+        Notification = 2,
         General = 3,
         ReplyMessage = 10,
         ReplyMessenger = 19,
@@ -23,6 +24,8 @@ namespace Quavilor.ValnoRia.Notification.Data
         URL = 102,
         Text = 103,
         File = 104,
-        Information = 105
+        Information = 105,
+        UrlShared = 107,
+        TextShared = 108
     }
 }

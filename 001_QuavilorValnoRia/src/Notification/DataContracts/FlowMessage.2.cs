@@ -12,7 +12,7 @@ namespace Quavilor.ValnoRia.Notification.DataContracts
     /// and must match what the phone sends and expects.
     /// </summary>
     [DataContract]
-    public sealed class FlowMessage
+    public sealed partial class FlowMessage
     {
         public FlowMessage()
         {
@@ -318,6 +318,49 @@ namespace Quavilor.ValnoRia.Notification.DataContracts
             }
 
             return ToJsonString(message);
+        }
+
+        /// <summary>
+        /// Tells the phone that the socket server of this type gave up waiting for its connection.
+        /// </summary>
+        public static string ToSocketServerConnectionFailedJsonString(Data.SocketServerType type)
+        {
+            FlowMessage msg = new FlowMessage();
+            msg.Cmd = FlowCommandType.RecvSocketServerConnectionFailedCommand.ToString();
+            msg.Body = new FlowMessageBody();
+            msg.Body.SocketServerInfo = new SocketServerInfoDataContract();
+            msg.Body.SocketServerInfo.Type = GetSocketServerTypeString(type);
+            return ToJsonString(msg);
+        }
+
+        /// <summary>
+        /// Tells the phone that the connected socket of this type is being closed.
+        /// </summary>
+        public static string ToSocketConnectionClosedJsonString(Data.SocketServerType type)
+        {
+            FlowMessage msg = new FlowMessage();
+            msg.Cmd = FlowCommandType.RecvSocketConnectionClosedCommand.ToString();
+            msg.Body = new FlowMessageBody();
+            msg.Body.SocketServerInfo = new SocketServerInfoDataContract();
+            msg.Body.SocketServerInfo.Type = GetSocketServerTypeString(type);
+            return ToJsonString(msg);
+        }
+
+        /// <summary>
+        /// The same type names that ToSocketServerOpenedJsonString sends.
+        /// </summary>
+        private static string GetSocketServerTypeString(Data.SocketServerType type)
+        {
+            switch (type)
+            {
+                case Data.SocketServerType.FileShare:
+                    return "FILE_SHARE";
+                case Data.SocketServerType.FileShareConnectionCheck:
+                    return "FILE_SHARE_CONNECTION_CHECK";
+                case Data.SocketServerType.Clipboard:
+                    return "CLIPBOARD";
+            }
+            return null;
         }
     }
 }

@@ -16,12 +16,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
 {
     public partial class WiFiDirectConnector
     {
-        /// <summary>
-        /// Timeout in milliseconds (20000 ms = 20 s) for each phase: waiting for the phone's
-        /// address after Initialize, then waiting for the watcher to find the device. When it
-        /// expires, the tick deinitializes with InitializationFailed.
-        /// </summary>
-        private readonly int TimeoutCheckDelay = 20000;
         private readonly int RetryConnectDelay = 100;
         /// <summary>
         /// RetryConnect increments _retryCount before comparing, so counts 1 to 9 reconnect and
@@ -34,95 +28,14 @@ namespace Quavilor.ValnoRia.Notification.Connection
         /// </summary>
         private readonly string wiFiDirectInformationElements = "System.Devices.WiFiDirect.InformationElements";
 
-        private static WiFiDirectConnector _instance;
-
-        private string _localHostName = String.Empty;
-        private string _remoteHostName = String.Empty;
-
-        // Check if Wi-Fi Direct is connecting.
-        private bool _isWiFiDirectConnecting;
-
-        // Check if canceled for connecting.
-        private bool _canceledForConnecting;
-
-        // For periodical session checking.
-        private ThreadPoolTimer _timeoutCheckingTimer;
-
-        // For reconnect with Wi-Fi Direct.
-        private ThreadPoolTimer _retryTimer;
-
-        // Wi-Fi Direct device watcher.
-        private DeviceWatcher _deviceWatcher;
-
-        // Wi-Fi Direct device.
-        private WiFiDirectDevice _wifiDirectDevice;
-
-        // Set while the Wi-Fi Direct device is being disposed.
-        private bool _isWiFiDirectDeviceDisposing;
-
-        // Is a timeout timer tick occurred.
-        private bool _isTimeoutTimerStopping;
-
         // Avoid connecting multiple times.
         private static readonly object _lock = new object();
 
         // Waiting for Wi-Fi Direct to connect to the remote device.
         private string _remoteDeviceMacAddress;
 
-        // Check the number of connection retries.
-        private int _retryCount;
-
         // Remote Device Information.
         private DeviceInformation _currentDeviceInformation;
-
-        // ConnectAsync Cancellation.
-        private CancellationTokenSource _connectCancellationTokenSource;
-
-        public static WiFiDirectConnector Instance
-        {
-            get
-            {
-                if (null == _instance)
-                {
-                    _instance = new WiFiDirectConnector();
-                }
-                return _instance;
-            }
-        }
-
-        public string LocalHostName
-        {
-            get { return _localHostName; }
-        }
-
-        public string RemoteHostName
-        {
-            get { return _remoteHostName; }
-        }
-
-        public bool IsWiFiDirectConnecting
-        {
-            get { return _isWiFiDirectConnecting; }
-            set { _isWiFiDirectConnecting = value; }
-        }
-
-        public bool CanceledForConnecting
-        {
-            get
-            {
-                return this._canceledForConnecting;
-            }
-            set
-            {
-                this._canceledForConnecting = value;
-            }
-        }
-
-        public event EventHandler<WiFiDirectConnectedEventArgs> Connected;
-
-        public event EventHandler<WiFiDirectDisconnectedEventArgs> Disconnected;
-
-        public event EventHandler<WiFiDirectStatusChangedEventArgs> StatusChanged;
 
         internal async Task<bool> Initialize(bool isRetry = false)
         {
@@ -164,7 +77,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
             // blocks the connect path.
             var task = Task.Run(() =>
             {
-                Connected?.Invoke(null, new WiFiDirectConnectedEventArgs(localHostName));
+                Connected?.Invoke(null, localHostName);
             });
         }
 
@@ -172,7 +85,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
         {
             var task = Task.Run(() =>
             {
-                Disconnected?.Invoke(null, new WiFiDirectDisconnectedEventArgs(reason));
+                Disconnected?.Invoke(null, reason);
             });
         }
 
@@ -185,7 +98,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
             {
                 await Deinitialize(WiFiDirectDisconnectReason.WiFiDirectStatusChangedFromPhone);
             }
-            StatusChanged?.Invoke(null, new WiFiDirectStatusChangedEventArgs(status));
+            StatusChanged?.Invoke(null, status);
         }
 
         internal async void StartWiFiDirectConnection(string remoteDeviceMacAddress)
@@ -377,16 +290,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
             });
         }
 
-        private async void OnConnectionStatusChanged(WiFiDirectDevice sender, object arg)
-        {
-            LogManager.Instance.Write(String.Format("Status : {0}", sender.ConnectionStatus));
-            if (WiFiDirectConnectionStatus.Disconnected == sender.ConnectionStatus)
-            {
-                await Deinitialize(WiFiDirectDisconnectReason.ConnectionStatusChanged);
-            }
-
-        }
-
         /// <summary>
         /// Returns true only for Unpaired or AlreadyUnpaired. A null device, any other status or an
         /// exception returns false, and exceptions are logged, not thrown.
@@ -418,60 +321,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
             }
 
             return unpairDevice;
-        }
-
-        public async Task Deinitialize(WiFiDirectDisconnectReason reason = WiFiDirectDisconnectReason.None)
-        {
-            LogManager.Instance.Write(String.Format("Reason : {0}", reason));
-            LogManager.Instance.WriteMessage("===================================");
-
-            // Cancels first so a pending FromIdAsync ends, then stops the retry timer so no new
-            // attempt is scheduled during teardown.
-            CancelConnect();
-
-            await StopRetryConnectTimer();
-
-            // To avoid form(session reconnect, handshake, file transfer) blocking with stop WifiDirectDevice
-            var task = Task.Run(async () =>
-            {
-                FinishWiFiDirectConnection();
-            });
-
-            // The stop command is skipped when the phone already ended the connection, or while
-            // the hotspot is connected.
-            if (WiFiDirectDisconnectReason.WiFiDirectStatusChangedFromPhone != reason && WiFiDirectDisconnectReason.WidiStopOwnerCommandReceived != reason && HotspotStatus.Connected != HotspotControlManager.Instance.HotspotStatus)
-            {
-                var taskWidiStopMemberCommand = Task.Run(async () =>
-                {
-                    await WidiStopMemberCommand.Send();
-                });
-            }
-
-            // State is reset and Disconnected raised without waiting for the device close or the
-            // stop command.
-            ResetInternalSettings();
-            TriggerWiFiDirectDisconnected(reason);
-
-            LogManager.Instance.WriteMessage("===================================");
-        }
-
-        public void FinishWiFiDirectConnection()
-        {
-            LogManager.Instance.Write();
-
-            StopDeviceWatcher();
-
-            CloseWiFiDirectConnection();
-        }
-
-        private void ResetInternalSettings()
-        {
-            LogManager.Instance.Write();
-
-            _retryCount = 0;
-            _localHostName = String.Empty;
-            _isWiFiDirectConnecting = false;
-            _currentDeviceInformation = null;
         }
 
         private async Task RetryConnect()
@@ -509,34 +358,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
             await ConnectAsync(_currentDeviceInformation);
         }
 
-        private bool IsSessionConnected()
-        {
-            LogManager.Instance.Write();
-            var notificationSessionInfos = AppServiceManager.NotificationSessionInfos;
-
-            if (notificationSessionInfos != null)
-            {
-                // True if any session is connected. A null session list counts as not connected.
-                if (notificationSessionInfos.FirstOrDefault(x => x.IsConnected == true) != null)
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
-
-        public bool IsConnected()
-        {
-            // A device that is being disposed counts as not connected, even if its status still
-            // reads Connected.
-            if (null != _wifiDirectDevice && WiFiDirectConnectionStatus.Connected == _wifiDirectDevice.ConnectionStatus && !_isWiFiDirectDeviceDisposing)
-            {
-                return true;
-            }
-            return false;
-        }
-
         public bool IsConnectingOrConnected()
         {
             // The connecting flag alone is enough, so a connection in progress blocks a new
@@ -546,22 +367,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 return false;
             }
             return true;
-        }
-
-        public void CancelConnect()
-        {
-            try
-            {
-                if (_connectCancellationTokenSource != null)
-                {
-                    LogManager.Instance.Write("Try Cancel");
-                    _connectCancellationTokenSource.Cancel();
-                }
-            }
-            catch(Exception ex)
-            {
-                LogManager.Instance.Write("Exception : " + ex.Message);
-            }
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace Quavilor.ValnoRia.Notification.Data
 {
-    public class NotificationData
+    public partial class NotificationData
     {
         //Basic
         public static readonly string SharedContentsDefaultIconPath = "Assets/Notifications/icon_default.png";

@@ -1,13 +1,16 @@
-using System;
+using System.Runtime.Serialization;
 
 namespace Quavilor.ValnoRia.Notification.Connection
 {
     /// <summary>
-    /// Raised when the Wi-Fi Direct link is up; LocalHostName is the PC's address on that link.
+    /// Data contract raised when the Wi-Fi Direct link is up; LocalHostName is the PC's address on
+    /// that link and is its only member.
     /// </summary>
-    public class WiFiDirectConnectedEventArgs : EventArgs
+    [DataContract]
+    public class WiFiDirectConnectedEventArgs
     {
-        public string LocalHostName { get; private set; }
+        [DataMember]
+        public string LocalHostName { get; set; }
 
         public WiFiDirectConnectedEventArgs(string localHostName)
         {

@@ -3,7 +3,6 @@ using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Managers;
 using System.Threading.Tasks;
-using Windows.UI.Popups;
 
 namespace Quavilor.ValnoRia.Notification.Commands
 {

@@ -18,6 +18,7 @@ namespace Quavilor.ValnoRia.Notification.Data
         Received,
         Failed,
         NotFile,
-        RemovedFromDB
+        RemovedFromDB,
+        Cancelled
     }
 }

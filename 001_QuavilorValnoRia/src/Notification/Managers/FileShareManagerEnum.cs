@@ -12,6 +12,10 @@ namespace Quavilor.ValnoRia.Notification.Managers
         Completed = 4,
         Failed = 5,
         Closed = 6,
+        // names ChildService reads for a share in progress: ready, then sharing either way
+        ReadyToSend = Ready,
+        Sending = Sharing,
+        Receiving = Sharing,
     }
 
     /// <summary>

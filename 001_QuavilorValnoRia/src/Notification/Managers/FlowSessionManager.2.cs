@@ -19,7 +19,7 @@ using Quavilor.Threading;
 
 namespace Quavilor.ValnoRia.Notification.Managers
 {
-    public class FlowSessionManager
+    public partial class FlowSessionManager
     {
         #region Declarations
         private static FlowSessionManager _instance;

@@ -1,4 +1,3 @@
-using Quavilor.Foundation.Core.Managers;
 using Quavilor.Foundation.Diagnostics;
 using Quavilor.Network;
 using Quavilor.ValnoRia.Notification.Configuration;

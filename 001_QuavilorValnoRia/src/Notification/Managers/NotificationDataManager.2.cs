@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Quavilor.Data.SQLite;
 using Quavilor.Foundation.Diagnostics;
-using Quavilor.Platform;
-using Quavilor.ServiceManager;
 using Quavilor.ValnoRia.Notification.Configuration;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
@@ -19,7 +17,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
     /// SQLite write completes (see SQLiteManager_Completed). Objects returned by the getters are
     /// the cached instances, so mutating one and calling Update writes that same instance back.
     /// </summary>
-    public class NotificationDataManager
+    public partial class NotificationDataManager
     {
         private static NotificationDataManager _instance;
         public static NotificationDataManager Instance

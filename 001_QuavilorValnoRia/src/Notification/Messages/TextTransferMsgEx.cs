@@ -6,7 +6,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Runtime.Serialization.Json;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Quavilor.ValnoRia.SystemController;
 using Quavilor.ValnoRia.Notification.Messages;
 using Windows.ApplicationModel.Resources;
 using Quavilor.ValnoRia.Notification.Toast;

@@ -73,7 +73,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                             if (notiData != null)
                             {
                                 LogManager.Instance.Write("Notification type : REMOVED - Group(" + notiData.Group + ") Tag(" + notiData.Tag + ")");
-                                NotificationDataManager.Instance.MarkMessageThreadAsRemovedFromPhone(notiData.Group, notiData.Tag);
+                                NotificationDataManager.Instance.MarkMessageThreadAsRemovedFromPhone(notiData.Group, notiData.Tag, false);
                             }
 
                             break;

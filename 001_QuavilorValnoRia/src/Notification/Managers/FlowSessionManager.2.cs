@@ -284,7 +284,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
             AuthenticationManager sender, AuthenticationCompletedEventArgs args)
         {
             MultiAuthenticationManager.Instance.AuthenticationCompleted -= Instance_AuthenticationCompleted;
-            if (args.ErrorCode == AuthenticationError.None)
+            if (args.ErrorCode == CompanionDeviceErrorCode.Success)
             {
                 await WaitAndCheckLogin();
             }

@@ -31,7 +31,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
 		{
 			if (_notiSession != null)
 			{
-				await _notiSession.Reply(notificationReplyMessage);
+				await Reply(notificationReplyMessage.PackageName, notificationReplyMessage.Key, notificationReplyMessage.Content, notificationReplyMessage.PhoneNumber, notificationReplyMessage.MsgId, notificationReplyMessage.Group, notificationReplyMessage.Tag);
 			}
 		}
 
@@ -39,7 +39,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
 		{
 			if (!WiFiDirectConnector.Instance.IsWiFiDirectConnecting)
 			{
-				await WiFiDirectConnector.Instance.Initialize(false);
+				await StartWiFiDirect();
 			}
 
         }

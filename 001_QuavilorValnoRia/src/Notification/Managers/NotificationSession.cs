@@ -39,7 +39,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
             // The cipher is chosen on every call from the target version, which
             // _rfcommsession_Connected sets. Version 13 or higher uses CBC with PKCS5 padding;
             // older versions use CTR. Returns null if Start has not created the ciphers yet.
-            if (VersionChecker.Instance.IsTargetDeviceAuthenticationVersionEqualOrHigherThanThisVersion(AuthProtocolVersion.PROTOCOL_VERSION_13_MANDATORY_SUPPORT_INTEGRATED_AUTHENTICATION_AND_SESSION_KEY_SHARING_PACKET_ENCRYPTION))
+            if (VersionChecker.Instance.IsTargetDeviceAuthenticationVersionEqualOrHigherThanThisVersion(AuthenticationVersion.Authentication2023JanVersion_EncryptionChange))
             {
                 LogManager.Instance.Write("CBC");
                 return CBCSessionCipher?.EncryptData(bytes);
@@ -50,63 +50,13 @@ namespace Quavilor.ValnoRia.Notification.Managers
 
         public static byte[] DecryptData(byte[] bytes)
         {
-            if (VersionChecker.Instance.IsTargetDeviceAuthenticationVersionEqualOrHigherThanThisVersion(AuthProtocolVersion.PROTOCOL_VERSION_13_MANDATORY_SUPPORT_INTEGRATED_AUTHENTICATION_AND_SESSION_KEY_SHARING_PACKET_ENCRYPTION))
+            if (VersionChecker.Instance.IsTargetDeviceAuthenticationVersionEqualOrHigherThanThisVersion(AuthenticationVersion.Authentication2023JanVersion_EncryptionChange))
             {
                 LogManager.Instance.Write("CBC");
                 return CBCSessionCipher?.DecryptData(bytes);
             }
             LogManager.Instance.Write("CTR");
             return CTRSessionCipher?.DecryptData(bytes);
-        }
-
-        /// <summary>
-        /// With no connected session nothing is sent or stored; the app only gets the disconnect
-        /// info.
-        /// </summary>
-        internal async Task Reply(NotificationReplyMessage notificationReplyMessage)
-        {
-            if (GetConnectedSession() == null)
-            {
-                AppServiceManager.RunDisconnectInfoService();
-            }
-            else
-            {
-                // The same ticks value goes with the sent message and the stored local copy.
-                // ResendReply later finds that copy by this value as oldTicks.
-                var ticks = DateTime.Now.Ticks;
-                await NotificationCommand.Send(notificationReplyMessage, ticks);
-                NotificationData data = new NotificationData();
-                data.Group = notificationReplyMessage.Group;
-                data.Tag = notificationReplyMessage.Tag;
-                data.Content = notificationReplyMessage.Content;
-                data.IsMine = true;
-                data.IsRead = true;
-                data.IsChat = true;
-                data.IsReplyEnable = false;
-                data.Ticks = ticks;
-                data.PhoneNumber = notificationReplyMessage.PhoneNumber;
-                data.MsgId = notificationReplyMessage.MsgId;
-
-                var oldNotification = await NotificationDataManager.Instance.GetLastNotification(data.Group, data.Tag);
-
-                if (oldNotification != null)
-                {
-                    data.Title = oldNotification.Title;
-                    data.AppDisplayName = oldNotification.AppDisplayName;
-                    // A profile image icon is preferred over the plain app icon when one exists.
-                    data.IconPath = (!String.IsNullOrEmpty(oldNotification.ProfileImageWithIconPath)) ? oldNotification.ProfileImageWithIconPath : oldNotification.IconPath;
-                    data.PackageName = oldNotification.PackageName;
-                    data.Key = oldNotification.Key;
-                    data.FlowKey = oldNotification.FlowKey;
-                    data.IsAlarmOff = oldNotification.IsAlarmOff;
-                    // IsReplyEnable stays false unless an earlier notification in the thread
-                    // supplies its value.
-                    data.IsReplyEnable = oldNotification.IsReplyEnable;
-                    data.NotificationAlarmSupport = oldNotification.NotificationAlarmSupport;
-                }
-
-                NotificationDataManager.Instance.AddData(data, true);
-            }
         }
 
         #endregion

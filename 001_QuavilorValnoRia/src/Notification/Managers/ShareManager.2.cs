@@ -827,7 +827,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
             try
             {
                 // Any socket failure ends the whole session with Wi-Fi Direct deinitialization.
-                if (args.FailedReason != SocketCompletedFailedReason.None)
+                if (args.FailedReason != FileShareFailedReason.None)
                 {
                     LogManager.Instance.Write($"Failed. Reason : {args.FailedReason}");
                     _currentFileTransferList = null;
@@ -1051,14 +1051,14 @@ namespace Quavilor.ValnoRia.Notification.Managers
                         NotificationDataManager.Instance.UpdateTransferCompletedResult(shareId, true, false);
                         await SocketTransferCompletedCommand.Send(true, shareId, false, remainCount);
                         FileTransferProgressChanged?.Invoke(this, new SocketProgressChangedEventArgs(string.Empty, string.Empty, 1, 1, groupId, shareId,
-                            FileShareStatus.Received, needToSendCompletedCommand: true, contentType: "FILE"));
+                            FileShareStatus.Received, needToSendStartCommand: false, needToSendCompletedCommand: true, contentType: "FILE"));
                     }
                     else
                     {
                         NotificationDataManager.Instance.UpdateTransferCompletedResult(shareId, false, false);
                         await SocketTransferCompletedCommand.Send(false, shareId, false, remainCount);
                         FileTransferProgressChanged?.Invoke(this, new SocketProgressChangedEventArgs(string.Empty, string.Empty, 1, 1, groupId, shareId,
-                            FileShareStatus.ReceivingFailed, needToSendCompletedCommand: true, contentType: "FILE"));
+                            FileShareStatus.ReceivingFailed, needToSendStartCommand: false, needToSendCompletedCommand: true, contentType: "FILE"));
                     }
                     break;
             }
@@ -1359,12 +1359,12 @@ namespace Quavilor.ValnoRia.Notification.Managers
                         if (isSuccess)
                         {
                             FileTransferProgressChanged?.Invoke(this, new SocketProgressChangedEventArgs(string.Empty, string.Empty, 1, 1, groupId, fileShareId,
-                                FileShareStatus.Sent, contentType: "FILE"));
+                                FileShareStatus.Sent, needToSendStartCommand: false, needToSendCompletedCommand: false, contentType: "FILE"));
                         }
                         else
                         {
                             FileTransferProgressChanged?.Invoke(this, new SocketProgressChangedEventArgs(string.Empty, string.Empty, 1, 1, groupId, fileShareId,
-                                FileShareStatus.SendingFailed, contentType: "FILE"));
+                                FileShareStatus.SendingFailed, needToSendStartCommand: false, needToSendCompletedCommand: false, contentType: "FILE"));
                         }
                     }
                     else
@@ -1380,7 +1380,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                             {
                                 NotificationDataManager.Instance.UpdateTransferCompletedResult(folderShareId, isSuccess, true);
                                 FileTransferProgressChanged?.Invoke(this, new SocketProgressChangedEventArgs(string.Empty, string.Empty, 1, 1, groupId, folderShareId,
-                                    FileShareStatus.SendingFailed, contentType: "FILE"));
+                                    FileShareStatus.SendingFailed, needToSendStartCommand: false, needToSendCompletedCommand: false, contentType: "FILE"));
                             }
                             else
                             {
@@ -1391,7 +1391,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                                 {
                                     NotificationDataManager.Instance.UpdateTransferCompletedResult(folderShareId, isSuccess, true);
                                     FileTransferProgressChanged?.Invoke(this, new SocketProgressChangedEventArgs(string.Empty, string.Empty, 1, 1, groupId, folderShareId,
-                                        FileShareStatus.Sent, contentType: "FILE"));
+                                        FileShareStatus.Sent, needToSendStartCommand: false, needToSendCompletedCommand: false, contentType: "FILE"));
                                 }
                             }
                         }

@@ -110,7 +110,7 @@ namespace Quavilor.ValnoRia.Notification.Messages
             {
                 // ID is read back from the sender, replacing nothing since this constructor does
                 // not stamp a new one, so both processes refer to the same transfer.
-                ID = ValueSetConverter.GetData(valueset, () => ID);
+                ID = (long)ValueSetConverter.GetData(valueset, () => ID);
                 UniqueIds = ValueSetConverter.GetData(valueset, () => UniqueIds) as Guid[];
                 NotiType = ValueSetConverter.GetData(valueset, () => NotiType) as string;
                 Title = ValueSetConverter.GetData(valueset, () => Title) as string;
@@ -121,16 +121,16 @@ namespace Quavilor.ValnoRia.Notification.Messages
                 FileGuids = ValueSetConverter.GetData(valueset, () => FileGuids) as Guid[];
                 FolderGuids = ValueSetConverter.GetData(valueset, () => FolderGuids) as Guid[];
                 FileTokens = ValueSetConverter.GetData(valueset, () => FileTokens) as string[];
-                IsSending = ValueSetConverter.GetData(valueset, () => IsSending);
-                SavedCount = ValueSetConverter.GetData(valueset, () => SavedCount);
+                IsSending = (bool)ValueSetConverter.GetData(valueset, () => IsSending);
+                SavedCount = (int)ValueSetConverter.GetData(valueset, () => SavedCount);
                 MacAddress = ValueSetConverter.GetData(valueset, () => MacAddress) as string;
-                SucceedCount = ValueSetConverter.GetData(valueset, () => SucceedCount);
-                FailedCount = ValueSetConverter.GetData(valueset, () => FailedCount);
+                SucceedCount = (int)ValueSetConverter.GetData(valueset, () => SucceedCount);
+                FailedCount = (int)ValueSetConverter.GetData(valueset, () => FailedCount);
                 RelativeFilePaths = ValueSetConverter.GetData(valueset, () => RelativeFilePaths) as string[];
                 DropFolderPaths = ValueSetConverter.GetData(valueset, () => DropFolderPaths) as string[];
-                DropPoint = ValueSetConverter.GetData(valueset, () => DropPoint);
-                IsOnlyForUIUpdate = ValueSetConverter.GetData(valueset, () => IsOnlyForUIUpdate);
-                AddItemByForce = ValueSetConverter.GetData(valueset, () => AddItemByForce);
+                DropPoint = (Point)ValueSetConverter.GetData(valueset, () => DropPoint);
+                IsOnlyForUIUpdate = (bool)ValueSetConverter.GetData(valueset, () => IsOnlyForUIUpdate);
+                AddItemByForce = (bool)ValueSetConverter.GetData(valueset, () => AddItemByForce);
             }
             catch (Exception e)
             {

@@ -19,7 +19,6 @@ namespace Quavilor.ValnoRia.Notification.Managers
     using Windows.Data.Xml.Dom;
     using Windows.Foundation;
     using Windows.Foundation.Collections;
-    using Windows.Networking.Proximity;
     using Windows.Storage;
     using Windows.UI.Notifications;
 

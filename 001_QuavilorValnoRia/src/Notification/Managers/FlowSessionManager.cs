@@ -17,7 +17,6 @@ using System.Linq;
 using System.Security.Permissions;
 using System.Threading.Tasks;
 using Windows.Foundation;
-using Windows.Networking.Proximity;
 using Windows.Data.Xml.Dom;
 using Windows.Foundation.Collections;
 

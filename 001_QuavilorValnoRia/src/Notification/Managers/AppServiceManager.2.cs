@@ -18,7 +18,7 @@ using Quavilor.Toast;
 
 namespace Quavilor.ValnoRia.Notification.Managers
 {
-    public partial class AppServiceManager
+    public class AppServiceManager
     {
         private static List<NotificationSessionInfo> _notificationSessionInfos = null;
         private static long _transferProgressInfo = 0;

@@ -22,7 +22,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
     /// <summary>
     /// Notification 세션에 대한 WinRT 정보를 제공하는 클래스 구현
     /// </summary>
-    internal partial class NotificationSession
+    internal class NotificationSession
     {
         /// <summary>
         /// Gets the session key manager.

@@ -12,7 +12,7 @@ namespace Quavilor.ValnoRia.Notification.Messages
     /// ValueSet keys, because ValueSetConverter reads each name from its lambda. Renaming a field
     /// breaks the match with the other process.
     /// </summary>
-    public partial class NotiTransferMsg
+    public class NotiTransferMsg
     {
         public String NotiType = "";
         public String NotiDataXmlString = "";

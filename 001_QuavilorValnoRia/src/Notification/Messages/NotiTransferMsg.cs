@@ -18,18 +18,6 @@ namespace Quavilor.ValnoRia.Notification.Messages
 {
     using Toast = Quavilor.Toast;
 
-    //used to transfer notification message
-    public partial class NotiTransferMsg
-    {
-
-        #region Fields
-        #endregion
-        #region Constructors
-        #endregion
-        #region ValueSet
-        #endregion
-    }
-
     /// <summary>
     /// this class is used to handle transferred notification on PC
     /// and build xml string for CreateToastNotification

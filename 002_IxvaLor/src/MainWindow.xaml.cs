@@ -237,7 +237,7 @@ namespace IxvaLor
                 if (AuthenticationLocalSettings.LaunchTicks > AuthenticationLocalSettings.SuspendingTicks)
                 {
                     // Skips the connect and the UI refresh when the channel is already connected.
-                    if (this.appCommunication?.AppServiceStatus != AppServiceStatus.Connected)
+                    if (this.appCommunication?.AppServiceStatus != AppServiceConnectionStatus.Success)
                     {
                         await this.appCommunication?.ConnectAppServiceAsync();
                         ChildService.Instance.UpdateUI();

@@ -19,7 +19,7 @@ using Windows.Foundation;
 
 namespace ConnectionManagerService
 {
-    public class ChildService : IChildService
+    public partial class ChildService : IChildService
     {
         #region Singleton
         private static ChildService _instance;
@@ -88,6 +88,11 @@ namespace ConnectionManagerService
         {
             this.LOG_INFO("Text : " + text);
             await FlowSessionManager.Instance.Reply(packageName, key, text, phoneNumber, msgId, group, tag);
+        }
+
+        public async void Reply(string replyJson)
+        {
+            await FlowSessionManager.Instance.Reply(NotificationReplyMessage.FromJson(replyJson));
         }
 
         /// <summary>
@@ -401,10 +406,17 @@ namespace ConnectionManagerService
             await FlowSessionManager.Instance.ConnectWiFiDirect(name, id);
         }
 
+        public async void ConnectWiFiDirect()
+        {
+            LogManager.Instance.Write(string.Format(""));
+
+            await FlowSessionManager.Instance.ConnectWiFiDirect();
+        }
+
         /// <summary>
         /// Disconnect Wi-Fi Direct
         /// </summary>
-        public async void DisconnectWiFiDirect(bool isForced, int reason)
+        public async void DisconnectWiFiDirect(bool isForced = false, int reason = (int)WiFiDirectDisconnectReason.None)
         {
             this.LOG_INFO();
             await FlowSessionManager.Instance.DisconnectWiFiDirect(isForced, reason);
@@ -633,7 +645,7 @@ namespace ConnectionManagerService
         /// </summary>
         public void StopClipboard()
         {
-            ClipboardManager.Instance.WaitAndStopClipboard();
+            ClipboardManager.Instance.WaitAndStopClipboard(false);
         }
 
         /// <summary>

@@ -70,6 +70,32 @@ namespace CompanionDeviceService
         }
 
         /// <summary>
+        /// Counterpart of StartService: unsubscribes what it subscribed and stops the
+        /// authentication, listening and USB that it and the events it follows started.
+        /// </summary>
+        public void StopService()
+        {
+            LogManager.Instance.Write("In");
+            MultiAuthenticationManager.Instance.AuthenticationCompleted -= Instance_AuthenticationCompleted;
+            ApplicationData.Current.DataChanged -= Current_DataChanged;
+
+            SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
+            SystemEvents.SessionEnding -= SystemEvents_SessionEnding;
+
+            Quavilor.Devices.Display.DisplayStateNotification.DisplayStateChanged -= DisplayManager_DisplayStateChanged;
+            ScreenSaver.Instance.ScreenSaverStatusChanged -= Instance_ScreenSaverStatusChanged;
+
+            CdfStageAuthentication.Instance.StopCdfStageAuthentication();
+            MultiAuthenticationManager.Instance.StopListen();
+            ScreenSaver.Instance.StopScreenSaverWatcher();
+
+            if (ValnoRiaSettings.ValnoRiaConnectionType == ValnoRiaConnectionType.Usb)
+            {
+                ConnectivityWrapper.Instance.CloseUsb();
+            }
+        }
+
+        /// <summary>
         /// async void: callers cannot await it, and an exception after the first await is not
         /// caught by the try blocks in the event handlers that call it.
         /// </summary>
@@ -161,6 +187,11 @@ namespace CompanionDeviceService
         public bool OpenUsb()
         {
             return ConnectivityWrapper.Instance.OpenUsb();
+        }
+
+        public bool OpenUsb(int target)
+        {
+            return ConnectivityWrapper.Instance.OpenUsb(target);
         }
 
         public void CloseUsb()

@@ -4,7 +4,7 @@ namespace CompanionDeviceTask.CompanionDeviceService
     /// Service operations exposed to the app side; the port arguments are TCP server ports on the
     /// USB link.
     /// </summary>
-    public interface ICompanionDeviceService
+    public partial interface ICompanionDeviceService
     {
         void StartService();
         void StopService();

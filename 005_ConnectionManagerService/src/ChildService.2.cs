@@ -14,7 +14,6 @@ using Quavilor.ValnoRia.Notification.Connection;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Managers;
-using Quavilor.ValnoRia.Utils;
 using Windows.Foundation;
 
 namespace ConnectionManagerService
@@ -477,7 +476,7 @@ namespace ConnectionManagerService
 
             for (int i = 0; i < shareIds.Count(); i++)
             {
-                if (statusList[i] == (int)FileTransferStatus.Cancelled && !isAllShareStop)
+                if (statusList[i] == (int)FileShareStatus.Cancelled && !isAllShareStop)
                 {
                     ShareStopCommand.Send(shareIds[i].ToString());
                 }

@@ -8,28 +8,15 @@ namespace System
 {
     public static class WindowsRuntimeSystemExtensions
     {
-        public static Task AsTask(this IAsyncAction source) => AsTask(source, CancellationToken.None);
-
-        public static Task AsTask(this IAsyncAction source, CancellationToken cancellationToken)
-            => WithCancellation(source, AsyncInfo.GetTask<bool>(source), cancellationToken);
-
-        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) => AsTask(source, CancellationToken.None);
-
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken)
             => WithCancellation(source, AsyncInfo.GetTask<TResult>(source), cancellationToken);
 
-        public static Task<TResult> AsTask<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source)
-            => AsyncInfo.GetTask<TResult>(source);
+        public static TaskAwaiter GetAwaiter(this IAsyncAction source) => ((Task)AsyncInfo.GetTask<bool>(source)).GetAwaiter();
 
-        public static Task<TResult> AsTask<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source, CancellationToken cancellationToken)
-            => WithCancellation(source, AsyncInfo.GetTask<TResult>(source), cancellationToken);
-
-        public static TaskAwaiter GetAwaiter(this IAsyncAction source) => AsTask(source).GetAwaiter();
-
-        public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => AsTask(source).GetAwaiter();
+        public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => AsyncInfo.GetTask<TResult>(source).GetAwaiter();
 
         public static TaskAwaiter<TResult> GetAwaiter<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source)
-            => AsTask(source).GetAwaiter();
+            => AsyncInfo.GetTask<TResult>(source).GetAwaiter();
 
         public static IAsyncOperation<TResult> AsAsyncOperation<TResult>(this Task<TResult> source)
         {
@@ -37,14 +24,8 @@ namespace System
             return new TaskAsyncInfo<TResult>(source);
         }
 
-        public static IAsyncAction AsAsyncAction(this Task source)
-        {
-            if (source == null) throw new ArgumentNullException(nameof(source));
-            return new TaskAsyncInfo<bool>(source.ContinueWith(t => { t.GetAwaiter().GetResult(); return true; }, TaskContinuationOptions.ExecuteSynchronously));
-        }
-
         // The task of the operation, ended early as canceled (and the operation canceled) when the token fires.
-        private static Task<T> WithCancellation<T>(IAsyncInfo source, Task<T> task, CancellationToken ct)
+        internal static Task<T> WithCancellation<T>(IAsyncInfo source, Task<T> task, CancellationToken ct)
         {
             if (!ct.CanBeCanceled || task.IsCompleted) return task;
             var tcs = new TaskCompletionSource<T>();

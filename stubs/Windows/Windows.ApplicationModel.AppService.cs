@@ -11,9 +11,7 @@ namespace Windows.ApplicationModel.AppService
     public enum AppServiceConnectionStatus
     {
         Success = 0,
-        AppNotInstalled = 1,
         AppUnavailable = 2,
-        AppServiceUnavailable = 3,
         Unknown = 4,
     }
 
@@ -21,16 +19,11 @@ namespace Windows.ApplicationModel.AppService
     {
         Success = 0,
         Failure = 1,
-        ResourceLimitsExceeded = 2,
-        Unknown = 3,
     }
 
     public enum AppServiceClosedStatus
     {
         Completed = 0,
-        Canceled = 1,
-        ResourceLimitsExceeded = 2,
-        Unknown = 3,
     }
 
     /// <summary>

@@ -6,8 +6,6 @@ namespace Windows.ApplicationModel.Background
 {
     public interface IBackgroundTaskRegistration
     {
-        Guid TaskId { get; }
-
         string Name { get; }
     }
 
@@ -22,7 +20,7 @@ namespace Windows.ApplicationModel.Background
             TaskId = Guid.NewGuid();
         }
 
-        public Guid TaskId { get; }
+        internal Guid TaskId { get; }
 
         public string Name { get; }
 
@@ -37,11 +35,6 @@ namespace Windows.ApplicationModel.Background
             var task = new BackgroundTaskRegistration(name);
             lock (Tasks) Tasks[task.TaskId] = task;
             return task;
-        }
-
-        public void Unregister(bool cancelTask)
-        {
-            lock (Tasks) Tasks.Remove(TaskId);
         }
     }
 }

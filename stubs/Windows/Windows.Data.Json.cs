@@ -1,25 +1,12 @@
 // Stand-in for the Windows Runtime namespace Windows.Data.Json (building JSON objects and writing them as text).
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 
 namespace Windows.Data.Json
 {
-    public enum JsonValueType
-    {
-        Null = 0,
-        Boolean = 1,
-        Number = 2,
-        String = 3,
-        Array = 4,
-        Object = 5,
-    }
-
     public interface IJsonValue
     {
-        JsonValueType ValueType { get; }
-
         string Stringify();
     }
 
@@ -53,36 +40,29 @@ namespace Windows.Data.Json
     {
         private readonly string _text;
 
-        private JsonValue(JsonValueType type, string text)
+        private JsonValue(string text)
         {
-            ValueType = type;
             _text = text;
         }
 
-        public JsonValueType ValueType { get; }
-
         /// <summary>A null string is written as the empty string.</summary>
-        public static JsonValue CreateStringValue(string input) => new JsonValue(JsonValueType.String, JsonText.Quote(input));
+        public static JsonValue CreateStringValue(string input) => new JsonValue(JsonText.Quote(input));
 
         public static JsonValue CreateNumberValue(double input)
         {
             if (double.IsNaN(input) || double.IsInfinity(input)) throw new global::System.ArgumentException("The number is not a valid JSON number.");
-            return new JsonValue(JsonValueType.Number, input.ToString("R", CultureInfo.InvariantCulture));
+            return new JsonValue(input.ToString("R", CultureInfo.InvariantCulture));
         }
 
-        public static JsonValue CreateBooleanValue(bool input) => new JsonValue(JsonValueType.Boolean, input ? "true" : "false");
+        public static JsonValue CreateBooleanValue(bool input) => new JsonValue(input ? "true" : "false");
 
         public string Stringify() => _text;
-
-        public override string ToString() => _text;
     }
 
     /// <summary>An object whose members are written in the order they were first set.</summary>
     public sealed class JsonObject : IJsonValue
     {
         private readonly List<KeyValuePair<string, IJsonValue>> _members = new List<KeyValuePair<string, IJsonValue>>();
-
-        public JsonValueType ValueType => JsonValueType.Object;
 
         public void SetNamedValue(string name, IJsonValue value)
         {
@@ -102,15 +82,11 @@ namespace Windows.Data.Json
             }
             return builder.Append('}').ToString();
         }
-
-        public override string ToString() => Stringify();
     }
 
-    public sealed class JsonArray : IJsonValue, IEnumerable<IJsonValue>
+    public sealed class JsonArray : IJsonValue
     {
         private readonly List<IJsonValue> _items = new List<IJsonValue>();
-
-        public JsonValueType ValueType => JsonValueType.Array;
 
         public void Add(IJsonValue item) => _items.Add(item);
 
@@ -124,11 +100,5 @@ namespace Windows.Data.Json
             }
             return builder.Append(']').ToString();
         }
-
-        public override string ToString() => Stringify();
-
-        public IEnumerator<IJsonValue> GetEnumerator() => _items.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

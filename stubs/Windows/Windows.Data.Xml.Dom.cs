@@ -8,8 +8,6 @@ namespace Windows.Data.Xml.Dom
         public XmlElement DocumentElement => Document.DocumentElement == null ? null : new XmlElement(Document.DocumentElement);
 
         public void LoadXml(string xml) => Document.LoadXml(xml);
-
-        public string GetXml() => Document.OuterXml;
     }
 
     public sealed class XmlElement
@@ -20,8 +18,6 @@ namespace Windows.Data.Xml.Dom
         {
             _element = element;
         }
-
-        public string TagName => _element.Name;
 
         /// <summary>The attribute's value, or the empty string when it is missing.</summary>
         public string GetAttribute(string attributeName) => _element.GetAttribute(attributeName);

@@ -13,7 +13,7 @@ namespace Windows.Devices.Bluetooth.Rfcomm
             Uuid = uuid;
         }
 
-        public Guid Uuid { get; }
+        private Guid Uuid { get; }
 
         public static RfcommServiceId FromUuid(Guid uuid) => new RfcommServiceId(uuid);
 

@@ -12,12 +12,8 @@ namespace Windows.Devices.Enumeration
     {
         Unknown = 0,
         DeviceInterface = 1,
-        DeviceContainer = 2,
         Device = 3,
-        DeviceInterfaceClass = 4,
         AssociationEndpoint = 5,
-        AssociationEndpointContainer = 6,
-        AssociationEndpointService = 7,
     }
 
     public enum DeviceWatcherStatus
@@ -27,16 +23,12 @@ namespace Windows.Devices.Enumeration
         EnumerationCompleted = 2,
         Stopping = 3,
         Stopped = 4,
-        Aborted = 5,
     }
 
     public enum DeviceUnpairingResultStatus
     {
         Unpaired = 0,
         AlreadyUnpaired = 1,
-        OperationAlreadyInProgress = 2,
-        AccessDenied = 3,
-        Failed = 4,
     }
 
     public sealed class DeviceUnpairingResult
@@ -76,15 +68,12 @@ namespace Windows.Devices.Enumeration
 
     public sealed class DeviceInformationUpdate
     {
-        internal DeviceInformationUpdate(string id, DeviceInformationKind kind)
+        internal DeviceInformationUpdate(string id)
         {
             Id = id;
-            Kind = kind;
         }
 
         public string Id { get; }
-
-        public DeviceInformationKind Kind { get; }
     }
 
     public sealed class DeviceInformationCollection : IReadOnlyList<DeviceInformation>
@@ -134,7 +123,7 @@ namespace Windows.Devices.Enumeration
 
         public string Name { get; }
 
-        public DeviceInformationKind Kind { get; }
+        internal DeviceInformationKind Kind { get; }
 
         public bool IsEnabled { get; }
 
@@ -299,7 +288,7 @@ namespace Windows.Devices.Enumeration
         internal void OnRemoved(DeviceInformation device)
         {
             if (!Matches(device)) return;
-            Task.Run(() => Removed?.Invoke(this, new DeviceInformationUpdate(device.Id, device.Kind)));
+            Task.Run(() => Removed?.Invoke(this, new DeviceInformationUpdate(device.Id)));
         }
     }
 }

@@ -8,27 +8,20 @@ namespace Windows.Devices.Radios
 {
     public enum RadioKind
     {
-        Other = 0,
         WiFi = 1,
-        MobileBroadband = 2,
         Bluetooth = 3,
-        FM = 4,
     }
 
     public enum RadioState
     {
-        Unknown = 0,
         On = 1,
         Off = 2,
-        Disabled = 3,
     }
 
     public enum RadioAccessStatus
     {
-        Unspecified = 0,
         Allowed = 1,
         DeniedByUser = 2,
-        DeniedBySystem = 3,
     }
 
     /// <summary>A radio of the machine: a test adds them with <see cref="Add"/> and sets the user's answer with <see cref="SetAccess"/>.</summary>
@@ -37,23 +30,20 @@ namespace Windows.Devices.Radios
         private static readonly List<Radio> Radios = new List<Radio>();
         private static RadioAccessStatus _access = RadioAccessStatus.Allowed;
 
-        private Radio(RadioKind kind, string name, RadioState state)
+        private Radio(RadioKind kind, RadioState state)
         {
             Kind = kind;
-            Name = name;
             State = state;
         }
 
         public RadioKind Kind { get; }
 
-        public string Name { get; }
-
         public RadioState State { get; private set; }
 
         /// <summary>Adds a radio of this kind and state.</summary>
-        public static Radio Add(RadioKind kind, string name, RadioState state)
+        public static Radio Add(RadioKind kind, RadioState state)
         {
-            var radio = new Radio(kind, name, state);
+            var radio = new Radio(kind, state);
             lock (Radios) Radios.Add(radio);
             return radio;
         }
@@ -76,13 +66,13 @@ namespace Windows.Devices.Radios
             return AsyncInfo.FromResult(radios);
         }
 
-        /// <summary>Sets the state when access is allowed (and the radio is not disabled).</summary>
+        /// <summary>Sets the state when access is allowed.</summary>
         public IAsyncOperation<RadioAccessStatus> SetStateAsync(RadioState value)
         {
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
                 var access = _access;
-                if (access == RadioAccessStatus.Allowed && State != RadioState.Disabled) State = value;
+                if (access == RadioAccessStatus.Allowed) State = value;
                 return access;
             }));
         }

@@ -11,7 +11,6 @@ namespace Windows.Devices.WiFiDirect
 {
     public enum WiFiDirectDeviceSelectorType
     {
-        DeviceInterface = 0,
         AssociationEndpoint = 1,
     }
 
@@ -24,7 +23,6 @@ namespace Windows.Devices.WiFiDirect
     public enum WiFiDirectPairingProcedure
     {
         GroupOwnerNegotiation = 0,
-        Invitation = 1,
     }
 
     public sealed class WiFiDirectConnectionParameters
@@ -53,7 +51,7 @@ namespace Windows.Devices.WiFiDirect
             ConnectionStatus = WiFiDirectConnectionStatus.Connected;
         }
 
-        public string DeviceId { get; }
+        internal string DeviceId { get; }
 
         public WiFiDirectConnectionStatus ConnectionStatus { get; private set; }
 
@@ -65,7 +63,7 @@ namespace Windows.Devices.WiFiDirect
         /// <summary>Adds a Wi-Fi Direct device; connecting to it gives a link from the local to the remote address.</summary>
         public static DeviceInformation Add(string id, string name, string localAddress, string remoteAddress, bool isPaired = true)
         {
-            lock (Links) Links[id] = new EndpointPair(new HostName(localAddress), string.Empty, new HostName(remoteAddress), string.Empty);
+            lock (Links) Links[id] = new EndpointPair(new HostName(localAddress), new HostName(remoteAddress));
             return DeviceInformation.Add(GetDeviceSelector(WiFiDirectDeviceSelectorType.AssociationEndpoint), id, name, null, isPaired, true, DeviceInformationKind.AssociationEndpoint);
         }
 
@@ -100,7 +98,7 @@ namespace Windows.Devices.WiFiDirect
         public IReadOnlyList<EndpointPair> GetConnectionEndpointPairs()
         {
             if (ConnectionStatus != WiFiDirectConnectionStatus.Connected) return new EndpointPair[0];
-            return new[] { new EndpointPair(_link.LocalHostName, _link.LocalServiceName, _link.RemoteHostName, _link.RemoteServiceName) };
+            return new[] { new EndpointPair(_link.LocalHostName, _link.RemoteHostName) };
         }
 
         private void Close()

@@ -19,7 +19,7 @@ namespace Windows.Foundation.Diagnostics
 
         public LoggingChannel(string name, LoggingChannelOptions options)
         {
-            Name = name;
+            _name = name;
             try
             {
                 _path = Path.Combine(Windows.Storage.ApplicationData.RootPath, FileName(name));
@@ -30,7 +30,7 @@ namespace Windows.Foundation.Diagnostics
             }
         }
 
-        public string Name { get; }
+        private readonly string _name;
 
         private static string FileName(string name)
         {
@@ -53,7 +53,7 @@ namespace Windows.Foundation.Diagnostics
                 {
                     try
                     {
-                        _path = Path.Combine(Path.GetTempPath(), FileName(Name));
+                        _path = Path.Combine(Path.GetTempPath(), FileName(_name));
                         File.AppendAllText(_path, line);
                     }
                     catch

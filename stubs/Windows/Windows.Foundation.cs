@@ -8,38 +8,21 @@ namespace Windows.Foundation
 {
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
 
-    public enum AsyncStatus
-    {
-        Started = 0,
-        Completed = 1,
-        Canceled = 2,
-        Error = 3,
-    }
-
     public interface IAsyncInfo
     {
-        AsyncStatus Status { get; }
         void Cancel();
     }
 
     public interface IAsyncAction : IAsyncInfo
     {
-        void GetResults();
     }
 
     public interface IAsyncOperation<TResult> : IAsyncInfo
     {
-        TResult GetResults();
     }
 
     public interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo
     {
-        TResult GetResults();
-    }
-
-    public interface IAsyncActionWithProgress<TProgress> : IAsyncInfo
-    {
-        void GetResults();
     }
 
     /// <summary>Gives the Task behind an async operation of this stand-in.</summary>
@@ -93,25 +76,10 @@ namespace Windows.Foundation
 
         public Task<TResult> Task => _task;
 
-        public AsyncStatus Status
-        {
-            get
-            {
-                if (_task.IsCanceled) return AsyncStatus.Canceled;
-                if (_task.IsFaulted) return AsyncStatus.Error;
-                if (_task.IsCompleted) return AsyncStatus.Completed;
-                return AsyncStatus.Started;
-            }
-        }
-
         public void Cancel()
         {
             try { _cts.Cancel(); } catch (ObjectDisposedException) { }
         }
-
-        public TResult GetResults() => _task.GetAwaiter().GetResult();
-
-        void IAsyncAction.GetResults() => _task.GetAwaiter().GetResult();
     }
 
     internal class TaskAsyncInfoWithProgress<TResult, TProgress> : TaskAsyncInfo<TResult>, IAsyncOperationWithProgress<TResult, TProgress>
@@ -158,7 +126,5 @@ namespace Windows.Foundation
 
         [DataMember]
         public double Y { get; set; }
-
-        public override string ToString() => X + "," + Y;
     }
 }

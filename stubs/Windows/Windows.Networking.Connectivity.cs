@@ -18,7 +18,6 @@ namespace Windows.Networking.Connectivity
     {
         None = 0,
         LocalAccess = 1,
-        ConstrainedInternetAccess = 2,
         InternetAccess = 3,
     }
 

@@ -7,7 +7,6 @@ namespace Windows.Networking.NetworkOperators
 {
     public enum TetheringOperationalState
     {
-        Unknown = 0,
         On = 1,
         Off = 2,
         InTransition = 3,
@@ -16,9 +15,6 @@ namespace Windows.Networking.NetworkOperators
     public enum TetheringOperationStatus
     {
         Success = 0,
-        Unknown = 1,
-        MobileBroadbandDeviceOff = 2,
-        WiFiDeviceOff = 3,
     }
 
     public sealed class NetworkOperatorTetheringOperationResult

@@ -8,7 +8,6 @@ namespace Windows.Networking.Proximity
     {
         None = 0,
         Browse = 1,
-        Triggered = 2,
     }
 
     public static class PeerFinder

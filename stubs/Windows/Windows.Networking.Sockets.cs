@@ -13,8 +13,6 @@ namespace Windows.Networking.Sockets
     public enum SocketProtectionLevel
     {
         PlainSocket = 0,
-        Ssl = 1,
-        SslAllowNullEncryption = 2,
         BluetoothEncryptionAllowNullAuthentication = 3,
         BluetoothEncryptionWithAuthentication = 4,
     }
@@ -70,26 +68,16 @@ namespace Windows.Networking.Sockets
         }
 
         public static HostName Host(EndPoint endPoint) => new HostName(((IPEndPoint)endPoint).Address.ToString());
-
-        public static string Service(EndPoint endPoint) => ((IPEndPoint)endPoint).Port.ToString(CultureInfo.InvariantCulture);
     }
 
     public sealed class StreamSocketInformation
     {
         internal HostName LocalAddressValue;
-        internal string LocalPortValue = string.Empty;
         internal HostName RemoteHostNameValue;
-        internal string RemotePortValue = string.Empty;
 
         public HostName LocalAddress => LocalAddressValue;
 
-        public string LocalPort => LocalPortValue;
-
         public HostName RemoteHostName => RemoteHostNameValue;
-
-        public HostName RemoteAddress => RemoteHostNameValue;
-
-        public string RemotePort => RemotePortValue;
     }
 
     /// <summary>A TCP connection; a Bluetooth host name connects to the RFCOMM stand-in on loopback.</summary>
@@ -121,9 +109,7 @@ namespace Windows.Networking.Sockets
             var local = client.Client.LocalEndPoint;
             var remote = client.Client.RemoteEndPoint;
             Information.LocalAddressValue = Endpoints.Host(local);
-            Information.LocalPortValue = Endpoints.Service(local);
             Information.RemoteHostNameValue = remoteHost ?? Endpoints.Host(remote);
-            Information.RemotePortValue = Endpoints.Service(remote);
         }
 
         public IAsyncAction ConnectAsync(HostName remoteHostName, string remoteServiceName)
@@ -277,19 +263,13 @@ namespace Windows.Networking.Sockets
     {
         private readonly byte[] _data;
 
-        internal DatagramSocketMessageReceivedEventArgs(byte[] data, IPEndPoint remote, HostName localAddress)
+        internal DatagramSocketMessageReceivedEventArgs(byte[] data, IPEndPoint remote)
         {
             _data = data;
             RemoteAddress = new HostName(remote.Address.ToString());
-            RemotePort = remote.Port.ToString(CultureInfo.InvariantCulture);
-            LocalAddress = localAddress;
         }
 
         public HostName RemoteAddress { get; }
-
-        public string RemotePort { get; }
-
-        public HostName LocalAddress { get; }
 
         /// <summary>A reader holding the whole datagram.</summary>
         public DataReader GetDataReader() => DataReader.Loaded(_data);
@@ -330,12 +310,9 @@ namespace Windows.Networking.Sockets
     {
         private readonly object _lock = new object();
         private UdpClient _client;
-        private IOutputStream _connectedStream;
         private int _disposed;
 
         public event TypedEventHandler<DatagramSocket, DatagramSocketMessageReceivedEventArgs> MessageReceived;
-
-        public IOutputStream OutputStream => _connectedStream ?? throw new InvalidOperationException("The socket is not connected.");
 
         private UdpClient Client(int localPort)
         {
@@ -369,8 +346,7 @@ namespace Windows.Networking.Sockets
                 }
                 try
                 {
-                    var local = Endpoints.Host(client.Client.LocalEndPoint);
-                    MessageReceived?.Invoke(this, new DatagramSocketMessageReceivedEventArgs(result.Buffer, result.RemoteEndPoint, local));
+                    MessageReceived?.Invoke(this, new DatagramSocketMessageReceivedEventArgs(result.Buffer, result.RemoteEndPoint));
                 }
                 catch (Exception)
                 {
@@ -395,7 +371,6 @@ namespace Windows.Networking.Sockets
                 var addresses = await Endpoints.Resolve(remoteHostName).ConfigureAwait(false);
                 var client = Client(0);
                 client.Connect(new IPEndPoint(addresses[0], Endpoints.Port(remoteServiceName)));
-                _connectedStream = new DatagramOutputStream(client, null);
             });
         }
 

@@ -47,8 +47,6 @@ namespace Windows.Networking
 
         public string DisplayName => RawName;
 
-        public string CanonicalName => RawName;
-
         public HostNameType Type { get; }
 
         public IPInformation IPInformation { get; }
@@ -58,20 +56,14 @@ namespace Windows.Networking
 
     public sealed class EndpointPair
     {
-        internal EndpointPair(HostName localHostName, string localServiceName, HostName remoteHostName, string remoteServiceName)
+        internal EndpointPair(HostName localHostName, HostName remoteHostName)
         {
             LocalHostName = localHostName;
-            LocalServiceName = localServiceName;
             RemoteHostName = remoteHostName;
-            RemoteServiceName = remoteServiceName;
         }
 
         public HostName LocalHostName { get; set; }
 
-        public string LocalServiceName { get; set; }
-
         public HostName RemoteHostName { get; set; }
-
-        public string RemoteServiceName { get; set; }
     }
 }

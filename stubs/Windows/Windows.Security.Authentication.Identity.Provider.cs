@@ -13,13 +13,7 @@ namespace Windows.Security.Authentication.Identity.Provider
     [Flags]
     public enum SecondaryAuthenticationFactorDeviceCapabilities : uint
     {
-        None = 0,
         SecureStorage = 1,
-        StoreKeys = 2,
-        ConfirmUserIntentToAuthenticate = 4,
-        SupportSecureUserPresenceCheck = 8,
-        TransmittedDataIsEncrypted = 16,
-        HMacSha256 = 32,
     }
 
     public enum SecondaryAuthenticationFactorDeviceFindScope
@@ -39,10 +33,8 @@ namespace Windows.Security.Authentication.Identity.Provider
 
     public enum SecondaryAuthenticationFactorAuthenticationStatus
     {
-        Failed = 0,
         Started = 1,
         UnknownDevice = 2,
-        DisabledByPolicy = 3,
         InvalidAuthenticationStage = 4,
     }
 
@@ -55,26 +47,12 @@ namespace Windows.Security.Authentication.Identity.Provider
 
     public enum SecondaryAuthenticationFactorAuthenticationMessage
     {
-        Invalid = 0,
         SwipeUpWelcome = 1,
-        TapWelcome = 2,
-        DeviceNeedsAttention = 3,
-        LookingForDevice = 4,
-        LookingForDevicePluggedin = 5,
         BluetoothIsDisabled = 6,
-        NfcIsDisabled = 7,
         WiFiIsDisabled = 8,
-        ExtraTapIsRequired = 9,
         DisabledByPolicy = 10,
-        TapOnDeviceRequired = 11,
-        HoldFinger = 12,
-        ScanFinger = 13,
         UnauthorizedUser = 14,
-        ReregisterRequired = 15,
         TryAgain = 16,
-        SayPassphrase = 17,
-        ReadyToSignIn = 18,
-        UseAnotherSignInOption = 19,
     }
 
     public enum SecondaryAuthenticationFactorAuthenticationStage
@@ -82,17 +60,7 @@ namespace Windows.Security.Authentication.Identity.Provider
         NotStarted = 0,
         WaitingForUserConfirmation = 1,
         CollectingCredential = 2,
-        SuspendingAuthentication = 3,
-        CredentialCollected = 4,
         CredentialAuthenticated = 5,
-        StoppingAuthentication = 6,
-        ReadyForLock = 7,
-    }
-
-    public enum SecondaryAuthenticationFactorAuthenticationScenario
-    {
-        SignIn = 0,
-        CredentialPrompt = 1,
     }
 
     /// <summary>A registered companion device, with its keys (kept in memory).</summary>
@@ -100,7 +68,6 @@ namespace Windows.Security.Authentication.Identity.Provider
     {
         public string DeviceId;
         public string FriendlyName;
-        public string ModelNumber;
         public byte[] DeviceKey;
         public byte[] AuthenticationKey;
         public byte[] ConfigurationData = new byte[0];
@@ -113,15 +80,12 @@ namespace Windows.Security.Authentication.Identity.Provider
         {
             DeviceId = device.DeviceId;
             DeviceFriendlyName = device.FriendlyName;
-            DeviceModelNumber = device.ModelNumber;
             DeviceConfigurationData = WinBuffer.FromBytes((byte[])device.ConfigurationData.Clone());
         }
 
         public string DeviceId { get; }
 
         public string DeviceFriendlyName { get; }
-
-        public string DeviceModelNumber { get; }
 
         public IBuffer DeviceConfigurationData { get; }
     }
@@ -165,7 +129,6 @@ namespace Windows.Security.Authentication.Identity.Provider
             {
                 DeviceId = deviceId,
                 FriendlyName = deviceFriendlyName,
-                ModelNumber = deviceModelNumber,
                 DeviceKey = WinBuffer.Of(deviceKey).ToArray(),
                 AuthenticationKey = WinBuffer.Of(mutualAuthenticationKey).ToArray(),
             };
@@ -223,17 +186,12 @@ namespace Windows.Security.Authentication.Identity.Provider
 
     public sealed class SecondaryAuthenticationFactorAuthenticationStageInfo
     {
-        internal SecondaryAuthenticationFactorAuthenticationStageInfo(SecondaryAuthenticationFactorAuthenticationStage stage, string deviceId)
+        internal SecondaryAuthenticationFactorAuthenticationStageInfo(SecondaryAuthenticationFactorAuthenticationStage stage)
         {
             Stage = stage;
-            DeviceId = deviceId;
         }
 
         public SecondaryAuthenticationFactorAuthenticationStage Stage { get; }
-
-        public SecondaryAuthenticationFactorAuthenticationScenario Scenario => SecondaryAuthenticationFactorAuthenticationScenario.SignIn;
-
-        public string DeviceId { get; }
     }
 
     public sealed class SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs
@@ -270,7 +228,6 @@ namespace Windows.Security.Authentication.Identity.Provider
     {
         private static readonly object StageLock = new object();
         private static SecondaryAuthenticationFactorAuthenticationStage _stage = SecondaryAuthenticationFactorAuthenticationStage.NotStarted;
-        private static string _stageDeviceId;
         private static readonly List<KeyValuePair<string, SecondaryAuthenticationFactorAuthenticationMessage>> Messages = new List<KeyValuePair<string, SecondaryAuthenticationFactorAuthenticationMessage>>();
 
         private readonly RegisteredDevice _device;
@@ -292,8 +249,6 @@ namespace Windows.Security.Authentication.Identity.Provider
 
         public IBuffer ServiceAuthenticationHmac { get; }
 
-        public IBuffer DeviceConfigurationData => WinBuffer.FromBytes((byte[])_device.ConfigurationData.Clone());
-
         public static event EventHandler<SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs> AuthenticationStageChanged;
 
         /// <summary>The messages shown on the sign-in screen so far (device name, message), oldest first.</summary>
@@ -303,14 +258,13 @@ namespace Windows.Security.Authentication.Identity.Provider
         }
 
         /// <summary>Moves the sign-in screen to a stage (as Windows does), raising AuthenticationStageChanged.</summary>
-        public static void SetStage(SecondaryAuthenticationFactorAuthenticationStage stage, string deviceId = null)
+        public static void SetStage(SecondaryAuthenticationFactorAuthenticationStage stage)
         {
             SecondaryAuthenticationFactorAuthenticationStageInfo info;
             lock (StageLock)
             {
                 _stage = stage;
-                _stageDeviceId = deviceId;
-                info = new SecondaryAuthenticationFactorAuthenticationStageInfo(stage, deviceId);
+                info = new SecondaryAuthenticationFactorAuthenticationStageInfo(stage);
             }
             AuthenticationStageChanged?.Invoke(null, new SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs(info));
         }
@@ -341,7 +295,7 @@ namespace Windows.Security.Authentication.Identity.Provider
 
         public static IAsyncOperation<SecondaryAuthenticationFactorAuthenticationStageInfo> GetAuthenticationStageInfoAsync()
         {
-            lock (StageLock) return AsyncInfo.FromResult(new SecondaryAuthenticationFactorAuthenticationStageInfo(_stage, _stageDeviceId));
+            lock (StageLock) return AsyncInfo.FromResult(new SecondaryAuthenticationFactorAuthenticationStageInfo(_stage));
         }
 
         public static IAsyncAction ShowNotificationMessageAsync(string deviceName, SecondaryAuthenticationFactorAuthenticationMessage message)
@@ -385,7 +339,7 @@ namespace Windows.Security.Authentication.Identity.Provider
                 var expectedSession = Mac(_device.AuthenticationKey, Join(expectedDevice, SessionNonce.ToBytes()));
                 var ok = expectedDevice.SequenceEqual(device) && expectedSession.SequenceEqual(session);
                 if (!ok) return SecondaryAuthenticationFactorFinishAuthenticationStatus.Failed;
-                SetStage(SecondaryAuthenticationFactorAuthenticationStage.CredentialAuthenticated, _device.DeviceId);
+                SetStage(SecondaryAuthenticationFactorAuthenticationStage.CredentialAuthenticated);
                 return SecondaryAuthenticationFactorFinishAuthenticationStatus.Completed;
             }));
         }

@@ -20,16 +20,13 @@ namespace Windows.Security.Cryptography.Core
 
     public sealed class HashAlgorithmProvider
     {
-        private HashAlgorithmProvider(string algorithmName, Func<HashAlgorithm> create)
+        private HashAlgorithmProvider(Func<HashAlgorithm> create)
         {
-            AlgorithmName = algorithmName;
             _create = create;
             using (var algorithm = create()) HashLength = (uint)(algorithm.HashSize / 8);
         }
 
         private readonly Func<HashAlgorithm> _create;
-
-        public string AlgorithmName { get; }
 
         public uint HashLength { get; }
 
@@ -37,8 +34,8 @@ namespace Windows.Security.Cryptography.Core
         {
             switch ((algorithm ?? string.Empty).ToUpperInvariant())
             {
-                case "SHA256": return new HashAlgorithmProvider("SHA256", SHA256.Create);
-                case "SHA512": return new HashAlgorithmProvider("SHA512", SHA512.Create);
+                case "SHA256": return new HashAlgorithmProvider(SHA256.Create);
+                case "SHA512": return new HashAlgorithmProvider(SHA512.Create);
                 default: throw new ArgumentException("The algorithm is not supported: " + algorithm);
             }
         }
@@ -61,26 +58,22 @@ namespace Windows.Security.Cryptography.Core
 
         internal Func<byte[], HMAC> Create { get; }
 
-        public uint KeySize => (uint)Material.Length * 8;
     }
 
     public sealed class MacAlgorithmProvider
     {
         private readonly Func<byte[], HMAC> _create;
 
-        private MacAlgorithmProvider(string algorithmName, Func<byte[], HMAC> create)
+        private MacAlgorithmProvider(Func<byte[], HMAC> create)
         {
-            AlgorithmName = algorithmName;
             _create = create;
         }
-
-        public string AlgorithmName { get; }
 
         public static MacAlgorithmProvider OpenAlgorithm(string algorithm)
         {
             switch ((algorithm ?? string.Empty).ToUpperInvariant())
             {
-                case "HMAC_SHA256": return new MacAlgorithmProvider("HMAC_SHA256", key => new HMACSHA256(key));
+                case "HMAC_SHA256": return new MacAlgorithmProvider(key => new HMACSHA256(key));
                 default: throw new ArgumentException("The algorithm is not supported: " + algorithm);
             }
         }

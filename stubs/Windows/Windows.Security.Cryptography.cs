@@ -10,21 +10,11 @@ namespace Windows.Security.Cryptography
     public enum BinaryStringEncoding
     {
         Utf8 = 0,
-        Utf16LE = 1,
-        Utf16BE = 2,
     }
 
     public static class CryptographicBuffer
     {
-        private static Encoding EncodingOf(BinaryStringEncoding encoding)
-        {
-            switch (encoding)
-            {
-                case BinaryStringEncoding.Utf16LE: return Encoding.Unicode;
-                case BinaryStringEncoding.Utf16BE: return Encoding.BigEndianUnicode;
-                default: return Encoding.UTF8;
-            }
-        }
+        private static Encoding EncodingOf(BinaryStringEncoding encoding) => Encoding.UTF8;
 
         public static bool Compare(IBuffer object1, IBuffer object2)
         {

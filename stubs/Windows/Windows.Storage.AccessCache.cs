@@ -19,7 +19,6 @@ namespace Windows.Storage.AccessCache
     public struct AccessListEntry
     {
         public string Token;
-        public string Metadata;
     }
 
     public sealed class AccessListEntryView : IReadOnlyList<AccessListEntry>
@@ -75,7 +74,7 @@ namespace Windows.Storage.AccessCache
         {
             get
             {
-                lock (this) return new AccessListEntryView(Load().Select(i => new AccessListEntry { Token = i.Key, Metadata = string.Empty }).ToList());
+                lock (this) return new AccessListEntryView(Load().Select(i => new AccessListEntry { Token = i.Key }).ToList());
             }
         }
 

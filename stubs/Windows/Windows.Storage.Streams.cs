@@ -9,7 +9,6 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Capacity { get; }
         uint Length { get; set; }
     }
 
@@ -40,7 +39,7 @@ namespace Windows.Storage.Streams
 
         internal int Offset { get; }
 
-        public uint Capacity => _hasCapacity ? _capacity : (uint)Data.Length;
+        internal uint Capacity => _hasCapacity ? _capacity : (uint)Data.Length;
 
         public uint Length
         {
@@ -73,13 +72,11 @@ namespace Windows.Storage.Streams
     {
         None = 0,
         Partial = 1,
-        ReadAhead = 2,
     }
 
     public enum ByteOrder
     {
         LittleEndian = 0,
-        BigEndian = 1,
     }
 
     public interface IInputStream : IDisposable
@@ -95,23 +92,11 @@ namespace Windows.Storage.Streams
 
     public interface IRandomAccessStream : IInputStream, IOutputStream
     {
-        ulong Size { get; set; }
-        ulong Position { get; }
-        bool CanRead { get; }
-        bool CanWrite { get; }
-        void Seek(ulong position);
-        IInputStream GetInputStreamAt(ulong position);
-        IOutputStream GetOutputStreamAt(ulong position);
-    }
-
-    /// <summary>Reaches the System.IO stream behind a stream of this stand-in.</summary>
-    internal interface IStreamHolder
-    {
-        Stream Stream { get; }
+        ulong Size { get; }
     }
 
     /// <summary>A Windows stream over a System.IO stream (files, sockets, memory).</summary>
-    internal class StreamAdapter : IRandomAccessStream, IStreamHolder
+    internal class StreamAdapter : IRandomAccessStream
     {
         private readonly bool _ownsStream;
 
@@ -123,31 +108,7 @@ namespace Windows.Storage.Streams
 
         public Stream Stream { get; }
 
-        public ulong Size
-        {
-            get { return (ulong)Stream.Length; }
-            set { Stream.SetLength((long)value); }
-        }
-
-        public ulong Position => (ulong)Stream.Position;
-
-        public bool CanRead => Stream.CanRead;
-
-        public bool CanWrite => Stream.CanWrite;
-
-        public void Seek(ulong position) => Stream.Position = (long)position;
-
-        public IInputStream GetInputStreamAt(ulong position)
-        {
-            Stream.Position = (long)position;
-            return new StreamAdapter(Stream, false);
-        }
-
-        public IOutputStream GetOutputStreamAt(ulong position)
-        {
-            Stream.Position = (long)position;
-            return new StreamAdapter(Stream, false);
-        }
+        public ulong Size => (ulong)Stream.Length;
 
         public IAsyncOperationWithProgress<IBuffer, uint> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
         {
@@ -193,35 +154,6 @@ namespace Windows.Storage.Streams
         }
     }
 
-    public sealed class InMemoryRandomAccessStream : IRandomAccessStream, IStreamHolder
-    {
-        private readonly StreamAdapter _adapter = new StreamAdapter(new MemoryStream());
-
-        Stream IStreamHolder.Stream => _adapter.Stream;
-
-        public ulong Size { get => _adapter.Size; set => _adapter.Size = value; }
-
-        public ulong Position => _adapter.Position;
-
-        public bool CanRead => true;
-
-        public bool CanWrite => true;
-
-        public void Seek(ulong position) => _adapter.Seek(position);
-
-        public IInputStream GetInputStreamAt(ulong position) => _adapter.GetInputStreamAt(position);
-
-        public IOutputStream GetOutputStreamAt(ulong position) => _adapter.GetOutputStreamAt(position);
-
-        public IAsyncOperationWithProgress<IBuffer, uint> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options) => _adapter.ReadAsync(buffer, count, options);
-
-        public IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer) => _adapter.WriteAsync(buffer);
-
-        public IAsyncOperation<bool> FlushAsync() => _adapter.FlushAsync();
-
-        public void Dispose() => _adapter.Dispose();
-    }
-
     /// <summary>The load of a DataReader: awaited to the number of bytes loaded; Cancel stops the read.</summary>
     public sealed class DataReaderLoadOperation : IAsyncOperation<uint>, ITaskAsyncInfo<uint>
     {
@@ -234,11 +166,7 @@ namespace Windows.Storage.Streams
 
         Task<uint> ITaskAsyncInfo<uint>.Task => _inner.Task;
 
-        public AsyncStatus Status => _inner.Status;
-
         public void Cancel() => _inner.Cancel();
-
-        public uint GetResults() => _inner.GetResults();
     }
 
     /// <summary>The store of a DataWriter: awaited to the number of bytes written; Cancel stops the write.</summary>
@@ -253,11 +181,7 @@ namespace Windows.Storage.Streams
 
         Task<uint> ITaskAsyncInfo<uint>.Task => _inner.Task;
 
-        public AsyncStatus Status => _inner.Status;
-
         public void Cancel() => _inner.Cancel();
-
-        public uint GetResults() => _inner.GetResults();
     }
 
     /// <summary>Reads from an input stream: LoadAsync fills an internal buffer, the Read methods consume it.</summary>
@@ -291,7 +215,8 @@ namespace Windows.Storage.Streams
             return new DataReaderLoadOperation(async ct =>
             {
                 var buffer = new Buffer(count);
-                var result = await stream.ReadAsync(buffer, count, options).AsTask(ct).ConfigureAwait(false);
+                var read = stream.ReadAsync(buffer, count, options);
+                var result = await global::System.WindowsRuntimeSystemExtensions.WithCancellation(read, AsyncInfo.GetTask<IBuffer>(read), ct).ConfigureAwait(false);
                 var loaded = Buffer.Of(result).ToArray();
                 lock (this)
                 {
@@ -365,14 +290,9 @@ namespace Windows.Storage.Streams
             }
             return new DataWriterStoreOperation(async ct =>
             {
-                return await stream.WriteAsync(Buffer.FromBytes(bytes)).AsTask(ct).ConfigureAwait(false);
+                var write = stream.WriteAsync(Buffer.FromBytes(bytes));
+                return await global::System.WindowsRuntimeSystemExtensions.WithCancellation(write, AsyncInfo.GetTask<uint>(write), ct).ConfigureAwait(false);
             });
-        }
-
-        public IAsyncOperation<bool> FlushAsync()
-        {
-            var stream = _stream ?? throw new InvalidOperationException("The writer has no stream.");
-            return stream.FlushAsync();
         }
 
         public IOutputStream DetachStream()

@@ -24,9 +24,7 @@ namespace Windows.Storage
 
     public enum NameCollisionOption
     {
-        GenerateUniqueName = 0,
         ReplaceExisting = 1,
-        FailIfExists = 2,
     }
 
     public enum FileAccessMode
@@ -37,29 +35,21 @@ namespace Windows.Storage
 
     public enum StorageDeleteOption
     {
-        Default = 0,
         PermanentDelete = 1,
     }
 
     public enum KnownLibraryId
     {
-        Music = 0,
         Pictures = 1,
-        Videos = 2,
         Documents = 3,
     }
 
     public interface IStorageItem
     {
-        string Name { get; }
         string Path { get; }
     }
 
     public interface IStorageFolder : IStorageItem
-    {
-    }
-
-    public interface IStorageFile : IStorageItem
     {
     }
 
@@ -479,8 +469,6 @@ namespace Windows.Storage
 
         public string Path { get; }
 
-        public string Name => new DirectoryInfo(Path).Name;
-
         public StorageItemContentProperties Properties => new StorageItemContentProperties(Path);
 
         public static IAsyncOperation<StorageFolder> GetFolderFromPathAsync(string path)
@@ -554,7 +542,7 @@ namespace Windows.Storage
         }
     }
 
-    public sealed class StorageFile : IStorageFile
+    public sealed class StorageFile : IStorageItem
     {
         internal StorageFile(string path)
         {
@@ -601,11 +589,7 @@ namespace Windows.Storage
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
                 var target = global::System.IO.Path.Combine(destinationFolder.Path, desiredNewName);
-                if (File.Exists(target))
-                {
-                    if (option == NameCollisionOption.FailIfExists) throw StorageErrors.AlreadyExists(target);
-                    if (option == NameCollisionOption.GenerateUniqueName) target = StorageErrors.UniquePath(destinationFolder.Path, desiredNewName, true);
-                }
+                if (File.Exists(target) && option != NameCollisionOption.ReplaceExisting) throw StorageErrors.AlreadyExists(target);
                 File.Copy(Path, target, true);
                 return new StorageFile(target);
             }));
@@ -675,8 +659,6 @@ namespace Windows.Storage
                 switch (libraryId)
                 {
                     case KnownLibraryId.Pictures: special = Environment.SpecialFolder.MyPictures; break;
-                    case KnownLibraryId.Music: special = Environment.SpecialFolder.MyMusic; break;
-                    case KnownLibraryId.Videos: special = Environment.SpecialFolder.MyVideos; break;
                     default: special = Environment.SpecialFolder.MyDocuments; break;
                 }
                 var path = Environment.GetFolderPath(special);

@@ -7,25 +7,14 @@ using Windows.Storage.Streams;
 
 namespace Windows.System.Profile
 {
-    public enum SystemIdentificationSource
-    {
-        None = 0,
-        Tpm = 1,
-        Uefi = 2,
-        Registry = 3,
-    }
-
     public sealed class SystemIdentificationInfo
     {
-        internal SystemIdentificationInfo(IBuffer id, SystemIdentificationSource source)
+        internal SystemIdentificationInfo(IBuffer id)
         {
             Id = id;
-            Source = source;
         }
 
         public IBuffer Id { get; }
-
-        public SystemIdentificationSource Source { get; }
     }
 
     public static class SystemIdentification
@@ -45,7 +34,7 @@ namespace Windows.System.Profile
             using (var sha = SHA256.Create())
             {
                 var id = sha.ComputeHash(Encoding.UTF8.GetBytes("publisher:" + machine));
-                return new SystemIdentificationInfo(Windows.Storage.Streams.Buffer.FromBytes(id), SystemIdentificationSource.Registry);
+                return new SystemIdentificationInfo(Windows.Storage.Streams.Buffer.FromBytes(id));
             }
         }
     }

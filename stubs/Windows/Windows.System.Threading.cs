@@ -17,15 +17,9 @@ namespace Windows.System.Threading
         {
             if (handler == null) throw new ArgumentNullException(nameof(handler));
             _handler = handler;
-            Delay = delay;
-            Period = period;
             _timer = new Timer(Elapsed, null, Timeout.Infinite, Timeout.Infinite);
             _timer.Change(delay, period == TimeSpan.Zero ? Timeout.InfiniteTimeSpan : period);
         }
-
-        public TimeSpan Delay { get; }
-
-        public TimeSpan Period { get; }
 
         public static ThreadPoolTimer CreateTimer(TimerElapsedHandler handler, TimeSpan delay)
             => new ThreadPoolTimer(handler, delay, TimeSpan.Zero);

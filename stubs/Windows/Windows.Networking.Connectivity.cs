@@ -174,6 +174,23 @@ namespace Windows.Networking.Connectivity
             catch (Exception)
             {
             }
+            if (unicast.Address.AddressFamily == AddressFamily.InterNetworkV6)
+            {
+                // Where the platform does not give it, the prefix of an IPv6 address is read from the kernel's table.
+                try
+                {
+                    var hex = string.Concat(unicast.Address.GetAddressBytes().Select(b => b.ToString("x2")));
+                    foreach (var line in global::System.IO.File.ReadAllLines("/proc/net/if_inet6"))
+                    {
+                        var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (fields.Length > 2 && fields[0] == hex) return Convert.ToByte(fields[2], 16);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                return null;
+            }
             try
             {
                 var mask = unicast.IPv4Mask;

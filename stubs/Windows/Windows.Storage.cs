@@ -624,7 +624,7 @@ namespace Windows.Storage
                 IDictionary<string, object> result = new Dictionary<string, object>();
                 foreach (var name in names)
                 {
-                    if (name == "global::System.FreeSpace") result[name] = FreeSpace(_path);
+                    if (name == "System.FreeSpace") result[name] = FreeSpace(_path);
                 }
                 return result;
             }));

@@ -14,7 +14,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
         public static byte[] ToArray(this IBuffer source)
         {
-            return global::Windows.Storage.Streams.Buffer.Of(source).ToArray();
+            return global::Windows.Storage.Streams.Buffer.Of(source).CopyBytes();
         }
 
         public static void CopyTo(this IBuffer source, uint sourceIndex, byte[] destination, int destinationIndex, int count)

@@ -289,7 +289,7 @@ namespace Windows.Networking.Sockets
 
         public IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer)
         {
-            var bytes = Windows.Storage.Streams.Buffer.Of(buffer).ToArray();
+            var bytes = Windows.Storage.Streams.Buffer.Of(buffer).CopyBytes();
             return AsyncInfo.RunWithProgress<uint, uint>(async ct =>
             {
                 if (_remote == null) await _client.SendAsync(bytes, bytes.Length).ConfigureAwait(false);

@@ -129,8 +129,8 @@ namespace Windows.Security.Authentication.Identity.Provider
             {
                 DeviceId = deviceId,
                 FriendlyName = deviceFriendlyName,
-                DeviceKey = WinBuffer.Of(deviceKey).ToArray(),
-                AuthenticationKey = WinBuffer.Of(mutualAuthenticationKey).ToArray(),
+                DeviceKey = WinBuffer.Of(deviceKey).CopyBytes(),
+                AuthenticationKey = WinBuffer.Of(mutualAuthenticationKey).CopyBytes(),
             };
             return AsyncInfo.FromResult(new SecondaryAuthenticationFactorRegistrationResult(
                 SecondaryAuthenticationFactorRegistrationStatus.Started, new SecondaryAuthenticationFactorRegistration(device)));
@@ -138,7 +138,7 @@ namespace Windows.Security.Authentication.Identity.Provider
 
         public IAsyncAction FinishRegisteringDeviceAsync(IBuffer deviceConfigurationData)
         {
-            var data = deviceConfigurationData == null ? new byte[0] : WinBuffer.Of(deviceConfigurationData).ToArray();
+            var data = deviceConfigurationData == null ? new byte[0] : WinBuffer.Of(deviceConfigurationData).CopyBytes();
             return AsyncInfo.Run(ct =>
             {
                 lock (Devices)
@@ -174,7 +174,7 @@ namespace Windows.Security.Authentication.Identity.Provider
 
         public static IAsyncAction UpdateDeviceConfigurationDataAsync(string deviceId, IBuffer deviceConfigurationData)
         {
-            var data = WinBuffer.Of(deviceConfigurationData).ToArray();
+            var data = WinBuffer.Of(deviceConfigurationData).CopyBytes();
             return AsyncInfo.Run(ct =>
             {
                 var device = Find(deviceId) ?? throw new ArgumentException("The device is not registered: " + deviceId);
@@ -306,7 +306,7 @@ namespace Windows.Security.Authentication.Identity.Provider
 
         public static IAsyncOperation<SecondaryAuthenticationFactorAuthenticationResult> StartAuthenticationAsync(string deviceId, IBuffer serviceAuthenticationNonce)
         {
-            var nonce = WinBuffer.Of(serviceAuthenticationNonce).ToArray();
+            var nonce = WinBuffer.Of(serviceAuthenticationNonce).CopyBytes();
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
                 var device = SecondaryAuthenticationFactorRegistration.Find(deviceId);
@@ -326,8 +326,8 @@ namespace Windows.Security.Authentication.Identity.Provider
 
         public IAsyncOperation<SecondaryAuthenticationFactorFinishAuthenticationStatus> FinishAuthenticationAsync(IBuffer deviceHmac, IBuffer sessionHmac)
         {
-            var device = WinBuffer.Of(deviceHmac).ToArray();
-            var session = WinBuffer.Of(sessionHmac).ToArray();
+            var device = WinBuffer.Of(deviceHmac).CopyBytes();
+            var session = WinBuffer.Of(sessionHmac).CopyBytes();
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
                 lock (this)
@@ -347,6 +347,6 @@ namespace Windows.Security.Authentication.Identity.Provider
 
     internal static class BufferBytes
     {
-        public static byte[] ToBytes(this IBuffer buffer) => WinBuffer.Of(buffer).ToArray();
+        public static byte[] ToBytes(this IBuffer buffer) => WinBuffer.Of(buffer).CopyBytes();
     }
 }

@@ -42,7 +42,7 @@ namespace Windows.Security.Cryptography.Core
 
         public IBuffer HashData(IBuffer data)
         {
-            using (var algorithm = _create()) return WinBuffer.FromBytes(algorithm.ComputeHash(WinBuffer.Of(data).ToArray()));
+            using (var algorithm = _create()) return WinBuffer.FromBytes(algorithm.ComputeHash(WinBuffer.Of(data).CopyBytes()));
         }
     }
 
@@ -79,7 +79,7 @@ namespace Windows.Security.Cryptography.Core
         }
 
         public CryptographicKey CreateKey(IBuffer keyMaterial)
-            => new CryptographicKey(WinBuffer.Of(keyMaterial).ToArray(), _create);
+            => new CryptographicKey(WinBuffer.Of(keyMaterial).CopyBytes(), _create);
     }
 
     public static class CryptographicEngine
@@ -88,7 +88,7 @@ namespace Windows.Security.Cryptography.Core
         public static IBuffer Sign(CryptographicKey key, IBuffer data)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));
-            using (var mac = key.Create(key.Material)) return WinBuffer.FromBytes(mac.ComputeHash(WinBuffer.Of(data).ToArray()));
+            using (var mac = key.Create(key.Material)) return WinBuffer.FromBytes(mac.ComputeHash(WinBuffer.Of(data).CopyBytes()));
         }
     }
 }

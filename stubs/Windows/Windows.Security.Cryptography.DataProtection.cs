@@ -65,7 +65,7 @@ namespace Windows.Security.Cryptography.DataProtection
         public IAsyncOperation<IBuffer> ProtectAsync(IBuffer data)
         {
             if (_descriptor == null) throw new InvalidOperationException("A protection descriptor is needed to protect data.");
-            var plain = WinBuffer.Of(data).ToArray();
+            var plain = WinBuffer.Of(data).CopyBytes();
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
                 var key = Key();
@@ -87,7 +87,7 @@ namespace Windows.Security.Cryptography.DataProtection
 
         public IAsyncOperation<IBuffer> UnprotectAsync(IBuffer data)
         {
-            var input = WinBuffer.Of(data).ToArray();
+            var input = WinBuffer.Of(data).CopyBytes();
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
                 if (input.Length < 16 + 16 + 32) throw new CryptographicException("The data is not protected data.");

@@ -19,8 +19,8 @@ namespace Windows.Security.Cryptography
         public static bool Compare(IBuffer object1, IBuffer object2)
         {
             if (object1 == null || object2 == null) return object1 == null && object2 == null;
-            var a = WinBuffer.Of(object1).ToArray();
-            var b = WinBuffer.Of(object2).ToArray();
+            var a = WinBuffer.Of(object1).CopyBytes();
+            var b = WinBuffer.Of(object2).CopyBytes();
             if (a.Length != b.Length) return false;
             var diff = 0;
             for (int i = 0; i < a.Length; i++) diff |= a[i] ^ b[i];
@@ -28,14 +28,14 @@ namespace Windows.Security.Cryptography
         }
 
         public static string ConvertBinaryToString(BinaryStringEncoding encoding, IBuffer buffer)
-            => EncodingOf(encoding).GetString(WinBuffer.Of(buffer).ToArray());
+            => EncodingOf(encoding).GetString(WinBuffer.Of(buffer).CopyBytes());
 
         public static IBuffer ConvertStringToBinary(string value, BinaryStringEncoding encoding)
             => WinBuffer.FromBytes(EncodingOf(encoding).GetBytes(value ?? string.Empty));
 
         public static void CopyToByteArray(IBuffer buffer, out byte[] value)
         {
-            value = buffer == null ? null : WinBuffer.Of(buffer).ToArray();
+            value = buffer == null ? null : WinBuffer.Of(buffer).CopyBytes();
         }
 
         public static IBuffer CreateFromByteArray(byte[] value)
@@ -45,7 +45,7 @@ namespace Windows.Security.Cryptography
             => WinBuffer.FromBytes(Convert.FromBase64String(value ?? string.Empty));
 
         public static string EncodeToBase64String(IBuffer buffer)
-            => Convert.ToBase64String(WinBuffer.Of(buffer).ToArray());
+            => Convert.ToBase64String(WinBuffer.Of(buffer).CopyBytes());
 
         public static IBuffer GenerateRandom(uint length)
         {

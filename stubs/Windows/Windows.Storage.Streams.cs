@@ -58,7 +58,7 @@ namespace Windows.Storage.Streams
             throw new ArgumentException("Unknown buffer type: " + buffer.GetType());
         }
 
-        internal byte[] ToArray()
+        internal byte[] CopyBytes()
         {
             var result = new byte[_length];
             global::System.Buffer.BlockCopy(Data, Offset, result, 0, (int)_length);
@@ -217,7 +217,7 @@ namespace Windows.Storage.Streams
                 var buffer = new Buffer(count);
                 var read = stream.ReadAsync(buffer, count, options);
                 var result = await global::System.WindowsRuntimeSystemExtensions.WithCancellation(read, AsyncInfo.GetTask<IBuffer>(read), ct).ConfigureAwait(false);
-                var loaded = Buffer.Of(result).ToArray();
+                var loaded = Buffer.Of(result).CopyBytes();
                 lock (this)
                 {
                     var remaining = _data.Length - _position;

@@ -20,16 +20,13 @@ namespace Windows.Security.Cryptography.Core
 
     public sealed class HashAlgorithmProvider
     {
-        private HashAlgorithmProvider(string algorithmName, Func<HashAlgorithm> create)
+        private HashAlgorithmProvider(Func<HashAlgorithm> create)
         {
-            AlgorithmName = algorithmName;
             _create = create;
             using (var algorithm = create()) HashLength = (uint)(algorithm.HashSize / 8);
         }
 
         private readonly Func<HashAlgorithm> _create;
-
-        public string AlgorithmName { get; }
 
         public uint HashLength { get; }
 
@@ -37,15 +34,15 @@ namespace Windows.Security.Cryptography.Core
         {
             switch ((algorithm ?? string.Empty).ToUpperInvariant())
             {
-                case "SHA256": return new HashAlgorithmProvider("SHA256", SHA256.Create);
-                case "SHA512": return new HashAlgorithmProvider("SHA512", SHA512.Create);
+                case "SHA256": return new HashAlgorithmProvider(SHA256.Create);
+                case "SHA512": return new HashAlgorithmProvider(SHA512.Create);
                 default: throw new ArgumentException("The algorithm is not supported: " + algorithm);
             }
         }
 
         public IBuffer HashData(IBuffer data)
         {
-            using (var algorithm = _create()) return WinBuffer.FromBytes(algorithm.ComputeHash(WinBuffer.Of(data).ToArray()));
+            using (var algorithm = _create()) return WinBuffer.FromBytes(algorithm.ComputeHash(WinBuffer.Of(data).CopyBytes()));
         }
     }
 
@@ -61,32 +58,28 @@ namespace Windows.Security.Cryptography.Core
 
         internal Func<byte[], HMAC> Create { get; }
 
-        public uint KeySize => (uint)Material.Length * 8;
     }
 
     public sealed class MacAlgorithmProvider
     {
         private readonly Func<byte[], HMAC> _create;
 
-        private MacAlgorithmProvider(string algorithmName, Func<byte[], HMAC> create)
+        private MacAlgorithmProvider(Func<byte[], HMAC> create)
         {
-            AlgorithmName = algorithmName;
             _create = create;
         }
-
-        public string AlgorithmName { get; }
 
         public static MacAlgorithmProvider OpenAlgorithm(string algorithm)
         {
             switch ((algorithm ?? string.Empty).ToUpperInvariant())
             {
-                case "HMAC_SHA256": return new MacAlgorithmProvider("HMAC_SHA256", key => new HMACSHA256(key));
+                case "HMAC_SHA256": return new MacAlgorithmProvider(key => new HMACSHA256(key));
                 default: throw new ArgumentException("The algorithm is not supported: " + algorithm);
             }
         }
 
         public CryptographicKey CreateKey(IBuffer keyMaterial)
-            => new CryptographicKey(WinBuffer.Of(keyMaterial).ToArray(), _create);
+            => new CryptographicKey(WinBuffer.Of(keyMaterial).CopyBytes(), _create);
     }
 
     public static class CryptographicEngine
@@ -95,7 +88,7 @@ namespace Windows.Security.Cryptography.Core
         public static IBuffer Sign(CryptographicKey key, IBuffer data)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));
-            using (var mac = key.Create(key.Material)) return WinBuffer.FromBytes(mac.ComputeHash(WinBuffer.Of(data).ToArray()));
+            using (var mac = key.Create(key.Material)) return WinBuffer.FromBytes(mac.ComputeHash(WinBuffer.Of(data).CopyBytes()));
         }
     }
 }

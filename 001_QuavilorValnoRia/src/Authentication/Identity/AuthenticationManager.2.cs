@@ -27,50 +27,17 @@ using Quavilor.ValnoRia.Connection.Udp;
 
 namespace Quavilor.ValnoRia.Authentication.Identity
 {
-    public class AuthenticationManager
+    public partial class AuthenticationManager
     {
-        public static readonly string TpmKeyName = "ValnoRiaSecureData";
-        public static readonly string AuthenticationServiceType = "_valnoriaauth";
-
-        public Guid RfcommPcTriggerUuid
-        { 
-            get
-            {
-                return Guid.Parse("BD3C76F3-8572-4687-B392-0FE5BDEFE643");
-            }
-        }
-
-        public Guid RfcommPhoneTriggerUuid
-        {
-            get
-            {
-                return Guid.Parse("2C6A4FD9-C020-485D-9910-78A28D885932");
-            }
-        }
-
-        public static string LocalDeviceName { get; private set; } = LocalDeviceInformation.GetLocalDeviceName();
-        public static string LocalDeviceId { get; private set; } = GetLocalDeviceId();
-
-        public event TypedEventHandler<AuthenticationManager, AuthenticationCompletedEventArgs> AuthenticationCompleted = null;
-
-        public CompanionDeviceInfo Device { get; protected set; } = null;
-        public ValnoRiaConnectionType ValnoRiaConnectionType { get; protected set; }
-        public AuthenticationKind AuthenticationKind { get; protected set; }
         public bool IsPhoneTrigger { get; protected set; }
 
-        protected AuthenticationConnection _authenticationConnection = null;
-        private byte[] _localSessionKey = null;
-        private byte[] _remoteSessionKey = null;
-        private byte[] _nonceSk = null;
         private SecondaryAuthenticationFactorAuthenticationResult _cdfAuthenticationResult = null;
         private SessionKeyManager _sessionKeyManager = null;
-        private ThreadPoolTimer _usbUdpSearchingTimer = null;
-
         public static AuthenticationManager CreateListener()
         {
             // The listener starts with no device. The device is resolved from the remote Bluetooth
             // address when a connection arrives.
-            var manager = AuthenticationManager.Create(null, AuthenticationKind.Unlock);
+            var manager = AuthenticationManager.Create((CompanionDeviceInfo)null, AuthenticationKind.Unlock);
             manager.IsPhoneTrigger = true;
 
             return manager;
@@ -109,62 +76,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             return manager;
         }
 
-        protected AuthenticationManager()
-        {
-        }
-
-        protected AuthenticationConnection CreateAuthenticationConnection()
-        {
-            var connection = new AuthenticationConnection();
-
-            connection.Received += AuthenticationConnection_Received;
-            connection.Connected += AuthenticationConnection_Connected;
-            connection.Disconnected += AuthenticationConnection_Disconnected;
-
-            return connection;
-        }
-
-        public void StartAuthentication()
-        {
-            LogManager.Instance.Write("In");
-
-            if (this.Device != null)
-            {
-                _authenticationConnection = this.CreateAuthenticationConnection();
-
-                if (this.ValnoRiaConnectionType == ValnoRiaConnectionType.Bluetooth)
-                {
-                    this.ConnectBluetooth(this.Device.Configuration.BluetoothAddress);
-                }
-                else if (this.ValnoRiaConnectionType == ValnoRiaConnectionType.Usb)
-                {
-                    this.ConnectUsb(this.Device.DeviceId);
-                }
-                else
-                {
-                    this.ConnectWiFi(this.Device.DeviceId);
-                }
-            }
-        }
-
-        public async void StartListen()
-        {
-            _authenticationConnection = this.CreateAuthenticationConnection();
-            // The incoming RFCOMM service name is the phone-trigger UUID in braces, which is the
-            // form the connection expects.
-            await _authenticationConnection.ListenBluetoothAsync("{" + this.RfcommPhoneTriggerUuid.ToString() + "}");
-        }
-
-        public void StopListen()
-        {
-            if (_authenticationConnection != null)
-            {
-                _authenticationConnection.StopListen();
-
-                this.StopAuthentication();
-            }
-        }
-
         public void StopAuthentication()
         {
             LogManager.Instance.Write("In");
@@ -191,68 +102,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
             // Runs in both modes, so any pending USB fallback timer is cancelled as well.
             this.StopUdpWatcher();
-        }
-
-        public async void SendAuthentication()
-        {
-            LogManager.Instance.Write("In");
-
-            try
-            {
-                RequestPacket requestPacket = null;
-                var body = await this.CreateAuthenticationRequestBodyAsync();
-
-                if (body != null)
-                {
-                    var deviceId = GetLocalDeviceId();
-                    requestPacket = new RequestPacket(TagType.Cdf, SubTagType.AuthenticationRequest, "AuthCDF", body, deviceId, ValnoRiaSettings.LocalBluetoothAddress, LocalDeviceName, 11);
-                    this.SendPacket(requestPacket.ToCommandBytes());
-                }
-                else
-                {
-                    this.OnAuthenticationCompleted(CompanionDeviceErrorCode.SendPacketIsNull);
-                }
-            }
-            catch (Exception exception)
-            {
-                LogManager.Instance.Write("Exception : " + exception);
-            }
-        }
-
-        private async Task<HostName> GetBluetoothHostName(ulong bluetoothAddress)
-        {
-            HostName hostName = null;
-
-            var deviceInformation = await BluetoothConnection.GetBluetoothDeviceInformation(bluetoothAddress);
-            if (deviceInformation != null)
-            {
-                // A paired device whose object cannot be opened is reported as access denied. An
-                // address with no device information is reported as not paired, and both cases
-                // return a null host name.
-                var bluetoothDevice = await BluetoothDevice.FromIdAsync(deviceInformation.Id);
-                if (bluetoothDevice != null)
-                {
-                    hostName = bluetoothDevice.HostName;
-                    this.Device.DeviceFriendlyName = bluetoothDevice.Name;
-                }
-                else
-                {
-                    this.OnAuthenticationCompleted(CompanionDeviceErrorCode.BluetoothAccessDenied);
-                }
-            }
-            else
-            {
-                this.OnAuthenticationCompleted(CompanionDeviceErrorCode.BluetoothNotPaired);
-            }
-
-            return hostName;
-        }
-
-        private void OnAuthenticationCompleted(CompanionDeviceErrorCode errorCode)
-        {
-            LogManager.Instance.Write("Error Code : " + errorCode.ToString());
-
-            this.AuthenticationCompleted?.Invoke(this, new AuthenticationCompletedEventArgs(this.Device, errorCode));
         }
 
         private async Task<CdfAuthenticationRequestBody> CreateAuthenticationRequestBodyAsync()
@@ -566,7 +415,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 {
                     byte[] decryptData = null;
 
-                    using (var appService = AuthenticationAppService.Create())
+                    var appService = AuthenticationAppService.Create();
                     {
                         decryptData = await appService.RequestDecryptData(this.Device.Configuration.AuthKey);
                     }
@@ -637,63 +486,6 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
         }
 
-        protected async void SendPacket(byte[] commandBytes)
-        {
-            await this.SendPacketAsync(commandBytes);
-        }
-
-        protected async Task SendPacketAsync(byte[] commandBytes)
-        {
-            if (commandBytes != null)
-            {
-                if (_authenticationConnection != null)
-                {
-                    await _authenticationConnection.SendPacketAsync(commandBytes);
-                }
-                else
-                {
-                    LogManager.Instance.Write("connection is NULL.");
-                }
-            }
-            else
-            {
-                LogManager.Instance.Write("Request Packet is NULL.");
-                // A null packet ends the attempt. A missing connection is only logged.
-                this.OnAuthenticationCompleted(CompanionDeviceErrorCode.SendPacketIsNull);
-                this.StopAuthentication();
-            }
-        }
-
-        public static string GetLocalDeviceId()
-        {
-            LogManager.Instance.Write("In");
-
-            // If the system ID or hash call throws, this fixed value is returned as the ID.
-            string localDeviceId = "FFFFFFFF";
-
-            try
-            {
-                // The publisher-scoped system ID is hashed with SHA-512, and only the first 4
-                // bytes are kept. BitConverter output such as "1A-2B-3C-4D" becomes the
-                // 8-character ID "1A2B3C4D".
-                var systemId = SystemIdentification.GetSystemIdForPublisher();
-
-                var Hash = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Sha512).HashData(systemId.Id);
-                var rawBytes = new byte[4];
-                Hash.CopyTo(0, rawBytes, 0, rawBytes.Length);
-                localDeviceId = BitConverter.ToString(rawBytes).Replace("-", "");
-            }
-            catch (Exception exception)
-            {
-                LogManager.Instance.Write("Exception : " + exception);
-            }
-
-            LogManager.Instance.Write("localDeviceId : " + localDeviceId);
-
-            return localDeviceId;
-
-        }
-
         public static async Task ShowReadyToSignInMessage(string deviceName)
         {
             await SecondaryAuthenticationFactorAuthentication.ShowNotificationMessageAsync(deviceName, SecondaryAuthenticationFactorAuthenticationMessage.SwipeUpWelcome);
@@ -756,322 +548,12 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
         }
 
-        protected virtual void AuthenticationConnection_Disconnected(object sender, DisconnectedEventArgs e)
-        {
-            LogManager.Instance.Write("In");
-
-            // Every disconnect ends the attempt with exactly one completion code, followed by
-            // StopAuthentication.
-            if (e.Reason == DisconnectionReason.AccessDenied)
-            {
-                this.OnAuthenticationCompleted(CompanionDeviceErrorCode.BluetoothAccessDenied);
-            }
-            else if (e.Reason == DisconnectionReason.Unpaired)
-            {
-                this.OnAuthenticationCompleted(CompanionDeviceErrorCode.BluetoothUnpaired);
-            }
-            else if (e.Reason == DisconnectionReason.NotPaired)
-            {
-                this.OnAuthenticationCompleted(CompanionDeviceErrorCode.BluetoothNotPaired);
-            }
-            else
-            {
-                this.OnAuthenticationCompleted(CompanionDeviceErrorCode.BluetoothDisconnected);
-            }
-
-            this.StopAuthentication();
-        }
-
-        protected virtual async void AuthenticationConnection_Received(object sender, ReceivedEventArgs e)
-        {
-            try
-            {
-                var response = new ResponsePacket(e.ReceivedData);
-                LogManager.Instance.Write(string.Format("AuthenticationStatus : {0}, Tag : {1}, Sub Tag : {2}, Version : {3}", response.StatusCode, response.Tag, response.SubTag, response.Version));
-
-                // Packets with another tag are ignored without completing. A CDF packet that is
-                // not an authentication response also returns early.
-                if (response.Tag == TagType.Cdf)
-                {
-                    CompanionDeviceErrorCode verifyResult = CompanionDeviceErrorCode.Unknown;
-                    if (response.SubTag == SubTagType.AuthenticationResponse)
-                    {
-                        var cdfResponse = new CdfAuthenticationResponseBody(response.Body);
-                        LogManager.Instance.Write("AuthenticationResponse ErrorCode : " + cdfResponse.ErrorCode);
-                        switch (cdfResponse.ErrorCode)
-                        {
-                            case CdfAuthenticationResultType.CDF_AUTH_ERRORCODE_SUCCESS:
-                                {
-                                    // For a phone, the name sent in the response is preferred over
-                                    // the local friendly name when storing the display name.
-                                    if (this.Device.Configuration.DeviceType == DeviceType.Mobile)
-                                    {
-                                        if (!string.IsNullOrEmpty(response.DeviceName))
-                                        {
-                                            ValnoRiaSettings.PhoneDeviceName = response.DeviceName;
-                                        }
-                                        else if (!string.IsNullOrEmpty(this.Device.DeviceFriendlyName))
-                                        {
-                                            ValnoRiaSettings.PhoneDeviceName = this.Device.DeviceFriendlyName;
-                                        }
-                                    }
-
-                                    // A response without an encrypted session key leaves the
-                                    // remote half null, so the stored authenticated device gets a
-                                    // null session key.
-                                    if (cdfResponse.EncryptedSessionKeyBytes != null)
-                                    {
-                                        this._remoteSessionKey = this._sessionKeyManager?.DecryptData(cdfResponse.EncryptedSessionKeyBytes);
-                                    }
-
-                                    verifyResult = await VerifyAuthenticationAsync(cdfResponse.DkHmacBuffer, cdfResponse.SkHmacBuffer);
-                                    if (verifyResult == CompanionDeviceErrorCode.Success)
-                                    {
-                                        byte[] sessionKey = null;
-
-                                        // The session key is derived from the remote and local
-                                        // halves, in that order.
-                                        if ((_remoteSessionKey != null) && (_localSessionKey != null))
-                                        {
-                                            sessionKey = _sessionKeyManager?.CreateSessionKey(_remoteSessionKey, _localSessionKey);
-                                        }
-
-                                        string localBluetoothAddress = "";
-                                        string remoteBluetoothAddress = "";
-
-                                        // Over Bluetooth, the host names are normalised to
-                                        // uppercase hex addresses. Over Wi-Fi or USB, they are
-                                        // stored as the raw host strings.
-                                        if (this.ValnoRiaConnectionType == ValnoRiaConnectionType.Bluetooth)
-                                        {
-                                            localBluetoothAddress = RegistrationManager.ConverHexStringToUlong(e.LocalHostName.DisplayName).ToString("X");
-                                            remoteBluetoothAddress = RegistrationManager.ConverHexStringToUlong(e.RemoteHostName.DisplayName).ToString("X");
-                                        }
-                                        else
-                                        {
-                                            localBluetoothAddress = e.LocalHostName.DisplayName;
-                                            remoteBluetoothAddress = e.RemoteHostName.DisplayName;
-                                        }
-
-                                        LogManager.Instance.Write("AuthenticationResponse localAddr : " + localBluetoothAddress);
-
-                                        AuthenticationLocalSettings.AuthenticatedDevice = new AuthenticatedDeviceInfo(this.Device.DeviceId, localBluetoothAddress, remoteBluetoothAddress, sessionKey);
-                                    }
-                                }
-                                break;
-
-                            case CdfAuthenticationResultType.CDF_AUTH_ERRORCODE_HMAC_INVALID:
-                                {
-                                    verifyResult = CompanionDeviceErrorCode.HmacInvalid;
-                                }
-                                break;
-
-                            case CdfAuthenticationResultType.CDF_AUTH_ERRORCODE_DEVICE_DELETED:
-                                {
-                                    // A deletion notice about another device ID is reported as a
-                                    // wrong-device request instead of as this device being
-                                    // deleted.
-                                    if (response.DeviceId != this.Device.DeviceId)
-                                    {
-                                        verifyResult = CompanionDeviceErrorCode.RequestWrongDevice;
-                                    }
-                                    else
-                                    {
-                                        verifyResult = CompanionDeviceErrorCode.DeviceDeleted;
-                                    }
-                                }
-                                break;
-
-                            case CdfAuthenticationResultType.CDF_AUTH_ERRORCODE_DEVICE_NOT_SECURED:
-                                {
-                                    verifyResult = CompanionDeviceErrorCode.DeviceNotSecured;
-                                }
-                                break;
-
-                            // Any unlisted companion error code is treated as a user cancel.
-                            default:
-                                verifyResult = CompanionDeviceErrorCode.UserCanceled;
-                                break;
-                        }
-                    }
-                    else
-                    {
-                        return;
-                    }
-
-                    // Every authentication response, successful or not, completes the attempt and
-                    // tears down the connection.
-                    this.OnAuthenticationCompleted(verifyResult);
-                    this.StopAuthentication();
-                }
-            }
-            catch (Exception exception)
-            {
-                LogManager.Instance.Write("Exception : " + exception);
-            }
-        }
-
         protected virtual void Instance_EnumerationCompleted(object sender, ConnectionInformation e)
         {
             LogManager.Instance.Write("DeviceId : " + e.DeviceId);
 
             this.OnAuthenticationCompleted(CompanionDeviceErrorCode.DnssdEnumerationFailed);
             this.StopAuthentication();
-        }
-
-        protected virtual async void Instance_DeviceFound(object sender, ConnectionInformation e)
-        {
-            LogManager.Instance.Write("DeviceId : " + e?.DeviceId);
-
-            try
-            {
-                // The watcher is stopped first, so only the first discovery for this device
-                // triggers a connection attempt.
-                this.StopUdpWatcher();
-
-                if ((this.Device != null) && (e != null))
-                {
-                    this.Device.DeviceFriendlyName = e.DeviceName;
-                    // A reconnect happens only when no connection is already up. This keeps a
-                    // found event from replacing a live session.
-                    if ((this._authenticationConnection != null) && (this._authenticationConnection.IsConnected == false))
-                    {
-                        this._authenticationConnection.Dispose();
-
-                        if (this.ValnoRiaConnectionType == ValnoRiaConnectionType.Usb)
-                        {
-                            // Over USB the peer is always reached on loopback, using the
-                            // discovered port. Over Wi-Fi the discovered remote address is used.
-                            ValnoRiaSettings.AuthenticationPortNumber = e.PortNumber;
-                            await Task.Delay(100);
-                            ValnoRiaSettings.NotificationPortNumber = e.NotificationPortNumber;
-                            this._authenticationConnection?.Connect(new HostName("127.0.0.1"), e.PortNumber.ToString(), SocketProtectionLevel.PlainSocket, true);
-                        }
-                        else
-                        {
-                            ValnoRiaSettings.NotificationPortNumber = e.NotificationPortNumber;
-                            this._authenticationConnection?.Connect(new HostName(e.RemoteAddress), e.PortNumber.ToString(), SocketProtectionLevel.PlainSocket, true);
-                        }
-                    }
-                }
-            }
-            catch (Exception exception)
-            {
-                LogManager.Instance.WriteException(exception);
-            }
-        }
-
-        protected async void ConnectBluetooth(ulong bluetoothAddress)
-        {
-            LogManager.Instance.Write("bluetoothAddress : " + bluetoothAddress.ToString());
-
-            try
-            {
-                var hostName = await this.GetBluetoothHostName(bluetoothAddress);
-                if (hostName != null)
-                {
-                    var serviceName = "{" + this.RfcommPcTriggerUuid.ToString() + "}";
-                    LogManager.Instance.Write(string.Format("hostName : {0}", hostName));
-
-                    // The Bluetooth service name is the braced PC-trigger UUID, and the socket
-                    // requires Bluetooth encryption with authentication. The listener instead uses
-                    // the phone-trigger UUID.
-                    this._authenticationConnection.Connect(hostName, serviceName, SocketProtectionLevel.BluetoothEncryptionWithAuthentication, false);
-                }
-            }
-            catch (Exception exception)
-            {
-                LogManager.Instance.WriteException(exception);
-            }
-        }
-
-        protected void ConnectWiFi(string deviceId)
-        {
-            LogManager.Instance.Write("deviceId : " + deviceId);
-
-            try
-            {
-                this.StartUdpWatcher(deviceId, string.Empty);
-            }
-            catch (Exception exception)
-            {
-                LogManager.Instance.WriteException(exception);
-            }
-        }
-
-        protected void ConnectUsb(string deviceId)
-        {
-            LogManager.Instance.Write("deviceId : " + deviceId);
-
-            try
-            {
-                this.StartUdpWatcher(deviceId, "127.0.0.1");
-                this.StartUsbUdpSearchingTimer();
-            }
-            catch (Exception exception)
-            {
-                LogManager.Instance.WriteException(exception);
-            }
-        }
-
-        protected void StartUdpWatcher(string deviceId, string targetIp)
-        {
-            LogManager.Instance.Write("deviceId : " + deviceId + "targetIp : " + targetIp);
-
-            UdpConnection.Instance.DeviceFound += Instance_DeviceFound;
-            // The watcher targets a single device ID. An empty target IP is used for Wi-Fi, and
-            // loopback is used for USB.
-            UdpConnection.Instance.StartSpecificDeviceWatcher(deviceId, targetIp, 2, 10);
-        }
-
-        protected void StopUdpWatcher()
-        {
-            // Without a device there is no watcher ID to stop, so the DeviceFound handler also
-            // stays attached in that case.
-            if (this.Device != null)
-            {
-                UdpConnection.Instance.StopSpecificDeviceWatcher(this.Device.DeviceId);
-                UdpConnection.Instance.DeviceFound -= Instance_DeviceFound;
-            }
-
-            this.StopUsbUdpSearchingTimer();
-        }
-
-        /// <summary>
-        /// USB로 연결 시도 후, UDP 로 검색이 안될 경우, Port_1에서 막혀있을 경우를 대비하여
-        /// 1초 뒤에 바로 Port_1로 접속을 시도한다.
-        /// </summary>
-        private void StartUsbUdpSearchingTimer()
-        {
-            LogManager.Instance.Write("In");
-            // Any previous timer is cancelled first, so only one fallback connect can be pending.
-            this.StopUsbUdpSearchingTimer();
-
-            _usbUdpSearchingTimer = ThreadPoolTimer.CreateTimer(async (e) =>
-            {
-                LogManager.Instance.Write("TimeOut");
-                                
-                // If discovery has not answered within one second, the fixed authentication and
-                // notification ports are used on loopback.
-                ValnoRiaSettings.AuthenticationPortNumber = 45921;
-                await Task.Delay(100);
-                ValnoRiaSettings.NotificationPortNumber = 45922;
-
-                var hostName = new HostName("127.0.0.1");
-                // This runs on a thread-pool thread. It can race with Instance_DeviceFound, and
-                // StopUdpWatcher is what cancels this timer once discovery succeeds.
-                _authenticationConnection.Connect(hostName, ValnoRiaSettings.AuthenticationPortNumber.ToString(), SocketProtectionLevel.PlainSocket, true);
-            }, TimeSpan.FromSeconds(1));
-        }
-
-        private void StopUsbUdpSearchingTimer()
-        {
-            LogManager.Instance.Write("In");
-            if (_usbUdpSearchingTimer != null)
-            {
-                _usbUdpSearchingTimer.Cancel();
-                _usbUdpSearchingTimer = null;
-            }
         }
     }
 }

@@ -19,7 +19,7 @@ using Quavilor.Threading;
 
 namespace Quavilor.ValnoRia.Notification.Managers
 {
-    public class FlowSessionManager
+    public partial class FlowSessionManager
     {
         #region Declarations
         private static FlowSessionManager _instance;
@@ -284,7 +284,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
             AuthenticationManager sender, AuthenticationCompletedEventArgs args)
         {
             MultiAuthenticationManager.Instance.AuthenticationCompleted -= Instance_AuthenticationCompleted;
-            if (args.ErrorCode == AuthenticationError.None)
+            if (args.ErrorCode == CompanionDeviceErrorCode.Success)
             {
                 await WaitAndCheckLogin();
             }

@@ -3,21 +3,15 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("000208DA-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("db6ee464-a07b-4e20-bcab-521c9269358c")]
     public interface Workbook
     {
-        [DispId(110)]
         string Name { [return: MarshalAs(UnmanagedType.BStr)] get; }
 
-        [DispId(307)]
         object ActiveSheet { [return: MarshalAs(UnmanagedType.IDispatch)] get; }
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("00024439-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("622796a5-9407-47ef-a81d-b2e26f8e0d01")]
     public interface Shape
     {
     }

@@ -3,23 +3,17 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.PowerPoint
 {
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("91493450-5A91-11CF-8700-00AA0060263B")]
-    [ComImport]
+    [ComImport, Guid("057be3ee-ac1d-4051-9101-3733e6978077")]
     public interface Collection
     {
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("91493444-5A91-11CF-8700-00AA0060263B")]
-    [ComImport]
+    [ComImport, Guid("11832438-6f4c-4701-b89e-975f86230b8f")]
     public interface Presentation
     {
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("91493479-5A91-11CF-8700-00AA0060263B")]
-    [ComImport]
+    [ComImport, Guid("96479f39-2b56-4719-9d04-469fd309d0cd")]
     public interface Shape
     {
     }

@@ -4,71 +4,49 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.Word
 {
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("00020970-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("e47d9e11-dbd8-49ec-b92a-a6dd5585f638")]
     public interface Application
     {
-        [DispId(2)]
         Windows Windows { [return: MarshalAs(UnmanagedType.Interface)] get; }
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("00020961-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("0c1622f9-cec4-4478-a63a-48bc0ce5e4ef")]
     public interface Windows : IEnumerable
     {
-        [DispId(-4)]
         new IEnumerator GetEnumerator();
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("00020962-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("6ddd2699-6639-4e63-be18-950cbbe58c7f")]
     public interface Window
     {
-        [DispId(0)]
         string Caption { [return: MarshalAs(UnmanagedType.BStr)] get; }
 
-        [DispId(2)]
         Document Document { [return: MarshalAs(UnmanagedType.Interface)] get; }
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("0002096B-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("1e8cec8c-1891-418e-8f71-6259e486658b")]
     public interface Document
     {
-        [DispId(319)]
         InlineShapes InlineShapes { [return: MarshalAs(UnmanagedType.Interface)] get; }
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("000209A9-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("a861f935-9383-4595-afa1-26c7427e93c2")]
     public interface InlineShapes : IEnumerable
     {
-        [DispId(-4)]
         new IEnumerator GetEnumerator();
 
-        [DispId(2)]
         int Count { get; }
 
-        [DispId(100)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
         object AddPicture([In, MarshalAs(UnmanagedType.BStr)] string FileName, [In, Optional] ref object LinkToFile, [In, Optional] ref object SaveWithDocument, [In, Optional] ref object Range);
 
-        [DispId(24)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
         object AddOLEObject([In, Optional] ref object ClassType, [In, Optional] ref object FileName, [In, Optional] ref object LinkToFile, [In, Optional] ref object DisplayAsIcon, [In, Optional] ref object IconFileName, [In, Optional] ref object IconIndex, [In, Optional] ref object IconLabel, [In, Optional] ref object Range);
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("00020933-0000-0000-C000-000000000046")]
-    [ComImport]
+    [ComImport, Guid("d737765f-1368-40e0-985b-d6ce415a4456")]
     public interface OLEFormat
     {
-        [DispId(7)]
         string IconLabel { [return: MarshalAs(UnmanagedType.BStr)] get; }
     }
 }

@@ -116,22 +116,13 @@ namespace Microsoft.Office.Interop.Excel
             get;}
     }
 
-    [TypeIdentifierAttribute("00020813-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Excel.Application")]
-    [GuidAttribute("000208D5-0000-0000-C000-000000000046")]
-    [ComImport()]
     public interface Application : _Application
     {
     }
 
-    [TypeIdentifierAttribute()]
-    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIDispatch)]
-    [GuidAttribute("000208D8-0000-0000-C000-000000000046")]
-    [ComImport()]
     public interface Worksheet
     {
-        [DispIdAttribute(1377)]
         Shapes Shapes {
-            [DispIdAttribute(1377)]
             [return: MarshalAs(UnmanagedType.Interface)]
             get;}
     }
@@ -193,18 +184,12 @@ namespace Microsoft.Office.Interop.PowerPoint
     [ComImport()]
     public interface Shapes : IEnumerable
     {
-        [DispIdAttribute(11)]
         int Count {
-            [DispIdAttribute(11)]
-            [MethodImplAttribute(MethodImplOptions.InternalCall)]
             get;}
 
-        [DispIdAttribute(0)]
         [IndexerName("Item")]
         Shape this[[In()] [MarshalAs(UnmanagedType.Struct)] object Index] {
-            [DispIdAttribute(0)]
             [return: MarshalAs(UnmanagedType.Interface)]
-            [MethodImplAttribute(MethodImplOptions.InternalCall)]
             get;}
 
         [DispIdAttribute(15)]
@@ -264,22 +249,13 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
-    [TypeIdentifierAttribute("91493441-5a91-11cf-8700-00aa0060263b", "Microsoft.Office.Interop.PowerPoint.Application")]
-    [GuidAttribute("91493442-5A91-11CF-8700-00AA0060263B")]
-    [ComImport()]
     public interface Application : _Application
     {
     }
 
-    [TypeIdentifierAttribute()]
-    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIDispatch)]
-    [GuidAttribute("91493445-5A91-11CF-8700-00AA0060263B")]
-    [ComImport()]
     public interface Slide
     {
-        [DispIdAttribute(2003)]
         Shapes Shapes {
-            [DispIdAttribute(2003)]
             [return: MarshalAs(UnmanagedType.Interface)]
             get;}
     }

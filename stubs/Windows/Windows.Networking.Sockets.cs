@@ -24,6 +24,20 @@ namespace Windows.Networking.Sockets
     internal static class Rfcomm
     {
         internal const string PortVariable = "QUAVILOR_RFCOMM_PORT";
+        internal const string RemoteVariable = "QUAVILOR_RFCOMM_REMOTE";
+
+        /// <summary>
+        /// The Bluetooth host of the device that connects to an RFCOMM listener: the address ("AA:BB:CC:DD:EE:FF") of
+        /// the environment variable QUAVILOR_RFCOMM_REMOTE, or null when it is not set.
+        /// </summary>
+        public static HostName RemoteHost
+        {
+            get
+            {
+                var text = Environment.GetEnvironmentVariable(RemoteVariable);
+                return string.IsNullOrEmpty(text) ? null : new HostName("(" + text + ")");
+            }
+        }
 
         public static IPEndPoint EndPoint
         {
@@ -91,9 +105,9 @@ namespace Windows.Networking.Sockets
         {
         }
 
-        internal StreamSocket(TcpClient accepted)
+        internal StreamSocket(TcpClient accepted, HostName remoteHost)
         {
-            Attach(accepted, null);
+            Attach(accepted, remoteHost);
         }
 
         public StreamSocketInformation Information { get; } = new StreamSocketInformation();
@@ -220,12 +234,13 @@ namespace Windows.Networking.Sockets
                 listener.Start();
                 _listener = listener;
                 Information.LocalPortValue = ((IPEndPoint)listener.LocalEndpoint).Port.ToString(CultureInfo.InvariantCulture);
-                Task.Run(() => AcceptLoop(listener));
+                var isRfcomm = Rfcomm.IsRfcommService(localServiceName, protectionLevel);
+                Task.Run(() => AcceptLoop(listener, isRfcomm));
                 return Task.CompletedTask;
             });
         }
 
-        private async Task AcceptLoop(TcpListener listener)
+        private async Task AcceptLoop(TcpListener listener, bool isRfcomm)
         {
             while (Volatile.Read(ref _disposed) == 0)
             {
@@ -240,7 +255,7 @@ namespace Windows.Networking.Sockets
                     continue;
                 }
                 client.NoDelay = true;
-                var socket = new StreamSocket(client);
+                var socket = new StreamSocket(client, isRfcomm ? Rfcomm.RemoteHost : null);
                 try
                 {
                     ConnectionReceived?.Invoke(this, new StreamSocketListenerConnectionReceivedEventArgs(socket));

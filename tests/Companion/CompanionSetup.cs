@@ -1,10 +1,14 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using Quavilor.Devices.Display;
 using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Windows.Devices.Bluetooth;
@@ -72,6 +76,75 @@ namespace Quavilor.Tests.Companion
             AuthenticationLocalSettings.AuthenticatedDevice = null;
         }
 
+        /// <summary>Whether something listens on the loopback port (a listener of ours can not bind it then).</summary>
+        public static bool IsListening(int port)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, port);
+            try
+            {
+                probe.Start();
+                return false;
+            }
+            catch (SocketException)
+            {
+                return true;
+            }
+            finally
+            {
+                probe.Stop();
+            }
+        }
+
+        /// <summary>Waits until the condition holds or the time is up; gives the condition's last value.</summary>
+        public static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMilliseconds = 5000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline) return false;
+                await Task.Delay(20);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Runs a process named LogonUI, as Windows does while the lock screen shows; dispose it to take the lock
+        /// screen away.
+        /// </summary>
+        public static Process ShowLockScreen()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "quavilor-logonui-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var program = Path.Combine(folder, "LogonUI");
+            File.Copy("/bin/sleep", program);
+            var process = Process.Start(new ProcessStartInfo(program, "30") { UseShellExecute = false });
+            return process;
+        }
+
+        public static void HideLockScreen(Process lockScreen)
+        {
+            if (!lockScreen.HasExited) lockScreen.Kill();
+            lockScreen.WaitForExit(5000);
+            Directory.Delete(Path.GetDirectoryName(lockScreen.StartInfo.FileName), true);
+        }
+
+        /// <summary>Turns the display on or off as powrprof reports it: the display-state callback with the setting.</summary>
+        public static void SetDisplay(bool isOn)
+        {
+            var setting = new DisplayStateNotification.POWERBROADCAST_SETTING { DataLength = 1, Data = (byte)(isOn ? 1 : 0) };
+            var pointer = Marshal.AllocHGlobal(Marshal.SizeOf(setting));
+            try
+            {
+                Marshal.StructureToPtr(setting, pointer, false);
+                typeof(DisplayStateNotification).GetMethod("DisplayStateCallback", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { IntPtr.Zero, 0x8013u, pointer });
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pointer);
+            }
+        }
+
         /// <summary>
         /// Raises the session switch as Windows does. SystemEvents never raises it under Mono (its add is empty), so the
         /// handler that CompanionDeviceService.StartService subscribes is called the way the event would call it.
@@ -80,6 +153,13 @@ namespace Quavilor.Tests.Companion
         {
             typeof(CDS).GetMethod("SystemEvents_SessionSwitch", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(CDS.Instance, new object[] { null, new SessionSwitchEventArgs(reason) });
+        }
+
+        /// <summary>Ends the session as Windows does (the handler of SessionEnding, which Mono never raises).</summary>
+        public static void EndSession()
+        {
+            typeof(CDS).GetMethod("SystemEvents_SessionEnding", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(CDS.Instance, new object[] { null, new SessionEndingEventArgs(SessionEndReasons.Logoff) });
         }
     }
 }

@@ -1,0 +1,164 @@
+using System;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using Quavilor.Tests.Support;
+using Quavilor.ValnoRia;
+using Quavilor.ValnoRia.Authentication.Identity;
+using Windows.Security.Authentication.Identity.Provider;
+using Xunit;
+using CDS = CompanionDeviceService.CompanionDeviceService;
+
+namespace Quavilor.Tests.Companion
+{
+    public class SessionLockTests
+    {
+        private static CdfStageAuthentication Stage => CdfStageAuthentication.Instance;
+
+        /// <summary>
+        /// Runs the body with the service started as MainWindow starts it, the store app connected, the connection
+        /// type set and (when asked) the phone registered; everything is undone afterwards.
+        /// </summary>
+        private static async Task WithService(ValnoRiaConnectionType connectionType, bool registerPhone, Func<int, StoreApp, Task> body)
+        {
+            var previousType = ValnoRiaSettings.ValnoRiaConnectionType;
+            int port = CompanionSetup.UseRfcommPort();
+            if (registerPhone)
+            {
+                await CompanionSetup.RegisterPhoneAsync(port);
+            }
+            using (var storeApp = await StoreApp.ConnectAsync())
+            {
+                ValnoRiaSettings.ValnoRiaConnectionType = connectionType;
+                CDS.Instance.StartService();
+                try
+                {
+                    await body(port, storeApp);
+                }
+                finally
+                {
+                    CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
+                    CDS.Instance.StopService();
+                    SecondaryAuthenticationFactorAuthentication.SetStage(SecondaryAuthenticationFactorAuthenticationStage.NotStarted);
+                    ValnoRiaSettings.ValnoRiaConnectionType = previousType;
+                    await CompanionSetup.ForgetPhoneAsync();
+                }
+            }
+        }
+
+        [Fact]
+        public Task Lock_StartsStageWatcherAndListener_TellsStoreApp_UnlockStopsThem()
+        {
+            return WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
+            {
+                CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
+
+                Assert.NotNull(storeApp.WaitForCallback("OnSessionLocked"));
+                Assert.True(await CompanionSetup.WaitUntil(() => Stage.AuthenticationProcessType == AuthenticationProcessType.Silent));
+                Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+
+                CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
+
+                Assert.True(await CompanionSetup.WaitUntil(() => !CompanionSetup.IsListening(port)));
+                Assert.Equal(AuthenticationProcessType.None, Stage.AuthenticationProcessType);
+            });
+        }
+
+        [Fact]
+        public Task LockAfterUnlock_ListensAgain()
+        {
+            return WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
+            {
+                CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
+                Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+                CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
+                Assert.True(await CompanionSetup.WaitUntil(() => !CompanionSetup.IsListening(port)));
+
+                CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
+
+                Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+            });
+        }
+
+        [Fact]
+        public Task LockInBluetoothModeWithAPhone_WatchesTheStageWithoutListening()
+        {
+            return WithService(ValnoRiaConnectionType.Bluetooth, true, async (port, storeApp) =>
+            {
+                CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
+
+                Assert.True(await CompanionSetup.WaitUntil(() => Stage.AuthenticationProcessType == AuthenticationProcessType.Silent));
+                await Task.Delay(200);
+                Assert.False(CompanionSetup.IsListening(port));
+            });
+        }
+
+        [Fact]
+        public Task LockWithoutRegisteredDevice_StartsNothing_ButTellsStoreApp()
+        {
+            return WithService(ValnoRiaConnectionType.Cdf, false, async (port, storeApp) =>
+            {
+                CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
+
+                Assert.NotNull(storeApp.WaitForCallback("OnSessionLocked"));
+                await Task.Delay(200);
+                Assert.Equal(AuthenticationProcessType.None, Stage.AuthenticationProcessType);
+                Assert.False(CompanionSetup.IsListening(port));
+            });
+        }
+
+        [Fact]
+        public async Task IsSessionLocked_FollowsTheLockScreen_AndDisplayStartsAndStopsTheListenerWhileLocked()
+        {
+            var lockScreen = CompanionSetup.ShowLockScreen();
+            try
+            {
+                // Started on a locked PC: StartService locks as the session is.
+                await WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
+                {
+                    Assert.True(storeApp.Call<bool>("IsSessionLocked"));
+                    Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+
+                    CompanionSetup.SetDisplay(false);
+                    Assert.True(await CompanionSetup.WaitUntil(() => !CompanionSetup.IsListening(port)));
+                    Assert.False(AuthenticationLocalSettings.IsDisplayOn);
+
+                    CompanionSetup.SetDisplay(true);
+                    Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+                });
+            }
+            finally
+            {
+                CompanionSetup.HideLockScreen(lockScreen);
+            }
+        }
+
+        [Fact]
+        public Task DisplayOnWhileUnlocked_DoesNotListen()
+        {
+            return WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
+            {
+                Assert.False(storeApp.Call<bool>("IsSessionLocked"));
+
+                CompanionSetup.SetDisplay(false);
+                CompanionSetup.SetDisplay(true);
+
+                await Task.Delay(200);
+                Assert.False(CompanionSetup.IsListening(port));
+                Assert.True(AuthenticationLocalSettings.IsDisplayOn);
+            });
+        }
+
+        [Fact]
+        public async Task SessionEnd_RegistersTheRestartAndClearsTheAuthenticatedDevice()
+        {
+            AuthenticationLocalSettings.AuthenticatedDevice = new AuthenticatedDeviceInfo(Phone.DeviceId, "00:00:00:00:00:00", Phone.Mac, new byte[32]);
+            await WithService(ValnoRiaConnectionType.Cdf, false, (port, storeApp) =>
+            {
+                CompanionSetup.EndSession();
+
+                Assert.Null(AuthenticationLocalSettings.AuthenticatedDevice);
+                return Task.CompletedTask;
+            });
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Quavilor.Foundation.Diagnostics;
+using Windows.Storage;
+
+namespace Quavilor.Tests.Companion
+{
+    /// <summary>
+    /// The program's log from now on (as App starts it): where a job ends in a Windows DLL, the log shows the call
+    /// that the code reached. Dispose stops the log again if it was not running before.
+    /// </summary>
+    internal sealed class LogTail : IDisposable
+    {
+        private const string Channel = "ValnoRiaConnectionManagerService_Channel";
+        private readonly bool _started;
+        private readonly string _path;
+        private readonly long _start;
+
+        public LogTail()
+        {
+            _started = LogManager.Instance.ChannelName == null;
+            LogManager.Instance.Start(LogManager.Instance.ChannelName ?? Channel);
+            _path = Path.Combine(ApplicationData.Current.LocalFolder.Path, LogManager.Instance.ChannelName + ".log");
+            _start = File.Exists(_path) ? new FileInfo(_path).Length : 0;
+        }
+
+        public string Text
+        {
+            get
+            {
+                if (!File.Exists(_path)) return string.Empty;
+                using (var stream = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    stream.Seek(_start, SeekOrigin.Begin);
+                    return new StreamReader(stream).ReadToEnd();
+                }
+            }
+        }
+
+        /// <summary>Waits until the log holds the text (a void job runs on its own after the call answers).</summary>
+        public async Task<bool> WaitFor(string text, int timeoutMilliseconds = 5000)
+        {
+            return await CompanionSetup.WaitUntil(() => Text.Contains(text), timeoutMilliseconds);
+        }
+
+        public void Dispose()
+        {
+            if (_started) LogManager.Instance.Stop();
+        }
+    }
+}

@@ -148,6 +148,33 @@ namespace Quavilor.Tests.Companion
             });
         }
 
+        /// <summary>
+        /// When the sign-in screen starts authenticating, the screen saver state is read and watched (through user32,
+        /// which is not here); the unlock stops the watcher.
+        /// </summary>
+        [Fact]
+        public Task AuthenticationStarted_ReadsAndWatchesTheScreenSaver_UnlockStopsTheWatcher()
+        {
+            return WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
+            {
+                using (var log = new LogTail())
+                {
+                    CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
+                    AuthenticationLocalSettings.AuthenticationStartedTicks = DateTime.Now.Ticks;
+
+                    Assert.Contains("[ScreenSaver][IsRunningScreenSaver]", log.Text);
+                    Assert.Contains("at (wrapper managed-to-native) Quavilor.SystemServices.ScreenSaver.SystemParametersInfo", log.Text);
+                    Assert.Contains("[ScreenSaver][StartScreenSaverWatcher]", log.Text);
+                    Assert.False(AuthenticationLocalSettings.IsRunningScreeSaver);
+                }
+                using (var log = new LogTail())
+                {
+                    CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
+                    Assert.True(await log.WaitFor("[ScreenSaver][StopScreenSaverWatcher]"));
+                }
+            });
+        }
+
         [Fact]
         public async Task SessionEnd_RegistersTheRestartAndClearsTheAuthenticatedDevice()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -65,12 +66,27 @@ namespace Quavilor.Tests.Authentication
         public ConfirmPinResultType PcPinConfirmation { get; private set; }
 
         /// <summary>Accepts the PC's next connection; the phone then reads and answers on it.</summary>
-        public async Task<NetworkStream> AcceptAsync()
+        public async Task<NetworkStream> AcceptAsync(int milliseconds = 5000)
         {
             var accept = _listener.AcceptTcpClientAsync();
-            if (await Task.WhenAny(accept, Task.Delay(5000)) != accept) throw new TimeoutException("The PC did not connect.");
+            if (await Task.WhenAny(accept, Task.Delay(milliseconds)) != accept) throw new TimeoutException("The PC did not connect.");
             _clients.Add(accept.Result);
             return _stream = accept.Result.GetStream();
+        }
+
+        /// <summary>The phone loses its keys (as after a reset): it answers with other ones.</summary>
+        public void ForgetKeys()
+        {
+            AuthKey = new byte[32];
+            DeviceKey = new byte[32];
+            new SecureRandom().NextBytes(AuthKey);
+            new SecureRandom().NextBytes(DeviceKey);
+        }
+
+        /// <summary>The phone closes the current connection.</summary>
+        public void HangUp()
+        {
+            _clients.Last().Close();
         }
 
         /// <summary>Switches to a connection accepted before.</summary>

@@ -58,11 +58,22 @@ namespace Quavilor.Tests.Authentication
             return phone;
         }
 
-        /// <summary>The store app starts the registration over the Wi-Fi TCP path; the phone answers with its key.</summary>
-        protected async Task<PasskeyReceivedEventArgs> StartRegistrationAsync(TestPhone phone, bool forUnlock = false, bool wrongChallenge = false)
+        /// <summary>
+        /// The store app starts the registration over the Wi-Fi TCP path (or Bluetooth RFCOMM); the phone answers with
+        /// its key.
+        /// </summary>
+        protected async Task<PasskeyReceivedEventArgs> StartRegistrationAsync(TestPhone phone, bool forUnlock = false, bool wrongChallenge = false, bool overBluetooth = false)
         {
-            ValnoRiaSettings.AuthenticationPortNumber = phone.Port;
-            RegistrationManager.Instance.StartRegistration(phone.DeviceId, "127.0.0.1", ValnoRiaConnectionType.WiFi, forUnlock, false);
+            if (overBluetooth)
+            {
+                PairOverBluetooth(phone);
+                RegistrationManager.Instance.StartRegistration(phone.DeviceId, phone.BluetoothAddress.ToString("X12"), ValnoRiaConnectionType.Bluetooth, forUnlock, false);
+            }
+            else
+            {
+                ValnoRiaSettings.AuthenticationPortNumber = phone.Port;
+                RegistrationManager.Instance.StartRegistration(phone.DeviceId, "127.0.0.1", ValnoRiaConnectionType.WiFi, forUnlock, false);
+            }
             await phone.AcceptAsync();
             await phone.AnswerRegistrationAsync(wrongChallenge);
             return Next(Passkeys);

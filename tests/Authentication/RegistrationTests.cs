@@ -12,11 +12,13 @@ namespace Quavilor.Tests.Authentication
     /// <summary>The store app's calls to register a phone (RegistrationManager); the phone played over loopback TCP.</summary>
     public class RegistrationTests : AuthenticationTestBase
     {
-        [Fact]
-        public async Task InAppRegistration_PasskeyConfirmedBothSides_StoresThePhoneWithItsProtectedAuthKey()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task InAppRegistration_PasskeyConfirmedBothSides_StoresThePhoneWithItsProtectedAuthKey(bool overBluetooth)
         {
             var phone = NewPhone();
-            var received = await StartRegistrationAsync(phone);
+            var received = await StartRegistrationAsync(phone, overBluetooth: overBluetooth);
             Assert.Equal(CompanionDeviceErrorCode.Success, received.ErrorCode);
             Assert.Equal(phone.Passkey, received.Passkey);
 

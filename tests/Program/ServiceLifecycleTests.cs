@@ -1,0 +1,94 @@
+using System;
+using System.Threading.Tasks;
+using ConnectionManagerService;
+using Quavilor.Tests.Support;
+using Quavilor.ValnoRia;
+using Quavilor.ValnoRia.Authentication.Identity;
+using Quavilor.ValnoRia.Notification.Managers;
+using Xunit;
+
+namespace Quavilor.Tests.Program
+{
+    /// <summary>
+    /// StartService / StopService / UpdateUI of the two services, as MainWindow starts them.
+    /// </summary>
+    public class ServiceLifecycleTests
+    {
+        private static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMilliseconds = 5000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline) return false;
+                await Task.Delay(20);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// With an authenticated device, StartService starts FlowSessionManager, whose login check opens a
+        /// notification session for it (no paired Bluetooth device here, so it stays unconnected); UpdateUI then
+        /// sends NotificationDataUpdated with an empty argument. StopService stops it all, and UpdateUI is then silent.
+        /// </summary>
+        [Fact]
+        public async Task ChildService_StartService_UpdateUI_StopService()
+        {
+            var connectionType = ValnoRiaSettings.ValnoRiaConnectionType;
+            ValnoRiaSettings.ValnoRiaConnectionType = ValnoRiaConnectionType.Bluetooth;
+            AuthenticationLocalSettings.AuthenticatedDevice = new AuthenticatedDeviceInfo("lifecycle-device", "127.0.0.1", "0A1B2C3D4E5F", new byte[0]);
+            try
+            {
+                using (var storeApp = await StoreApp.ConnectAsync())
+                {
+                    Assert.False(FlowSessionManager.Instance.IsNotificationSessionStarted());
+
+                    ChildService.Instance.StartService();
+                    Assert.True(await WaitUntil(() => FlowSessionManager.Instance.IsNotificationSessionStarted()));
+
+                    ChildService.Instance.UpdateUI();
+                    var updated = storeApp.WaitForCallback("NotificationDataUpdated");
+                    Assert.NotNull(updated);
+                    Assert.Equal(string.Empty, StoreApp.Parameter(updated, 0));
+
+                    ChildService.Instance.StopService();
+                    Assert.True(await WaitUntil(() => !FlowSessionManager.Instance.IsNotificationSessionStarted()));
+
+                    ChildService.Instance.UpdateUI();
+                    Assert.Null(storeApp.WaitForCallback("NotificationDataUpdated", 300));
+                }
+            }
+            finally
+            {
+                if (FlowSessionManager.Instance.IsNotificationSessionStarted()) ChildService.Instance.StopService();
+                AuthenticationLocalSettings.AuthenticatedDevice = null;
+                ValnoRiaSettings.ValnoRiaConnectionType = connectionType;
+            }
+        }
+
+        /// <summary>
+        /// StartService follows the AuthenticationStartedTicks data change (it records the screen saver state);
+        /// StopService undoes that subscription.
+        /// </summary>
+        [Fact]
+        public void CompanionDeviceService_StopService_UndoesStartService()
+        {
+            var service = CompanionDeviceService.CompanionDeviceService.Instance;
+            try
+            {
+                service.StartService();
+                AuthenticationLocalSettings.IsRunningScreeSaver = true;
+                AuthenticationLocalSettings.AuthenticationStartedTicks = DateTime.Now.Ticks;
+                Assert.False(AuthenticationLocalSettings.IsRunningScreeSaver);
+            }
+            finally
+            {
+                service.StopService();
+            }
+
+            AuthenticationLocalSettings.IsRunningScreeSaver = true;
+            AuthenticationLocalSettings.AuthenticationStartedTicks = DateTime.Now.Ticks;
+            Assert.True(AuthenticationLocalSettings.IsRunningScreeSaver);
+            AuthenticationLocalSettings.IsRunningScreeSaver = false;
+        }
+    }
+}

@@ -14,10 +14,10 @@ namespace QuavilorAnalyticsSDK
         private static QuavilorAnalytics _instance;
 
         /// <summary>
-        /// The file that the events are appended to, one line each.
+        /// The file that the events are appended to, one line each; beside the app's data (QUAVILOR_APPDATA) when set.
         /// </summary>
         private static string LogFilePath { get; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuavilorAnalytics", "events.log");
+            Environment.GetEnvironmentVariable("QUAVILOR_APPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuavilorAnalytics", "events.log");
 
         private QuavilorAnalyticsConfig _config;
 

@@ -6,10 +6,14 @@ using CompanionDeviceService;
 using ConnectionManagerService;
 using Quavilor.ApplicationModel.AppService;
 using Quavilor.Tests.Support;
+using Quavilor.ValnoRia;
+using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.Managers;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.AppService;
+using Windows.Foundation;
+using Windows.Storage;
 using Xunit;
 
 namespace Quavilor.Tests.Program
@@ -116,6 +120,74 @@ namespace Quavilor.Tests.Program
             {
                 AppServiceConnection.RegisterAppService(StoreApp.AppServiceName, Package.Current.Id.FamilyName, null);
                 channel.StopAppService();
+            }
+        }
+
+        /// <summary>MainWindow reconnects 500 ms after ChannelClosed: the store app going away must raise it.</summary>
+        [Fact]
+        public async Task StoreAppClosingItsSide_RaisesChannelClosed()
+        {
+            AppServiceConnection storeSide = null;
+            AppServiceConnection.RegisterAppService(StoreApp.AppServiceName, Package.Current.Id.FamilyName, connection => storeSide = connection);
+            var channel = AppCommunication.CreateChannel(StoreApp.AppServiceName, Package.Current.Id.FamilyName);
+            var closed = new TaskCompletionSource<bool>();
+            channel.ChannelClosed += (sender, e) => closed.TrySetResult(true);
+            try
+            {
+                await channel.ConnectAppServiceAsync();
+                Assert.NotNull(storeSide);
+
+                storeSide.Dispose();
+                Assert.Same(closed.Task, await Task.WhenAny(closed.Task, Task.Delay(5000)));
+            }
+            finally
+            {
+                AppServiceConnection.RegisterAppService(StoreApp.AppServiceName, Package.Current.Id.FamilyName, null);
+                channel.StopAppService();
+            }
+        }
+
+        /// <summary>
+        /// MainWindow follows ApplicationData.DataChanged and reads which setting changed from
+        /// ValnoRiaSettings.DataChangedKey: SuspendingTicks stops the channel, LaunchTicks reconnects it; the ticks it
+        /// compares (LaunchTicks &gt; SuspendingTicks to reconnect, &lt; to shut down) are stored before the signal.
+        /// </summary>
+        [Fact]
+        public async Task SuspendingAndLaunchTicks_ThroughDataChanged_StopAndReconnectTheChannel()
+        {
+            long launchTicks = AuthenticationLocalSettings.LaunchTicks, suspendingTicks = AuthenticationLocalSettings.SuspendingTicks;
+            using (var storeApp = await StoreApp.ConnectAsync())
+            {
+                var channel = storeApp.Channel;
+                Task reconnect = Task.CompletedTask;
+                bool? launchedAfterSuspend = null;
+                TypedEventHandler<ApplicationData, object> handler = (sender, args) =>
+                {
+                    // As MainWindow.Current_DataChanged.
+                    launchedAfterSuspend = AuthenticationLocalSettings.LaunchTicks > AuthenticationLocalSettings.SuspendingTicks;
+                    if (ValnoRiaSettings.DataChangedKey == "LaunchTicks") reconnect = channel.ConnectAppServiceAsync();
+                    if (ValnoRiaSettings.DataChangedKey == "SuspendingTicks") channel.StopAppService();
+                };
+                ApplicationData.Current.DataChanged += handler;
+                try
+                {
+                    AuthenticationLocalSettings.SuspendingTicks = DateTime.Now.Ticks;
+                    Assert.Equal(false, launchedAfterSuspend);
+                    Assert.Equal(AppServiceConnectionStatus.Unknown, channel.AppServiceStatus);
+
+                    await Task.Delay(1100);
+                    AuthenticationLocalSettings.LaunchTicks = DateTime.Now.Ticks;
+                    await reconnect;
+                    Assert.Equal(true, launchedAfterSuspend);
+                    Assert.Equal(AppServiceConnectionStatus.Success, channel.AppServiceStatus);
+                    Assert.True(storeApp.Call<bool>("IsAppServiceConnected"));
+                }
+                finally
+                {
+                    ApplicationData.Current.DataChanged -= handler;
+                    AuthenticationLocalSettings.LaunchTicks = launchTicks;
+                    AuthenticationLocalSettings.SuspendingTicks = suspendingTicks;
+                }
             }
         }
 

@@ -5,6 +5,7 @@ using Quavilor.Tests.Support;
 using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Notification.Managers;
+using Windows.Foundation.Collections;
 using Xunit;
 
 namespace Quavilor.Tests.Program
@@ -35,7 +36,7 @@ namespace Quavilor.Tests.Program
         {
             var connectionType = ValnoRiaSettings.ValnoRiaConnectionType;
             ValnoRiaSettings.ValnoRiaConnectionType = ValnoRiaConnectionType.Bluetooth;
-            AuthenticationLocalSettings.AuthenticatedDevice = new AuthenticatedDeviceInfo("lifecycle-device", "127.0.0.1", "0A1B2C3D4E5F", new byte[0]);
+            AuthenticationLocalSettings.AuthenticatedDevice = new AuthenticatedDeviceInfo("lifecycle-device", "127.0.0.1", "0A1B2C3D4E5F", new byte[32]);
             try
             {
                 using (var storeApp = await StoreApp.ConnectAsync())
@@ -44,6 +45,15 @@ namespace Quavilor.Tests.Program
 
                     ChildService.Instance.StartService();
                     Assert.True(await WaitUntil(() => FlowSessionManager.Instance.IsNotificationSessionStarted()));
+
+                    // Once started, ChildService forwards the session infos of the device's session to the store app.
+                    ValueSet infos = null;
+                    Assert.True(await WaitUntil(() =>
+                    {
+                        FlowSessionManager.Instance.UpdateNotificationSessionInfos(true);
+                        return (infos = storeApp.WaitForCallback("NotificationSessionInfosUpdated", 200)) != null;
+                    }));
+                    Assert.Contains("0A1B2C3D4E5F", (string)StoreApp.Parameter(infos, 0));
 
                     ChildService.Instance.UpdateUI();
                     var updated = storeApp.WaitForCallback("NotificationDataUpdated");

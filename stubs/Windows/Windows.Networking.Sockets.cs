@@ -85,6 +85,7 @@ namespace Windows.Networking.Sockets
     {
         private TcpClient _client;
         private StreamAdapter _stream;
+        private CancellationTokenSource _io = new CancellationTokenSource();
         private int _disposed;
 
         public StreamSocket()
@@ -105,7 +106,7 @@ namespace Windows.Networking.Sockets
         private void Attach(TcpClient client, HostName remoteHost)
         {
             _client = client;
-            _stream = new StreamAdapter(client.GetStream(), false);
+            _stream = new StreamAdapter(client.GetStream(), false, () => Volatile.Read(ref _io).Token);
             var local = client.Client.LocalEndPoint;
             var remote = client.Client.RemoteEndPoint;
             Information.LocalAddressValue = Endpoints.Host(local);
@@ -157,12 +158,12 @@ namespace Windows.Networking.Sockets
             });
         }
 
-        /// <summary>Ends the reads and writes in progress (they fail), as the socket is closed.</summary>
+        /// <summary>Ends the reads and writes in progress as canceled; the socket stays open.</summary>
         public IAsyncAction CancelIOAsync()
         {
             return AsyncInfo.Run(ct =>
             {
-                try { _client?.Client?.Shutdown(SocketShutdown.Both); } catch (Exception) { }
+                Interlocked.Exchange(ref _io, new CancellationTokenSource()).Cancel();
                 return Task.CompletedTask;
             });
         }

@@ -99,11 +99,22 @@ namespace Windows.Storage.Streams
     internal class StreamAdapter : IRandomAccessStream
     {
         private readonly bool _ownsStream;
+        private readonly Func<CancellationToken> _ioToken;
 
-        public StreamAdapter(Stream stream, bool ownsStream = true)
+        /// <param name="ioToken">Gives the token that cancels the reads and writes in progress (a socket's CancelIOAsync).</param>
+        public StreamAdapter(Stream stream, bool ownsStream = true, Func<CancellationToken> ioToken = null)
         {
             Stream = stream;
             _ownsStream = ownsStream;
+            _ioToken = ioToken;
+        }
+
+        private IAsyncOperationWithProgress<TResult, TProgress> CancelWithIo<TResult, TProgress>(IAsyncOperationWithProgress<TResult, TProgress> operation)
+        {
+            if (_ioToken == null) return operation;
+            var registration = _ioToken().Register(operation.Cancel);
+            AsyncInfo.GetTask<TResult>(operation).ContinueWith(t => registration.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
+            return operation;
         }
 
         public Stream Stream { get; }
@@ -112,7 +123,7 @@ namespace Windows.Storage.Streams
 
         public IAsyncOperationWithProgress<IBuffer, uint> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
         {
-            return AsyncInfo.RunWithProgress<IBuffer, uint>(async ct =>
+            return CancelWithIo(AsyncInfo.RunWithProgress<IBuffer, uint>(async ct =>
             {
                 var target = Buffer.Of(buffer);
                 if (count > target.Capacity) throw new ArgumentException("count is larger than the capacity of the buffer.");
@@ -126,17 +137,17 @@ namespace Windows.Storage.Streams
                 }
                 target.Length = (uint)total;
                 return target;
-            });
+            }));
         }
 
         public IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer)
         {
-            return AsyncInfo.RunWithProgress<uint, uint>(async ct =>
+            return CancelWithIo(AsyncInfo.RunWithProgress<uint, uint>(async ct =>
             {
                 var source = Buffer.Of(buffer);
                 await Stream.WriteAsync(source.Data, source.Offset, (int)source.Length, ct).ConfigureAwait(false);
                 return source.Length;
-            });
+            }));
         }
 
         public IAsyncOperation<bool> FlushAsync()

@@ -28,7 +28,7 @@ namespace System
         internal static Task<T> WithCancellation<T>(IAsyncInfo source, Task<T> task, CancellationToken ct)
         {
             if (!ct.CanBeCanceled || task.IsCompleted) return task;
-            var tcs = new TaskCompletionSource<T>();
+            var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             var reg = ct.Register(() =>
             {
                 if (tcs.TrySetCanceled()) source.Cancel();

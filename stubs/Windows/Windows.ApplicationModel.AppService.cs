@@ -154,7 +154,7 @@ namespace Windows.ApplicationModel.AppService
 
     public sealed class AppServiceRequest
     {
-        private readonly TaskCompletionSource<AppServiceResponse> _response = new TaskCompletionSource<AppServiceResponse>();
+        private readonly TaskCompletionSource<AppServiceResponse> _response = new TaskCompletionSource<AppServiceResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         internal AppServiceRequest(ValueSet message)
         {

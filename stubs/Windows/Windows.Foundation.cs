@@ -62,7 +62,7 @@ namespace Windows.Foundation
         private Task<TResult> EndOnCancel(Task<TResult> work)
         {
             if (work.IsCompleted) return work;
-            var tcs = new TaskCompletionSource<TResult>();
+            var tcs = new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             var registration = _cts.Token.Register(() => tcs.TrySetCanceled());
             work.ContinueWith(t =>
             {

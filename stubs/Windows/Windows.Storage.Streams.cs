@@ -100,6 +100,7 @@ namespace Windows.Storage.Streams
     {
         private readonly bool _ownsStream;
         private readonly Func<CancellationToken> _ioToken;
+        private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
 
         /// <param name="ioToken">Gives the token that cancels the reads and writes in progress (a socket's CancelIOAsync).</param>
         public StreamAdapter(Stream stream, bool ownsStream = true, Func<CancellationToken> ioToken = null)
@@ -145,7 +146,16 @@ namespace Windows.Storage.Streams
             return CancelWithIo(AsyncInfo.RunWithProgress<uint, uint>(async ct =>
             {
                 var source = Buffer.Of(buffer);
-                await Stream.WriteAsync(source.Data, source.Offset, (int)source.Length, ct).ConfigureAwait(false);
+                // Writes go out one after the other, never interleaved.
+                await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    await Stream.WriteAsync(source.Data, source.Offset, (int)source.Length, ct).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _writeLock.Release();
+                }
                 return source.Length;
             }));
         }

@@ -17,9 +17,16 @@ namespace Windows.Foundation.Diagnostics
         private static readonly object FileLock = new object();
         private string _path;
 
+        // Set while this thread writes: an exception met while writing (seen by first-chance handlers that log)
+        // does not come back here.
+        [ThreadStatic]
+        private static bool _busy;
+
         public LoggingChannel(string name, LoggingChannelOptions options)
         {
             _name = name;
+            if (_busy) return;
+            _busy = true;
             try
             {
                 _path = Path.Combine(Windows.Storage.ApplicationData.RootPath, FileName(name));
@@ -27,6 +34,10 @@ namespace Windows.Foundation.Diagnostics
             catch
             {
                 _path = null;
+            }
+            finally
+            {
+                _busy = false;
             }
         }
 
@@ -41,25 +52,39 @@ namespace Windows.Foundation.Diagnostics
 
         public void LogMessage(string eventString)
         {
-            var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + eventString + Environment.NewLine;
+            if (_busy) return;
+            _busy = true;
+            try
+            {
+                Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + eventString + Environment.NewLine);
+            }
+            finally
+            {
+                _busy = false;
+            }
+        }
+
+        private void Append(string line)
+        {
             lock (FileLock)
             {
-                try
-                {
-                    if (_path == null) throw new IOException("no log path");
-                    File.AppendAllText(_path, line);
-                }
-                catch
-                {
-                    try
-                    {
-                        _path = Path.Combine(Path.GetTempPath(), FileName(_name));
-                        File.AppendAllText(_path, line);
-                    }
-                    catch
-                    {
-                    }
-                }
+                if (_path != null && TryAppend(_path, line)) return;
+                // Without the local folder the log goes to the temp folder.
+                _path = Path.Combine(Path.GetTempPath(), FileName(_name));
+                TryAppend(_path, line);
+            }
+        }
+
+        private static bool TryAppend(string path, string line)
+        {
+            try
+            {
+                File.AppendAllText(path, line);
+                return true;
+            }
+            catch
+            {
+                return false;
             }
         }
 

@@ -164,45 +164,41 @@ namespace Windows.Networking.Connectivity
             return result;
         }
 
+        private const string KernelIPv6Table = "/proc/net/if_inet6";
+
+        /// <summary>
+        /// The prefix length of an address: from the IPv4 mask, or for IPv6 from the kernel's address table where there
+        /// is one, else as the platform gives it.
+        /// </summary>
         private static byte? PrefixLength(UnicastIPAddressInformation unicast)
         {
             try
             {
-                var prefix = unicast.PrefixLength;
-                if (prefix > 0) return (byte)prefix;
-            }
-            catch (Exception)
-            {
-            }
-            if (unicast.Address.AddressFamily == AddressFamily.InterNetworkV6)
-            {
-                // Where the platform does not give it, the prefix of an IPv6 address is read from the kernel's table.
-                try
+                if (unicast.Address.AddressFamily == AddressFamily.InterNetwork)
+                {
+                    var mask = unicast.IPv4Mask;
+                    if (mask != null && !mask.Equals(IPAddress.Any))
+                    {
+                        return (byte)mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(c => c == '1'));
+                    }
+                }
+                else if (global::System.IO.File.Exists(KernelIPv6Table))
                 {
                     var hex = string.Concat(unicast.Address.GetAddressBytes().Select(b => b.ToString("x2")));
-                    foreach (var line in global::System.IO.File.ReadAllLines("/proc/net/if_inet6"))
+                    foreach (var line in global::System.IO.File.ReadAllLines(KernelIPv6Table))
                     {
                         var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         if (fields.Length > 2 && fields[0] == hex) return Convert.ToByte(fields[2], 16);
                     }
+                    return null;
                 }
-                catch (Exception)
-                {
-                }
-                return null;
-            }
-            try
-            {
-                var mask = unicast.IPv4Mask;
-                if (mask != null && !mask.Equals(IPAddress.Any))
-                {
-                    return (byte)mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(c => c == '1'));
-                }
+                var prefix = unicast.PrefixLength;
+                return prefix > 0 ? (byte)prefix : (byte?)null;
             }
             catch (Exception)
             {
+                return null;
             }
-            return null;
         }
 
         /// <summary>The profile of the first interface that is up with a gateway, or null.</summary>

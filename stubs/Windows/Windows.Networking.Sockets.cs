@@ -84,6 +84,7 @@ namespace Windows.Networking.Sockets
     public sealed class StreamSocket : IDisposable
     {
         private TcpClient _client;
+        private TcpClient _connecting;
         private StreamAdapter _stream;
         private CancellationTokenSource _io = new CancellationTokenSource();
         private int _disposed;
@@ -123,6 +124,7 @@ namespace Windows.Networking.Sockets
             {
                 if (Volatile.Read(ref _disposed) != 0) throw new ObjectDisposedException(nameof(StreamSocket));
                 var client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
+                _connecting = client;
                 using (ct.Register(() => client.Close()))
                 {
                     try
@@ -140,6 +142,8 @@ namespace Windows.Networking.Sockets
                             {
                                 client.Close();
                                 client = new TcpClient(AddressFamily.InterNetworkV6) { NoDelay = true };
+                                _connecting = client;
+                                if (Volatile.Read(ref _disposed) != 0) throw new ObjectDisposedException(nameof(StreamSocket));
                             }
                             await client.ConnectAsync(addresses, port).ConfigureAwait(false);
                         }
@@ -147,6 +151,10 @@ namespace Windows.Networking.Sockets
                     catch (Exception) when (ct.IsCancellationRequested)
                     {
                         throw new TaskCanceledException();
+                    }
+                    finally
+                    {
+                        _connecting = null;
                     }
                 }
                 if (Volatile.Read(ref _disposed) != 0)
@@ -171,6 +179,8 @@ namespace Windows.Networking.Sockets
         public void Dispose()
         {
             if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
+            // A connect in progress is aborted.
+            try { _connecting?.Close(); } catch (Exception) { }
             try { _client?.Close(); } catch (Exception) { }
         }
     }

@@ -39,6 +39,7 @@ namespace Windows.ApplicationModel.AppService
         private readonly object _lock = new object();
         private AppServiceConnection _peer;
         private bool _closed;
+        private readonly List<AppServiceRequest> _pending = new List<AppServiceRequest>();
 
         public string AppServiceName { get; set; }
 
@@ -93,17 +94,23 @@ namespace Windows.ApplicationModel.AppService
             var copy = Copy(message);
             return AsyncInfo.Run(ct =>
             {
+                var request = new AppServiceRequest(copy);
                 AppServiceConnection peer;
-                lock (_lock) { peer = _closed ? null : _peer; }
+                lock (_lock)
+                {
+                    peer = _closed ? null : _peer;
+                    if (peer != null) _pending.Add(request);
+                }
                 if (peer == null) return Task.FromResult(new AppServiceResponse(AppServiceResponseStatus.Failure, null));
-                return peer.Receive(copy);
+                request.Response.ContinueWith(t => { lock (_lock) _pending.Remove(request); }, TaskContinuationOptions.ExecuteSynchronously);
+                peer.Receive(request);
+                return request.Response;
             });
         }
 
-        // Raises RequestReceived on this side (on a pool thread) and completes with the response sent to it.
-        private Task<AppServiceResponse> Receive(ValueSet message)
+        // Raises RequestReceived on this side (on a pool thread); the request completes with the response sent to it.
+        private void Receive(AppServiceRequest request)
         {
-            var request = new AppServiceRequest(message);
             Task.Run(() =>
             {
                 var args = new AppServiceRequestReceivedEventArgs(request);
@@ -116,7 +123,18 @@ namespace Windows.ApplicationModel.AppService
                     args.HandlerReturned();
                 }
             });
-            return request.Response;
+        }
+
+        // The requests sent and not answered fail when the channel closes.
+        private void FailPending()
+        {
+            List<AppServiceRequest> pending;
+            lock (_lock)
+            {
+                pending = _pending.ToList();
+                _pending.Clear();
+            }
+            foreach (var request in pending) request.Fail();
         }
 
         internal static ValueSet Copy(ValueSet message)
@@ -137,6 +155,7 @@ namespace Windows.ApplicationModel.AppService
                 peer = _peer;
                 _peer = null;
             }
+            FailPending();
             if (peer != null) peer.Closed(AppServiceClosedStatus.Completed);
         }
 
@@ -148,6 +167,7 @@ namespace Windows.ApplicationModel.AppService
                 if (_peer == null) return;
                 _peer = null;
             }
+            FailPending();
             Task.Run(() => ServiceClosed?.Invoke(this, new AppServiceClosedEventArgs(status)));
         }
     }
@@ -171,6 +191,11 @@ namespace Windows.ApplicationModel.AppService
             var copy = AppServiceConnection.Copy(message);
             var sent = _response.TrySetResult(new AppServiceResponse(AppServiceResponseStatus.Success, copy));
             return AsyncInfo.FromResult(sent ? AppServiceResponseStatus.Success : AppServiceResponseStatus.Failure);
+        }
+
+        internal void Fail()
+        {
+            _response.TrySetResult(new AppServiceResponse(AppServiceResponseStatus.Failure, null));
         }
 
         // With no response sent, the caller gets an empty successful response.

@@ -41,6 +41,7 @@ namespace Windows.Devices.WiFiDirect
     public sealed class WiFiDirectDevice : IDisposable
     {
         private static readonly Dictionary<string, EndpointPair> Links = new Dictionary<string, EndpointPair>();
+        private static readonly List<WiFiDirectDevice> Connected = new List<WiFiDirectDevice>();
 
         private readonly EndpointPair _link;
 
@@ -74,8 +75,6 @@ namespace Windows.Devices.WiFiDirect
             lock (Links) connected = Connected.Where(d => d.DeviceId == id).ToList();
             foreach (var device in connected) device.Close();
         }
-
-        private static readonly List<WiFiDirectDevice> Connected = new List<WiFiDirectDevice>();
 
         public static IAsyncOperation<WiFiDirectDevice> FromIdAsync(string deviceId) => FromIdAsync(deviceId, null);
 

@@ -41,7 +41,6 @@ namespace Windows.Storage
     public enum KnownLibraryId
     {
         Pictures = 1,
-        Documents = 3,
     }
 
     public interface IStorageItem
@@ -651,17 +650,12 @@ namespace Windows.Storage
 
         public StorageFolder SaveFolder { get; }
 
+        /// <summary>The library of this id (the one called is Pictures: the user's pictures folder).</summary>
         public static IAsyncOperation<StorageLibrary> GetLibraryAsync(KnownLibraryId libraryId)
         {
             return AsyncInfo.Run(ct => Task.Run(() =>
             {
-                Environment.SpecialFolder special;
-                switch (libraryId)
-                {
-                    case KnownLibraryId.Pictures: special = Environment.SpecialFolder.MyPictures; break;
-                    default: special = Environment.SpecialFolder.MyDocuments; break;
-                }
-                var path = Environment.GetFolderPath(special);
+                var path = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
                 if (string.IsNullOrEmpty(path)) path = global::System.IO.Path.Combine(ApplicationData.RootPath, "Libraries", libraryId.ToString());
                 Directory.CreateDirectory(path);
                 return new StorageLibrary(new StorageFolder(path));

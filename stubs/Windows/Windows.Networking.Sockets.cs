@@ -228,6 +228,8 @@ namespace Windows.Networking.Sockets
                     ? Rfcomm.EndPoint
                     : new IPEndPoint(IPAddress.Any, string.IsNullOrEmpty(localServiceName) ? 0 : Endpoints.Port(localServiceName));
                 var listener = new TcpListener(endPoint);
+                // A port closed a moment ago (its connections still winding down) can be listened on again.
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
                 _listener = listener;
                 Information.LocalPortValue = ((IPEndPoint)listener.LocalEndpoint).Port.ToString(CultureInfo.InvariantCulture);

@@ -84,7 +84,9 @@ namespace Windows.Networking.Sockets
     public sealed class StreamSocket : IDisposable
     {
         private TcpClient _client;
+        private TcpClient _connecting;
         private StreamAdapter _stream;
+        private CancellationTokenSource _io = new CancellationTokenSource();
         private int _disposed;
 
         public StreamSocket()
@@ -105,7 +107,7 @@ namespace Windows.Networking.Sockets
         private void Attach(TcpClient client, HostName remoteHost)
         {
             _client = client;
-            _stream = new StreamAdapter(client.GetStream(), false);
+            _stream = new StreamAdapter(client.GetStream(), false, () => Volatile.Read(ref _io).Token);
             var local = client.Client.LocalEndPoint;
             var remote = client.Client.RemoteEndPoint;
             Information.LocalAddressValue = Endpoints.Host(local);
@@ -122,6 +124,7 @@ namespace Windows.Networking.Sockets
             {
                 if (Volatile.Read(ref _disposed) != 0) throw new ObjectDisposedException(nameof(StreamSocket));
                 var client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
+                _connecting = client;
                 using (ct.Register(() => client.Close()))
                 {
                     try
@@ -139,6 +142,8 @@ namespace Windows.Networking.Sockets
                             {
                                 client.Close();
                                 client = new TcpClient(AddressFamily.InterNetworkV6) { NoDelay = true };
+                                _connecting = client;
+                                if (Volatile.Read(ref _disposed) != 0) throw new ObjectDisposedException(nameof(StreamSocket));
                             }
                             await client.ConnectAsync(addresses, port).ConfigureAwait(false);
                         }
@@ -146,6 +151,10 @@ namespace Windows.Networking.Sockets
                     catch (Exception) when (ct.IsCancellationRequested)
                     {
                         throw new TaskCanceledException();
+                    }
+                    finally
+                    {
+                        _connecting = null;
                     }
                 }
                 if (Volatile.Read(ref _disposed) != 0)
@@ -157,12 +166,12 @@ namespace Windows.Networking.Sockets
             });
         }
 
-        /// <summary>Ends the reads and writes in progress (they fail), as the socket is closed.</summary>
+        /// <summary>Ends the reads and writes in progress as canceled; the socket stays open.</summary>
         public IAsyncAction CancelIOAsync()
         {
             return AsyncInfo.Run(ct =>
             {
-                try { _client?.Client?.Shutdown(SocketShutdown.Both); } catch (Exception) { }
+                Interlocked.Exchange(ref _io, new CancellationTokenSource()).Cancel();
                 return Task.CompletedTask;
             });
         }
@@ -170,6 +179,8 @@ namespace Windows.Networking.Sockets
         public void Dispose()
         {
             if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
+            // A connect in progress is aborted.
+            try { _connecting?.Close(); } catch (Exception) { }
             try { _client?.Close(); } catch (Exception) { }
         }
     }
@@ -217,6 +228,8 @@ namespace Windows.Networking.Sockets
                     ? Rfcomm.EndPoint
                     : new IPEndPoint(IPAddress.Any, string.IsNullOrEmpty(localServiceName) ? 0 : Endpoints.Port(localServiceName));
                 var listener = new TcpListener(endPoint);
+                // A port closed a moment ago (its connections still winding down) can be listened on again.
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
                 _listener = listener;
                 Information.LocalPortValue = ((IPEndPoint)listener.LocalEndpoint).Port.ToString(CultureInfo.InvariantCulture);

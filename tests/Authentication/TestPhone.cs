@@ -49,7 +49,7 @@ namespace Quavilor.Tests.Authentication
 
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-        /// <summary>The ECDH secret as the phone computed it (unsigned, big-endian).</summary>
+        /// <summary>The ECDH secret as the phone computed it.</summary>
         public byte[] Secret { get; private set; }
 
         public byte[] DeviceKey { get; private set; }
@@ -148,7 +148,10 @@ namespace Quavilor.Tests.Authentication
             agreement.Init(keyPair.Private);
             var secret = agreement.CalculateAgreement(PublicKeyFactory.CreateKey(Convert.FromBase64String(body.PublicKey)));
 
-            Secret = secret.ToByteArrayUnsigned();
+            // As both sides keep it (EcdhHelper.GetSecret for a phone): the signed big-endian form, a 33rd sign
+            // byte dropped, a shorter secret left as it is.
+            var signedSecret = secret.ToByteArray();
+            Secret = signedSecret.Length == 33 ? Sub(signedSecret, 1, 32) : signedSecret;
             var keys = SHA512.Create().ComputeHash(Secret);
             DeviceKey = Sub(keys, 0, 32);
             AuthKey = Sub(keys, 32, 32);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
+using Quavilor.ValnoRia.Authentication.Protocol;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
 using Xunit;
@@ -62,7 +63,8 @@ namespace Quavilor.Tests.Authentication
         /// The store app starts the registration over the Wi-Fi TCP path (or Bluetooth RFCOMM); the phone answers with
         /// its key.
         /// </summary>
-        protected async Task<PasskeyReceivedEventArgs> StartRegistrationAsync(TestPhone phone, bool forUnlock = false, bool wrongChallenge = false, bool overBluetooth = false)
+        protected async Task<PasskeyReceivedEventArgs> StartRegistrationAsync(TestPhone phone, bool forUnlock = false, bool wrongChallenge = false, bool overBluetooth = false,
+            StatusCode phoneStatus = StatusCode.Success)
         {
             if (overBluetooth)
             {
@@ -75,7 +77,7 @@ namespace Quavilor.Tests.Authentication
                 RegistrationManager.Instance.StartRegistration(phone.DeviceId, "127.0.0.1", ValnoRiaConnectionType.WiFi, forUnlock, false);
             }
             await phone.AcceptAsync();
-            await phone.AnswerRegistrationAsync(wrongChallenge);
+            await phone.AnswerRegistrationAsync(wrongChallenge, phoneStatus);
             return Next(Passkeys);
         }
 

@@ -57,13 +57,17 @@ namespace Quavilor.Tests.Authentication
             Assert.False(RegistrationManager.HasRegisteredDevice());
         }
 
-        [Fact]
-        public async Task WrongChallengeHmac_IsRefusedWithoutPasskey_AndTheConnectionClosed()
+        /// <summary>A wrong challenge HMAC from the phone, or its refusal, gives no passkey and ends the registration.</summary>
+        [Theory]
+        [InlineData(true, StatusCode.Success, CompanionDeviceErrorCode.ChallengeDataVerificationFailed)]
+        [InlineData(false, StatusCode.MaximumDeviceRegistered, CompanionDeviceErrorCode.MaximumDeviceRegistered)]
+        [InlineData(false, StatusCode.DeviceNotSecured, CompanionDeviceErrorCode.DeviceNotSecured)]
+        public async Task WrongChallengeHmacOrPhoneRefusal_GivesNoPasskey_AndClosesTheConnection(bool wrongChallenge, StatusCode phoneStatus, CompanionDeviceErrorCode expected)
         {
             var phone = NewPhone();
-            var received = await StartRegistrationAsync(phone, wrongChallenge: true);
+            var received = await StartRegistrationAsync(phone, wrongChallenge: wrongChallenge, phoneStatus: phoneStatus);
 
-            Assert.Equal(CompanionDeviceErrorCode.ChallengeDataVerificationFailed, received.ErrorCode);
+            Assert.Equal(expected, received.ErrorCode);
             Assert.Equal(string.Empty, received.Passkey);
             Assert.True(await phone.IsClosedByPcAsync(3000));
         }

@@ -132,8 +132,8 @@ namespace Quavilor.Tests.Authentication
             return _stream.WriteAsync(bytes, 0, bytes.Length);
         }
 
-        /// <summary>Answers the PC's registration request; a wrong challenge answer when asked.</summary>
-        public async Task AnswerRegistrationAsync(bool wrongChallenge = false)
+        /// <summary>Answers the PC's registration request with this status; a wrong challenge answer when asked.</summary>
+        public async Task AnswerRegistrationAsync(bool wrongChallenge = false, StatusCode status = StatusCode.Success)
         {
             var frame = await ReadAsync();
             Assert(frame.Item1 == SubTagType.RegistrationRequest, "subtag " + frame.Item1);
@@ -164,7 +164,7 @@ namespace Quavilor.Tests.Authentication
             answer.SetNamedValue("publicKey", JsonValue.CreateStringValue(Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(keyPair.Public).GetEncoded())));
             answer.SetNamedValue("challenge", JsonValue.CreateStringValue(Convert.ToBase64String(challengeAnswer)));
             answer.SetNamedValue("deviceType", JsonValue.CreateNumberValue((int)DeviceType.Phone));
-            await SendAsync(SubTagType.RegistrationResponse, StatusCode.Success, answer);
+            await SendAsync(SubTagType.RegistrationResponse, status, answer);
         }
 
         /// <summary>Reads the PC's pin confirmation and answers with the phone user's choice.</summary>

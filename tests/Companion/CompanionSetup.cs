@@ -22,9 +22,12 @@ namespace Quavilor.Tests.Companion
     /// <summary>What the companion tests set up as Windows and the phone would: the RFCOMM port, a paired and registered phone, session switches.</summary>
     internal static class CompanionSetup
     {
+        private static string _savedRfcommPort;
+
         /// <summary>Points the RFCOMM stand-in at a free loopback port, with the phone as the device that connects in.</summary>
         public static int UseRfcommPort()
         {
+            _savedRfcommPort = Environment.GetEnvironmentVariable("QUAVILOR_RFCOMM_PORT");
             int port = Phone.FreePort();
             Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_PORT", port.ToString(CultureInfo.InvariantCulture));
             Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_REMOTE", Phone.Mac);
@@ -68,12 +71,14 @@ namespace Quavilor.Tests.Companion
             return phone;
         }
 
-        /// <summary>Forgets the phone: its registration and its pairing.</summary>
+        /// <summary>Forgets the phone (its registration and its pairing) and puts the RFCOMM stand-in back as it was.</summary>
         public static async Task ForgetPhoneAsync()
         {
             await RegistrationManager.UnregisterDevicesAsync();
             DeviceInformation.Remove("Bluetooth#Bluetooth00:00:00:00:00:00-" + Phone.Mac.ToLowerInvariant());
             AuthenticationLocalSettings.AuthenticatedDevice = null;
+            Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_PORT", _savedRfcommPort);
+            Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_REMOTE", null);
         }
 
         /// <summary>Whether something listens on the loopback port (a listener of ours can not bind it then).</summary>

@@ -50,9 +50,12 @@ namespace Quavilor.Tests.Companion
         {
             return WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
             {
+                AuthenticationLocalSettings.AuthenticatedDevice = new AuthenticatedDeviceInfo(Phone.DeviceId, "00:00:00:00:00:00", Phone.Mac, new byte[32]);
+
                 CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
 
                 Assert.NotNull(storeApp.WaitForCallback("OnSessionLocked"));
+                Assert.True(await CompanionSetup.WaitUntil(() => AuthenticationLocalSettings.AuthenticatedDevice == null));
                 Assert.True(await CompanionSetup.WaitUntil(() => Stage.AuthenticationProcessType == AuthenticationProcessType.Silent));
                 Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
 
@@ -181,9 +184,14 @@ namespace Quavilor.Tests.Companion
             AuthenticationLocalSettings.AuthenticatedDevice = new AuthenticatedDeviceInfo(Phone.DeviceId, "00:00:00:00:00:00", Phone.Mac, new byte[32]);
             await WithService(ValnoRiaConnectionType.Cdf, false, (port, storeApp) =>
             {
-                CompanionSetup.EndSession();
+                using (var log = new LogTail())
+                {
+                    CompanionSetup.EndSession();
 
-                Assert.Null(AuthenticationLocalSettings.AuthenticatedDevice);
+                    // The restart goes to kernel32's RegisterApplicationRestart, which is not here.
+                    Assert.Contains("at (wrapper managed-to-native) Quavilor.SystemServices.ApplicationManagement.RegisterApplicationRestart", log.Text);
+                    Assert.Null(AuthenticationLocalSettings.AuthenticatedDevice);
+                }
                 return Task.CompletedTask;
             });
         }

@@ -45,8 +45,8 @@ namespace Quavilor.Tests.Companion
                     Assert.True(await log.WaitFor("[ConnectivityStackV2][Cleanup]"));
                     ResetUsb();
 
-                    // The store app's OpenUsb(target) reaches the overload that takes the target.
-                    Assert.False(storeApp.Call<bool>("OpenUsb", 1));
+                    // The store app reaches OpenUsb() by name; the overload that takes the target is the service's own.
+                    Assert.Throws<DllNotFoundException>(() => CDS.Instance.OpenUsb(1));
                     Assert.Contains("Target : 1", log.Text);
                 }
                 finally

@@ -32,9 +32,7 @@ namespace Quavilor.ApplicationModel.AppService
 			foreach (var item in instances)
 			{
 				var objectType = item.GetType();
-				// Of overloads, the one taking as many parameters as the message carries.
-				_methodInfo = objectType.GetRuntimeMethods().Where(x => x.IsPublic && x.Name.Equals(MethodName))
-					.OrderBy(x => x.GetParameters().Length == message.Count(p => p.Key.StartsWith(ParameterKeyPrefix)) ? 0 : 1).FirstOrDefault();
+				_methodInfo = objectType.GetRuntimeMethods().FirstOrDefault(x => x.IsPublic && x.Name.Equals(MethodName));
 
 				if (_methodInfo != null)
 				{

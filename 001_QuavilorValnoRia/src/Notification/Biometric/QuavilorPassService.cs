@@ -1,4 +1,5 @@
 using Quavilor.Foundation.Diagnostics;
+using Quavilor.Security.Credentials.Biometrics;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -910,7 +911,7 @@ namespace Quavilor.ValnoRia.Notification.Biometric
                     return returnStatus;
                 }
 
-                WINBIO_UNIT_SCHEMA unitSchema = new WINBIO_UNIT_SCHEMA();
+                WinBioUnitSchema unitSchema = new WinBioUnitSchema();
                 unitSchema.UnitId = 0;
 
                 IntPtr tempUnitSchemaArray = unitSchemaArray;
@@ -920,12 +921,12 @@ namespace Quavilor.ValnoRia.Notification.Biometric
                 // calls below.
                 for (int index = 0; index < unitCount; ++index)
                 {
-                    var tempSchema = (WINBIO_UNIT_SCHEMA)Marshal.PtrToStructure(tempUnitSchemaArray, typeof(WINBIO_UNIT_SCHEMA));
+                    var tempSchema = (WinBioUnitSchema)Marshal.PtrToStructure(tempUnitSchemaArray, typeof(WinBioUnitSchema));
                     if (tempSchema.Model.Contains("Clavis PC"))
                     {
                         unitSchema = tempSchema;
                     }
-                    tempUnitSchemaArray = IntPtr.Add(tempUnitSchemaArray, Marshal.SizeOf(typeof(WINBIO_UNIT_SCHEMA)));
+                    tempUnitSchemaArray = IntPtr.Add(tempUnitSchemaArray, Marshal.SizeOf(typeof(WinBioUnitSchema)));
                 }
 
                 Int32 sessionHandle = 0;
@@ -985,15 +986,15 @@ namespace Quavilor.ValnoRia.Notification.Biometric
             Int32 iNumberOfUnitSchemaEntries = 0;
             if (QuavilorPassService.WinBioEnumBiometricUnits(QuavilorPassService.WINBIO_TYPE_FINGERPRINT, out outBuffer, out iNumberOfUnitSchemaEntries) == 0)
             {
-                WINBIO_UNIT_SCHEMA piUnitSchema = new WINBIO_UNIT_SCHEMA();
+                WinBioUnitSchema piUnitSchema = new WinBioUnitSchema();
                 piUnitSchema.UnitId = 0;
                 IntPtr tabScheme = outBuffer;
                 for (int i = 0; i < iNumberOfUnitSchemaEntries; i++)
                 {
-                    WINBIO_UNIT_SCHEMA tmpSchema = (WINBIO_UNIT_SCHEMA)Marshal.PtrToStructure(tabScheme, typeof(WINBIO_UNIT_SCHEMA));
+                    WinBioUnitSchema tmpSchema = (WinBioUnitSchema)Marshal.PtrToStructure(tabScheme, typeof(WinBioUnitSchema));
                     if (tmpSchema.Model.Contains("Clavis PC"))
                         piUnitSchema = tmpSchema;
-                    tabScheme = IntPtr.Add(tabScheme, Marshal.SizeOf(typeof(WINBIO_UNIT_SCHEMA)));
+                    tabScheme = IntPtr.Add(tabScheme, Marshal.SizeOf(typeof(WinBioUnitSchema)));
                 }
                 // UnitId 0 means no unit model contained "Clavis PC", so no session is opened.
                 if (piUnitSchema.UnitId != 0 && QuavilorPassService.WinBioOpenSession(QuavilorPassService.WINBIO_TYPE_FINGERPRINT, QuavilorPassService.WINBIO_POOL_SYSTEM, QuavilorPassService.WINBIO_FLAG_DEFAULT, IntPtr.Zero, 0, IntPtr.Zero, out outHandle) == 0)

@@ -12,28 +12,6 @@ namespace Quavilor.ValnoRia.Notification.Biometric
         }
     }
 
-    // Biometric unit description returned by WinBioEnumBiometricUnits.
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct WINBIO_UNIT_SCHEMA
-    {
-        public Int32 UnitId;
-        public Int32 PoolType;
-        public Int32 BiometricFactor;
-        public Int32 SensorSubType;
-        public Int32 Capabilities;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-        public string DeviceInstanceId;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-        public string Description;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-        public string Manufacturer;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-        public string Model;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-        public string SerialNumber;
-        public WINBIO_VERSION FirmwareVersion;
-    }
-
     // Enrolled devices (IOCTL_BIOMETRIC_SEC_GET_ENROLLED_DEVICES): up to 50 Bluetooth addresses.
     [StructLayout(LayoutKind.Sequential)]
     internal struct ENROLLED_DEVICE_INFO

@@ -15,7 +15,6 @@ namespace Windows.Foundation.Diagnostics
     public sealed class LoggingChannel : IDisposable
     {
         private static readonly object FileLock = new object();
-        private string _path;
 
         // Set while this thread writes: an exception met while writing (seen by first-chance handlers that log)
         // does not come back here.
@@ -25,20 +24,6 @@ namespace Windows.Foundation.Diagnostics
         public LoggingChannel(string name, LoggingChannelOptions options)
         {
             _name = name;
-            if (_busy) return;
-            _busy = true;
-            try
-            {
-                _path = Path.Combine(Windows.Storage.ApplicationData.RootPath, FileName(name));
-            }
-            catch
-            {
-                _path = null;
-            }
-            finally
-            {
-                _busy = false;
-            }
         }
 
         private readonly string _name;
@@ -68,10 +53,18 @@ namespace Windows.Foundation.Diagnostics
         {
             lock (FileLock)
             {
-                if (_path != null && TryAppend(_path, line)) return;
-                // Without the local folder the log goes to the temp folder.
-                _path = Path.Combine(Path.GetTempPath(), FileName(_name));
-                TryAppend(_path, line);
+                // The log goes to the app's local folder as it is now; without it, to the temp folder.
+                string path;
+                try
+                {
+                    path = Path.Combine(Windows.Storage.ApplicationData.RootPath, FileName(_name));
+                }
+                catch
+                {
+                    path = null;
+                }
+                if (path != null && TryAppend(path, line)) return;
+                TryAppend(Path.Combine(Path.GetTempPath(), FileName(_name)), line);
             }
         }
 

@@ -63,6 +63,7 @@ namespace Quavilor.Tests.Support
         private readonly TcpListener _listener;
         private readonly BlockingCollection<PhoneMessage> _received = new BlockingCollection<PhoneMessage>();
         private readonly SemaphoreSlim _connections = new SemaphoreSlim(0);
+        private readonly SemaphoreSlim _disconnections = new SemaphoreSlim(0);
         private readonly List<Action> _restore = new List<Action>();
         private SessionKeyManager _cipher;
         private TcpClient _client;
@@ -89,10 +90,10 @@ namespace Quavilor.Tests.Support
         /// <summary>The authenticated device the phone left in the settings.</summary>
         public AuthenticatedDeviceInfo Device { get; private set; }
 
-        /// <summary>Whether the PC is connected to the phone now.</summary>
+        /// <summary>Whether the PC is connected to the phone now (a connection the PC closed no longer counts).</summary>
         public bool IsConnected
         {
-            get { lock (_lock) return _client != null && _client.Connected; }
+            get { lock (_lock) return _client != null; }
         }
 
         /// <summary>32 random bytes: an AES-128 key and its IV, as the authentication's HMAC-SHA256 gives them.</summary>
@@ -218,6 +219,12 @@ namespace Quavilor.Tests.Support
             {
                 // The connection ended (closed by either side).
             }
+            lock (_lock)
+            {
+                if (_client == client) _client = null;
+            }
+            client.Close();
+            _disconnections.Release();
         }
 
         /// <summary>Takes one keep-alive marker or one whole frame from the head of the buffer; false when it needs more.</summary>
@@ -259,6 +266,12 @@ namespace Quavilor.Tests.Support
         public bool WaitForConnection(int timeoutMilliseconds = 5000)
         {
             return _connections.Wait(timeoutMilliseconds);
+        }
+
+        /// <summary>Waits for a connection to end (the next end after the last one waited for), by either side.</summary>
+        public bool WaitForDisconnection(int timeoutMilliseconds = 5000)
+        {
+            return _disconnections.Wait(timeoutMilliseconds);
         }
 
         /// <summary>The frame the phone sends for this JSON: encrypted with the session key, with its header.</summary>

@@ -29,7 +29,8 @@ namespace SQLite.Net
         public SQLiteConnection(ISQLitePlatform platform, string databasePath, bool storeDateTimeAsTicks = true)
         {
             Platform = platform;
-            _connection = new global::SQLite.SQLiteConnection(databasePath, storeDateTimeAsTicks);
+            // The native library opens the path as given: a Windows path separator is the host's one here.
+            _connection = new global::SQLite.SQLiteConnection(databasePath.Replace('\\', System.IO.Path.DirectorySeparatorChar), storeDateTimeAsTicks);
         }
 
         public ISQLitePlatform Platform { get; private set; }

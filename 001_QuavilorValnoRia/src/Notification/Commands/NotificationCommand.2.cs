@@ -6,6 +6,7 @@ using Quavilor.ValnoRia.Notification.Configuration;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Managers;
+using Quavilor.ValnoRia.Version;
 using Quavilor.Storage;
 using System;
 using System.Collections.Generic;
@@ -69,6 +70,7 @@ namespace Quavilor.ValnoRia.Notification.Commands
                 string[] array = data.Key.Split(new char[] { '|' });
                 data.Group = array.Last();
                 data.Tag = FlowKeyManager.Instance.GetTag(notification.FlowKey);
+                data.FlowKey = notification.FlowKey;
                 NotificationDataManager.Instance.SetReplyEnableIfNullKey(notification.PackageName, notification.Key, notification.IsReplyEnable);
             }
 
@@ -191,9 +193,17 @@ namespace Quavilor.ValnoRia.Notification.Commands
                 }
             }
 
-            // Do-not-disturb mode makes every toast a ghost toast, whatever the sound and vibrate
-            // flags say.
-            if ((!notification.HasSound && !notification.HasVibrate) || NotificationLocalSettings.DoNotDisturbMode)
+            // Alarm support needs replies enabled and a phone notification version of 12 or
+            // higher; without both, IsAlarmOff stays false.
+            if (notification.IsReplyEnable && VersionChecker.Instance.IsTargetDeviceNotificationVersionEqualOrHigherThanThisVersion(12))
+            {
+                data.NotificationAlarmSupport = true;
+                data.IsAlarmOff = notification.IsAlarmOff;
+            }
+
+            // Do-not-disturb mode or an alarm turned off makes every toast a ghost toast, whatever
+            // the sound and vibrate flags say.
+            if ((!notification.HasSound && !notification.HasVibrate) || NotificationLocalSettings.DoNotDisturbMode || data.IsAlarmOff)
             {
                 data.IsGhostToast = true;
             }

@@ -27,9 +27,11 @@ namespace Quavilor.Media.Imaging
                 LogManager.Instance.Write($"Exception : { ex.Message }");
             }
 
+            // Written through a file stream, so the path is opened as every other file of the folder is.
             using (Image image = Image.FromStream(new MemoryStream(bytes)))
+            using (FileStream stream = File.Create(filePath))
             {
-                image.Save(filePath, image.RawFormat);
+                image.Save(stream, image.RawFormat);
             }
         }
 

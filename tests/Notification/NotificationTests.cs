@@ -62,5 +62,63 @@ namespace Quavilor.Tests.Notification
                 Assert.False(toast.SuppressPopup);
             }
         }
+
+        private static async Task<NotificationData> Receive(PhoneSession session, string thread, string flowKey, string text)
+        {
+            long ticks = DateTime.Now.Ticks;
+            session.Phone.Send(PhoneCommands.Notification("0|com.example.messaging|7|null|" + thread, flowKey, text, ticks));
+            Assert.NotNull(session.StoreApp.WaitForCallback("NotificationDataUpdated"));
+            return await Stored(n => n.Ticks == ticks);
+        }
+
+        [Fact]
+        public async Task RemoveAndDelete_SendThePhoneItsRemoveCommand_AndChangeTheStore()
+        {
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var removed = await Receive(session, "thread-r", "flow-r", "to remove");
+                var deleted = await Receive(session, "thread-d", "flow-d", "to delete");
+
+                session.StoreApp.Call("Remove", removed.Key, removed.Group, removed.Tag);
+                var command = session.Phone.WaitFor("RecvRemoveNotificationCommand");
+                Assert.Equal(removed.Key, command.Message.Body.Notification.Key);
+                Assert.NotNull(await Stored(n => n.UniqueID == removed.UniqueID && n.IsDeleted));
+
+                session.StoreApp.Call("DeleteNotificationData", new List<Guid> { deleted.UniqueID }, (int)NotificationDataType.Notifications, new List<string> { deleted.Key });
+                command = session.Phone.WaitFor("RecvRemoveNotificationCommand");
+                Assert.Equal(deleted.Key, command.Message.Body.Notification.Key);
+                Assert.True(await PhoneSession.UntilAsync(async () =>
+                    (await NotificationDataManager.Instance.GetNotificationDataList(true)).All(n => n.UniqueID != deleted.UniqueID)));
+            }
+        }
+
+        [Fact]
+        public async Task DataJobs_MarkReadOgDataRemovedFileAlarm_ChangeTheStoredNotification()
+        {
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var storeApp = session.StoreApp;
+                long before = storeApp.Call<long>("GetLatestUpdatedTime");
+                var stored = await Receive(session, "thread-m", "flow-m", "data jobs");
+                Assert.False(stored.IsRead);
+                Assert.True(await PhoneSession.Until(() => storeApp.Call<long>("GetLatestUpdatedTime") > before));
+
+                storeApp.Call("MarkMessageThreadAsRead", stored.Group, stored.Tag, false);
+                Assert.NotNull(await Stored(n => n.UniqueID == stored.UniqueID && n.IsRead));
+
+                storeApp.Call("SaveOgData", stored.UniqueID, "Page", "About the page", "https://example.com/page");
+                Assert.NotNull(await Stored(n => n.UniqueID == stored.UniqueID && n.OgTitle == "Page" && n.OgDescription == "About the page" && n.Url == "https://example.com/page"));
+
+                storeApp.Call("SetIsRemovedFile", stored.UniqueID.ToString(), true);
+                Assert.NotNull(await Stored(n => n.UniqueID == stored.UniqueID && n.IsRemovedFile));
+
+                storeApp.Call("SetNotificationAlarm", "flow-m", stored.PackageName, true, true);
+                var command = session.Phone.WaitFor("RecvRegisterNotificationAlarmCommand");
+                Assert.Equal("flow-m", command.Message.Body.Notification.FlowKey);
+                Assert.Equal(stored.PackageName, command.Message.Body.Notification.PackageName);
+                Assert.True(command.Message.Body.Notification.IsAlarmOff);
+                Assert.NotNull(await Stored(n => n.UniqueID == stored.UniqueID && n.IsAlarmOff));
+            }
+        }
     }
 }

@@ -39,7 +39,12 @@ namespace Quavilor.Tests.Notification
             {
                 storeApp.Call("StartService");
                 if (!phone.WaitForConnection()) throw new TimeoutException("The PC did not connect to the phone.");
-                session.Infos = session.Handshake();
+                // StartService joins the store app's callbacks only once its session has connected: the phone answers
+                // the handshake again until the store app hears of it.
+                for (int i = 0; i < 10 && session.Infos == null; i++)
+                {
+                    session.Infos = session.Handshake(timeoutMilliseconds: 500);
+                }
                 if (session.Infos == null) throw new TimeoutException("No session infos after the handshake.");
             }
             catch (Exception)
@@ -51,10 +56,10 @@ namespace Quavilor.Tests.Notification
         }
 
         /// <summary>The phone's handshake reply; gives the session infos the store app is called back with.</summary>
-        public List<NotificationSessionInfo> Handshake(int version = 11)
+        public List<NotificationSessionInfo> Handshake(int version = 11, int timeoutMilliseconds = 5000)
         {
             Phone.Send(new FlowMessage { Cmd = "RecvHandshakeCommand", Body = new FlowMessageBody(), ProtocolVersion = version });
-            return SessionInfos(StoreApp.WaitForCallback("NotificationSessionInfosUpdated"));
+            return SessionInfos(StoreApp.WaitForCallback("NotificationSessionInfosUpdated", timeoutMilliseconds));
         }
 
         public static List<NotificationSessionInfo> SessionInfos(ValueSet callback)

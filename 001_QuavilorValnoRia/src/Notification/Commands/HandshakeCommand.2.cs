@@ -8,6 +8,7 @@ using Windows.Security.Cryptography.Core;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Notification.Configuration;
 using Windows.System.Threading;
+using Quavilor.ValnoRia.Version;
 
 namespace Quavilor.ValnoRia.Notification.Commands
 {
@@ -33,6 +34,8 @@ namespace Quavilor.ValnoRia.Notification.Commands
         public async Task Run()
         {
             LogManager.Instance.Write("");
+            // The phone's version, for the features gated on it.
+            VersionChecker.Instance.SetTargetDeviceNotificationVersion(Message.ProtocolVersion);
             // Set before the timer is stopped so a timer already firing sees the reply and does
             // not end the session.
             IsResponseReceived = true;

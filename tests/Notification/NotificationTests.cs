@@ -87,8 +87,11 @@ namespace Quavilor.Tests.Notification
                 session.StoreApp.Call("DeleteNotificationData", new List<Guid> { deleted.UniqueID }, (int)NotificationDataType.Notifications, new List<string> { deleted.Key });
                 command = session.Phone.WaitFor("RecvRemoveNotificationCommand");
                 Assert.Equal(deleted.Key, command.Message.Body.Notification.Key);
+                // The database and the manager's cache agree.
                 Assert.True(await PhoneSession.UntilAsync(async () =>
                     (await NotificationDataManager.Instance.GetNotificationDataList(true)).All(n => n.UniqueID != deleted.UniqueID)));
+                Assert.True(await PhoneSession.UntilAsync(async () =>
+                    (await NotificationDataManager.Instance.GetNotificationDataList(false)).All(n => n.UniqueID != deleted.UniqueID)));
             }
         }
 

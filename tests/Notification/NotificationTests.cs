@@ -45,16 +45,16 @@ namespace Quavilor.Tests.Notification
                 var args = JsonDataSerializer.Deserialize<NotificationDataUpdatedEventArgs>((string)StoreApp.Parameter(callback, 0));
                 Assert.Equal((int)NotificationDataType.Notifications, args.NotificationType);
 
-                Assert.True(File.Exists(Path.Combine(LocalFolder, "Notifications.db")));
+                Assert.True(File.Exists(Path.Combine(LocalFolder, "Notifications.db")), "database");
                 var stored = await Stored(n => n.Ticks == ticks);
                 Assert.Contains(stored.UniqueID, args.Ids);
                 Assert.Equal("hello", stored.Content);
                 Assert.Equal("thread-7", stored.Group);
                 Assert.Equal(FlowKeyManager.Instance.GetTag("flow-7"), stored.Tag);
                 Assert.Equal("flow-7", stored.FlowKey);
-                Assert.True(File.Exists(Path.Combine(LocalFolder, stored.IconPath)));
+                Assert.True(File.Exists(Path.Combine(LocalFolder, stored.IconPath)), "icon " + stored.IconPath);
                 var parts = JsonDataSerializer.Deserialize<List<MMSData>>(stored.SerializedMMSDataList);
-                Assert.True(File.Exists(Path.Combine(LocalFolder, parts[0].FileName)));
+                Assert.True(File.Exists(Path.Combine(LocalFolder, parts[0].FileName)), "part " + parts[0].FileName);
                 Assert.Equal("caption", parts[1].Text);
 
                 var toast = Toast(stored.Group, stored.Tag);

@@ -46,6 +46,10 @@ namespace Quavilor.Tests.Notification
                     session.Infos = session.Handshake(timeoutMilliseconds: 500);
                 }
                 if (session.Infos == null) throw new TimeoutException("No session infos after the handshake.");
+                // The session's start clears the notifications of the last one: its update goes by before the test's own.
+                while (storeApp.WaitForCallback("NotificationDataUpdated", 400) != null)
+                {
+                }
             }
             catch (Exception)
             {

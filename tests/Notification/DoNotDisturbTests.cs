@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.Managers;
 using Windows.UI.Notifications;
 using Xunit;
@@ -16,13 +17,15 @@ namespace Quavilor.Tests.Notification
             {
                 try
                 {
+                    // A void call runs on its own: its effect shows shortly after.
                     session.StoreApp.Call("SetDoNotDisturbMode", true);
-                    Assert.True(session.StoreApp.Call<bool>("GetDoNotDisturbMode"));
+                    Assert.True(await PhoneSession.Until(() => session.StoreApp.Call<bool>("GetDoNotDisturbMode")));
 
                     long ticks = DateTime.Now.Ticks;
                     session.Phone.Send(PhoneCommands.Notification("0|com.example.messaging|7|null|thread-n", "flow-n", "quiet", ticks, hasSound: true));
                     Assert.NotNull(session.StoreApp.WaitForCallback("NotificationDataUpdated"));
-                    var stored = (await NotificationDataManager.Instance.GetNotificationDataList(true)).First(n => n.Ticks == ticks);
+                    NotificationData stored = null;
+                    Assert.True(await PhoneSession.UntilAsync(async () => (stored = (await NotificationDataManager.Instance.GetNotificationDataList(true)).FirstOrDefault(n => n.Ticks == ticks)) != null));
                     Assert.True(stored.IsGhostToast);
                     ToastNotification toast = null;
                     Assert.True(await PhoneSession.Until(() => (toast = ToastNotificationManager.History.GetHistory().LastOrDefault(t => t.Tag == stored.Tag && t.Group == stored.Group)) != null));
@@ -32,7 +35,7 @@ namespace Quavilor.Tests.Notification
                 {
                     session.StoreApp.Call("SetDoNotDisturbMode", false);
                 }
-                Assert.False(session.StoreApp.Call<bool>("GetDoNotDisturbMode"));
+                Assert.True(await PhoneSession.Until(() => !session.StoreApp.Call<bool>("GetDoNotDisturbMode")));
             }
         }
     }

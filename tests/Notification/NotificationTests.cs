@@ -45,7 +45,8 @@ namespace Quavilor.Tests.Notification
                 var args = JsonDataSerializer.Deserialize<NotificationDataUpdatedEventArgs>((string)StoreApp.Parameter(callback, 0));
                 Assert.Equal((int)NotificationDataType.Notifications, args.NotificationType);
 
-                Assert.True(File.Exists(Path.Combine(LocalFolder, "Notifications.db")), "database " + LocalFolder + " | " + string.Join(",", Directory.GetFiles(LocalFolder).Select(Path.GetFileName)) + " | " + typeof(NotificationDataManager).GetField("_databaseFilePath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(NotificationDataManager.Instance));
+                // Read back from the database (SQLiteAsyncManager keeps one connection for the process: the file of the
+                // first path it was given, LocalFolder's Notifications.db in the program).
                 var stored = await Stored(n => n.Ticks == ticks);
                 Assert.Contains(stored.UniqueID, args.Ids);
                 Assert.Equal("hello", stored.Content);

@@ -1,0 +1,147 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Quavilor.Data.Json;
+using Quavilor.Tests.Notification;
+using Quavilor.Tests.Support;
+using Quavilor.ValnoRia.Authentication.Identity;
+using Quavilor.ValnoRia.Notification.Data;
+using Quavilor.ValnoRia.Notification.DataContracts;
+using Windows.Storage;
+using Xunit;
+
+namespace Quavilor.Tests.Devices
+{
+    public class ClipboardTests
+    {
+        private static ClipboardData Data(object[] callback) => JsonDataSerializer.Deserialize<ClipboardData>((string)callback[0]);
+
+        private static bool IsRequest(object[] callback, ClipboardEventRequestType type) => Data(callback).EventRequestType == (int)type;
+
+        /// <summary>
+        /// The store app starts the clipboard: the phone is asked to sync and told the clipboard socket, and once it
+        /// connects there the store app hears Connected and the request to watch the clipboard.
+        /// </summary>
+        private static async Task<TcpClient> StartClipboard(PhoneSession session, Callbacks callbacks)
+        {
+            session.StoreApp.Call("StartClipboard");
+            var sync = session.Phone.WaitFor("RecvClipdataSyncCommand");
+            Assert.True(sync.Message.Body.Clipboard.IsSync);
+            var server = session.Phone.WaitFor("RecvSocketServerOpenedCommand").Message.Body.SocketServerInfo;
+            Assert.Equal("CLIPBOARD", server.Type);
+            var socket = new TcpClient();
+            await socket.ConnectAsync(server.Address, server.Port);
+            Assert.NotNull(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Connected));
+            Assert.NotNull(callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Register)));
+            return socket;
+        }
+
+        private static async Task StopClipboard(PhoneSession session, Callbacks callbacks)
+        {
+            session.StoreApp.Call("StopClipboard");
+            var stop = session.Phone.WaitFor("RecvClipdataSyncCommand");
+            Assert.False(stop.Message.Body.Clipboard.IsSync);
+            Assert.NotNull(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Closed));
+            Assert.True(await PhoneSession.Until(() => !session.StoreApp.Call<bool>("IsClipboardOn")));
+            Assert.Equal((int)ClipboardStatus.None, session.StoreApp.Call<int>("GetClipboardStatus"));
+        }
+
+        [Fact]
+        public async Task Clipboard_StartedByTheStoreApp_PhoneTextReachesTheStoreAppToWrite_StopEndsTheSync()
+        {
+            long log = Log.Start();
+            // As MainWindow.Initialize registers the desktop clipboard watcher.
+            IxvaLor.Clipboard.ClipboardManagerDesktop.RegisterClipboardChangedEventRequested();
+            using (var session = await PhoneSession.StartAsync(overTcp: true))
+            {
+                var storeApp = session.StoreApp;
+                var callbacks = new Callbacks(storeApp);
+                using (await StartClipboard(session, callbacks))
+                {
+                    Assert.True(storeApp.Call<bool>("IsClipboardOn"));
+                    Assert.True(await PhoneSession.Until(() => storeApp.Call<int>("GetClipboardStatus") == (int)ClipboardStatus.Connected));
+                    // The watcher asked to watch the Windows clipboard reaches the clipboard sequence number of user32, and stops there.
+                    Assert.NotNull(Log.WaitForLine(log, 5000, "[ClipboardManagerDesktop][WatchClipboard]", "GetClipboardSequenceNumber"));
+
+                    session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Text, "copied on the phone") });
+                    var received = callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Deregister) && Data(p).clipboardString != null);
+                    Assert.NotNull(received);
+                    Assert.Equal((int)ClipboardType.Text, Data(received).Type);
+                    Assert.Equal("copied on the phone", Data(received).clipboardString);
+
+                    // The store app writes what the phone sent: the text goes to the WPF clipboard, where it ends here.
+                    storeApp.Call("SetClipboard", (string)received[0]);
+                    Assert.NotNull(Log.WaitForLine(log, 5000, "[ClipboardManager.2][SetClipboardData]", "PresentationCore"));
+
+                    await StopClipboard(session, callbacks);
+                }
+            }
+        }
+
+        /// <summary>
+        /// An image is announced by the clipboard sync command with its name and size, then comes encrypted over the
+        /// clipboard socket in chunks of at most 512000 bytes: it is kept under its bare name in the clipboard folder
+        /// of the app's data, and handed to the store app to write.
+        /// </summary>
+        [Fact]
+        public async Task PhoneImage_ComesOverTheClipboardSocket_IsKeptDecryptedInTheClipboardFolder_AndHandedToTheStoreApp()
+        {
+            using (var session = await PhoneSession.StartAsync(overTcp: true))
+            {
+                var callbacks = new Callbacks(session.StoreApp);
+                // The clipboard folder of the app's data, which the store app keeps.
+                var folder = Path.Combine(ApplicationData.Current.LocalFolder.Path, "clipboard");
+                Directory.CreateDirectory(folder);
+                var name = "image-" + System.Guid.NewGuid().ToString("N") + ".png";
+                File.Delete(Path.Combine(folder, name));
+                var image = Enumerable.Range(0, 700001).Select(i => (byte)(i * 7)).ToArray();
+
+                using (var socket = await StartClipboard(session, callbacks))
+                {
+                    var files = new List<FileDataContract> { new FileDataContract { FileName = "../elsewhere/" + name, FileSize = image.Length } };
+                    session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Image, null, files) });
+                    var encrypted = SessionKeyManager.Create().EncryptData(image);
+                    await socket.GetStream().WriteAsync(encrypted, 0, encrypted.Length);
+
+                    var received = callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Deregister) && Data(p).fileList != null);
+                    Assert.NotNull(received);
+                    Assert.Equal((int)ClipboardType.Image, Data(received).Type);
+                    Assert.Equal(name, Assert.Single(Data(received).fileList).FileName);
+                    Assert.Equal(image, File.ReadAllBytes(Path.Combine(folder, name)));
+
+                    await StopClipboard(session, callbacks);
+                }
+            }
+        }
+
+        /// <summary>
+        /// What the phone syncs goes by its type: text and HTML with no files reach the store app at once, empty text
+        /// and an image with no files are dropped.
+        /// </summary>
+        [Fact]
+        public async Task PhoneClipData_ByType_EmptyTextAndImageWithoutFiles_AreDropped()
+        {
+            using (var session = await PhoneSession.StartAsync(overTcp: true))
+            {
+                var callbacks = new Callbacks(session.StoreApp);
+                using (await StartClipboard(session, callbacks))
+                {
+                    session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Text, "") });
+                    session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Image, null) });
+                    session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.HTML, "<b>bold</b>") });
+                    session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Text, "last") });
+
+                    Assert.NotNull(callbacks.WaitFor("OnClipboardChangedEventRequested", p => Data(p).clipboardString == "last"));
+                    await Task.Delay(300);
+                    var data = callbacks.All("OnClipboardChangedEventRequested").Select(Data).Where(d => d.EventRequestType == (int)ClipboardEventRequestType.Deregister).ToList();
+                    Assert.Equal(new[] { (int)ClipboardType.HTML, (int)ClipboardType.Text }, data.Select(d => d.Type).OrderByDescending(t => t));
+                    Assert.Equal("<b>bold</b>", data.Single(d => d.Type == (int)ClipboardType.HTML).clipboardString);
+
+                    await StopClipboard(session, callbacks);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using System.Threading.Tasks;
+using Quavilor.Tests.Notification;
+using Quavilor.Tests.Support;
+using Quavilor.ValnoRia.Notification.Connection;
+using Quavilor.ValnoRia.Notification.DataContracts;
+using Windows.Devices.Enumeration;
+using Windows.Devices.WiFiDirect;
+using Xunit;
+
+namespace Quavilor.Tests.Devices
+{
+    public class WiFiDirectTests
+    {
+        public const string LocalAddress = "192.168.49.10";
+        public const string PhoneAddress = "192.168.49.1";
+
+        /// <summary>The phone as a Wi-Fi Direct device near the PC; its id holds its Wi-Fi Direct MAC, as the store app finds it.</summary>
+        public static string AddPhoneDevice(string mac)
+        {
+            var id = "WiFiDirect#" + mac + "#" + Guid.NewGuid().ToString("N");
+            WiFiDirectDevice.Add(id, Phone.DefaultName, LocalAddress, PhoneAddress);
+            return id;
+        }
+
+        /// <summary>The store app connects to the phone's Wi-Fi Direct device by its id, as it does once it has the phone's MAC.</summary>
+        internal static void Connect(PhoneSession session, Callbacks callbacks, string id)
+        {
+            session.StoreApp.Call("ConnectWiFiDirect", Phone.DefaultName, id);
+            Assert.Equal(LocalAddress, Assert.Single(callbacks.WaitFor("OnWiFiDirectConnected")));
+            Assert.True(session.StoreApp.Call<bool>("IsWiFiDirectConnected"));
+        }
+
+        /// <summary>Leaves Wi-Fi Direct down for the next test and forgets the device.</summary>
+        internal static void Disconnect(PhoneSession session, string id)
+        {
+            session.StoreApp.Call("DisconnectWiFiDirect", true, (int)WiFiDirectDisconnectReason.None);
+            PhoneSession.Until(() => !WiFiDirectConnector.Instance.IsConnected() && !WiFiDirectConnector.Instance.IsWiFiDirectConnecting).Wait();
+            DeviceInformation.Remove(id);
+        }
+
+        private static object[] Disconnected(Callbacks callbacks, WiFiDirectDisconnectReason reason)
+        {
+            return callbacks.WaitFor("OnWiFiDirectDisconnected", p => (int)p[0] == (int)reason);
+        }
+
+        [Fact]
+        public async Task WiFiDirect_StartedByTheStoreApp_PhoneGivesItsMac_StoreAppConnects_DisconnectEndsIt()
+        {
+            long log = Log.Start();
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var storeApp = session.StoreApp;
+                var callbacks = new Callbacks(storeApp);
+                var mac = "a2:b3:c4:d5:e6:f7";
+                var id = AddPhoneDevice(mac);
+                try
+                {
+                    storeApp.Call("StartWiFiDirect");
+                    Assert.NotNull(session.Phone.WaitFor("RecvWidiStartMemberCommand"));
+                    session.Phone.Send(new FlowMessage { Cmd = "RecvWidiStartOwnerCommand", Body = new FlowMessageBody(), Result = mac, ProtocolVersion = 11 });
+                    Assert.Equal(mac, Assert.Single(callbacks.WaitFor("OnWiFiDirectMacReceived")));
+                    Assert.Equal(mac, storeApp.Call<string>("GetPhoneWifiDirectMacAddress"));
+
+                    Connect(session, callbacks, id);
+                    Assert.False(storeApp.Call<bool>("IsWiFiDirectConnecting"));
+                    session.Phone.Send("RecvWidiStatusChangedCommand", new FlowMessageBody { WiDiStatus = new WiDiStatusDataContract { Status = "WIDI_CONNECTED" } });
+                    Assert.NotNull(callbacks.WaitFor("OnWiFiDirectStatusChanged", p => (int)p[0] == (int)WiFiDirectStatus.Connected));
+                    // The PC's own Wi-Fi Direct adapter is read from iphlpapi, where it ends here.
+                    Assert.Null(storeApp.Call<string>("GetWiFiDirectAdapterMac"));
+                    Assert.NotNull(Log.WaitForLine(log, 5000, "[MessageContainer][InvokeMethod]", "iphlpapi"));
+
+                    storeApp.Call("DisconnectWiFiDirect", true, (int)WiFiDirectDisconnectReason.FileShareFinished);
+                    Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.FileShareFinished));
+                    Assert.NotNull(session.Phone.WaitFor("RecvWidiStopMemberCommand"));
+                    Assert.True(await PhoneSession.Until(() => !storeApp.Call<bool>("IsWiFiDirectConnected")));
+                }
+                finally
+                {
+                    Disconnect(session, id);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The link ends from the phone's side in three ways: the Wi-Fi Direct device drops, the phone reports the
+        /// connection closed, or the phone stops as owner. A drop the phone did not report is told to the phone; the
+        /// phone's own reports are not sent back.
+        /// </summary>
+        [Fact]
+        public async Task WiFiDirect_EndedFromThePhoneSide_GivesItsReason_AndOnlyAnUnreportedDropIsToldToThePhone()
+        {
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var callbacks = new Callbacks(session.StoreApp);
+                var id = AddPhoneDevice("a2:b3:c4:d5:e6:01");
+                try
+                {
+                    Connect(session, callbacks, id);
+                    WiFiDirectDevice.Disconnect(id);
+                    Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.ConnectionStatusChanged));
+                    Assert.NotNull(session.Phone.WaitFor("RecvWidiStopMemberCommand"));
+                    Assert.False(session.StoreApp.Call<bool>("IsWiFiDirectConnected"));
+
+                    callbacks.Clear();
+                    Connect(session, callbacks, id);
+                    session.Phone.Send("RecvWidiStatusChangedCommand", new FlowMessageBody { WiDiStatus = new WiDiStatusDataContract { Status = "WIDI_CONNECTION_CLOSED" } });
+                    Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.WiFiDirectStatusChangedFromPhone));
+                    Assert.NotNull(callbacks.WaitFor("OnWiFiDirectStatusChanged", p => (int)p[0] == (int)WiFiDirectStatus.ConnectionClosed));
+                    Assert.Null(session.Phone.WaitFor("RecvWidiStopMemberCommand", 1000));
+
+                    callbacks.Clear();
+                    Connect(session, callbacks, id);
+                    session.Phone.Send(new FlowMessage { Cmd = "RecvWidiStopOwnerCommand", Body = new FlowMessageBody(), ProtocolVersion = 11 });
+                    Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.WidiStopOwnerCommandReceived));
+                    Assert.Null(session.Phone.WaitFor("RecvWidiStopMemberCommand", 1000));
+
+                    // A phone that cannot turn its Wi-Fi on says so as it stops.
+                    callbacks.Clear();
+                    Connect(session, callbacks, id);
+                    session.Phone.Send(new FlowMessage { Cmd = "RecvWidiStopOwnerCommand", Body = new FlowMessageBody(), Result = "CANT_TURN_ON", ProtocolVersion = 11 });
+                    Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.FailedTurnOnWiFiFromPhone));
+                }
+                finally
+                {
+                    Disconnect(session, id);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A device that cannot be connected is tried again after a second; with no Wi-Fi Direct notification
+        /// session to fall back on, the retry gives up and the store app hears why.
+        /// </summary>
+        [Fact]
+        public async Task WiFiDirect_DeviceThatCannotBeConnected_IsRetried_ThenGivenUpWithoutAWiFiDirectSession()
+        {
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var callbacks = new Callbacks(session.StoreApp);
+                session.StoreApp.Call("ConnectWiFiDirect", Phone.DefaultName, "WiFiDirect#no-such-device");
+                Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.NotificationSessionDisconnected));
+                Assert.Empty(callbacks.All("OnWiFiDirectConnected"));
+                Assert.False(session.StoreApp.Call<bool>("IsWiFiDirectConnecting"));
+                Assert.NotNull(session.Phone.WaitFor("RecvWidiStopMemberCommand"));
+            }
+        }
+    }
+}

@@ -75,6 +75,9 @@ namespace Quavilor.Tests.Devices
                     storeApp.Call("SetClipboard", (string)received[0]);
                     Assert.NotNull(Log.WaitForLine(log, 5000, "[ClipboardManager.2][SetClipboardData]", "PresentationCore"));
 
+                    // The store app asks for the PC's clipboard to be sent: it is read from the WPF clipboard, where it
+                    // ends here; the clipboard's queue goes on (the stop below runs through it).
+                    storeApp.Call("SendClipboard");
                     await StopClipboard(session, callbacks);
                 }
             }

@@ -33,8 +33,8 @@ namespace Quavilor.Tests.Devices
             Assert.Equal("CLIPBOARD", server.Type);
             var socket = new TcpClient();
             await socket.ConnectAsync(server.Address, server.Port);
-            Assert.NotNull(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Connected));
-            Assert.NotNull(callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Register)));
+            Assert.True(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Connected) != null, "the store app heard the clipboard connected");
+            Assert.True(callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Register)) != null, "the store app was asked to watch the clipboard");
             return socket;
         }
 
@@ -43,7 +43,7 @@ namespace Quavilor.Tests.Devices
             session.StoreApp.Call("StopClipboard");
             var stop = session.Phone.WaitFor("RecvClipdataSyncCommand");
             Assert.False(stop.Message.Body.Clipboard.IsSync);
-            Assert.NotNull(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Closed));
+            Assert.True(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Closed) != null, "the store app heard the clipboard closed");
             Assert.True(await PhoneSession.Until(() => !session.StoreApp.Call<bool>("IsClipboardOn")));
             Assert.Equal((int)ClipboardStatus.None, session.StoreApp.Call<int>("GetClipboardStatus"));
         }
@@ -63,17 +63,17 @@ namespace Quavilor.Tests.Devices
                     Assert.True(storeApp.Call<bool>("IsClipboardOn"));
                     Assert.True(await PhoneSession.Until(() => storeApp.Call<int>("GetClipboardStatus") == (int)ClipboardStatus.Connected));
                     // The watcher asked to watch the Windows clipboard reaches the clipboard sequence number of user32, and stops there.
-                    Assert.NotNull(Log.WaitForLine(log, 5000, "[ClipboardManagerDesktop][WatchClipboard]", "GetClipboardSequenceNumber"));
+                    Assert.True(Log.WaitForLine(log, 5000, "[ClipboardManagerDesktop][WatchClipboard]", "GetClipboardSequenceNumber") != null, "the desktop watcher reached the clipboard sequence number");
 
                     session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Text, "copied on the phone") });
                     var received = callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Deregister) && Data(p).clipboardString != null);
-                    Assert.NotNull(received);
+                    Assert.True(received != null, "the phone's text reached the store app");
                     Assert.Equal((int)ClipboardType.Text, Data(received).Type);
                     Assert.Equal("copied on the phone", Data(received).clipboardString);
 
                     // The store app writes what the phone sent: the text goes to the WPF clipboard, where it ends here.
                     storeApp.Call("SetClipboard", (string)received[0]);
-                    Assert.NotNull(Log.WaitForLine(log, 5000, "[ClipboardManager.2][SetClipboardData]", "PresentationCore"));
+                    Assert.True(Log.WaitForLine(log, 5000, "[ClipboardManager.2][SetClipboardData]", "PresentationCore") != null, "the write reached the WPF clipboard");
 
                     // The store app asks for the PC's clipboard to be sent: it is read from the WPF clipboard, where it
                     // ends here; the clipboard's queue goes on (the stop below runs through it).
@@ -109,7 +109,7 @@ namespace Quavilor.Tests.Devices
                     await socket.GetStream().WriteAsync(encrypted, 0, encrypted.Length);
 
                     var received = callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Deregister) && Data(p).fileList != null);
-                    Assert.NotNull(received);
+                    Assert.True(received != null, "the phone's image reached the store app");
                     Assert.Equal((int)ClipboardType.Image, Data(received).Type);
                     Assert.Equal(name, Assert.Single(Data(received).fileList).FileName);
                     Assert.Equal(image, File.ReadAllBytes(Path.Combine(folder, name)));
@@ -136,7 +136,7 @@ namespace Quavilor.Tests.Devices
                     session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.HTML, "<b>bold</b>") });
                     session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Text, "last") });
 
-                    Assert.NotNull(callbacks.WaitFor("OnClipboardChangedEventRequested", p => Data(p).clipboardString == "last"));
+                    Assert.True(callbacks.WaitFor("OnClipboardChangedEventRequested", p => Data(p).clipboardString == "last") != null, "the last text reached the store app");
                     await Task.Delay(300);
                     var data = callbacks.All("OnClipboardChangedEventRequested").Select(Data).Where(d => d.EventRequestType == (int)ClipboardEventRequestType.Deregister).ToList();
                     Assert.Equal(new[] { (int)ClipboardType.HTML, (int)ClipboardType.Text }, data.Select(d => d.Type).OrderByDescending(t => t));

@@ -36,6 +36,15 @@ namespace Quavilor.Tests.Devices
             return PhoneAnswer(null, new HotspotDataContract { Result = "true", HotSpotSSID = "Test Phone Hotspot", HotSpotMacAddr = "a2:b3:c4:d5:e6:10", HotSpotPassword = password });
         }
 
+        /// <summary>The store app starts the hotspot; the phone answers once the store app has heard it is starting.</summary>
+        private static void Start(PhoneSession session, Callbacks callbacks, bool forceConnect)
+        {
+            callbacks.Clear();
+            session.StoreApp.Call("StartMobileHotspot", true, forceConnect);
+            Assert.Equal("ENABLE", session.Phone.WaitFor("RecvHotspotControlCommand").Message.Result);
+            Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Starting));
+        }
+
         [Fact]
         public async Task MobileHotspot_StartedByTheStoreApp_PhoneTurnsItOn_PcJoinsThroughWlan_StopTurnsItOff()
         {
@@ -87,20 +96,17 @@ namespace Quavilor.Tests.Devices
             {
                 var callbacks = new Callbacks(session.StoreApp);
 
-                session.StoreApp.Call("StartMobileHotspot", true, true);
-                Assert.NotNull(session.Phone.WaitFor("RecvHotspotControlCommand"));
+                Start(session, callbacks, true);
                 session.Phone.Send(PhoneAnswer("CANT_TURN_ON"));
                 Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Disconnected, HotspotFailedReason.FailedTurnOnHotspotFromPhone));
 
-                session.StoreApp.Call("StartMobileHotspot", true, true);
-                Assert.NotNull(session.Phone.WaitFor("RecvHotspotControlCommand"));
+                Start(session, callbacks, true);
                 session.Phone.Send(PhoneAnswer("DISABLE"));
                 Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Disconnected, HotspotFailedReason.DisabledByPhone));
 
                 int launched = Launcher.LaunchedUris.Count;
-                session.StoreApp.Call("StartMobileHotspot", true, false);
                 // The password is checked on the PC, when the phone answers.
-                Assert.Equal("ENABLE", session.Phone.WaitFor("RecvHotspotControlCommand").Message.Result);
+                Start(session, callbacks, false);
                 session.Phone.Send(HotspotOn(""));
                 Assert.True(await PhoneSession.Until(() => Launcher.LaunchedUris.Skip(launched).Any(u => u.OriginalString == "sec-uap-valnoria:Hotspot?Tag=WarningNoPassword")));
                 session.StoreApp.Call("StopMobileHotspot");

@@ -9,6 +9,7 @@ using Quavilor.Tests.Support;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
+using Windows.Devices.WiFiDirect;
 using Windows.Storage;
 using Xunit;
 
@@ -29,23 +30,36 @@ namespace Quavilor.Tests.Devices
             session.StoreApp.Call("StartClipboard");
             var sync = session.Phone.WaitFor("RecvClipdataSyncCommand");
             Assert.True(sync.Message.Body.Clipboard.IsSync);
-            var server = session.Phone.WaitFor("RecvSocketServerOpenedCommand").Message.Body.SocketServerInfo;
+            return await ConnectClipboardSocket(session.Phone, callbacks, "127.0.0.1");
+        }
+
+        /// <summary>The phone connects to the clipboard socket it is told of (at 127.0.0.1: the listener takes any address).</summary>
+        private static async Task<TcpClient> ConnectClipboardSocket(Phone phone, Callbacks callbacks, string address)
+        {
+            var server = phone.WaitFor("RecvSocketServerOpenedCommand").Message.Body.SocketServerInfo;
+            Assert.Equal(address, server.Address);
             Assert.Equal("CLIPBOARD", server.Type);
             var socket = new TcpClient();
-            await socket.ConnectAsync(server.Address, server.Port);
+            await socket.ConnectAsync("127.0.0.1", server.Port);
             Assert.True(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Connected) != null, "the store app heard the clipboard connected");
             Assert.True(callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Register)) != null, "the store app was asked to watch the clipboard");
             return socket;
         }
 
-        private static async Task StopClipboard(PhoneSession session, Callbacks callbacks)
+        private static Task StopClipboard(PhoneSession session, Callbacks callbacks)
         {
             session.StoreApp.Call("StopClipboard");
-            var stop = session.Phone.WaitFor("RecvClipdataSyncCommand");
+            return Stopped(session.StoreApp, session.Phone, callbacks, ClipboardStatus.Closed);
+        }
+
+        /// <summary>The phone is asked to stop syncing, the store app hears the status, and the clipboard is off.</summary>
+        private static async Task Stopped(StoreApp storeApp, Phone phone, Callbacks callbacks, ClipboardStatus status)
+        {
+            var stop = phone.WaitFor("RecvClipdataSyncCommand");
             Assert.False(stop.Message.Body.Clipboard.IsSync);
-            Assert.True(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)ClipboardStatus.Closed) != null, "the store app heard the clipboard closed");
-            Assert.True(await PhoneSession.Until(() => !session.StoreApp.Call<bool>("IsClipboardOn")));
-            Assert.Equal((int)ClipboardStatus.None, session.StoreApp.Call<int>("GetClipboardStatus"));
+            Assert.True(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)status) != null, "the store app heard the clipboard " + status);
+            Assert.True(await PhoneSession.Until(() => !storeApp.Call<bool>("IsClipboardOn")));
+            Assert.Equal((int)ClipboardStatus.None, storeApp.Call<int>("GetClipboardStatus"));
         }
 
         [Fact]
@@ -143,6 +157,39 @@ namespace Quavilor.Tests.Devices
                     Assert.Equal("<b>bold</b>", data.Single(d => d.Type == (int)ClipboardType.HTML).clipboardString);
 
                     await StopClipboard(session, callbacks);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Over a Wi-Fi Direct session the clipboard waits for the Wi-Fi Direct link: its socket is opened on the
+        /// link's own address once the store app has connected it, and the link's loss stops the clipboard.
+        /// </summary>
+        [Fact]
+        public async Task ClipboardOverWiFiDirect_OpensItsSocketOnTheLink_AndStopsWhenTheLinkIsLost()
+        {
+            using (var session = await WiFiDirectSession.StartAsync())
+            {
+                var storeApp = session.StoreApp;
+                var callbacks = new Callbacks(storeApp);
+                var id = WiFiDirectTests.AddPhoneDevice("a2:b3:c4:d5:e6:20");
+                try
+                {
+                    storeApp.Call("StartClipboard");
+                    Assert.True(session.Phone.WaitFor("RecvClipdataSyncCommand").Message.Body.Clipboard.IsSync);
+                    Assert.Null(session.Phone.WaitFor("RecvSocketServerOpenedCommand", 1000));
+                    Assert.True(storeApp.Call<bool>("IsClipboardOn"));
+
+                    WiFiDirectTests.Connect(storeApp, callbacks, id);
+                    using (await ConnectClipboardSocket(session.Phone, callbacks, WiFiDirectTests.LocalAddress))
+                    {
+                        WiFiDirectDevice.Disconnect(id);
+                        await Stopped(storeApp, session.Phone, callbacks, ClipboardStatus.Failed);
+                    }
+                }
+                finally
+                {
+                    WiFiDirectTests.Disconnect(storeApp, id);
                 }
             }
         }

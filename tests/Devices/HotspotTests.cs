@@ -115,13 +115,13 @@ namespace Quavilor.Tests.Devices
                 var id = WiFiDirectTests.AddPhoneDevice("a2:b3:c4:d5:e6:11");
                 try
                 {
-                    WiFiDirectTests.Connect(session, callbacks, id);
+                    WiFiDirectTests.Connect(session.StoreApp, callbacks, id);
                     session.StoreApp.Call("StartMobileHotspot", true, true);
                     Assert.Null(session.Phone.WaitFor("RecvHotspotControlCommand", 1000));
                 }
                 finally
                 {
-                    WiFiDirectTests.Disconnect(session, id);
+                    WiFiDirectTests.Disconnect(session.StoreApp, id);
                 }
             }
         }

@@ -22,7 +22,7 @@ namespace Quavilor.Tests.Devices
                 var id = WiFiDirectTests.AddPhoneDevice("a2:b3:c4:d5:e6:02");
                 try
                 {
-                    WiFiDirectTests.Connect(session, callbacks, id);
+                    WiFiDirectTests.Connect(session.StoreApp, callbacks, id);
 
                     session.StoreApp.Call("SendMirroringCommand", (int)MirroringCommand.INIT_OPEN, 7250);
                     var sent = session.Phone.WaitFor("RecvMirroringControlCommand").Message.Body.MirroringInfo;
@@ -40,7 +40,7 @@ namespace Quavilor.Tests.Devices
                 }
                 finally
                 {
-                    WiFiDirectTests.Disconnect(session, id);
+                    WiFiDirectTests.Disconnect(session.StoreApp, id);
                 }
             }
         }

@@ -4,6 +4,7 @@ using Quavilor.Tests.Notification;
 using Quavilor.Tests.Support;
 using Quavilor.ValnoRia.Notification.Connection;
 using Quavilor.ValnoRia.Notification.DataContracts;
+using Quavilor.ValnoRia.Notification.Test;
 using Windows.Devices.Enumeration;
 using Windows.Devices.WiFiDirect;
 using Xunit;
@@ -24,17 +25,17 @@ namespace Quavilor.Tests.Devices
         }
 
         /// <summary>The store app connects to the phone's Wi-Fi Direct device by its id, as it does once it has the phone's MAC.</summary>
-        internal static void Connect(PhoneSession session, Callbacks callbacks, string id)
+        internal static void Connect(StoreApp storeApp, Callbacks callbacks, string id)
         {
-            session.StoreApp.Call("ConnectWiFiDirect", Phone.DefaultName, id);
+            storeApp.Call("ConnectWiFiDirect", Phone.DefaultName, id);
             Assert.Equal(LocalAddress, Assert.Single(callbacks.WaitFor("OnWiFiDirectConnected")));
-            Assert.True(session.StoreApp.Call<bool>("IsWiFiDirectConnected"));
+            Assert.True(storeApp.Call<bool>("IsWiFiDirectConnected"));
         }
 
         /// <summary>Leaves Wi-Fi Direct down for the next test and forgets the device.</summary>
-        internal static void Disconnect(PhoneSession session, string id)
+        internal static void Disconnect(StoreApp storeApp, string id)
         {
-            session.StoreApp.Call("DisconnectWiFiDirect", true, (int)WiFiDirectDisconnectReason.None);
+            storeApp.Call("DisconnectWiFiDirect", true, (int)WiFiDirectDisconnectReason.None);
             PhoneSession.Until(() => !WiFiDirectConnector.Instance.IsConnected() && !WiFiDirectConnector.Instance.IsWiFiDirectConnecting).Wait();
             DeviceInformation.Remove(id);
         }
@@ -62,7 +63,7 @@ namespace Quavilor.Tests.Devices
                     Assert.Equal(mac, Assert.Single(callbacks.WaitFor("OnWiFiDirectMacReceived")));
                     Assert.Equal(mac, storeApp.Call<string>("GetPhoneWifiDirectMacAddress"));
 
-                    Connect(session, callbacks, id);
+                    Connect(session.StoreApp, callbacks, id);
                     Assert.False(storeApp.Call<bool>("IsWiFiDirectConnecting"));
                     session.Phone.Send("RecvWidiStatusChangedCommand", new FlowMessageBody { WiDiStatus = new WiDiStatusDataContract { Status = "WIDI_CONNECTED" } });
                     Assert.NotNull(callbacks.WaitFor("OnWiFiDirectStatusChanged", p => (int)p[0] == (int)WiFiDirectStatus.Connected));
@@ -77,7 +78,7 @@ namespace Quavilor.Tests.Devices
                 }
                 finally
                 {
-                    Disconnect(session, id);
+                    Disconnect(session.StoreApp, id);
                 }
             }
         }
@@ -96,41 +97,42 @@ namespace Quavilor.Tests.Devices
                 var id = AddPhoneDevice("a2:b3:c4:d5:e6:01");
                 try
                 {
-                    Connect(session, callbacks, id);
+                    Connect(session.StoreApp, callbacks, id);
                     WiFiDirectDevice.Disconnect(id);
                     Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.ConnectionStatusChanged));
                     Assert.NotNull(session.Phone.WaitFor("RecvWidiStopMemberCommand"));
                     Assert.False(session.StoreApp.Call<bool>("IsWiFiDirectConnected"));
 
                     callbacks.Clear();
-                    Connect(session, callbacks, id);
+                    Connect(session.StoreApp, callbacks, id);
                     session.Phone.Send("RecvWidiStatusChangedCommand", new FlowMessageBody { WiDiStatus = new WiDiStatusDataContract { Status = "WIDI_CONNECTION_CLOSED" } });
                     Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.WiFiDirectStatusChangedFromPhone));
                     Assert.NotNull(callbacks.WaitFor("OnWiFiDirectStatusChanged", p => (int)p[0] == (int)WiFiDirectStatus.ConnectionClosed));
                     Assert.Null(session.Phone.WaitFor("RecvWidiStopMemberCommand", 1000));
 
                     callbacks.Clear();
-                    Connect(session, callbacks, id);
+                    Connect(session.StoreApp, callbacks, id);
                     session.Phone.Send(new FlowMessage { Cmd = "RecvWidiStopOwnerCommand", Body = new FlowMessageBody(), ProtocolVersion = 11 });
                     Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.WidiStopOwnerCommandReceived));
                     Assert.Null(session.Phone.WaitFor("RecvWidiStopMemberCommand", 1000));
 
                     // A phone that cannot turn its Wi-Fi on says so as it stops.
                     callbacks.Clear();
-                    Connect(session, callbacks, id);
+                    Connect(session.StoreApp, callbacks, id);
                     session.Phone.Send(new FlowMessage { Cmd = "RecvWidiStopOwnerCommand", Body = new FlowMessageBody(), Result = "CANT_TURN_ON", ProtocolVersion = 11 });
                     Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.FailedTurnOnWiFiFromPhone));
                 }
                 finally
                 {
-                    Disconnect(session, id);
+                    Disconnect(session.StoreApp, id);
                 }
             }
         }
 
         /// <summary>
-        /// A device that cannot be connected is tried again after a second; with no Wi-Fi Direct notification
-        /// session to fall back on, the retry gives up and the store app hears why.
+        /// A device that cannot be connected is tried again after a second, as long as a Wi-Fi Direct notification
+        /// session is connected: over Bluetooth the retry gives up, the store app hears why, and the phone is told
+        /// to stop.
         /// </summary>
         [Fact]
         public async Task WiFiDirect_DeviceThatCannotBeConnected_IsRetried_ThenGivenUpWithoutAWiFiDirectSession()
@@ -138,8 +140,11 @@ namespace Quavilor.Tests.Devices
             using (var session = await PhoneSession.StartAsync())
             {
                 var callbacks = new Callbacks(session.StoreApp);
+                int retried = ValnoRiaTestLocalSettings.WiFiDirectRetryCount;
+
                 session.StoreApp.Call("ConnectWiFiDirect", Phone.DefaultName, "WiFiDirect#no-such-device");
                 Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.NotificationSessionDisconnected));
+                Assert.Equal(1, ValnoRiaTestLocalSettings.WiFiDirectRetryCount - retried);
                 Assert.Empty(callbacks.All("OnWiFiDirectConnected"));
                 Assert.False(session.StoreApp.Call<bool>("IsWiFiDirectConnecting"));
                 Assert.NotNull(session.Phone.WaitFor("RecvWidiStopMemberCommand"));

@@ -79,11 +79,14 @@ namespace Quavilor.Tests.Devices
                     // The watcher asked to watch the Windows clipboard reaches the clipboard sequence number of user32, and stops there.
                     Assert.True(Log.WaitForLine(log, 5000, "[ClipboardManagerDesktop][WatchClipboard]", "GetClipboardSequenceNumber") != null, "the desktop watcher reached the clipboard sequence number");
 
+                    long beforeText = Log.Mark();
                     session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Text, "copied on the phone") });
                     var received = callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Deregister) && Data(p).clipboardString != null);
                     Assert.True(received != null, "the phone's text reached the store app");
                     Assert.Equal((int)ClipboardType.Text, Data(received).Type);
                     Assert.Equal("copied on the phone", Data(received).clipboardString);
+                    // The desktop watcher stops watching while the store app writes.
+                    Assert.True(Log.WaitForLine(beforeText, 5000, "[ClipboardManagerDesktop]", "EventRequestType : Deregister") != null, "the desktop watcher was asked to stop");
 
                     // The store app writes what the phone sent: the text goes to the WPF clipboard, where it ends here.
                     storeApp.Call("SetClipboard", (string)received[0]);

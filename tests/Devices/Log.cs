@@ -21,6 +21,12 @@ namespace Quavilor.Tests.Devices
         public static long Start()
         {
             LogManager.Instance.Start(ChannelName);
+            return Mark();
+        }
+
+        /// <summary>The length of the log so far: lines after it are written later.</summary>
+        public static long Mark()
+        {
             return Text().Length;
         }
 

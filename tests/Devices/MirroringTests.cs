@@ -44,5 +44,18 @@ namespace Quavilor.Tests.Devices
                 }
             }
         }
+
+        /// <summary>Over Wi-Fi the phone is told the PC's address on the network it was authenticated on.</summary>
+        [Fact]
+        public async Task MirroringCommand_OverWiFi_TellsThePhoneTheAuthenticatedLocalAddress()
+        {
+            using (var session = await PhoneSession.StartAsync(overTcp: true))
+            {
+                session.StoreApp.Call("SendMirroringCommand", (int)MirroringCommand.START, 7250);
+                var sent = session.Phone.WaitFor("RecvMirroringControlCommand").Message.Body.MirroringInfo;
+                Assert.Equal("START", sent.CmdType);
+                Assert.Equal(session.Phone.Device.LocalAddress, sent.HostName);
+            }
+        }
     }
 }

@@ -155,7 +155,9 @@ namespace Quavilor.Tests.Devices
 
                     Assert.True(callbacks.WaitFor("OnClipboardChangedEventRequested", p => Data(p).clipboardString == "last") != null, "the last text reached the store app");
                     await Task.Delay(300);
-                    var data = callbacks.All("OnClipboardChangedEventRequested").Select(Data).Where(d => d.EventRequestType == (int)ClipboardEventRequestType.Deregister).ToList();
+                    // What the phone sent has a type; a request to stop watching alone has none.
+                    var data = callbacks.All("OnClipboardChangedEventRequested").Select(Data)
+                        .Where(d => d.EventRequestType == (int)ClipboardEventRequestType.Deregister && d.Type != (int)ClipboardType.ForSync).ToList();
                     Assert.Equal(new[] { (int)ClipboardType.HTML, (int)ClipboardType.Text }, data.Select(d => d.Type).OrderByDescending(t => t));
                     Assert.Equal("<b>bold</b>", data.Single(d => d.Type == (int)ClipboardType.HTML).clipboardString);
 

@@ -15,14 +15,14 @@ namespace Quavilor.Tests.Devices
     {
         private static NotificationSessionHotspotInfo Hotspot(object[] callback)
         {
-            return JsonDataSerializer.Deserialize<List<NotificationSessionInfo>>((string)callback[0]).Single().Details.HotspotInfo;
+            return JsonDataSerializer.Deserialize<List<NotificationSessionInfo>>((string)callback[0]).SingleOrDefault()?.Details?.HotspotInfo;
         }
 
         /// <summary>The session infos the store app is next told with this hotspot status (and failure reason); null when none comes.</summary>
         private static NotificationSessionHotspotInfo WaitForHotspot(Callbacks callbacks, HotspotStatus status, HotspotFailedReason reason = HotspotFailedReason.None, int timeoutMilliseconds = 5000)
         {
             var callback = callbacks.WaitFor("NotificationSessionInfosUpdated", p =>
-                Hotspot(p).HotspotStatus == (int)status && Hotspot(p).HotspotFailedReason == (int)reason, timeoutMilliseconds);
+                Hotspot(p)?.HotspotStatus == (int)status && Hotspot(p).HotspotFailedReason == (int)reason, timeoutMilliseconds);
             return callback == null ? null : Hotspot(callback);
         }
 

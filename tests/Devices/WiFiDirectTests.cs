@@ -85,11 +85,11 @@ namespace Quavilor.Tests.Devices
 
         /// <summary>
         /// The link ends from the phone's side in three ways: the Wi-Fi Direct device drops, the phone reports the
-        /// connection closed, or the phone stops as owner. A drop the phone did not report is told to the phone; the
-        /// phone's own reports are not sent back.
+        /// connection closed, or the phone stops as owner. A drop the phone did not report is told to the phone; a close
+        /// or a stop the phone reported is not sent back to it.
         /// </summary>
         [Fact]
-        public async Task WiFiDirect_EndedFromThePhoneSide_GivesItsReason_AndOnlyAnUnreportedDropIsToldToThePhone()
+        public async Task WiFiDirect_EndedFromThePhoneSide_GivesItsReason_AReportedCloseOrStopIsNotSentBack()
         {
             using (var session = await PhoneSession.StartAsync())
             {

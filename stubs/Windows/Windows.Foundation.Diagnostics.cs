@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime namespace Windows.Foundation.Diagnostics (a logging channel that appends lines to a log file).
 using System;
 using System.IO;
+using System.Text;
 
 namespace Windows.Foundation.Diagnostics
 {
@@ -72,7 +73,12 @@ namespace Windows.Foundation.Diagnostics
         {
             try
             {
-                File.AppendAllText(path, line);
+                // Others may read the log while it is written.
+                using (var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    var bytes = Encoding.UTF8.GetBytes(line);
+                    stream.Write(bytes, 0, bytes.Length);
+                }
                 return true;
             }
             catch

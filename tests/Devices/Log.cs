@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 using Quavilor.Foundation.Diagnostics;
 using Windows.Storage;
@@ -30,43 +28,16 @@ namespace Quavilor.Tests.Devices
             return Text().Length;
         }
 
-        /// <summary>
-        /// The log as it is now, read through libc: a FileStream open on it (whatever its share mode) makes Mono
-        /// refuse the program's own appends meanwhile with a sharing violation, after which the logging channel
-        /// writes to another file.
-        /// </summary>
+        /// <summary>The log as it is now.</summary>
         private static string Text()
         {
             var path = Path.Combine(ApplicationData.Current.LocalFolder.Path, ChannelName + ".log");
-            int fd = open(path, 0);
-            if (fd < 0) return string.Empty;
-            try
+            if (!File.Exists(path)) return string.Empty;
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                using (var bytes = new MemoryStream())
-                {
-                    var buffer = new byte[65536];
-                    long count;
-                    while ((count = (long)read(fd, buffer, (IntPtr)buffer.Length)) > 0)
-                    {
-                        bytes.Write(buffer, 0, (int)count);
-                    }
-                    return Encoding.UTF8.GetString(bytes.ToArray());
-                }
-            }
-            finally
-            {
-                close(fd);
+                return new StreamReader(stream).ReadToEnd();
             }
         }
-
-        [DllImport("libc")]
-        private static extern int open(string path, int flags);
-
-        [DllImport("libc")]
-        private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
-
-        [DllImport("libc")]
-        private static extern int close(int fd);
 
         /// <summary>Waits for a line written after the given length that holds all the parts; null when none comes in time.</summary>
         public static string WaitForLine(long from, int timeoutMilliseconds, params string[] parts)

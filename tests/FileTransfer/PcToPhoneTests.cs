@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Quavilor.Data.Json;
+using Quavilor.Tests.Notification;
+using Quavilor.Tests.Support;
+using Quavilor.ValnoRia.Notification.Connection;
+using Quavilor.ValnoRia.Notification.Data;
+using Quavilor.ValnoRia.Notification.Managers;
+using Windows.Foundation;
+using Xunit;
+
+namespace Quavilor.Tests.FileTransfer
+{
+    public class PcToPhoneTests
+    {
+        internal sealed class Outgoing
+        {
+            public string Ticks = DateTime.UtcNow.Ticks.ToString();
+            public List<string> Paths = new List<string>();
+            public List<ulong> Sizes = new List<ulong>();
+            public List<Guid> ShareIds = new List<Guid>();
+            public List<Guid> FolderIds = new List<Guid>();
+            public List<string> Tokens = new List<string>();
+            public List<Guid> UniqueIds = new List<Guid>();
+            public List<string> RelativePaths = new List<string>();
+            public List<string> DropPaths = new List<string>();
+            public List<byte[]> Contents = new List<byte[]>();
+
+            public void Add(string folder, string relativePath, int size, Guid folderId = default(Guid))
+            {
+                string path = Path.Combine(new[] { folder }.Concat(relativePath.Split('\\')).ToArray());
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                var bytes = new byte[size];
+                new Random(size).NextBytes(bytes);
+                File.WriteAllBytes(path, bytes);
+                Paths.Add(path);
+                Sizes.Add((ulong)size);
+                ShareIds.Add(Guid.NewGuid());
+                FolderIds.Add(folderId);
+                Tokens.Add("token-" + Paths.Count);
+                UniqueIds.Add(Guid.NewGuid());
+                RelativePaths.Add(folderId == Guid.Empty ? string.Empty : relativePath);
+                DropPaths.Add(string.Empty);
+                Contents.Add(bytes);
+            }
+
+            /// <summary>The store app records the files it is about to send, as it does before StartFileSharing.</summary>
+            public string AddFileContents(StoreApp storeApp)
+            {
+                return storeApp.Call<string>("AddFileContents", Ticks, Paths, Sizes, ShareIds, FolderIds, Tokens, UniqueIds, RelativePaths, DropPaths, true);
+            }
+
+            public void StartFileSharing(StoreApp storeApp, string tag)
+            {
+                storeApp.Call("StartFileSharing", "title", "body", ShareIds, FolderIds, Paths, Sizes, RelativePaths, DropPaths, true, new Point(-1, -1), UniqueIds, tag);
+            }
+        }
+
+        internal static SocketProgressChangedEventArgs Progress(Windows.Foundation.Collections.ValueSet callback)
+        {
+            return callback == null ? null : JsonDataSerializer.Deserialize<SocketProgressChangedEventArgs>((string)StoreApp.Parameter(callback, 0));
+        }
+
+        /// <summary>The next progress callback the store app gets that matches; null when none comes in time.</summary>
+        internal static SocketProgressChangedEventArgs WaitForProgress(StoreApp storeApp, Func<SocketProgressChangedEventArgs, bool> match, int timeoutMilliseconds = 5000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
+            while (DateTime.Now < deadline)
+            {
+                var progress = Progress(storeApp.WaitForCallback("OnFileTransferProgressChanged", Math.Max(1, (int)(deadline - DateTime.Now).TotalMilliseconds)));
+                if (progress == null) return null;
+                if (match(progress)) return progress;
+            }
+            return null;
+        }
+
+        [Fact]
+        public async Task AddFileContentsAndStartFileSharing_SendTheFilesEncryptedToThePhone()
+        {
+            using (var source = await TempFlowFolder.CreateAsync())
+            using (new StoreAppProcess())
+            using (var session = await PhoneSession.StartAsync())
+            using (var phone = new SharePhone(session.Phone))
+            {
+                var files = new Outgoing();
+                var folderId = Guid.NewGuid();
+                files.Add(source.Path, "a.txt", 1000);
+                files.Add(source.Path, "b.bin", 700000);
+                files.Add(source.Path, "Photos\\c.png", 300, folderId);
+                files.Add(source.Path, "Photos\\d.png", 400, folderId);
+
+                string tag = files.AddFileContents(session.StoreApp);
+                Assert.Equal(files.Ticks, tag);
+                // The transfer is recorded: two files and one folder holding its two files, each with its token.
+                List<NotificationData> records = null;
+                Assert.True(await PhoneSession.UntilAsync(async () => (records = await NotificationDataManager.Instance.GetNotifications("Defer_" + tag))?.Count == 3));
+                var folder = records.Single(r => r.IsFolderTransfer);
+                Assert.Equal(folderId.ToString(), folder.ShareID);
+                Assert.Equal(2, folder.Files.Count);
+                Assert.Equal("token-1", records.Single(r => r.ShareID == files.ShareIds[0].ToString()).FileToken);
+                Assert.Equal(files.Paths[1], records.Single(r => r.ShareID == files.ShareIds[1].ToString()).Content);
+                Assert.Equal(4, session.StoreApp.Call<int>("GetSharingFilesCount"));
+
+                files.StartFileSharing(session.StoreApp, tag);
+
+                var announced = phone.WaitForShareStart();
+                Assert.Equal(files.ShareIds.Select(x => x.ToString()), announced.Select(x => x.ShareId));
+                Assert.Equal("Photos/c.png", announced[2].FileInfoData.FileName);
+                phone.ConnectSockets();
+                Assert.True(session.StoreApp.Call<bool>("IsFileSharing"));
+
+                for (int i = 0; i < files.Paths.Count; i++)
+                {
+                    Assert.Equal(files.Contents[i], phone.ReceiveFile(files.ShareIds[i].ToString(), files.Contents[i].Length));
+                }
+
+                // The store app is told of each file's progress, the folder as one.
+                Assert.NotNull(WaitForProgress(session.StoreApp, p => p.ShareId == files.ShareIds[1].ToString() && p.Status == (int)FileShareStatus.Sent));
+                Assert.NotNull(WaitForProgress(session.StoreApp, p => p.ShareId == folderId.ToString() && p.Status == (int)FileShareStatus.Sent));
+                var finished = session.StoreApp.WaitForCallback("OnFileTransferFinished");
+                Assert.NotNull(finished);
+                Assert.Equal((int)FileShareFailedReason.None, StoreApp.Parameter(finished, 0));
+                Assert.False(session.StoreApp.Call<bool>("IsFileSharing"));
+            }
+        }
+    }
+}

@@ -77,6 +77,47 @@ namespace Quavilor.Tests.FileTransfer
             return _cipher.DecryptData(encrypted);
         }
 
+        /// <summary>The phone offers files to the PC (its share-start command), each a FILE with its name, size and share id.</summary>
+        public void OfferFiles(IEnumerable<KeyValuePair<string, byte[]>> files, Dictionary<string, string> shareIds)
+        {
+            var contents = new List<ShareContentsDataContract>();
+            foreach (var file in files)
+            {
+                var shareId = Guid.NewGuid().ToString();
+                shareIds[file.Key] = shareId;
+                contents.Add(new ShareContentsDataContract { ContentType = "FILE", ShareId = shareId, FileInfoData = new FileDataContract { FileName = file.Key, FileSize = file.Value.Length } });
+            }
+            _phone.Send("RecvShareStartCommand", new FlowMessageBody { ShareContentsList = contents });
+        }
+
+        /// <summary>
+        /// Sends one file to the PC: the phone's start command, the PC's start (with the offset it resumes at), the
+        /// encrypted bytes (from that offset; only the first count bytes when count is given, as a phone that fails mid
+        /// transfer), then the phone's completed command and the PC's. Gives the PC's completed command (null when none).
+        /// </summary>
+        public TransferCompletedDataContract SendFile(string shareId, byte[] bytes, int count = -1, bool isSuccess = true)
+        {
+            _phone.Send("RecvSocketTransferStartCommand", new FlowMessageBody { SocketTransferStart = new TransferStartDataContract { ShareId = shareId, Offset = 0, RemainCount = 0 } });
+            var start = _phone.WaitFor("RecvSocketTransferStartCommand");
+            if (start == null) throw new TimeoutException("No transfer start from the PC for " + shareId);
+            Assert(start.Message.Body.SocketTransferStart.ShareId == shareId, "start for " + shareId);
+            long offset = start.Message.Body.SocketTransferStart.Offset;
+            var rest = new byte[bytes.Length - offset];
+            Array.Copy(bytes, offset, rest, 0, rest.Length);
+            var encrypted = _cipher.EncryptData(rest);
+            var stream = _data.GetStream();
+            stream.Write(encrypted, 0, count < 0 ? encrypted.Length : count);
+            stream.Flush();
+            if (count >= 0)
+            {
+                // The phone fails mid transfer: its share socket goes down.
+                _data.Close();
+                return _phone.WaitFor("RecvSocketTransferCompletedCommand")?.Message.Body.SocketTransferCompleted;
+            }
+            _phone.Send("RecvSocketTransferCompletedCommand", new FlowMessageBody { SocketTransferCompleted = new TransferCompletedDataContract { IsSuccess = isSuccess, ShareId = shareId, IsSend = true, RemainCount = 0 } });
+            return _phone.WaitFor("RecvSocketTransferCompletedCommand")?.Message.Body.SocketTransferCompleted;
+        }
+
         private static byte[] Read(NetworkStream stream, long size)
         {
             var bytes = new byte[size];

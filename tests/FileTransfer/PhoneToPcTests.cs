@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Quavilor.Tests.Notification;
+using Quavilor.Tests.Support;
+using Quavilor.ValnoRia.Notification.Data;
+using Quavilor.ValnoRia.Notification.Managers;
+using Quavilor.ValnoRia.Notification.Messages;
+using Windows.Foundation;
+using Windows.System;
+using Xunit;
+
+namespace Quavilor.Tests.FileTransfer
+{
+    public class PhoneToPcTests
+    {
+        /// <summary>
+        /// The store app, launched by the PC for the files the phone offers (sec-uap-valnoria:share?Tag=FileTransfer;ID=),
+        /// reads the transfer the PC saved under that ID, records it (AddFileContents) and starts receiving it
+        /// (StartFileSharing), as it does when it is launched that way. Gives the transfer.
+        /// </summary>
+        internal static async Task<FileTransferMsg> AcceptLaunchedTransfer(StoreApp storeApp, int launchedBefore)
+        {
+            Uri launched = null;
+            Assert.True(await PhoneSession.Until(() => (launched = Launcher.LaunchedUris.Skip(launchedBefore).LastOrDefault(u => u.OriginalString.StartsWith("sec-uap-valnoria:share?Tag=FileTransfer;ID="))) != null));
+            var transfer = new FileTransferMsgEx(launched.OriginalString.Split('=').Last());
+            Assert.True(await transfer.LoadDataFromStorage());
+            var data = transfer.Data;
+            string tag = storeApp.Call<string>("AddFileContents", data.CreatedTicks, data.FileNames.ToList(), data.FileSizes.ToList(), data.FileGuids.ToList(), data.FolderGuids.ToList(), data.FileTokens.ToList(), data.UniqueIds.ToList(), data.RelativeFilePaths.ToList(), data.DropFolderPaths.ToList(), false);
+            storeApp.Call("StartFileSharing", string.Empty, string.Empty, data.FileGuids.ToList(), data.FolderGuids.ToList(), data.FileNames.ToList(), data.FileSizes.ToList(), data.RelativeFilePaths.ToList(), data.DropFolderPaths.ToList(), false, new Point(-1, -1), data.UniqueIds.ToList(), tag);
+            return data;
+        }
+
+        internal static byte[] Bytes(int size)
+        {
+            var bytes = new byte[size];
+            new Random(size).NextBytes(bytes);
+            return bytes;
+        }
+
+        [Fact]
+        public async Task PhoneShareStart_BringsTheFilesIntoTheIncomingFolder_StoredWithTheirFiles()
+        {
+            using (var incoming = await TempFlowFolder.CreateAsync())
+            using (new StoreAppProcess())
+            using (var session = await PhoneSession.StartAsync())
+            using (var phone = new SharePhone(session.Phone))
+            {
+                // A file of that name is already in the incoming folder: the new one gets a name of its own.
+                File.WriteAllText(Path.Combine(incoming.Path, "report.txt"), "mine");
+                var files = new Dictionary<string, byte[]> { { "report.txt", Bytes(2000) }, { "movie.mp4", Bytes(600000) } };
+                var shareIds = new Dictionary<string, string>();
+                int launchedBefore = Launcher.LaunchedUris.Count;
+
+                phone.OfferFiles(files, shareIds);
+                var transfer = await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
+                Assert.Equal(new[] { "report (1).txt", "movie.mp4" }, transfer.FileNames);
+
+                phone.ConnectSockets();
+                foreach (var file in files)
+                {
+                    var completed = phone.SendFile(shareIds[file.Key], file.Value);
+                    Assert.True(completed.IsSuccess);
+                    Assert.False(completed.IsSend);
+                }
+
+                Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
+                Assert.Equal("mine", File.ReadAllText(Path.Combine(incoming.Path, "report.txt")));
+                Assert.Equal(files["report.txt"], File.ReadAllBytes(Path.Combine(incoming.Path, "report (1).txt")));
+                Assert.Equal(files["movie.mp4"], File.ReadAllBytes(Path.Combine(incoming.Path, "movie.mp4")));
+
+                var records = await NotificationDataManager.Instance.GetNotifications("Defer_" + transfer.CreatedTicks);
+                Assert.Equal(2, records.Count);
+                Assert.All(records, r => Assert.Equal(FileShareStatus.Received, r.FileTransferStatus));
+                Assert.All(records, r => Assert.Equal(incoming.Path, r.ReceivedFolderPath));
+            }
+        }
+    }
+}

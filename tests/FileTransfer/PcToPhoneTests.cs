@@ -8,6 +8,7 @@ using Quavilor.Tests.Notification;
 using Quavilor.Tests.Support;
 using Quavilor.ValnoRia.Notification.Connection;
 using Quavilor.ValnoRia.Notification.Data;
+using Quavilor.ValnoRia.Notification.DataContracts;
 using Quavilor.ValnoRia.Notification.Managers;
 using Windows.Foundation;
 using Xunit;
@@ -47,10 +48,15 @@ namespace Quavilor.Tests.FileTransfer
                 Contents.Add(bytes);
             }
 
-            /// <summary>The store app records the files it is about to send, as it does before StartFileSharing.</summary>
-            public string AddFileContents(StoreApp storeApp)
+            /// <summary>
+            /// The store app records the files it is about to send, as it does before StartFileSharing, and waits until
+            /// they are stored (the records are stored on their own after the call returns).
+            /// </summary>
+            public async Task<string> AddFileContents(StoreApp storeApp)
             {
-                return storeApp.Call<string>("AddFileContents", Ticks, Paths, Sizes, ShareIds, FolderIds, Tokens, UniqueIds, RelativePaths, DropPaths, true);
+                string tag = storeApp.Call<string>("AddFileContents", Ticks, Paths, Sizes, ShareIds, FolderIds, Tokens, UniqueIds, RelativePaths, DropPaths, true);
+                Assert.True(await PhoneSession.UntilAsync(async () => await NotificationDataManager.Instance.GetNotification(UniqueIds.Last()) != null || (await NotificationDataManager.Instance.GetNotifications("Defer_" + tag))?.Any(r => r.IsFolderTransfer && r.Files.Any(f => f.ShareID == ShareIds.Last().ToString())) == true));
+                return tag;
             }
 
             public void StartFileSharing(StoreApp storeApp, string tag)
@@ -77,6 +83,12 @@ namespace Quavilor.Tests.FileTransfer
             return null;
         }
 
+        /// <summary>Whether the record of that share comes to have that status in time (the records are read as stored).</summary>
+        internal static Task<bool> Becomes(string shareId, FileShareStatus status)
+        {
+            return PhoneSession.UntilAsync(async () => (await NotificationDataManager.Instance.GetNotificationByShareId(shareId))?.FileTransferStatus == status);
+        }
+
         [Fact]
         public async Task AddFileContentsAndStartFileSharing_SendTheFilesEncryptedToThePhone()
         {
@@ -92,7 +104,7 @@ namespace Quavilor.Tests.FileTransfer
                 files.Add(source.Path, "Photos\\c.png", 300, folderId);
                 files.Add(source.Path, "Photos\\d.png", 400, folderId);
 
-                string tag = files.AddFileContents(session.StoreApp);
+                string tag = await files.AddFileContents(session.StoreApp);
                 Assert.Equal(files.Ticks, tag);
                 // The transfer is recorded: two files and one folder holding its two files, each with its token.
                 List<NotificationData> records = null;
@@ -124,6 +136,138 @@ namespace Quavilor.Tests.FileTransfer
                 Assert.NotNull(finished);
                 Assert.Equal((int)FileShareFailedReason.None, StoreApp.Parameter(finished, 0));
                 Assert.False(session.StoreApp.Call<bool>("IsFileSharing"));
+            }
+        }
+
+        [Fact]
+        public async Task CancelFileTransfer_BeforeThePhoneConnects_TellsThePhoneAndClosesTheShareSocket()
+        {
+            using (var source = await TempFlowFolder.CreateAsync())
+            using (new StoreAppProcess())
+            using (var session = await PhoneSession.StartAsync())
+            using (var phone = new SharePhone(session.Phone))
+            {
+                var files = new Outgoing();
+                files.Add(source.Path, "a.txt", 1000);
+                string tag = await files.AddFileContents(session.StoreApp);
+                files.StartFileSharing(session.StoreApp, tag);
+                Assert.NotNull(phone.WaitForShareStart());
+                int port = phone.WaitForServer("FILE_SHARE");
+
+                // The share is under way (its socket waits for the phone): the store app cannot turn the flag off.
+                Assert.True(session.StoreApp.Call<bool>("IsFileSharing"));
+                session.StoreApp.Call("SetFileSharing", false);
+                await Task.Delay(200);
+                Assert.True(session.StoreApp.Call<bool>("IsFileSharing"));
+
+                string shareId = files.ShareIds[0].ToString();
+                session.StoreApp.Call("CancelFileTransfer", "Defer_" + tag, new List<string> { shareId }, false);
+
+                var stop = session.Phone.WaitFor("RecvShareStopCommand");
+                Assert.NotNull(stop);
+                Assert.Equal(shareId, stop.Message.Result);
+                Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
+                Assert.False(session.StoreApp.Call<bool>("IsFileSharing"));
+                Assert.True(await Becomes(shareId, FileShareStatus.SendingFailed));
+                Assert.Equal(0, session.StoreApp.Call<int>("GetSharingFilesCount"));
+                using (var client = new System.Net.Sockets.TcpClient())
+                {
+                    Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => client.Connect("127.0.0.1", port));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task StartFileSharing_OfAFileGoneFromDisk_ReportsItFailedToThePhoneAndTheStoreApp()
+        {
+            using (var source = await TempFlowFolder.CreateAsync())
+            using (new StoreAppProcess())
+            using (var session = await PhoneSession.StartAsync())
+            using (var phone = new SharePhone(session.Phone))
+            {
+                var files = new Outgoing();
+                files.Add(source.Path, "gone.txt", 1000);
+                string tag = await files.AddFileContents(session.StoreApp);
+                File.Delete(files.Paths[0]);
+                files.StartFileSharing(session.StoreApp, tag);
+                Assert.NotNull(phone.WaitForShareStart());
+                phone.ConnectSockets();
+
+                string shareId = files.ShareIds[0].ToString();
+                phone.AnswerStart(shareId);
+                Assert.False(phone.AnswerCompleted(shareId, false).IsSuccess);
+
+                Assert.NotNull(WaitForProgress(session.StoreApp, p => p.ShareId == shareId && p.Status == (int)FileShareStatus.SendingFailed));
+                Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
+                Assert.True(await Becomes(shareId, FileShareStatus.SendingFailed));
+            }
+        }
+
+        [Fact]
+        public async Task UpdateFileTransferStatus_Cancelled_TellsThePhoneUnlessAllSharesStop()
+        {
+            using (var source = await TempFlowFolder.CreateAsync())
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var files = new Outgoing();
+                files.Add(source.Path, "a.txt", 10);
+                files.Add(source.Path, "b.txt", 20);
+                await files.AddFileContents(session.StoreApp);
+
+                session.StoreApp.Call("UpdateFileTransferStatus", new List<Guid> { files.ShareIds[0] }, new List<int> { (int)FileShareStatus.Cancelled }, true);
+                session.StoreApp.Call("UpdateFileTransferStatus", new List<Guid> { files.ShareIds[1] }, new List<int> { (int)FileShareStatus.Cancelled }, false);
+
+                // Only the share stopped on its own is stopped on the phone.
+                var stop = session.Phone.WaitFor("RecvShareStopCommand");
+                Assert.NotNull(stop);
+                Assert.Equal(files.ShareIds[1].ToString(), stop.Message.Result);
+                foreach (var shareId in files.ShareIds)
+                {
+                    Assert.True(await Becomes(shareId.ToString(), FileShareStatus.Cancelled));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task SendShareContent_TextIsRecordedAndSentToThePhone_CancelShareContentFailsIt()
+        {
+            using (var session = await PhoneSession.StartAsync())
+            {
+                Guid sent = Guid.NewGuid(), cancelled = Guid.NewGuid();
+                session.StoreApp.Call("SendShareContent", "TEXT", "Note", "line1\r\nline2", sent, Guid.NewGuid(), "text-" + sent);
+
+                var start = session.Phone.WaitFor("RecvShareStartCommand");
+                Assert.NotNull(start);
+                var content = start.Message.Body.ShareContentsList.Single();
+                Assert.Equal("TEXT", content.ContentType);
+                Assert.Equal(sent.ToString(), content.ShareId);
+                Assert.Equal("line1\n\nline2", content.TextInfoData.Body);
+                Assert.True(await Becomes(sent.ToString(), FileShareStatus.Connecting));
+
+                // The phone acknowledges the text (no remaining count): the record is sent.
+                session.Phone.Send("RecvSocketTransferCompletedCommand", new FlowMessageBody
+                {
+                    SocketTransferCompleted = new TransferCompletedDataContract { IsSuccess = true, ShareId = sent.ToString(), IsSend = false, RemainCount = -1 },
+                });
+                Assert.True(await Becomes(sent.ToString(), FileShareStatus.Sent));
+
+                session.StoreApp.Call("SendShareContent", "URL", "Link", "https://example.com/a", cancelled, Guid.NewGuid(), "text-" + cancelled);
+                Assert.NotNull(session.Phone.WaitFor("RecvShareStartCommand"));
+                session.StoreApp.Call("CancelShareContent", cancelled.ToString());
+                Assert.True(await Becomes(cancelled.ToString(), FileShareStatus.Failed));
+            }
+        }
+
+        [Fact]
+        public async Task RequestFileTransferFromPhoneToPCTest_AsksThePhoneForFilesOfThatType()
+        {
+            using (var session = await PhoneSession.StartAsync())
+            {
+                session.StoreApp.Call("RequestFileTransferFromPhoneToPCTest", "test-1", "P", 3);
+
+                var request = session.Phone.WaitFor("RecvTransferPhoneToPCTestCommand");
+                Assert.NotNull(request);
+                Assert.Equal("P", request.Message.Result);
             }
         }
     }

@@ -48,32 +48,51 @@ namespace Quavilor.Tests.FileTransfer
 
         private TcpClient Connect(string type)
         {
-            var opened = _phone.WaitFor("RecvSocketServerOpenedCommand");
-            if (opened == null) throw new TimeoutException("No socket server opened for " + type);
-            var info = opened.Message.Body.SocketServerInfo;
-            if (info.Type != type) throw new InvalidOperationException("Expected " + type + ", got " + info.Type);
+            int port = WaitForServer(type);
             var client = new TcpClient();
-            client.Connect("127.0.0.1", info.Port);
+            client.Connect("127.0.0.1", port);
             client.NoDelay = true;
             return client;
+        }
+
+        /// <summary>The port of the next socket server the PC announces, of that type; the phone does not connect.</summary>
+        public int WaitForServer(string type)
+        {
+            var opened = _phone.WaitFor("RecvSocketServerOpenedCommand");
+            if (opened == null) throw new TimeoutException("No socket server opened for " + type);
+            Assert(opened.Message.Body.SocketServerInfo.Type == type, "server " + type);
+            return opened.Message.Body.SocketServerInfo.Port;
+        }
+
+        /// <summary>Waits for the PC's start command of a file it sends and answers it: the phone is ready at offset 0.</summary>
+        public TransferStartDataContract AnswerStart(string shareId)
+        {
+            var start = _phone.WaitFor("RecvSocketTransferStartCommand");
+            if (start == null) throw new TimeoutException("No transfer start for " + shareId);
+            Assert(start.Message.Body.SocketTransferStart.ShareId == shareId, "start for " + shareId);
+            _phone.Send("RecvSocketTransferStartCommand", new FlowMessageBody { SocketTransferStart = new TransferStartDataContract { ShareId = shareId, Offset = 0, RemainCount = 0 } });
+            return start.Message.Body.SocketTransferStart;
+        }
+
+        /// <summary>Waits for the PC's completed command of a file it sends and answers it with the phone's result.</summary>
+        public TransferCompletedDataContract AnswerCompleted(string shareId, bool isSuccess)
+        {
+            var completed = _phone.WaitFor("RecvSocketTransferCompletedCommand");
+            if (completed == null) throw new TimeoutException("No transfer completed for " + shareId);
+            Assert(completed.Message.Body.SocketTransferCompleted.ShareId == shareId, "completed for " + shareId);
+            _phone.Send("RecvSocketTransferCompletedCommand", new FlowMessageBody { SocketTransferCompleted = new TransferCompletedDataContract { IsSuccess = isSuccess, ShareId = shareId, IsSend = false, RemainCount = 0 } });
+            return completed.Message.Body.SocketTransferCompleted;
         }
 
         /// <summary>
         /// Receives one file the PC sends: answers its start command, reads and decrypts its bytes, answers its completed
         /// command. Gives the plain bytes.
         /// </summary>
-        public byte[] ReceiveFile(string shareId, long size, bool isSuccess = true)
+        public byte[] ReceiveFile(string shareId, long size)
         {
-            var start = _phone.WaitFor("RecvSocketTransferStartCommand");
-            if (start == null) throw new TimeoutException("No transfer start for " + shareId);
-            Assert(start.Message.Body.SocketTransferStart.ShareId == shareId, "start for " + shareId);
-            _phone.Send("RecvSocketTransferStartCommand", new FlowMessageBody { SocketTransferStart = new TransferStartDataContract { ShareId = shareId, Offset = 0, RemainCount = 0 } });
-
+            AnswerStart(shareId);
             var encrypted = Read(_data.GetStream(), size);
-            var completed = _phone.WaitFor("RecvSocketTransferCompletedCommand");
-            if (completed == null) throw new TimeoutException("No transfer completed for " + shareId);
-            Assert(completed.Message.Body.SocketTransferCompleted.ShareId == shareId, "completed for " + shareId);
-            _phone.Send("RecvSocketTransferCompletedCommand", new FlowMessageBody { SocketTransferCompleted = new TransferCompletedDataContract { IsSuccess = isSuccess, ShareId = shareId, IsSend = false, RemainCount = 0 } });
+            Assert(AnswerCompleted(shareId, true).IsSuccess, "completed with success for " + shareId);
             return _cipher.DecryptData(encrypted);
         }
 

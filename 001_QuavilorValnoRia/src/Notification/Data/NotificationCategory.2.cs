@@ -25,7 +25,8 @@ namespace Quavilor.ValnoRia.Notification.Data
         Text = 103,
         File = 104,
         Information = 105,
-        UrlShared = 107,
-        TextShared = 108
+        // names ShareManager gives the links and text it sends
+        UrlShared = URL,
+        TextShared = Text
     }
 }

@@ -29,6 +29,8 @@ namespace Quavilor.Tests.FileTransfer
             Assert.True(await transfer.LoadDataFromStorage());
             var data = transfer.Data;
             string tag = storeApp.Call<string>("AddFileContents", data.CreatedTicks, data.FileNames.ToList(), data.FileSizes.ToList(), data.FileGuids.ToList(), data.FolderGuids.ToList(), data.FileTokens.ToList(), data.UniqueIds.ToList(), data.RelativeFilePaths.ToList(), data.DropFolderPaths.ToList(), false);
+            // The records are stored on their own after the call returns.
+            Assert.True(await PhoneSession.UntilAsync(async () => await NotificationDataManager.Instance.GetNotification(data.UniqueIds.Last()) != null));
             storeApp.Call("StartFileSharing", string.Empty, string.Empty, data.FileGuids.ToList(), data.FolderGuids.ToList(), data.FileNames.ToList(), data.FileSizes.ToList(), data.RelativeFilePaths.ToList(), data.DropFolderPaths.ToList(), false, new Point(-1, -1), data.UniqueIds.ToList(), tag);
             return data;
         }
@@ -75,6 +77,55 @@ namespace Quavilor.Tests.FileTransfer
                 Assert.Equal(2, records.Count);
                 Assert.All(records, r => Assert.Equal(FileShareStatus.Received, r.FileTransferStatus));
                 Assert.All(records, r => Assert.Equal(incoming.Path, r.ReceivedFolderPath));
+            }
+        }
+
+        [Fact]
+        public async Task AFileThatFailsMidTransfer_IsReportedFailed_AndResumesWhereItStoppedWhenSentAgain()
+        {
+            using (var incoming = await TempFlowFolder.CreateAsync())
+            using (new StoreAppProcess())
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var bytes = Bytes(100000);
+                var files = new Dictionary<string, byte[]> { { "photo.jpg", bytes } };
+                var shareIds = new Dictionary<string, string>();
+                string target = Path.Combine(incoming.Path, "photo.jpg");
+
+                using (var phone = new SharePhone(session.Phone))
+                {
+                    int launchedBefore = Launcher.LaunchedUris.Count;
+                    phone.OfferFiles(files, shareIds);
+                    await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
+                    phone.ConnectSockets();
+
+                    // The phone's share socket goes down after 40000 of the file's bytes.
+                    var completed = phone.SendFile(shareIds["photo.jpg"], bytes, 40000);
+                    Assert.NotNull(completed);
+                    Assert.False(completed.IsSuccess);
+                    Assert.NotNull(PcToPhoneTests.WaitForProgress(session.StoreApp, p => p.ShareId == shareIds["photo.jpg"] && p.Status == (int)FileShareStatus.ReceivingFailed));
+                    Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
+                    Assert.True(await PcToPhoneTests.Becomes(shareIds["photo.jpg"], FileShareStatus.ReceivingFailed));
+                }
+
+                // What came is kept; the rest is short of the whole file.
+                long kept = new FileInfo(target).Length;
+                Assert.InRange(kept, 1, 40000);
+                Assert.Equal(bytes.Take((int)kept), File.ReadAllBytes(target));
+
+                // The phone sends the file again (same share): the PC takes it up at the bytes it has.
+                using (var phone = new SharePhone(session.Phone))
+                {
+                    int launchedBefore = Launcher.LaunchedUris.Count;
+                    phone.OfferFiles(files, shareIds, shareIds["photo.jpg"]);
+                    var transfer = await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
+                    Assert.Equal(new[] { "photo.jpg" }, transfer.FileNames);
+                    phone.ConnectSockets();
+                    var completed = phone.SendFile(shareIds["photo.jpg"], bytes, expectedOffset: kept);
+                    Assert.True(completed.IsSuccess);
+                    Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
+                }
+                Assert.Equal(bytes, File.ReadAllBytes(target));
             }
         }
     }

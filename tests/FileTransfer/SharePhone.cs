@@ -97,12 +97,12 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         /// <summary>The phone offers files to the PC (its share-start command), each a FILE with its name, size and share id.</summary>
-        public void OfferFiles(IEnumerable<KeyValuePair<string, byte[]>> files, Dictionary<string, string> shareIds)
+        public void OfferFiles(IEnumerable<KeyValuePair<string, byte[]>> files, Dictionary<string, string> shareIds, string sameShareId = null)
         {
             var contents = new List<ShareContentsDataContract>();
             foreach (var file in files)
             {
-                var shareId = Guid.NewGuid().ToString();
+                var shareId = sameShareId ?? Guid.NewGuid().ToString();
                 shareIds[file.Key] = shareId;
                 contents.Add(new ShareContentsDataContract { ContentType = "FILE", ShareId = shareId, FileInfoData = new FileDataContract { FileName = file.Key, FileSize = file.Value.Length } });
             }
@@ -114,13 +114,14 @@ namespace Quavilor.Tests.FileTransfer
         /// encrypted bytes (from that offset; only the first count bytes when count is given, as a phone that fails mid
         /// transfer), then the phone's completed command and the PC's. Gives the PC's completed command (null when none).
         /// </summary>
-        public TransferCompletedDataContract SendFile(string shareId, byte[] bytes, int count = -1, bool isSuccess = true)
+        public TransferCompletedDataContract SendFile(string shareId, byte[] bytes, int count = -1, bool isSuccess = true, long expectedOffset = 0)
         {
             _phone.Send("RecvSocketTransferStartCommand", new FlowMessageBody { SocketTransferStart = new TransferStartDataContract { ShareId = shareId, Offset = 0, RemainCount = 0 } });
             var start = _phone.WaitFor("RecvSocketTransferStartCommand");
             if (start == null) throw new TimeoutException("No transfer start from the PC for " + shareId);
             Assert(start.Message.Body.SocketTransferStart.ShareId == shareId, "start for " + shareId);
             long offset = start.Message.Body.SocketTransferStart.Offset;
+            Assert(offset == expectedOffset, "offset " + offset + " for " + shareId);
             var rest = new byte[bytes.Length - offset];
             Array.Copy(bytes, offset, rest, 0, rest.Length);
             var encrypted = _cipher.EncryptData(rest);

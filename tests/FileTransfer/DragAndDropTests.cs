@@ -48,34 +48,36 @@ namespace Quavilor.Tests.FileTransfer
             }
         }
 
+        /// <summary>
+        /// RegisterFileWatcher puts one watcher on each drive for the drop marker (RegisterFileWatcherForPath on the drive's
+        /// root, with its subfolders). Under Mono on Linux the only drive is "/", whose whole tree the watcher would walk
+        /// (seconds, then it fails at /proc, which no one may list; the code logs it and goes on): the test gives the
+        /// per-drive watcher a temp folder for the drive.
+        /// </summary>
         [Fact]
-        public async Task RegisterFileWatcher_WatchesEachDrive_AndAFileCreatedThereReachesTheStoreApp()
+        public async Task DropFolderWatcher_ReportsTheDropMarkerToTheStoreApp_AndRemoveFileTakesItAway()
         {
             using (var folder = await TempFlowFolder.CreateAsync())
             using (var session = await PhoneSession.StartAsync())
             {
-                // The drop marker is watched on every drive (here "/"; under Mono its whole tree cannot be watched, as
-                // /proc holds folders no one may list: the code logs it and goes on).
-                session.StoreApp.Call("RegisterFileWatcher", DropMarker);
-                Assert.True(await PhoneSession.Until(() => FileCheckTests.LogLines("[FlowSessionManager.2][RegisterFileWatcherForPath]").Any(l => l.Contains("fileName : " + DropMarker + ", path : /"))));
-
-                // A drop folder watched the same way: a marker dropped there is reported to the store app.
+                string other = Path.Combine(folder.Path, "Desktop", "other.tmp");
                 string marker = Path.Combine(folder.Path, "Desktop", DropMarker);
                 Directory.CreateDirectory(Path.GetDirectoryName(marker));
                 using (var watcher = FlowSessionManager.Instance.RegisterFileWatcherForPath(DropMarker, folder.Path))
                 {
                     Assert.NotNull(watcher);
+                    File.WriteAllText(other, string.Empty);
                     File.WriteAllText(marker, string.Empty);
 
+                    // Only the marker is reported, with its full path: the store app learns the drop folder from it.
                     var changed = session.StoreApp.WaitForCallback("OnFileSystemChanged");
                     Assert.NotNull(changed);
                     Assert.Equal(marker, StoreApp.Parameter(changed, 0));
 
-                    // The store app removes the marker once it has the drop folder.
                     session.StoreApp.Call("RemoveFile", marker);
                     Assert.True(await PhoneSession.Until(() => !File.Exists(marker)));
+                    Assert.True(File.Exists(other));
                 }
-                session.StoreApp.Call("DeregisterFileWatcher", true, string.Empty);
             }
         }
     }

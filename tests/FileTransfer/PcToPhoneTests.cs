@@ -84,9 +84,9 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         /// <summary>Whether the record of that share comes to have that status in time (the records are read as stored).</summary>
-        internal static Task<bool> Becomes(string shareId, FileShareStatus status)
+        internal static Task<bool> Becomes(string shareId, FileShareStatus status, int timeoutMilliseconds = 5000)
         {
-            return PhoneSession.UntilAsync(async () => (await NotificationDataManager.Instance.GetNotificationByShareId(shareId))?.FileTransferStatus == status);
+            return PhoneSession.UntilAsync(async () => (await NotificationDataManager.Instance.GetNotificationByShareId(shareId))?.FileTransferStatus == status, timeoutMilliseconds);
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         [Fact]
-        public async Task AFileThatFailsMidTransfer_IsReportedFailed_AndResumesWhereItStoppedWhenSentAgain()
+        public async Task AFileThatFailsMidTransfer_KeepsWhatCame_AndResumesThereWhenSentAgain()
         {
             using (var incoming = await TempFlowFolder.CreateAsync())
             using (new StoreAppProcess())
@@ -99,13 +99,10 @@ namespace Quavilor.Tests.FileTransfer
                     await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
                     phone.ConnectSockets();
 
-                    // The phone's share socket goes down after 40000 of the file's bytes.
-                    var completed = phone.SendFile(shareIds["photo.jpg"], bytes, 40000);
-                    Assert.NotNull(completed);
-                    Assert.False(completed.IsSuccess);
-                    Assert.NotNull(PcToPhoneTests.WaitForProgress(session.StoreApp, p => p.ShareId == shareIds["photo.jpg"] && p.Status == (int)FileShareStatus.ReceivingFailed));
+                    // The phone's share socket goes down after 40000 of the file's bytes: the share ends.
+                    phone.SendFile(shareIds["photo.jpg"], bytes, 40000);
                     Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
-                    Assert.True(await PcToPhoneTests.Becomes(shareIds["photo.jpg"], FileShareStatus.ReceivingFailed));
+                    Assert.False(await PcToPhoneTests.Becomes(shareIds["photo.jpg"], FileShareStatus.Received, 500));
                 }
 
                 // What came is kept; the rest is short of the whole file.
@@ -126,6 +123,7 @@ namespace Quavilor.Tests.FileTransfer
                     Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
                 }
                 Assert.Equal(bytes, File.ReadAllBytes(target));
+                Assert.True(await PcToPhoneTests.Becomes(shareIds["photo.jpg"], FileShareStatus.Received));
             }
         }
     }

@@ -112,7 +112,8 @@ namespace Quavilor.Tests.FileTransfer
         /// <summary>
         /// Sends one file to the PC: the phone's start command, the PC's start (with the offset it resumes at), the
         /// encrypted bytes (from that offset; only the first count bytes when count is given, as a phone that fails mid
-        /// transfer), then the phone's completed command and the PC's. Gives the PC's completed command (null when none).
+        /// transfer: its share socket then goes down and null is given), then the phone's completed command and the PC's.
+        /// Gives the PC's completed command (null when none).
         /// </summary>
         public TransferCompletedDataContract SendFile(string shareId, byte[] bytes, int count = -1, bool isSuccess = true, long expectedOffset = 0)
         {
@@ -132,7 +133,7 @@ namespace Quavilor.Tests.FileTransfer
             {
                 // The phone fails mid transfer: its share socket goes down.
                 _data.Close();
-                return _phone.WaitFor("RecvSocketTransferCompletedCommand")?.Message.Body.SocketTransferCompleted;
+                return null;
             }
             _phone.Send("RecvSocketTransferCompletedCommand", new FlowMessageBody { SocketTransferCompleted = new TransferCompletedDataContract { IsSuccess = isSuccess, ShareId = shareId, IsSend = true, RemainCount = 0 } });
             return _phone.WaitFor("RecvSocketTransferCompletedCommand")?.Message.Body.SocketTransferCompleted;

@@ -49,6 +49,17 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         /// <summary>
+        /// The store app's SetDropProcessInformation (dispatched on its own, so its failure reaches no one) takes the
+        /// foreground window's process and title from user32, which is not here.
+        /// </summary>
+        [Fact]
+        public void SetDropProcessInformation_AsksUser32ForTheForegroundWindow()
+        {
+            var e = Assert.ThrowsAny<TypeLoadException>(() => ConnectionManagerService.ChildService.Instance.SetDropProcessInformation());
+            Assert.Contains("GetForegroundWindow", e.Message);
+        }
+
+        /// <summary>
         /// RegisterFileWatcher puts one watcher on each drive for the drop marker (RegisterFileWatcherForPath on the drive's
         /// root, with its subfolders). Under Mono on Linux the only drive is "/", whose whole tree the watcher would walk
         /// (seconds, then it fails at /proc, which no one may list; the code logs it and goes on): the test gives the

@@ -170,6 +170,11 @@ namespace Quavilor.Tests.FileTransfer
                 Assert.False(session.StoreApp.Call<bool>("IsFileSharing"));
                 Assert.True(await Becomes(shareId, FileShareStatus.SendingFailed));
                 Assert.Equal(0, session.StoreApp.Call<int>("GetSharingFilesCount"));
+                // With no share under way, the flag follows the store app both ways.
+                session.StoreApp.Call("SetFileSharing", true);
+                Assert.True(await PhoneSession.Until(() => session.StoreApp.Call<bool>("IsFileSharing")));
+                session.StoreApp.Call("SetFileSharing", false);
+                Assert.True(await PhoneSession.Until(() => !session.StoreApp.Call<bool>("IsFileSharing")));
                 using (var client = new System.Net.Sockets.TcpClient())
                 {
                     Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => client.Connect("127.0.0.1", port));

@@ -81,7 +81,7 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         [Fact]
-        public async Task AFileThatFailsMidTransfer_KeepsWhatCame_AndResumesThereWhenSentAgain()
+        public async Task AFileThatFailsMidTransfer_IsReportedFailed_AndResumesWhereItStoppedWhenSentAgain()
         {
             using (var incoming = await TempFlowFolder.CreateAsync())
             using (new StoreAppProcess())
@@ -99,10 +99,15 @@ namespace Quavilor.Tests.FileTransfer
                     await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
                     phone.ConnectSockets();
 
-                    // The phone's share socket goes down after 40000 of the file's bytes: the share ends.
+                    // The phone's share socket goes down after 40000 of the file's bytes: the PC tells the phone and the
+                    // store app that the file failed, and the share ends.
                     phone.SendFile(shareIds["photo.jpg"], bytes, 40000);
+                    var completed = session.Phone.WaitFor("RecvSocketTransferCompletedCommand");
+                    Assert.NotNull(completed);
+                    Assert.False(completed.Message.Body.SocketTransferCompleted.IsSuccess);
+                    Assert.NotNull(PcToPhoneTests.WaitForProgress(session.StoreApp, p => p.ShareId == shareIds["photo.jpg"] && p.Status == (int)FileShareStatus.ReceivingFailed));
                     Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
-                    Assert.False(await PcToPhoneTests.Becomes(shareIds["photo.jpg"], FileShareStatus.Received, 500));
+                    Assert.True(await PcToPhoneTests.Becomes(shareIds["photo.jpg"], FileShareStatus.ReceivingFailed));
                 }
 
                 // What came is kept; the rest is short of the whole file.

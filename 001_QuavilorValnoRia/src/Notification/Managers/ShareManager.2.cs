@@ -813,6 +813,8 @@ namespace Quavilor.ValnoRia.Notification.Managers
         {
             LogManager.Instance.Write("");
 
+            // The progress raised before the end (the last file's result and its commands) is handled first.
+            await _progressQueue.Enqueue(() => Task.FromResult(0));
             await ProcessSocketControllerCompleted(args);
         }
 

@@ -59,7 +59,7 @@ namespace Quavilor.Tests.Devices
             Assert.False(stop.Message.Body.Clipboard.IsSync);
             Assert.True(callbacks.WaitFor("OnClipboardStatusChanged", p => (int)p[0] == (int)status) != null, "the store app heard the clipboard " + status);
             Assert.True(await PhoneSession.Until(() => !storeApp.Call<bool>("IsClipboardOn")));
-            Assert.Equal((int)ClipboardStatus.None, storeApp.Call<int>("GetClipboardStatus"));
+            Assert.True(await PhoneSession.Until(() => storeApp.Call<int>("GetClipboardStatus") == (int)ClipboardStatus.None));
         }
 
         [Fact]

@@ -73,9 +73,11 @@ namespace Quavilor.Tests.FileTransfer
                 Assert.Equal(files["report.txt"], File.ReadAllBytes(Path.Combine(incoming.Path, "report (1).txt")));
                 Assert.Equal(files["movie.mp4"], File.ReadAllBytes(Path.Combine(incoming.Path, "movie.mp4")));
 
+                // The records are updated on their own after the store app is told.
+                Assert.True(await PcToPhoneTests.Becomes(shareIds["report.txt"], FileShareStatus.Received));
+                Assert.True(await PcToPhoneTests.Becomes(shareIds["movie.mp4"], FileShareStatus.Received));
                 var records = await NotificationDataManager.Instance.GetNotifications("Defer_" + transfer.CreatedTicks);
                 Assert.Equal(2, records.Count);
-                Assert.All(records, r => Assert.Equal(FileShareStatus.Received, r.FileTransferStatus));
                 Assert.All(records, r => Assert.Equal(incoming.Path, r.ReceivedFolderPath));
             }
         }

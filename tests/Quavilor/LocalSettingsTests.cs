@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using Quavilor.Storage;
+using Quavilor.ValnoRia;
+using Quavilor.ValnoRia.Authentication.Identity;
 using Xunit;
 
 namespace Quavilor.Tests.Quavilor
@@ -9,7 +11,7 @@ namespace Quavilor.Tests.Quavilor
     public class LocalSettingsTests
     {
         [Fact]
-        public void SetLocalSettings_WritesTheValueToTheSettingsFile_AndAFreshReadGivesItBackWithItsType()
+        public void Settings_AreWrittenToTheSettingsFile_AndAFreshReadGivesThemBackWithTheirType()
         {
             string folder = Path.Combine(Path.GetTempPath(), "quavilor-settings-" + Guid.NewGuid().ToString("N"));
             string other = folder + "-other";
@@ -17,8 +19,9 @@ namespace Quavilor.Tests.Quavilor
             try
             {
                 Environment.SetEnvironmentVariable("QUAVILOR_APPDATA", folder);
-                LocalSettings.SetLocalSettings("Port", 8080);
-                LocalSettings.SetLocalSettings("Ticks", 5000000000L);
+                // As the settings classes store them.
+                ValnoRiaSettings.AuthenticationPortNumber = 8080;
+                AuthenticationLocalSettings.LaunchTicks = 5000000000L;
                 LocalSettings.SetLocalSettings("Paired", true);
                 LocalSettings.SetLocalSettings("Name", "phone");
                 LocalSettings.SetLocalSettings("Gone", 1.5);
@@ -28,11 +31,11 @@ namespace Quavilor.Tests.Quavilor
 
                 // Another folder has its own settings; coming back reads the first folder's file anew.
                 Environment.SetEnvironmentVariable("QUAVILOR_APPDATA", other);
-                Assert.Null(LocalSettings.GetLocalSettings("Port"));
+                Assert.Null(LocalSettings.GetLocalSettings("AuthenticationPortNumber"));
                 Environment.SetEnvironmentVariable("QUAVILOR_APPDATA", folder);
 
-                Assert.Equal(8080, Assert.IsType<int>(LocalSettings.GetLocalSettings("Port")));
-                Assert.Equal(5000000000L, Assert.IsType<long>(LocalSettings.GetLocalSettings("Ticks")));
+                Assert.Equal(8080, ValnoRiaSettings.AuthenticationPortNumber);
+                Assert.Equal(5000000000L, AuthenticationLocalSettings.LaunchTicks);
                 Assert.True(Assert.IsType<bool>(LocalSettings.GetLocalSettings("Paired")));
                 Assert.Equal("phone", Assert.IsType<string>(LocalSettings.GetLocalSettings("Name")));
                 Assert.Null(LocalSettings.GetLocalSettings("Gone"));

@@ -18,10 +18,12 @@ namespace Quavilor.Tests.Authentication
     public abstract class AuthenticationTestBase : IDisposable
     {
         private const string RfcommPortVariable = "QUAVILOR_RFCOMM_PORT";
+        private const string RfcommRemoteVariable = "QUAVILOR_RFCOMM_REMOTE";
 
         private readonly int _savedPort = ValnoRiaSettings.AuthenticationPortNumber;
         private readonly ValnoRiaConnectionType _savedConnectionType = ValnoRiaSettings.ValnoRiaConnectionType;
         private readonly string _savedRfcommPort = Environment.GetEnvironmentVariable(RfcommPortVariable);
+        private readonly string _savedRfcommRemote = Environment.GetEnvironmentVariable(RfcommRemoteVariable);
         private readonly AuthenticatedDeviceInfo _savedAuthenticatedDevice = AuthenticationLocalSettings.AuthenticatedDevice;
         private readonly string _savedLastConnectedDeviceId = AuthenticationLocalSettings.LastConnectedDeviceId;
         private readonly string _savedPhoneDeviceName = ValnoRiaSettings.PhoneDeviceName;
@@ -90,9 +92,9 @@ namespace Quavilor.Tests.Authentication
         }
 
         /// <summary>The whole registration as the store app makes it: in-app, or with the companion-device framework.</summary>
-        protected async Task RegisterAsync(TestPhone phone, bool forUnlock = false)
+        protected async Task RegisterAsync(TestPhone phone, bool forUnlock = false, bool overBluetooth = false)
         {
-            Assert.Equal(CompanionDeviceErrorCode.Success, (await StartRegistrationAsync(phone, forUnlock)).ErrorCode);
+            Assert.Equal(CompanionDeviceErrorCode.Success, (await StartRegistrationAsync(phone, forUnlock, overBluetooth: overBluetooth)).ErrorCode);
             await ConfirmPasskeyAsync(phone);
             if (forUnlock)
             {
@@ -107,11 +109,15 @@ namespace Quavilor.Tests.Authentication
             RegistrationManager.Instance.StopRegistration();
         }
 
-        /// <summary>The PC reaches the phone over Bluetooth: paired in the stand-in, its RFCOMM socket on the phone's port.</summary>
+        /// <summary>
+        /// The PC reaches the phone over Bluetooth: paired in the stand-in, its RFCOMM socket on the phone's port (where
+        /// the PC's RFCOMM listener hears the phone connect in from its address).
+        /// </summary>
         protected void PairOverBluetooth(TestPhone phone)
         {
             _pairedDevices.Add(BluetoothDevice.Add(phone.BluetoothAddress, phone.Name).Id);
             Environment.SetEnvironmentVariable(RfcommPortVariable, phone.Port.ToString());
+            Environment.SetEnvironmentVariable(RfcommRemoteVariable, phone.Mac);
             ValnoRiaSettings.ValnoRiaConnectionType = ValnoRiaConnectionType.Bluetooth;
         }
 
@@ -126,6 +132,7 @@ namespace Quavilor.Tests.Authentication
             foreach (var id in _pairedDevices) DeviceInformation.Remove(id);
             foreach (var phone in _phones) phone.Dispose();
             Environment.SetEnvironmentVariable(RfcommPortVariable, _savedRfcommPort);
+            Environment.SetEnvironmentVariable(RfcommRemoteVariable, _savedRfcommRemote);
             ValnoRiaSettings.ValnoRiaConnectionType = _savedConnectionType;
             ValnoRiaSettings.AuthenticationPortNumber = _savedPort;
             ValnoRiaSettings.PhoneDeviceName = _savedPhoneDeviceName;

@@ -39,6 +39,7 @@ namespace Quavilor.Tests.Authentication
             BluetoothAddress = bluetoothAddress;
             _listener = new TcpListener(IPAddress.Loopback, 0);
             _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
 
         public string DeviceId { get; }
@@ -47,7 +48,10 @@ namespace Quavilor.Tests.Authentication
 
         public string Name => "Phone " + DeviceId;
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        /// <summary>The Bluetooth address as "AA:BB:CC:DD:EE:FF".</summary>
+        public string Mac => string.Join(":", Enumerable.Range(0, 6).Select(i => BluetoothAddress.ToString("X12").Substring(i * 2, 2)));
+
+        public int Port { get; }
 
         /// <summary>The ECDH secret as the phone computed it.</summary>
         public byte[] Secret { get; private set; }
@@ -72,6 +76,34 @@ namespace Quavilor.Tests.Authentication
             if (await Task.WhenAny(accept, Task.Delay(milliseconds)) != accept) throw new TimeoutException("The PC did not connect.");
             _clients.Add(accept.Result);
             return _stream = accept.Result.GetStream();
+        }
+
+        /// <summary>Connects to the PC's listener on the port, retrying until it listens or the time is up.</summary>
+        public async Task ConnectAsync(int port, int milliseconds = 5000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(milliseconds);
+            while (true)
+            {
+                var client = new TcpClient();
+                try
+                {
+                    await client.ConnectAsync(IPAddress.Loopback, port);
+                    _clients.Add(client);
+                    _stream = client.GetStream();
+                    return;
+                }
+                catch (SocketException) when (DateTime.Now < deadline)
+                {
+                    client.Close();
+                    await Task.Delay(50);
+                }
+            }
+        }
+
+        /// <summary>The phone takes no more connections: its port is free for a listener of the PC's.</summary>
+        public void StopListening()
+        {
+            _listener.Stop();
         }
 
         /// <summary>The phone loses its keys (as after a reset): it answers with other ones.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -9,76 +8,64 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Quavilor.Devices.Display;
+using Quavilor.Tests.Authentication;
+using Quavilor.Tests.Support;
 using Quavilor.ValnoRia;
-using Quavilor.ValnoRia.Authentication.Identity;
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Enumeration;
-using Windows.Foundation;
-using Xunit;
+using Quavilor.ValnoRia.Connection.Bluetooth;
+using Windows.Security.Authentication.Identity.Provider;
 using CDS = CompanionDeviceService.CompanionDeviceService;
 
 namespace Quavilor.Tests.Companion
 {
-    /// <summary>What the companion tests set up as Windows and the phone would: the RFCOMM port, a paired and registered phone, session switches.</summary>
-    internal static class CompanionSetup
+    /// <summary>
+    /// What the companion tests set up as Windows and the phone would: a phone paired over Bluetooth (and registered
+    /// with Windows Hello when asked) whose RFCOMM port the PC listens on while locked, the service started as
+    /// MainWindow starts it, session switches. The base puts back what the phone's registration changes.
+    /// </summary>
+    public abstract class CompanionSetup : AuthenticationTestBase
     {
-        private static string _savedRfcommPort;
+        private const ulong PhoneAddress = 0x1234569ABCDE;
 
-        /// <summary>Points the RFCOMM stand-in at a free loopback port, with the phone as the device that connects in.</summary>
-        public static int UseRfcommPort()
+        /// <summary>The phone, with the device id that the PC derives from its address (the first 4 bytes of SHA-256).</summary>
+        protected readonly TestPhone Phone;
+
+        protected CompanionSetup()
         {
-            _savedRfcommPort = Environment.GetEnvironmentVariable("QUAVILOR_RFCOMM_PORT");
-            int port = Phone.FreePort();
-            Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_PORT", port.ToString(CultureInfo.InvariantCulture));
-            Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_REMOTE", Phone.Mac);
-            return port;
+            Phone = NewPhone(BluetoothConnection.GetDeviceIdFromBluetoothAddress(PhoneAddress), PhoneAddress);
         }
 
         /// <summary>
-        /// Pairs the phone and registers it with Windows Hello as the store app does: RegistrationManager connects over
-        /// RFCOMM, the phone answers the key exchange, then StartRegisteringCdfDevice and FinishRegisteringCdfDevice.
+        /// Runs the body with the phone paired (and registered for unlock when asked, as the store app registers it:
+        /// RegistrationManager over RFCOMM, then StartRegisteringCdfDevice and FinishRegisteringCdfDevice), the service
+        /// started as MainWindow starts it, the store app connected and the connection type set; the body gets the
+        /// RFCOMM port, where the phone no more listens. Everything is undone afterwards.
         /// </summary>
-        public static async Task<Phone> RegisterPhoneAsync(int rfcommPort)
+        protected async Task WithService(ValnoRiaConnectionType connectionType, bool registerPhone, Func<int, StoreApp, Task> body)
         {
-            var phone = new Phone();
-            BluetoothDevice.Add(Phone.BluetoothAddress, Phone.Name);
-            var listener = new TcpListener(IPAddress.Loopback, rfcommPort);
-            listener.Start();
-            var passkey = new TaskCompletionSource<PasskeyReceivedEventArgs>();
-            TypedEventHandler<RegistrationManager, PasskeyReceivedEventArgs> handler = (sender, e) => passkey.TrySetResult(e);
-            RegistrationManager.Instance.PasskeyReceived += handler;
-            try
+            if (registerPhone)
             {
-                RegistrationManager.Instance.StartRegistration(Phone.DeviceId, Phone.BluetoothAddress.ToString("X"), ValnoRiaConnectionType.Bluetooth, true, false);
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(await Task.WhenAny(accept, Task.Delay(5000)) == accept, "The PC did not connect to the phone.");
-                using (var client = accept.Result)
+                await RegisterAsync(Phone, forUnlock: true, overBluetooth: true);
+            }
+            else
+            {
+                PairOverBluetooth(Phone);
+            }
+            Phone.StopListening();
+            using (var storeApp = await StoreApp.ConnectAsync())
+            {
+                ValnoRiaSettings.ValnoRiaConnectionType = connectionType;
+                CDS.Instance.StartService();
+                try
                 {
-                    client.ReceiveTimeout = 5000;
-                    phone.AnswerRegistration(client.GetStream());
-                    Assert.True(await Task.WhenAny(passkey.Task, Task.Delay(5000)) == passkey.Task, "No passkey.");
-                    Assert.Equal(CompanionDeviceErrorCode.Success, passkey.Task.Result.ErrorCode);
-                    Assert.Equal(CompanionDeviceErrorCode.Success, await RegistrationManager.Instance.StartRegisteringCdfDevice());
-                    Assert.Equal(CompanionDeviceErrorCode.Success, await RegistrationManager.Instance.FinishRegisteringCdfDevice());
+                    await body(Phone.Port, storeApp);
+                }
+                finally
+                {
+                    SwitchSession(SessionSwitchReason.SessionUnlock);
+                    CDS.Instance.StopService();
+                    SecondaryAuthenticationFactorAuthentication.SetStage(SecondaryAuthenticationFactorAuthenticationStage.NotStarted);
                 }
             }
-            finally
-            {
-                RegistrationManager.Instance.PasskeyReceived -= handler;
-                RegistrationManager.Instance.StopRegistration();
-                listener.Stop();
-            }
-            return phone;
-        }
-
-        /// <summary>Forgets the phone (its registration and its pairing) and puts the RFCOMM stand-in back as it was.</summary>
-        public static async Task ForgetPhoneAsync()
-        {
-            await RegistrationManager.UnregisterDevicesAsync();
-            DeviceInformation.Remove("Bluetooth#Bluetooth00:00:00:00:00:00-" + Phone.Mac.ToLowerInvariant());
-            AuthenticationLocalSettings.AuthenticatedDevice = null;
-            Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_PORT", _savedRfcommPort);
-            Environment.SetEnvironmentVariable("QUAVILOR_RFCOMM_REMOTE", null);
         }
 
         /// <summary>Whether something listens on the loopback port (a listener of ours can not bind it then).</summary>
@@ -98,18 +85,6 @@ namespace Quavilor.Tests.Companion
             {
                 probe.Stop();
             }
-        }
-
-        /// <summary>Waits until the condition holds or the time is up; gives the condition's last value.</summary>
-        public static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMilliseconds = 5000)
-        {
-            var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
-            while (!condition())
-            {
-                if (DateTime.Now > deadline) return false;
-                await Task.Delay(20);
-            }
-            return true;
         }
 
         /// <summary>

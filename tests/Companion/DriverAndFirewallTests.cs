@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
+using Quavilor.Tests.Notification;
 using Quavilor.Tests.Support;
 using Windows.Storage;
 using Xunit;
@@ -41,7 +42,7 @@ namespace Quavilor.Tests.Companion
                 {
                     storeApp.Call("InstallUsbDriver");
 
-                    Assert.True(await CompanionSetup.WaitUntil(() => File.Exists(marker)));
+                    Assert.True(await PhoneSession.Until(() => File.Exists(marker)));
                     Assert.True(File.Exists(Path.Combine(local, "ValnoRiaUsbDriver.zip")));
                 }
             }

@@ -1,49 +1,17 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using Quavilor.Tests.Notification;
 using Quavilor.Tests.Support;
 using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
-using Windows.Security.Authentication.Identity.Provider;
 using Xunit;
-using CDS = CompanionDeviceService.CompanionDeviceService;
 
 namespace Quavilor.Tests.Companion
 {
-    public class SessionLockTests
+    public class SessionLockTests : CompanionSetup
     {
         private static CdfStageAuthentication Stage => CdfStageAuthentication.Instance;
-
-        /// <summary>
-        /// Runs the body with the service started as MainWindow starts it, the store app connected, the connection
-        /// type set and (when asked) the phone registered; everything is undone afterwards.
-        /// </summary>
-        private static async Task WithService(ValnoRiaConnectionType connectionType, bool registerPhone, Func<int, StoreApp, Task> body)
-        {
-            var previousType = ValnoRiaSettings.ValnoRiaConnectionType;
-            int port = CompanionSetup.UseRfcommPort();
-            if (registerPhone)
-            {
-                await CompanionSetup.RegisterPhoneAsync(port);
-            }
-            using (var storeApp = await StoreApp.ConnectAsync())
-            {
-                ValnoRiaSettings.ValnoRiaConnectionType = connectionType;
-                CDS.Instance.StartService();
-                try
-                {
-                    await body(port, storeApp);
-                }
-                finally
-                {
-                    CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
-                    CDS.Instance.StopService();
-                    SecondaryAuthenticationFactorAuthentication.SetStage(SecondaryAuthenticationFactorAuthenticationStage.NotStarted);
-                    ValnoRiaSettings.ValnoRiaConnectionType = previousType;
-                    await CompanionSetup.ForgetPhoneAsync();
-                }
-            }
-        }
 
         [Fact]
         public Task Lock_StartsStageWatcherAndListener_TellsStoreApp_UnlockStopsThem()
@@ -55,13 +23,13 @@ namespace Quavilor.Tests.Companion
                 CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
 
                 Assert.NotNull(storeApp.WaitForCallback("OnSessionLocked"));
-                Assert.True(await CompanionSetup.WaitUntil(() => AuthenticationLocalSettings.AuthenticatedDevice == null));
-                Assert.True(await CompanionSetup.WaitUntil(() => Stage.AuthenticationProcessType == AuthenticationProcessType.Silent));
-                Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+                Assert.True(await PhoneSession.Until(() => AuthenticationLocalSettings.AuthenticatedDevice == null));
+                Assert.True(await PhoneSession.Until(() => Stage.AuthenticationProcessType == AuthenticationProcessType.Silent));
+                Assert.True(await PhoneSession.Until(() => CompanionSetup.IsListening(port)));
 
                 CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
 
-                Assert.True(await CompanionSetup.WaitUntil(() => !CompanionSetup.IsListening(port)));
+                Assert.True(await PhoneSession.Until(() => !CompanionSetup.IsListening(port)));
                 Assert.Equal(AuthenticationProcessType.None, Stage.AuthenticationProcessType);
             });
         }
@@ -72,13 +40,13 @@ namespace Quavilor.Tests.Companion
             return WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
             {
                 CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
-                Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+                Assert.True(await PhoneSession.Until(() => CompanionSetup.IsListening(port)));
                 CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
-                Assert.True(await CompanionSetup.WaitUntil(() => !CompanionSetup.IsListening(port)));
+                Assert.True(await PhoneSession.Until(() => !CompanionSetup.IsListening(port)));
 
                 CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
 
-                Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+                Assert.True(await PhoneSession.Until(() => CompanionSetup.IsListening(port)));
             });
         }
 
@@ -89,7 +57,7 @@ namespace Quavilor.Tests.Companion
             {
                 CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
 
-                Assert.True(await CompanionSetup.WaitUntil(() => Stage.AuthenticationProcessType == AuthenticationProcessType.Silent));
+                Assert.True(await PhoneSession.Until(() => Stage.AuthenticationProcessType == AuthenticationProcessType.Silent));
                 await Task.Delay(200);
                 Assert.False(CompanionSetup.IsListening(port));
             });
@@ -119,14 +87,14 @@ namespace Quavilor.Tests.Companion
                 await WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
                 {
                     Assert.True(storeApp.Call<bool>("IsSessionLocked"));
-                    Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+                    Assert.True(await PhoneSession.Until(() => CompanionSetup.IsListening(port)));
 
                     CompanionSetup.SetDisplay(false);
-                    Assert.True(await CompanionSetup.WaitUntil(() => !CompanionSetup.IsListening(port)));
+                    Assert.True(await PhoneSession.Until(() => !CompanionSetup.IsListening(port)));
                     Assert.False(AuthenticationLocalSettings.IsDisplayOn);
 
                     CompanionSetup.SetDisplay(true);
-                    Assert.True(await CompanionSetup.WaitUntil(() => CompanionSetup.IsListening(port)));
+                    Assert.True(await PhoneSession.Until(() => CompanionSetup.IsListening(port)));
                 });
             }
             finally

@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -7,63 +6,46 @@ using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Windows.Security.Authentication.Identity.Provider;
 using Xunit;
-using CDS = CompanionDeviceService.CompanionDeviceService;
 
 namespace Quavilor.Tests.Companion
 {
-    public class SilentAuthenticationTests
+    public class SilentAuthenticationTests : CompanionSetup
     {
         /// <summary>
         /// The PC is locked with a registered phone; the phone connects to the listener that the lock started, is
-        /// asked to authenticate, and answers with the HMACs of the given device key. The store app's callback is
-        /// returned.
+        /// asked to authenticate, and answers with its HMACs (a wrong session HMAC when asked). The store app's
+        /// callback is returned.
         /// </summary>
-        private static async Task<JObject> AuthenticateWhileLocked(Func<Phone, byte[]> deviceKey)
+        private async Task<JObject> AuthenticateWhileLocked(bool wrongSessionHmac)
         {
-            var connectionType = ValnoRiaSettings.ValnoRiaConnectionType;
-            int port = CompanionSetup.UseRfcommPort();
-            var phone = await CompanionSetup.RegisterPhoneAsync(port);
-            using (var storeApp = await StoreApp.ConnectAsync())
+            JObject result = null;
+            await WithService(ValnoRiaConnectionType.Cdf, true, async (port, storeApp) =>
             {
-                ValnoRiaSettings.ValnoRiaConnectionType = ValnoRiaConnectionType.Cdf;
-                CDS.Instance.StartService();
-                try
-                {
-                    CompanionSetup.SwitchSession(SessionSwitchReason.SessionLock);
-                    SecondaryAuthenticationFactorAuthentication.SetStage(SecondaryAuthenticationFactorAuthenticationStage.WaitingForUserConfirmation);
+                SwitchSession(SessionSwitchReason.SessionLock);
+                SecondaryAuthenticationFactorAuthentication.SetStage(SecondaryAuthenticationFactorAuthenticationStage.WaitingForUserConfirmation);
 
-                    using (var client = await Phone.ConnectAsync(port))
-                    {
-                        phone.AnswerAuthentication(client.GetStream(), deviceKey(phone));
-                        var callback = storeApp.WaitForCallback("OnSilentAuthenticationCompleted");
-                        Assert.NotNull(callback);
-                        return JObject.Parse((string)StoreApp.Parameter(callback, 0));
-                    }
-                }
-                finally
-                {
-                    CompanionSetup.SwitchSession(SessionSwitchReason.SessionUnlock);
-                    CDS.Instance.StopService();
-                    SecondaryAuthenticationFactorAuthentication.SetStage(SecondaryAuthenticationFactorAuthenticationStage.NotStarted);
-                    ValnoRiaSettings.ValnoRiaConnectionType = connectionType;
-                    await CompanionSetup.ForgetPhoneAsync();
-                }
-            }
+                await Phone.ConnectAsync(port);
+                await Phone.AnswerAuthenticationAsync(wrongSessionHmac: wrongSessionHmac);
+                var callback = storeApp.WaitForCallback("OnSilentAuthenticationCompleted");
+                Assert.NotNull(callback);
+                result = JObject.Parse((string)StoreApp.Parameter(callback, 0));
+            });
+            return result;
         }
 
         [Fact]
         public async Task PhoneAuthenticatesThroughTheLockListener_StoreAppGetsSuccess()
         {
-            var result = await AuthenticateWhileLocked(phone => phone.DeviceKey);
+            var result = await AuthenticateWhileLocked(false);
 
             Assert.Equal((int)CompanionDeviceErrorCode.Success, (int)result["ErrorCode"]);
             Assert.Equal(Phone.DeviceId, (string)result["Device"]["DeviceId"]);
         }
 
         [Fact]
-        public async Task PhoneAnswersWithAWrongKey_StoreAppGetsAuthenticationFailed()
+        public async Task PhoneAnswersWithAWrongHmac_StoreAppGetsAuthenticationFailed()
         {
-            var result = await AuthenticateWhileLocked(phone => new byte[32]);
+            var result = await AuthenticateWhileLocked(true);
 
             Assert.Equal((int)CompanionDeviceErrorCode.AuthenticationFailed, (int)result["ErrorCode"]);
             Assert.Null(AuthenticationLocalSettings.AuthenticatedDevice);

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Quavilor.Tests.Notification;
 using Quavilor.Tests.Support;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
@@ -34,7 +35,7 @@ namespace Quavilor.Tests.Companion
                 {
                     storeApp.Call("UnpairBleDevice", "Bluetooth#Bluetooth00:00:00:00:00:00-12:34:56:9a:bc:de");
 
-                    Assert.True(await CompanionSetup.WaitUntil(() => !phone.Pairing.IsPaired));
+                    Assert.True(await PhoneSession.Until(() => !phone.Pairing.IsPaired));
                     Assert.True(watch.Pairing.IsPaired);
                 }
             }

@@ -65,9 +65,9 @@ namespace Quavilor.Tests.Devices
         [Fact]
         public async Task Clipboard_StartedByTheStoreApp_PhoneTextReachesTheStoreAppToWrite_StopEndsTheSync()
         {
-            long log = Log.Start();
             // As MainWindow.Initialize registers the desktop clipboard watcher.
             IxvaLor.Clipboard.ClipboardManagerDesktop.RegisterClipboardChangedEventRequested();
+            using (var log = new LogTail())
             using (var session = await PhoneSession.StartAsync(overTcp: true))
             {
                 var storeApp = session.StoreApp;
@@ -77,20 +77,20 @@ namespace Quavilor.Tests.Devices
                     Assert.True(storeApp.Call<bool>("IsClipboardOn"));
                     Assert.True(await PhoneSession.Until(() => storeApp.Call<int>("GetClipboardStatus") == (int)ClipboardStatus.Connected));
                     // The watcher asked to watch the Windows clipboard reaches the clipboard sequence number of user32, and stops there.
-                    Assert.True(Log.WaitForLine(log, 5000, "[ClipboardManagerDesktop][WatchClipboard]", "GetClipboardSequenceNumber") != null, "the desktop watcher reached the clipboard sequence number");
+                    Assert.True(await log.WaitForLine(5000, "[ClipboardManagerDesktop][WatchClipboard]", "GetClipboardSequenceNumber") != null, "the desktop watcher reached the clipboard sequence number");
 
-                    long beforeText = Log.Mark();
+                    var beforeText = new LogTail();
                     session.Phone.Send("RecvClipdataSyncCommand", new FlowMessageBody { Clipboard = new ClipboardSyncDataContract((int)ClipboardType.Text, "copied on the phone") });
                     var received = callbacks.WaitFor("OnClipboardChangedEventRequested", p => IsRequest(p, ClipboardEventRequestType.Deregister) && Data(p).clipboardString != null);
                     Assert.True(received != null, "the phone's text reached the store app");
                     Assert.Equal((int)ClipboardType.Text, Data(received).Type);
                     Assert.Equal("copied on the phone", Data(received).clipboardString);
                     // The desktop watcher stops watching while the store app writes.
-                    Assert.True(Log.WaitForLine(beforeText, 5000, "[ClipboardManagerDesktop]", "EventRequestType : Deregister") != null, "the desktop watcher was asked to stop");
+                    Assert.True(await beforeText.WaitForLine(5000, "[ClipboardManagerDesktop]", "EventRequestType : Deregister") != null, "the desktop watcher was asked to stop");
 
                     // The store app writes what the phone sent: the text goes to the WPF clipboard, where it ends here.
                     storeApp.Call("SetClipboard", (string)received[0]);
-                    Assert.True(Log.WaitForLine(log, 5000, "[ClipboardManager.2][SetClipboardData]", "PresentationCore") != null, "the write reached the WPF clipboard");
+                    Assert.True(await log.WaitForLine(5000, "[ClipboardManager.2][SetClipboardData]", "PresentationCore") != null, "the write reached the WPF clipboard");
 
                     // The store app asks for the PC's clipboard to be sent: it is read from the WPF clipboard, where it
                     // ends here; the clipboard's queue goes on (the stop below runs through it).

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Quavilor.Data.Json;
 using Quavilor.Tests.Notification;
+using Quavilor.Tests.Support;
 using Quavilor.ValnoRia.Notification.Data;
 using Quavilor.ValnoRia.Notification.DataContracts;
 using Windows.System;
@@ -48,7 +49,7 @@ namespace Quavilor.Tests.Devices
         [Fact]
         public async Task MobileHotspot_StartedByTheStoreApp_PhoneTurnsItOn_PcJoinsThroughWlan_StopTurnsItOff()
         {
-            long log = Log.Start();
+            using (var log = new LogTail())
             using (var session = await PhoneSession.StartAsync())
             {
                 var callbacks = new Callbacks(session.StoreApp);
@@ -59,7 +60,7 @@ namespace Quavilor.Tests.Devices
 
                 // The phone's hotspot is on: the PC joins it through a WLAN profile, which ends in wlanapi here.
                 session.Phone.Send(HotspotOn("secret"));
-                Assert.NotNull(Log.WaitForLine(log, 5000, "[HotspotControlManager.2][Connect]", "wlanapi"));
+                Assert.NotNull(await log.WaitForLine(5000, "[HotspotControlManager.2][Connect]", "wlanapi"));
                 Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Connected));
 
                 session.StoreApp.Call("StopMobileHotspot");

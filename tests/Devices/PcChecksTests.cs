@@ -25,7 +25,7 @@ namespace Quavilor.Tests.Devices
         [InlineData("IsFingerPrintRegistered", "[MessageContainer][InvokeMethod]", "WinBio.dll")]
         public async Task PcCheck_RunsToItsWindowsCall(string methodName, string logSource, string logText)
         {
-            long log = Log.Start();
+            using (var log = new LogTail())
             using (var storeApp = await StoreApp.ConnectAsync())
             {
                 switch (methodName)
@@ -43,7 +43,7 @@ namespace Quavilor.Tests.Devices
                         Assert.False(storeApp.Call<bool>(methodName));
                         break;
                 }
-                Assert.NotNull(Log.WaitForLine(log, 2000, logSource, logText));
+                Assert.NotNull(await log.WaitForLine(2000, logSource, logText));
             }
         }
 

@@ -48,7 +48,7 @@ namespace Quavilor.Tests.Devices
         [Fact]
         public async Task WiFiDirect_StartedByTheStoreApp_PhoneGivesItsMac_StoreAppConnects_DisconnectEndsIt()
         {
-            long log = Log.Start();
+            using (var log = new LogTail())
             using (var session = await PhoneSession.StartAsync())
             {
                 var storeApp = session.StoreApp;
@@ -69,7 +69,7 @@ namespace Quavilor.Tests.Devices
                     Assert.NotNull(callbacks.WaitFor("OnWiFiDirectStatusChanged", p => (int)p[0] == (int)WiFiDirectStatus.Connected));
                     // The PC's own Wi-Fi Direct adapter is read from iphlpapi, where it ends here.
                     Assert.Null(storeApp.Call<string>("GetWiFiDirectAdapterMac"));
-                    Assert.NotNull(Log.WaitForLine(log, 5000, "[MessageContainer][InvokeMethod]", "iphlpapi"));
+                    Assert.NotNull(await log.WaitForLine(5000, "[MessageContainer][InvokeMethod]", "iphlpapi"));
 
                     storeApp.Call("DisconnectWiFiDirect", true, (int)WiFiDirectDisconnectReason.FileShareFinished);
                     Assert.NotNull(Disconnected(callbacks, WiFiDirectDisconnectReason.FileShareFinished));

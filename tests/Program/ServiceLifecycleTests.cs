@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using ConnectionManagerService;
+using Quavilor.Tests.Notification;
 using Quavilor.Tests.Support;
 using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
@@ -15,17 +16,6 @@ namespace Quavilor.Tests.Program
     /// </summary>
     public class ServiceLifecycleTests
     {
-        private static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMilliseconds = 5000)
-        {
-            var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
-            while (!condition())
-            {
-                if (DateTime.Now > deadline) return false;
-                await Task.Delay(20);
-            }
-            return true;
-        }
-
         /// <summary>
         /// With an authenticated device, StartService starts FlowSessionManager, whose login check opens a
         /// notification session for it (no paired Bluetooth device here, so it stays unconnected); UpdateUI then
@@ -44,11 +34,11 @@ namespace Quavilor.Tests.Program
                     Assert.False(FlowSessionManager.Instance.IsNotificationSessionStarted());
 
                     ChildService.Instance.StartService();
-                    Assert.True(await WaitUntil(() => FlowSessionManager.Instance.IsNotificationSessionStarted()));
+                    Assert.True(await PhoneSession.Until(() => FlowSessionManager.Instance.IsNotificationSessionStarted()));
 
                     // Once started, ChildService forwards the session infos of the device's session to the store app.
                     ValueSet infos = null;
-                    Assert.True(await WaitUntil(() =>
+                    Assert.True(await PhoneSession.Until(() =>
                     {
                         FlowSessionManager.Instance.UpdateNotificationSessionInfos(true);
                         return (infos = storeApp.WaitForCallback("NotificationSessionInfosUpdated", 200)) != null;
@@ -61,7 +51,7 @@ namespace Quavilor.Tests.Program
                     Assert.Equal(string.Empty, StoreApp.Parameter(updated, 0));
 
                     ChildService.Instance.StopService();
-                    Assert.True(await WaitUntil(() => !FlowSessionManager.Instance.IsNotificationSessionStarted()));
+                    Assert.True(await PhoneSession.Until(() => !FlowSessionManager.Instance.IsNotificationSessionStarted()));
 
                     ChildService.Instance.UpdateUI();
                     Assert.Null(storeApp.WaitForCallback("NotificationDataUpdated", 300));

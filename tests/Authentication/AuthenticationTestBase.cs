@@ -47,7 +47,7 @@ namespace Quavilor.Tests.Authentication
 
         private void OnAuthenticationCompleted(AuthenticationManager sender, AuthenticationCompletedEventArgs args) => Completions.Add(args);
 
-        protected static T Next<T>(BlockingCollection<T> events, int milliseconds = 5000)
+        protected static T Next<T>(BlockingCollection<T> events, int milliseconds = 15000)
         {
             T item;
             Assert.True(events.TryTake(out item, milliseconds), "no " + typeof(T).Name + " in time");

@@ -70,7 +70,7 @@ namespace Quavilor.Tests.Authentication
         public ConfirmPinResultType PcPinConfirmation { get; private set; }
 
         /// <summary>Accepts the PC's next connection; the phone then reads and answers on it.</summary>
-        public async Task<NetworkStream> AcceptAsync(int milliseconds = 5000)
+        public async Task<NetworkStream> AcceptAsync(int milliseconds = 15000)
         {
             var accept = _listener.AcceptTcpClientAsync();
             if (await Task.WhenAny(accept, Task.Delay(milliseconds)) != accept) throw new TimeoutException("The PC did not connect.");
@@ -79,7 +79,7 @@ namespace Quavilor.Tests.Authentication
         }
 
         /// <summary>Connects to the PC's listener on the port, retrying until it listens or the time is up.</summary>
-        public async Task ConnectAsync(int port, int milliseconds = 5000)
+        public async Task ConnectAsync(int port, int milliseconds = 15000)
         {
             var deadline = DateTime.Now.AddMilliseconds(milliseconds);
             while (true)

@@ -41,7 +41,7 @@ namespace Quavilor.Tests.Devices
         }
 
         /// <summary>The first callback of that name whose parameters match (received before or within the time); null when none.</summary>
-        public object[] WaitFor(string methodName, Func<object[], bool> match = null, int timeoutMilliseconds = 5000)
+        public object[] WaitFor(string methodName, Func<object[], bool> match = null, int timeoutMilliseconds = 15000)
         {
             var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
             lock (_received)

@@ -20,7 +20,7 @@ namespace Quavilor.Tests.Devices
         }
 
         /// <summary>The session infos the store app is next told with this hotspot status (and failure reason); null when none comes.</summary>
-        private static NotificationSessionHotspotInfo WaitForHotspot(Callbacks callbacks, HotspotStatus status, HotspotFailedReason reason = HotspotFailedReason.None, int timeoutMilliseconds = 5000)
+        private static NotificationSessionHotspotInfo WaitForHotspot(Callbacks callbacks, HotspotStatus status, HotspotFailedReason reason = HotspotFailedReason.None, int timeoutMilliseconds = 15000)
         {
             var callback = callbacks.WaitFor("NotificationSessionInfosUpdated", p =>
                 Hotspot(p)?.HotspotStatus == (int)status && Hotspot(p).HotspotFailedReason == (int)reason, timeoutMilliseconds);

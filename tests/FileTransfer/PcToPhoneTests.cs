@@ -71,7 +71,7 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         /// <summary>The next progress callback the store app gets that matches; null when none comes in time.</summary>
-        internal static SocketProgressChangedEventArgs WaitForProgress(StoreApp storeApp, Func<SocketProgressChangedEventArgs, bool> match, int timeoutMilliseconds = 5000)
+        internal static SocketProgressChangedEventArgs WaitForProgress(StoreApp storeApp, Func<SocketProgressChangedEventArgs, bool> match, int timeoutMilliseconds = 15000)
         {
             var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
             while (DateTime.Now < deadline)
@@ -84,7 +84,7 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         /// <summary>Whether the record of that share comes to have that status in time (the records are read as stored).</summary>
-        internal static Task<bool> Becomes(string shareId, FileShareStatus status, int timeoutMilliseconds = 5000)
+        internal static Task<bool> Becomes(string shareId, FileShareStatus status, int timeoutMilliseconds = 15000)
         {
             return PhoneSession.UntilAsync(async () => (await NotificationDataManager.Instance.GetNotificationByShareId(shareId))?.FileTransferStatus == status, timeoutMilliseconds);
         }

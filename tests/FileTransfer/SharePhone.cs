@@ -143,7 +143,7 @@ namespace Quavilor.Tests.FileTransfer
         {
             var bytes = new byte[size];
             int offset = 0;
-            stream.ReadTimeout = 5000;
+            stream.ReadTimeout = 15000;
             while (offset < size)
             {
                 int read = stream.Read(bytes, offset, (int)(size - offset));

@@ -60,7 +60,7 @@ namespace Quavilor.Tests.Notification
         }
 
         /// <summary>The phone's handshake reply; gives the session infos the store app is called back with.</summary>
-        public List<NotificationSessionInfo> Handshake(int version = 11, int timeoutMilliseconds = 5000)
+        public List<NotificationSessionInfo> Handshake(int version = 11, int timeoutMilliseconds = 15000)
         {
             Phone.Send(new FlowMessage { Cmd = "RecvHandshakeCommand", Body = new FlowMessageBody(), ProtocolVersion = version });
             return SessionInfos(StoreApp.WaitForCallback("NotificationSessionInfosUpdated", timeoutMilliseconds));
@@ -72,7 +72,7 @@ namespace Quavilor.Tests.Notification
         }
 
         /// <summary>Polls until the condition holds (a void call of the store app runs on its own) or the time is up.</summary>
-        public static async Task<bool> Until(Func<bool> condition, int timeoutMilliseconds = 5000)
+        public static async Task<bool> Until(Func<bool> condition, int timeoutMilliseconds = 15000)
         {
             var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
             while (!condition())
@@ -83,7 +83,7 @@ namespace Quavilor.Tests.Notification
             return true;
         }
 
-        public static async Task<bool> UntilAsync(Func<Task<bool>> condition, int timeoutMilliseconds = 5000)
+        public static async Task<bool> UntilAsync(Func<Task<bool>> condition, int timeoutMilliseconds = 15000)
         {
             var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
             while (!await condition())

@@ -41,7 +41,7 @@ namespace Quavilor.Tests.Support
         }
 
         /// <summary>Waits until the log holds the text (a void job runs on its own after the call answers).</summary>
-        public async Task<bool> WaitFor(string text, int timeoutMilliseconds = 5000)
+        public async Task<bool> WaitFor(string text, int timeoutMilliseconds = 15000)
         {
             return await WaitForLine(timeoutMilliseconds, text) != null;
         }

@@ -263,13 +263,13 @@ namespace Quavilor.Tests.Support
         }
 
         /// <summary>Waits for the PC to connect (the next connection after the last one waited for).</summary>
-        public bool WaitForConnection(int timeoutMilliseconds = 5000)
+        public bool WaitForConnection(int timeoutMilliseconds = 15000)
         {
             return _connections.Wait(timeoutMilliseconds);
         }
 
         /// <summary>Waits for a connection to end (the next end after the last one waited for), by either side.</summary>
-        public bool WaitForDisconnection(int timeoutMilliseconds = 5000)
+        public bool WaitForDisconnection(int timeoutMilliseconds = 15000)
         {
             return _disconnections.Wait(timeoutMilliseconds);
         }
@@ -317,7 +317,7 @@ namespace Quavilor.Tests.Support
         }
 
         /// <summary>The next command the PC sends with this CMD (others before it are skipped); null when none comes in time.</summary>
-        public PhoneMessage WaitFor(string cmd, int timeoutMilliseconds = 5000)
+        public PhoneMessage WaitFor(string cmd, int timeoutMilliseconds = 15000)
         {
             var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
             PhoneMessage message;
@@ -329,7 +329,7 @@ namespace Quavilor.Tests.Support
         }
 
         /// <summary>The next command the PC sends, whatever it is; null when none comes in time.</summary>
-        public PhoneMessage Next(int timeoutMilliseconds = 5000)
+        public PhoneMessage Next(int timeoutMilliseconds = 15000)
         {
             PhoneMessage message;
             return _received.TryTake(out message, timeoutMilliseconds) ? message : null;

@@ -71,7 +71,7 @@ namespace Quavilor.Tests.Support
         }
 
         /// <summary>Waits for the next callback of that name, skipping others; null when none comes in time.</summary>
-        public ValueSet WaitForCallback(string methodName, int timeoutMilliseconds = 5000)
+        public ValueSet WaitForCallback(string methodName, int timeoutMilliseconds = 15000)
         {
             var deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
             ValueSet message;

@@ -390,53 +390,24 @@ namespace Windows.Storage
     }
 
     /// <summary>A group of settings stored and read back as one value.</summary>
-    public sealed class ApplicationDataCompositeValue : IPropertySet
+    public sealed class ApplicationDataCompositeValue : Dictionary<string, object>, IPropertySet
     {
-        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-
-        public object this[string key]
+        // A missing key reads as null, and storing null removes the key.
+        public new object this[string key]
         {
             get
             {
                 object value;
-                return _values.TryGetValue(key, out value) ? value : null;
+                return TryGetValue(key, out value) ? value : null;
             }
             set
             {
-                if (value == null) _values.Remove(key);
-                else _values[key] = value;
+                if (value == null) Remove(key);
+                else base[key] = value;
             }
         }
 
-        public ICollection<string> Keys => _values.Keys;
-
-        public ICollection<object> Values => _values.Values;
-
-        public int Count => _values.Count;
-
-        public bool IsReadOnly => false;
-
-        public void Add(string key, object value) => _values.Add(key, value);
-
-        public void Add(KeyValuePair<string, object> item) => _values.Add(item.Key, item.Value);
-
-        public void Clear() => _values.Clear();
-
-        public bool Contains(KeyValuePair<string, object> item) => ((ICollection<KeyValuePair<string, object>>)_values).Contains(item);
-
-        public bool ContainsKey(string key) => _values.ContainsKey(key);
-
-        public void CopyTo(KeyValuePair<string, object>[] array, int arrayIndex) => ((ICollection<KeyValuePair<string, object>>)_values).CopyTo(array, arrayIndex);
-
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _values.GetEnumerator();
-
-        public bool Remove(string key) => _values.Remove(key);
-
-        public bool Remove(KeyValuePair<string, object> item) => ((ICollection<KeyValuePair<string, object>>)_values).Remove(item);
-
-        public bool TryGetValue(string key, out object value) => _values.TryGetValue(key, out value);
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Add(KeyValuePair<string, object> item) => Add(item.Key, item.Value);
     }
 
     internal static class StorageErrors

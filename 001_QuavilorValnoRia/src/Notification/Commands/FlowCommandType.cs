@@ -39,6 +39,5 @@ namespace Quavilor.ValnoRia.Notification.Commands
         RecvSMPInfoCommand,
         RecvRegisterNotificationAlarmCommand,
         RecvSocketServerConnectionFailedCommand,
-        RecvSocketConnectionClosedCommand,
     }
 }

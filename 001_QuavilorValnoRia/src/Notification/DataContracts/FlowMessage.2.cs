@@ -334,19 +334,6 @@ namespace Quavilor.ValnoRia.Notification.DataContracts
         }
 
         /// <summary>
-        /// Tells the phone that the connected socket of this type is being closed.
-        /// </summary>
-        public static string ToSocketConnectionClosedJsonString(Data.SocketServerType type)
-        {
-            FlowMessage msg = new FlowMessage();
-            msg.Cmd = FlowCommandType.RecvSocketConnectionClosedCommand.ToString();
-            msg.Body = new FlowMessageBody();
-            msg.Body.SocketServerInfo = new SocketServerInfoDataContract();
-            msg.Body.SocketServerInfo.Type = GetSocketServerTypeString(type);
-            return ToJsonString(msg);
-        }
-
-        /// <summary>
         /// The same type names that ToSocketServerOpenedJsonString sends.
         /// </summary>
         private static string GetSocketServerTypeString(Data.SocketServerType type)

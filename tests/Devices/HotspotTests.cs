@@ -71,6 +71,26 @@ namespace Quavilor.Tests.Devices
             }
         }
 
+        /// <summary>A start without joining has the phone turn its hotspot on; the phone's answer ends there, with no join.</summary>
+        [Fact]
+        public async Task MobileHotspot_StartedWithoutJoining_PhoneTurnsItOn_PcDoesNotJoin()
+        {
+            using (var log = new LogTail())
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var callbacks = new Callbacks(session.StoreApp);
+
+                session.StoreApp.Call("StartMobileHotspot", false, true);
+                Assert.Equal("ENABLE", session.Phone.WaitFor("RecvHotspotControlCommand").Message.Result);
+                Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Starting));
+
+                session.Phone.Send(HotspotOn("secret"));
+                Assert.NotNull(await log.WaitForLine(5000, "[HotspotControlCommand.2][Run]"));
+                Assert.Null(await log.WaitForLine(4000, "[HotspotControlManager.2][Connect]", "wlanapi"));
+                Assert.Null(WaitForHotspot(callbacks, HotspotStatus.Connected, timeoutMilliseconds: 500));
+            }
+        }
+
         /// <summary>The phone's hotspot info turns into the status: not supported, or supported and off.</summary>
         [Theory]
         [InlineData("false", HotspotStatus.Unsupported)]

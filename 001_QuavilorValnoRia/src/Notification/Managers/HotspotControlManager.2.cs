@@ -241,12 +241,12 @@ namespace Quavilor.ValnoRia.Notification.Managers
                 return;
             }
 
-            // With connect false, the phone only turns the hotspot on and Connect returns without
+            // The phone always turns the hotspot on; with connect false, Connect returns without
             // joining. With forceConnect true, the password check in Connect is skipped.
             _justEnableHotspot = !connect;
             _checkPassword = !forceConnect;
 
-            var message = FlowMessage.ToHotspotJsonString(connect);
+            var message = FlowMessage.ToHotspotJsonString(true);
             // The status is Starting while the request is in flight and when the notification info
             // is refreshed.
             _hotspotStatus = HotspotStatus.Starting;

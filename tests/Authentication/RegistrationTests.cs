@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
+using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Authentication.Protocol;
 using Windows.Security.Cryptography.DataProtection;
@@ -70,6 +71,15 @@ namespace Quavilor.Tests.Authentication
             Assert.Equal(expected, received.ErrorCode);
             Assert.Equal(string.Empty, received.Passkey);
             Assert.True(await phone.IsClosedByPcAsync(3000));
+        }
+
+        [Fact]
+        public void BluetoothRegistration_WithAnUnpairedPhone_ReportsNotPairedToThePasskeyEvent()
+        {
+            RegistrationManager.Instance.StartRegistration("A1B2C3D4", "A4C3F0E1B2D5", ValnoRiaConnectionType.Bluetooth, false, false);
+
+            var received = Next(Passkeys);
+            Assert.Equal(CompanionDeviceErrorCode.BluetoothNotPaired, received.ErrorCode);
         }
 
         [Fact]

@@ -185,7 +185,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
         }
 
-        private async Task<HostName> GetBluetoothHostName(ulong bluetoothAddress)
+        protected virtual async Task<HostName> GetBluetoothHostName(ulong bluetoothAddress)
         {
             HostName hostName = null;
             // If the device is not paired or cannot be opened, the error event is raised and null

@@ -338,7 +338,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             return false;
         }
 
-        private async Task<HostName> GetBluetoothHostName(ulong bluetoothAddress)
+        protected override async Task<HostName> GetBluetoothHostName(ulong bluetoothAddress)
         {
             HostName retVal = null;
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Quavilor.ValnoRia;
 using Quavilor.ValnoRia.Authentication.Identity;
 using Quavilor.ValnoRia.Authentication.Protocol;
+using Quavilor.ValnoRia.Connection.Udp;
 using Windows.Security.Authentication.Identity.Provider;
 using Xunit;
 
@@ -40,6 +41,36 @@ namespace Quavilor.Tests.Authentication
             Assert.Equal(phone.BluetoothAddress.ToString("X"), authenticated.RemoteAddress);
             Assert.Equal(phone.SessionKey, authenticated.SessionKey);
             Assert.True(await phone.IsClosedByPcAsync(3000));
+        }
+
+        /// <summary>
+        /// Over Wi-Fi the PC finds the phone by the phone's answer to its UDP watcher (the code's port 45920) and
+        /// connects to the authentication port in the answer, at the address the answer came from.
+        /// </summary>
+        [Fact]
+        public async Task InAppAuthentication_OverWiFi_ConnectsToThePortOfThePhonesUdpAnswer()
+        {
+            var phone = NewPhone();
+            await RegisterAsync(phone);
+            ValnoRiaSettings.ValnoRiaConnectionType = ValnoRiaConnectionType.WiFi;
+
+            MultiAuthenticationManager.Instance.StartAuthentication(AuthenticationKind.InApp);
+            var accept = phone.AcceptAsync();
+            var answer = new UdpAdvertisingMessage(phone.DeviceId, AuthenticationManager.GetLocalDeviceId(), phone.Name) { PortNumber = phone.Port }.ToEncryptedBytes();
+            using (var udp = new UdpClient())
+            {
+                // The PC's watcher binds its port on its own time: the phone answers until the PC connects.
+                while (!accept.IsCompleted)
+                {
+                    udp.Send(answer, answer.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 45920));
+                    await Task.Delay(200);
+                }
+            }
+            await accept;
+            await phone.AnswerAuthenticationAsync();
+
+            Assert.Equal(CompanionDeviceErrorCode.Success, Next(Completions).ErrorCode);
+            Assert.Equal(phone.SessionKey, AuthenticationLocalSettings.AuthenticatedDevice.SessionKey);
         }
 
         [Fact]

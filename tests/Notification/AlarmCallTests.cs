@@ -26,12 +26,15 @@ namespace Quavilor.Tests.Notification
         [Fact]
         public async Task CallFromThePhone_TellsTheStoreApp_AndShowsItsToast_UntilTheCallEnds()
         {
+            using (var log = new LogTail())
             using (var session = await PhoneSession.StartAsync())
             {
                 session.Phone.Send(PhoneCommands.Call("Bob", "+100200301", "RINGING"));
                 var callback = session.StoreApp.WaitForCallback("OnIncomingCallStatusChanged");
                 Assert.Equal("RINGING", StoreApp.Parameter(callback, 0));
                 Assert.True(await PhoneSession.Until(() => HasToast("Incoming call")));
+                // The toast's title is the program's string resource.
+                Assert.NotNull(await log.WaitForLine(5000, "<text>Incoming call</text>"));
 
                 session.Phone.Send(PhoneCommands.Call("Bob", "+100200301", "IDLE"));
                 callback = session.StoreApp.WaitForCallback("OnIncomingCallStatusChanged");

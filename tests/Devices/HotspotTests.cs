@@ -38,10 +38,10 @@ namespace Quavilor.Tests.Devices
         }
 
         /// <summary>The store app starts the hotspot; the phone answers once the store app has heard it is starting.</summary>
-        private static void Start(PhoneSession session, Callbacks callbacks, bool forceConnect)
+        private static void Start(PhoneSession session, Callbacks callbacks, bool forceConnect, bool connect = true)
         {
             callbacks.Clear();
-            session.StoreApp.Call("StartMobileHotspot", true, forceConnect);
+            session.StoreApp.Call("StartMobileHotspot", connect, forceConnect);
             Assert.Equal("ENABLE", session.Phone.WaitFor("RecvHotspotControlCommand").Message.Result);
             Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Starting));
         }
@@ -79,10 +79,7 @@ namespace Quavilor.Tests.Devices
             using (var session = await PhoneSession.StartAsync())
             {
                 var callbacks = new Callbacks(session.StoreApp);
-
-                session.StoreApp.Call("StartMobileHotspot", false, true);
-                Assert.Equal("ENABLE", session.Phone.WaitFor("RecvHotspotControlCommand").Message.Result);
-                Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Starting));
+                Start(session, callbacks, true, connect: false);
 
                 session.Phone.Send(HotspotOn("secret"));
                 Assert.NotNull(await log.WaitForLine(5000, "[HotspotControlCommand.2][Run]"));

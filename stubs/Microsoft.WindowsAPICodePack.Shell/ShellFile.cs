@@ -16,11 +16,9 @@ namespace Microsoft.WindowsAPICodePack.Shell
     {
         private ShellFile(string path)
         {
-            Path = path;
             Thumbnail = new ShellThumbnail(path);
         }
 
-        public string Path { get; private set; }
         public ShellThumbnail Thumbnail { get; private set; }
 
         public static ShellFile FromFilePath(string path)

@@ -29,17 +29,12 @@ namespace SQLite.Net.Attributes
     {
     }
 
-    /// <summary>The column's default value (taken from the property's own value when usePropertyValue is set).</summary>
+    /// <summary>Names a column's default value; the table mapping here does not read it.</summary>
     [AttributeUsage(AttributeTargets.Property)]
     public class DefaultAttribute : Attribute
     {
         public DefaultAttribute(bool usePropertyValue = false, object value = null)
         {
-            UsePropertyValue = usePropertyValue;
-            Value = value;
         }
-
-        public bool UsePropertyValue { get; private set; }
-        public object Value { get; private set; }
     }
 }

@@ -44,7 +44,6 @@ namespace SQLite.Net.Async
         public Task<int> DeleteAsync(object item) { return Run(c => c.Delete(item)); }
         public Task<int> DeleteAllAsync<T>() where T : class { return Run(c => c.DeleteAll<T>()); }
         public Task<T> GetAsync<T>(object pk) where T : class { return Run(c => c.Get<T>(pk)); }
-        public Task<T> FindAsync<T>(object pk) where T : class { return Run(c => c.Find<T>(pk)); }
         public AsyncTableQuery<T> Table<T>() where T : class { return new AsyncTableQuery<T>(this); }
 
         internal Task<TResult> RunLocked<TResult>(Func<SQLiteConnectionWithLock, TResult> work) { return Run(work); }
@@ -59,7 +58,6 @@ namespace SQLite.Net.Async
             _connection = connection;
         }
 
-        public Task<List<T>> ToListAsync() { return _connection.RunLocked(c => c.Table<T>().ToList()); }
         public Task<int> CountAsync() { return _connection.RunLocked(c => c.Table<T>().Count()); }
     }
 }

@@ -28,13 +28,9 @@ namespace SQLite.Net
 
         public SQLiteConnection(ISQLitePlatform platform, string databasePath, bool storeDateTimeAsTicks = true)
         {
-            Platform = platform;
             // The native library opens the path as given: a Windows path separator is the host's one here.
             _connection = new global::SQLite.SQLiteConnection(databasePath.Replace('\\', System.IO.Path.DirectorySeparatorChar), storeDateTimeAsTicks);
         }
-
-        public ISQLitePlatform Platform { get; private set; }
-        public string DatabasePath { get { return _connection.DatabasePath; } }
 
         /// <summary>The mapping of a type, with the SQLite.Net attributes (primary key, auto increment, not null) applied.</summary>
         public global::SQLite.TableMapping GetMapping(Type type)
@@ -83,7 +79,6 @@ namespace SQLite.Net
             return _connection.Query(MappingAttributes.Apply(map), query, args);
         }
 
-        public int Execute(string query, params object[] args) { return _connection.Execute(query, args); }
         public TResult ExecuteScalar<TResult>(string query, params object[] args) { return _connection.ExecuteScalar<TResult>(query, args); }
 
         public TableQuery<T> Table<T>() where T : class { return new TableQuery<T>(this); }

@@ -31,8 +31,6 @@ namespace Windows.Devices.Bluetooth.Rfcomm
 
         public RfcommServiceId ServiceId { get; }
 
-        internal bool IsAdvertising { get; private set; }
-
         public static IAsyncOperation<RfcommServiceProvider> CreateAsync(RfcommServiceId serviceId)
         {
             if (serviceId == null) throw new ArgumentNullException(nameof(serviceId));
@@ -42,12 +40,10 @@ namespace Windows.Devices.Bluetooth.Rfcomm
         public void StartAdvertising(StreamSocketListener listener)
         {
             if (listener == null) throw new ArgumentNullException(nameof(listener));
-            IsAdvertising = true;
         }
 
         public void StopAdvertising()
         {
-            IsAdvertising = false;
         }
     }
 }

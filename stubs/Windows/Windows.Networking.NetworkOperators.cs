@@ -1,4 +1,4 @@
-// Stand-in for the Windows Runtime namespace Windows.Networking.NetworkOperators (the mobile hotspot: keeps its on/off state).
+// Stand-in for the Windows Runtime namespace Windows.Networking.NetworkOperators (the mobile hotspot: off).
 using System;
 using Windows.Foundation;
 using Windows.Networking.Connectivity;
@@ -30,11 +30,9 @@ namespace Windows.Networking.NetworkOperators
         public string AdditionalErrorMessage { get; }
     }
 
-    /// <summary>The machine's mobile hotspot: Off until started (a test may set the state with <see cref="SetState"/>).</summary>
+    /// <summary>The machine's mobile hotspot: Off.</summary>
     public sealed class NetworkOperatorTetheringManager
     {
-        private static TetheringOperationalState _state = TetheringOperationalState.Off;
-
         private NetworkOperatorTetheringManager()
         {
         }
@@ -45,14 +43,10 @@ namespace Windows.Networking.NetworkOperators
             return new NetworkOperatorTetheringManager();
         }
 
-        /// <summary>Sets the hotspot's state (as the user would in the system settings).</summary>
-        public static void SetState(TetheringOperationalState state) => _state = state;
-
-        public TetheringOperationalState TetheringOperationalState => _state;
+        public TetheringOperationalState TetheringOperationalState => TetheringOperationalState.Off;
 
         public IAsyncOperation<NetworkOperatorTetheringOperationResult> StopTetheringAsync()
         {
-            _state = TetheringOperationalState.Off;
             return AsyncInfo.FromResult(new NetworkOperatorTetheringOperationResult(TetheringOperationStatus.Success, string.Empty));
         }
     }

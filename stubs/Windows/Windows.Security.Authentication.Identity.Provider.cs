@@ -228,7 +228,6 @@ namespace Windows.Security.Authentication.Identity.Provider
     {
         private static readonly object StageLock = new object();
         private static SecondaryAuthenticationFactorAuthenticationStage _stage = SecondaryAuthenticationFactorAuthenticationStage.NotStarted;
-        private static readonly List<KeyValuePair<string, SecondaryAuthenticationFactorAuthenticationMessage>> Messages = new List<KeyValuePair<string, SecondaryAuthenticationFactorAuthenticationMessage>>();
 
         private readonly RegisteredDevice _device;
         private readonly byte[] _serviceNonce;
@@ -250,12 +249,6 @@ namespace Windows.Security.Authentication.Identity.Provider
         public IBuffer ServiceAuthenticationHmac { get; }
 
         public static event EventHandler<SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs> AuthenticationStageChanged;
-
-        /// <summary>The messages shown on the sign-in screen so far (device name, message), oldest first.</summary>
-        public static IReadOnlyList<KeyValuePair<string, SecondaryAuthenticationFactorAuthenticationMessage>> ShownMessages
-        {
-            get { lock (Messages) return Messages.ToList(); }
-        }
 
         /// <summary>Moves the sign-in screen to a stage (as Windows does), raising AuthenticationStageChanged.</summary>
         public static void SetStage(SecondaryAuthenticationFactorAuthenticationStage stage)
@@ -300,7 +293,6 @@ namespace Windows.Security.Authentication.Identity.Provider
 
         public static IAsyncAction ShowNotificationMessageAsync(string deviceName, SecondaryAuthenticationFactorAuthenticationMessage message)
         {
-            lock (Messages) Messages.Add(new KeyValuePair<string, SecondaryAuthenticationFactorAuthenticationMessage>(deviceName, message));
             return AsyncInfo.Completed();
         }
 

@@ -26,8 +26,7 @@ namespace Quavilor.Toast
         /// <summary>
         /// The system's default duration, which is short.
         /// </summary>
-        ShortDuration,
-        Auto
+        ShortDuration
     }
 
     public enum ScenarioOption

@@ -71,14 +71,6 @@ namespace Quavilor.ValnoRia.Connection.Udp
             }
         }
 
-        /// <summary>
-        /// Advertises at the watcher's default interval and count.
-        /// </summary>
-        public void StartSpecificDeviceWatcher(string deviceId, string targetIp)
-        {
-            StartSpecificDeviceWatcher(deviceId, targetIp, UdpWatcher.DefaultAdvertisingIntervalSeconds, UdpWatcher.DefaultAdvertisingMaxCount);
-        }
-
         public void StopSpecificDeviceWatcher()
         {
             LogManager.Instance.Write("In");

@@ -8,8 +8,8 @@ namespace Quavilor.ValnoRia.Connection.Udp
 {
     public partial class UdpWatcher : IConnectionWatcher
     {
-        internal const int DefaultAdvertisingIntervalSeconds = 2;
-        internal const int DefaultAdvertisingMaxCount = 15;
+        private const int DefaultAdvertisingIntervalSeconds = 2;
+        private const int DefaultAdvertisingMaxCount = 15;
 
         private DatagramSocket _datagramSocket;
 

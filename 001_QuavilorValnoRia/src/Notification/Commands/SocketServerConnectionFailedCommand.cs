@@ -7,22 +7,10 @@ using System.Threading.Tasks;
 namespace Quavilor.ValnoRia.Notification.Commands
 {
     /// <summary>
-    /// Receiving this command only writes a log line. Send tells the phone that the socket server of the given type closed before the phone connected.
+    /// Send tells the phone that the socket server of the given type closed before the phone connected.
     /// </summary>
-    public class SocketServerConnectionFailedCommand : IFlowCommand
+    public static class SocketServerConnectionFailedCommand
     {
-        public FlowMessage Message { get; set; }
-
-        public SocketServerConnectionFailedCommand(FlowMessage message)
-        {
-            Message = message;
-        }
-
-        public async Task Run()
-        {
-            LogManager.Instance.Write("");
-        }
-
         public static async Task Send(SocketServerType type)
         {
             LogManager.Instance.Write(type.ToString());

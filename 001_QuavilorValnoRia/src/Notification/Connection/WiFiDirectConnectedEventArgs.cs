@@ -11,10 +11,5 @@ namespace Quavilor.ValnoRia.Notification.Connection
     {
         [DataMember]
         public string LocalHostName { get; set; }
-
-        public WiFiDirectConnectedEventArgs(string localHostName)
-        {
-            LocalHostName = localHostName;
-        }
     }
 }

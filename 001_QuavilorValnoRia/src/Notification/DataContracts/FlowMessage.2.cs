@@ -274,19 +274,8 @@ namespace Quavilor.ValnoRia.Notification.DataContracts
             {
                 message.Body.SocketServerInfo = new SocketServerInfoDataContract();
 
-                // A type outside these three cases leaves Type null.
-                switch(type)
-                {
-                    case Data.SocketServerType.FileShare:
-                        message.Body.SocketServerInfo.Type = "FILE_SHARE";
-                        break;
-                    case Data.SocketServerType.FileShareConnectionCheck:
-                        message.Body.SocketServerInfo.Type = "FILE_SHARE_CONNECTION_CHECK";
-                        break;
-                    case Data.SocketServerType.Clipboard:
-                        message.Body.SocketServerInfo.Type = "CLIPBOARD";
-                        break;
-                }
+                // A type outside the three named ones leaves Type null.
+                message.Body.SocketServerInfo.Type = GetSocketServerTypeString(type);
 
                 LogManager.Instance.Write(message.Body.SocketServerInfo.Type, "ToSocketServerOpenedJsonString");
 
@@ -334,7 +323,7 @@ namespace Quavilor.ValnoRia.Notification.DataContracts
         }
 
         /// <summary>
-        /// The same type names that ToSocketServerOpenedJsonString sends.
+        /// The phone's name of a socket server type; null for any other type.
         /// </summary>
         private static string GetSocketServerTypeString(Data.SocketServerType type)
         {

@@ -101,12 +101,7 @@ namespace Quavilor.Foundation.Diagnostics
         public void Write()
         {
             var method = new StackFrame(1).GetMethod();
-            this.Write(LogLevel.In.ToString(), method?.Name ?? string.Empty, method?.DeclaringType?.Name ?? string.Empty, 0);
-        }
-
-        public void Write(LogLevel level, [CallerMemberName()]string methodName = "", [CallerFilePath()]string filePath = "", [CallerLineNumber()]int line = 0)
-        {
-            this.Write(level.ToString(), methodName, filePath, line);
+            this.Write("In", method?.Name ?? string.Empty, method?.DeclaringType?.Name ?? string.Empty, 0);
         }
 
         /// <summary>

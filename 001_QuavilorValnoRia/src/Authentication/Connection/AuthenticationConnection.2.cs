@@ -234,10 +234,15 @@ namespace Quavilor.ValnoRia.Authentication.Connection
             catch (Exception ex)
             {
                 LogManager.Instance.Write("Exception : " + ex.Message);
-                // A failed send tears down the socket and timers, but no Disconnected event is
-                // raised here; the Receive loop raises it only if IsConnected is still set when
-                // its read fails.
+                // A failed send tears down the socket and timers, and raises Disconnected here if
+                // the link was up, because the Receive loop raises it only if IsConnected is
+                // still set when its read fails.
+                bool wasConnected = IsConnected;
                 Dispose();
+                if (wasConnected)
+                {
+                    OnDisconnected(DisconnectionReason.NormalDisconnection);
+                }
             }
         }
 

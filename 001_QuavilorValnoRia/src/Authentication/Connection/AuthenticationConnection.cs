@@ -260,9 +260,15 @@ namespace Quavilor.ValnoRia.Authentication.Connection
             LogManager.Instance.Write("In");
             try
             {
-                // An incoming connection replaces Socket without taking the lock used in Connect
-                // and Dispose.
-                Socket = args.Socket;
+                // An incoming connection replaces Socket under the lock used in Connect and
+                // Dispose, releasing the previous socket and its writer.
+                lock (this)
+                {
+                    _writer?.DetachStream();
+                    _writer = null;
+                    Socket?.Dispose();
+                    Socket = args.Socket;
+                }
                 LocalHostName = Socket.Information.LocalAddress;
                 RemoteHostName = Socket.Information.RemoteHostName;
 
@@ -331,6 +337,7 @@ namespace Quavilor.ValnoRia.Authentication.Connection
         {
             LogManager.Instance.Write("In");
             DataReader reader = null;
+            var socket = Socket;
 
             try
             {
@@ -443,7 +450,7 @@ namespace Quavilor.ValnoRia.Authentication.Connection
             reader?.DetachStream();
             // If Dispose has already run, IsConnected is false, so no second Disconnected event is
             // raised.
-            if (IsConnected)
+            if (IsConnected && socket == Socket)
             {
                 Dispose();
                 OnDisconnected(DisconnectionReason.NormalDisconnection);

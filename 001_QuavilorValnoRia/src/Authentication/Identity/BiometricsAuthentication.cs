@@ -3,6 +3,7 @@ using Quavilor.Security.Credentials.Biometrics;
 using Quavilor.SystemServices;
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Quavilor.ValnoRia.Authentication.Identity
@@ -31,6 +32,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             LogManager.Instance.Write("In");
 
             Boolean isEnrolled = false;
+            Int32 sessionHandle = 0;
 
             try
             {
@@ -40,13 +42,13 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 {
                     WinBioIdentity winbioIdentity = new WinBioIdentity(WinBioIdentityType.Sid, UserSession.GetLastLoggedOnUserSid());
 
-                    WinBio.OpenSession(WinBioBiometricType.Fingerprint, WinBioPoolType.System, 0, IntPtr.Zero, 0, IntPtr.Zero, out _sessionHandle);
+                    WinBio.OpenSession(WinBioBiometricType.Fingerprint, WinBioPoolType.System, 0, IntPtr.Zero, 0, IntPtr.Zero, out sessionHandle);
 
                     foreach (var unitSchema in unitSchemata)
                     {
                         try
                         {
-                            WinBio.EnumEnrollments(_sessionHandle, unitSchema.UnitId, winbioIdentity);
+                            WinBio.EnumEnrollments(sessionHandle, unitSchema.UnitId, winbioIdentity);
                             isEnrolled = true;
                             break;
                         }
@@ -63,7 +65,10 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             }
             finally
             {
-                CloseCurrentSession();
+                if (sessionHandle != 0)
+                {
+                    WinBio.CloseSession(sessionHandle);
+                }
             }
 
             LogManager.Instance.Write("isEnrolled : " + isEnrolled);
@@ -84,15 +89,22 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 WinBioBiometricSubType subFactor = 0;
                 WinBioIdentity winbioIdentity;
                 Int32 unitId = 0;
+                Int32 sessionHandle = 0;
                 Boolean result = false;
 
                 try
                 {
-                    WinBio.OpenSession(WinBioBiometricType.Fingerprint, WinBioPoolType.System, 0, IntPtr.Zero, 0, IntPtr.Zero, out _sessionHandle);
+                    WinBio.OpenSession(WinBioBiometricType.Fingerprint, WinBioPoolType.System, 0, IntPtr.Zero, 0, IntPtr.Zero, out sessionHandle);
+                    Int32 previousHandle = Interlocked.Exchange(ref _sessionHandle, sessionHandle);
+                    if (previousHandle != 0)
+                    {
+                        WinBio.Cancel(previousHandle);
+                        WinBio.CloseSession(previousHandle);
+                    }
 
                     LogManager.Instance.Write("Identify Fingerprint...");
 
-                    result = WinBio.Identify(_sessionHandle, out unitId, out winbioIdentity, out subFactor, out rejectDetail);
+                    result = WinBio.Identify(sessionHandle, out unitId, out winbioIdentity, out subFactor, out rejectDetail);
                     if (!result)
                     {
                         LogManager.Instance.Write("Identify Success!!!");
@@ -123,7 +135,10 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                         LogManager.Instance.Write("Ok");
                     }
 
-                    CloseCurrentSession();
+                    if (sessionHandle != 0 && Interlocked.CompareExchange(ref _sessionHandle, 0, sessionHandle) == sessionHandle)
+                    {
+                        WinBio.CloseSession(sessionHandle);
+                    }
                     IdentificationCompleted?.Invoke(this, errorCode);
 
                     LogManager.Instance.Write("Out");
@@ -159,10 +174,10 @@ namespace Quavilor.ValnoRia.Authentication.Identity
         {
             LogManager.Instance.Write("In");
 
-            if (_sessionHandle != 0)
+            Int32 sessionHandle = Interlocked.Exchange(ref _sessionHandle, 0);
+            if (sessionHandle != 0)
             {
-                WinBio.CloseSession(_sessionHandle);
-                _sessionHandle = 0;
+                WinBio.CloseSession(sessionHandle);
             }
         }
     }

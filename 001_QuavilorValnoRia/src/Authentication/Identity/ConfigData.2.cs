@@ -57,8 +57,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 obj = xmlSerializer.Deserialize(reader) as ConfigData;
             }
 
-            // Not every field is copied: QuavilorPassType and IsAppAuthentication keep their
-            // default values after this constructor.
+            // Every field of the deserialized object is copied to this one.
             if (obj != null)
             {
                 // The arrays are assigned by reference, so the new object shares them with the
@@ -66,10 +65,14 @@ namespace Quavilor.ValnoRia.Authentication.Identity
                 this.AuthInfo = obj.AuthInfo;
                 this.AuthKey = obj.AuthKey;
                 this.DeviceType = obj.DeviceType;
+                this.DeviceTypeV2 = obj.DeviceTypeV2;
                 this.IsDpapiData = obj.IsDpapiData;
                 this.IsUserTpmData = obj.IsUserTpmData;
                 this.BluetoothAddress = obj.BluetoothAddress;
                 this.Version = obj.Version;
+                this.QuavilorPassType = obj.QuavilorPassType;
+                this.IsAppAuthentication = obj.IsAppAuthentication;
+                this.IsQuavilorPass = obj.IsQuavilorPass;
             }
         }
 

@@ -180,7 +180,7 @@ namespace Quavilor.ValnoRia.Authentication.Identity
             IBuffer buffDevAuthKey = null;
             try
             {
-                if(_ecdhCalculatedSecret == null)
+                if(_ecdhCalculatedSecret == null || _ecdhCalculatedSecret.SignValue == 0)
                 {
                     LogManager.Instance.Write("Error : Secret is null");
                     retVal = false;

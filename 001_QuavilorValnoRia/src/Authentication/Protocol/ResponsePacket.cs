@@ -99,6 +99,7 @@ namespace Quavilor.ValnoRia.Authentication.Protocol
             json.SetNamedValue("deviceID", JsonValue.CreateStringValue(this.DeviceId));
             json.SetNamedValue("MACAddress", JsonValue.CreateStringValue(this.MacAddress));
             json.SetNamedValue("deviceName", JsonValue.CreateStringValue(this.DeviceName));
+            json.SetNamedValue("deviceType", JsonValue.CreateNumberValue(this.DeviceType));
 
             return json.Stringify();
         }

@@ -51,6 +51,7 @@ namespace Quavilor.ValnoRia.Authentication.Protocol
         public List<SMPSPPResponseResults> Results { get; set; }
     }
 
+    [System.Runtime.Serialization.DataContract]
     public class SMPSPPResponseResults
     {
         [System.Runtime.Serialization.DataMember(Name = "regID")]

@@ -76,7 +76,7 @@ namespace Quavilor.ValnoRia.Connection.Bluetooth
         private void DeviceWatcher_Removed(DeviceWatcher sender, DeviceInformationUpdate args)
         {
             LogManager.Instance.Write("ID : " + args.Id);
-            OnUpdated(this, new ConnectionInformationUpdate(args.Id, ConnectionKind.Bluetooth, args));
+            OnRemoved(this, new ConnectionInformationUpdate(args.Id, ConnectionKind.Bluetooth, args));
         }
 
         #endregion

@@ -79,7 +79,8 @@ namespace Quavilor.ValnoRia.Connection
 				{
 					if (this.DeviceWatcher != null)
 					{
-						if (this.DeviceWatcher.Status == DeviceWatcherStatus.Started)
+						if (this.DeviceWatcher.Status == DeviceWatcherStatus.Started
+							|| this.DeviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
 						{
 							this.DeviceWatcher.Stop();
 						}

@@ -229,6 +229,10 @@ namespace Quavilor.ValnoRia.Connection.Usb
                 if (deviceInfos.Any() && deviceInfos.Count - 1 >= target)
                 {
                     OpenDevice(connectivityStack, deviceInfos[target]);
+                    if (connectivityStack.DeviceHandle == IntPtr.Zero)
+                    {
+                        error = CONN_ERROR.CONN_ERROR_FAILURE;
+                    }
                 }
                 else
                 {
@@ -357,7 +361,7 @@ namespace Quavilor.ValnoRia.Connection.Usb
         public CONN_ERROR OpenConnection(IConnectivityStack connectivityStack, ref ConnectivityInfo connectivityInfo)
         {
             LogManager.Instance.Write("In", "OpenConnection");
-            CONN_ERROR error = CONN_ERROR.CONN_ERROR_NO_ERROR;
+            CONN_ERROR error = CONN_ERROR.CONN_ERROR_FAILURE;
 
             if (connectivityStack != null)
             {
@@ -575,11 +579,11 @@ namespace Quavilor.ValnoRia.Connection.Usb
                 LogManager.Instance.Write("Device Path : " + deviceInfo.DevicePath, "OpenDevice");
                 error = connectivityStack.DeviceOpen(connectivityStack.StackHandle, deviceInfo.Suid, out deviceHandle);
                 connectivityStack.DeviceHandle = deviceHandle;
-                this.OpenedDeviceSuid = deviceInfo.Suid;
-                this.OpenedDeviceUsbPath = deviceInfo.DevicePath;
 
                 if (error == CONN_ERROR.CONN_ERROR_NO_ERROR)
                 {
+                    this.OpenedDeviceSuid = deviceInfo.Suid;
+                    this.OpenedDeviceUsbPath = deviceInfo.DevicePath;
                     // Open UDP
                     this.OpenUdpConnection(connectivityStack);
                 }

@@ -10,6 +10,7 @@ using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 using Windows.System.Threading;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Quavilor.Foundation.Diagnostics;
 
 namespace Quavilor.ValnoRia.Connection.Usb
@@ -42,6 +43,7 @@ namespace Quavilor.ValnoRia.Connection.Usb
         private const string DeviceInstanceIdKey = "System.Devices.DeviceInstanceId";
         private const string ParentInstanceIdKey = "System.Devices.Parent";
         private List<ConnectionInformation> _addedDevices;
+        private readonly object _addedDevicesLock = new object();
 
         public event TypedEventHandler<IConnectionWatcher, ConnectionInformation> Added;
         public event TypedEventHandler<IConnectionWatcher, ConnectionInformationUpdate> Updated;
@@ -49,10 +51,11 @@ namespace Quavilor.ValnoRia.Connection.Usb
         public event TypedEventHandler<IConnectionWatcher, object> Stopped;
         public event TypedEventHandler<IConnectionWatcher, object> EnumerationCompleted;
         /// <summary>
-        /// Shared by every watcher instance. GetUsbDevices clears and refills this same list and
-        /// hands it out, so a returned list changes on the next scan.
+        /// Shared by every watcher instance. GetUsbDevices clears and refills this same list one
+        /// scan at a time and hands out a copy of it.
         /// </summary>
         private static List<ConnectionInformation> connectedDevices = new List<ConnectionInformation>();
+        private static readonly SemaphoreSlim ScanLock = new SemaphoreSlim(1, 1);
 
         public static IConnectionWatcher CreateWatcher()
         {
@@ -108,6 +111,7 @@ namespace Quavilor.ValnoRia.Connection.Usb
             List<ConnectionInformation> items = await GetUsbDevices();
 
             // Null until StartWatcher runs, so no events are raised before then.
+            lock (_addedDevicesLock)
             if (_addedDevices != null)
             {
                 foreach (ConnectionInformation device in items)
@@ -136,6 +140,7 @@ namespace Quavilor.ValnoRia.Connection.Usb
 
         public static async Task<List<ConnectionInformation>> GetUsbDevices()
         {
+            await ScanLock.WaitAsync();
             try
             {
                 connectedDevices.Clear();
@@ -149,7 +154,9 @@ namespace Quavilor.ValnoRia.Connection.Usb
             {
                 LogManager.Instance.WriteException(e);
             }
-            return connectedDevices;
+            List<ConnectionInformation> result = connectedDevices.ToList();
+            ScanLock.Release();
+            return result;
         }
 
         private static async Task<DeviceInformationCollection> GetConnectedUsbInterfaceCollectionAsync()

@@ -281,9 +281,10 @@ namespace Quavilor.ValnoRia.Notification.Biometric
             try
             {
                 _enrolledEventWaitHandle = CreateSharedEvent(QuavilorPassEnrollEventName);
-                // The thread object is created only once and started only while it is not alive. A
-                // later subscription replaces the handle that the loop reads.
-                if (_enrollmentThread == null)
+                // A new thread object is created whenever none is alive, and the loop flag is set
+                // again. A later subscription replaces the handle that the loop reads.
+                _isWaitingEnrollment = true;
+                if (_enrollmentThread == null || !_enrollmentThread.IsAlive)
                 {
                     _enrollmentThread = new Thread(MonitorEnrollmentThread);
                     _enrollmentThread.IsBackground = true;
@@ -934,8 +935,8 @@ namespace Quavilor.ValnoRia.Notification.Biometric
                 if (returnStatus == (int)Consts.WinBio.WINBIO_E_OK)
                 {
                     // The unit is locked around the control call and unlocked straight after. The
-                    // status returned to callers is the one from WinBioUnlockUnit, and
-                    // operationStatus is not passed back.
+                    // status returned to callers is the control failure if any, otherwise the one
+                    // from WinBioUnlockUnit, and operationStatus is not passed back.
                     returnStatus = QuavilorPassService.WinBioLockUnit(sessionHandle, unitSchema.UnitId);
                     if (returnStatus == (int)Consts.WinBio.WINBIO_E_OK)
                     {
@@ -947,7 +948,11 @@ namespace Quavilor.ValnoRia.Notification.Biometric
                             controlCode,
                             sendBuffer, sendBufferSize, receiveBuffer, receiveBufferSize, out receiveDataSize, out operationStatus);
 
-                        returnStatus = QuavilorPassService.WinBioUnlockUnit(sessionHandle, unitSchema.UnitId);
+                        Int32 unlockStatus = QuavilorPassService.WinBioUnlockUnit(sessionHandle, unitSchema.UnitId);
+                        if (returnStatus == (int)Consts.WinBio.WINBIO_E_OK)
+                        {
+                            returnStatus = unlockStatus;
+                        }
                     }
                 }
 
@@ -956,7 +961,7 @@ namespace Quavilor.ValnoRia.Notification.Biometric
                 // cleanup.
                 if (unitSchemaArray != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(unitSchemaArray);
+                    QuavilorPassService.WinBioFree(unitSchemaArray);
                 }
                 if (sessionHandle != 0)
                 {

@@ -507,6 +507,12 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 _socket = null;
             }
 
+            if (ValnoRiaSettings.ValnoRiaConnectionType == ValnoRiaConnectionType.Usb)
+            {
+                CloseUsbPort(_clipboardSocketPort);
+            }
+            _clipboardSocketPort = 0;
+
             // The phone is told of a failure only when a session was still waiting for its
             // connection. A connected or idle session closes without that message.
             if (_clipboardSocketStatus == ClipboardSocketStatus.Connecting)

@@ -392,6 +392,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 {
                     if (fileList == null)
                     {
+                        dataReader.DetachStream();
                         return;
                     }
 
@@ -415,6 +416,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
                         if (IsPathInsideFolder(clipboardFolder, filePath) == false)
                         {
                             LogManager.Instance.Write("Invalid file name");
+                            dataReader.DetachStream();
                             return;
                         }
 
@@ -422,6 +424,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
                         {
                             // Returning when the file does not exist ends the whole receive, and
                             // Completed is not raised.
+                            dataReader.DetachStream();
                             return;
                         }                            
 
@@ -437,6 +440,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
                                 // raising Completed.
                                 if (_socketListener == null || _socket == null)
                                 {
+                                    dataReader.DetachStream();
                                     return;
                                 }
 

@@ -303,6 +303,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 catch (Exception exRP)
                 {
                     LogManager.Instance.Write(exRP.StackTrace);
+                    isDisconnected = true;
                     if (exRP.HResult == -2147023901)
                     {
                         isDisconnected = true;

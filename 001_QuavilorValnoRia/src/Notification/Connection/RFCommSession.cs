@@ -359,6 +359,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 catch (Exception ex2)
                 {
                     LogManager.Instance.Write(ex2.StackTrace);
+                    needRetry = true;
 
                     // The I/O operation has been aborted because of either a thread exit or an application request.
                     if (ex2.HResult == -2147023901)

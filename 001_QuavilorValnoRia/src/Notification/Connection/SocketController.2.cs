@@ -793,8 +793,11 @@ namespace Quavilor.ValnoRia.Notification.Connection
 								continue;
 							}
 
-							if (currentFolderTotalSize == 0)
+							if (currentFolderTotalSize == 0 || currentFolderShareId != content.FolderShareId)
 							{
+								currentFolderTotalSize = 0;
+								receivedBytesForTotalProgress = 0;
+								previousReceivedBytesForTotalProgress = -1;
 								var folderList = temporaryShareContents.Where(x => x.FolderShareId == content.FolderShareId);
 								if (folderList.Any())
 								{

@@ -327,10 +327,11 @@ namespace Quavilor.ValnoRia.Notification.Connection
 		public async Task CheckSocketConnection()
 		{
 			bool isError = true;
+			var checkSocket = _connectionCheckSocket;
 			try
 			{
 				var ibuffer = new Windows.Storage.Streams.Buffer(4);
-				await _connectionCheckSocket.InputStream.ReadAsync(ibuffer, 4, InputStreamOptions.None);
+				await checkSocket.InputStream.ReadAsync(ibuffer, 4, InputStreamOptions.None);
 				isError = false;
 			}
 			catch (Exception e)
@@ -339,7 +340,10 @@ namespace Quavilor.ValnoRia.Notification.Connection
 			}
 
 			LogManager.Instance.Write("isError : " + isError);
-			await QueueCloseConnection();
+			if (checkSocket == _connectionCheckSocket)
+			{
+				await QueueCloseConnection();
+			}
 		}
 
 		/// <summary>
@@ -816,6 +820,20 @@ namespace Quavilor.ValnoRia.Notification.Connection
 							if (dataBuffer == null)
 							{
 								LogManager.Instance.Write("Decrypt failed");
+								closedByUser = true;
+								file.FileStatus = FileShareStatus.ReceivingFailed;
+								completedStatus = file.FileStatus;
+								OnProgressChanged(currentFileName, currentFilePath, currentFileSize,
+									0, -1,
+									currentGroupId, currentShareId, FileShareStatus.ReceivingFailed,
+									false, true, currentContentType,
+									currentFolderShareId, folderSize,
+									previousCompletedBytesForFolder, tempPreviousCompletedBytesForFolder,
+									failedStatus);
+								if (_socket != null)
+								{
+									await QueueCloseConnection();
+								}
 								break;
 							}
 
@@ -1438,6 +1456,12 @@ namespace Quavilor.ValnoRia.Notification.Connection
 					_connectionCheckSocketListener.ConnectionReceived -= OnConnectionCheckSocketConnectionReceived;
 					_connectionCheckSocketListener.Dispose();
 					_connectionCheckSocketListener = null;
+				}
+
+				if (_connectionCheckSocket != null)
+				{
+					_connectionCheckSocket.Dispose();
+					_connectionCheckSocket = null;
 				}
 
 				if (_socket != null)

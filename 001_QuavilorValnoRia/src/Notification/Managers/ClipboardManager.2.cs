@@ -858,6 +858,10 @@ namespace Quavilor.ValnoRia.Notification.Managers
 
                     // Reached when the HTML has no web image or the text has no http. The bitmap
                     // is encoded to a JPEG and sent as a file, with no repeat check.
+                    if (clipboardData.Type == (int)ClipboardType.Text)
+                    {
+                        clipboardData.Type = (int)ClipboardType.Image;
+                    }
                     BitmapSource bitmapSource = System.Windows.Clipboard.GetImage();
                     List<FileDataContract> list = null;
                     list = GetSendingFileList(bitmapSource);
@@ -1114,6 +1118,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                     }
 
                     string htmlString = HtmlFormatHelper.CreateHtmlFormat(html);
+                    dataObject.SetData(System.Windows.DataFormats.Html, htmlString);
                     LogManager.Instance.Write("htmlstring(Image) : " + htmlString);
 
                     // The multi-image clipboard is recorded as the wrapped HTML so the capture

@@ -278,7 +278,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
             LogManager.Instance.Write("", "WiFiDirectConnector_Connected");
 
             OnStatusChanged(ClipboardStatus.Ready);
-            // Ready blocks queue processing until ResetCurrentClipboard runs.
+            // Ready blocks queue processing until the clipboard socket connects and OnStart runs.
             _internalClipboardStatus = ClipboardStatus.Ready;
             await ReadyForSocketConnection(e.LocalHostName);
         }
@@ -313,6 +313,16 @@ namespace Quavilor.ValnoRia.Notification.Managers
             _previousClipboardString = "";
             _isClipboardTurningOn = false;
             _isClipboardOn = true;
+
+            if (_internalClipboardStatus == ClipboardStatus.Ready)
+            {
+                _internalClipboardStatus = ClipboardStatus.None;
+
+                if (GetClipboardQueueCount() > 0)
+                {
+                    WaitAndProcessClipboardQueue();
+                }
+            }
 
             // Removing the handler before adding it keeps one subscription however often OnStart
             // runs.

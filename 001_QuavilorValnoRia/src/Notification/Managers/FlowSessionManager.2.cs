@@ -855,7 +855,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
 
         /// <summary>
         /// With isAll set, every watcher is unhooked, disposed and the list dropped, so
-        /// RegisterFileWatcher rebuilds it later. Otherwise the first watcher whose Filter equals
+        /// RegisterFileWatcher rebuilds it later. Otherwise every watcher whose Filter equals
         /// fileName is removed. An empty fileName does nothing.
         /// </summary>
         public void DeregisterFileWatcher(bool isAll, string fileName)
@@ -885,15 +885,14 @@ namespace Quavilor.ValnoRia.Notification.Managers
                     {
                         if (!String.IsNullOrEmpty(fileName))
                         {
-                            FileSystemWatcher watcher = _fileWatchers.FirstOrDefault(f => f != null && f.Filter == fileName);
-                            if (watcher != null)
+                            foreach (FileSystemWatcher watcher in _fileWatchers.Where(f => f != null && f.Filter == fileName).ToList())
                             {
                                 watcher.Changed -= OnFileSystemChanged;
                                 watcher.Created -= OnFileSystemChanged;
                                 watcher.EnableRaisingEvents = false;
                                 watcher.Dispose();                                
+                                _fileWatchers.Remove(watcher);
                             }
-                            _fileWatchers.Remove(watcher);
                         }
                     }                    
                 }

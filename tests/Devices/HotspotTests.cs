@@ -58,10 +58,11 @@ namespace Quavilor.Tests.Devices
                 Assert.Equal("ENABLE", session.Phone.WaitFor("RecvHotspotControlCommand").Message.Result);
                 Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Starting));
 
-                // The phone's hotspot is on: the PC joins it through a WLAN profile, which ends in wlanapi here.
+                // The phone's hotspot is on: the PC joins it through a WLAN profile, which ends in wlanapi here,
+                // so the join fails and the PC is not connected.
                 session.Phone.Send(HotspotOn("secret"));
                 Assert.NotNull(await log.WaitForLine(5000, "[HotspotControlManager.2][Connect]", "wlanapi"));
-                Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Connected));
+                Assert.NotNull(WaitForHotspot(callbacks, HotspotStatus.Disconnected, HotspotFailedReason.ConnectionFailed));
 
                 session.StoreApp.Call("StopMobileHotspot");
                 Assert.Equal("DISABLE", session.Phone.WaitFor("RecvHotspotControlCommand").Message.Result);

@@ -90,7 +90,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
             LogManager.Instance.Write("Status : " + hotspotStatus + ", Support : " + hotspotSupport, "SetStatus");
 
             // Support arrives as text. Any value other than "false", including null, counts as
-            // supported and sets Disconnected, even over Connected.
+            // supported and sets Disconnected unless the status is Connected.
             if (hotspotSupport == "false")
             {
                 if (_hotspotStatus == HotspotStatus.Connected)
@@ -100,7 +100,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
 
                 _hotspotStatus = HotspotStatus.Unsupported;
             }
-            else
+            else if (_hotspotStatus != HotspotStatus.Connected)
             {
                 _hotspotStatus = HotspotStatus.Disconnected;
             }
@@ -305,9 +305,9 @@ namespace Quavilor.ValnoRia.Notification.Managers
             // Up to three attempts. The one-second delay also runs after a successful attempt, so
             // success on the first try still takes about one second.
             var count = 3;
+            var isConnected = false;
             try
             {
-                var isConnected = false;
                 while (!isConnected && count > 0)
                 {
                     isConnected = await WifiConnectionManager.Instance.Connect(ssid, mac, pw);
@@ -328,11 +328,12 @@ namespace Quavilor.ValnoRia.Notification.Managers
             catch (Exception e)
             {
                 LogManager.Instance.Write("Exception : " + e.Message);
+                _hotspotFailedReason = HotspotFailedReason.ConnectionFailed;
             }
             
-            // Status becomes Connected even when every attempt failed or threw. The failure shows
-            // only through HotspotFailedReason, and an exception sets no reason at all.
-            _hotspotStatus = HotspotStatus.Connected;
+            // Status becomes Connected only when an attempt succeeded; otherwise it becomes
+            // Disconnected and the failure shows through HotspotFailedReason.
+            _hotspotStatus = isConnected ? HotspotStatus.Connected : HotspotStatus.Disconnected;
             FlowSessionManager.Instance.UpdateNotificationSessionInfos();
 
             // 5 sec

@@ -1279,7 +1279,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                     }
                 }
 
-                // Child rows receive the folder's FileSize, not their own. A missing child returns
+                // Child rows receive their own FileSize. A missing child returns
                 // before the folder changes above are saved.
                 if (!string.IsNullOrEmpty(fileShareId))
                 {
@@ -1292,12 +1292,12 @@ namespace Quavilor.ValnoRia.Notification.Managers
                         if (isSuccess)
                         {
                             fdata.FileTransferStatus = FileShareStatus.Sent;
-                            fdata.CompletedFileSize = data.FileSize;
+                            fdata.CompletedFileSize = fdata.FileSize;
                         }
                         else
                         {
                             fdata.FileTransferStatus = FileShareStatus.SendingFailed;
-                            fdata.CompletedFileSize = data.FileSize;
+                            fdata.CompletedFileSize = fdata.FileSize;
                         }
                     }
                     else
@@ -1305,12 +1305,12 @@ namespace Quavilor.ValnoRia.Notification.Managers
                         if (isSuccess)
                         {
                             fdata.FileTransferStatus = FileShareStatus.Received;
-                            fdata.CompletedFileSize = data.FileSize;
+                            fdata.CompletedFileSize = fdata.FileSize;
                         }
                         else
                         {
                             fdata.FileTransferStatus = FileShareStatus.ReceivingFailed;
-                            fdata.CompletedFileSize = data.FileSize;
+                            fdata.CompletedFileSize = fdata.FileSize;
                         }
                     }
                 }

@@ -141,10 +141,10 @@ namespace Quavilor.ValnoRia.Notification.Managers
             }
 
             long ticks = DateTime.Now.Ticks;
-            // The tag is passed both as the second argument and as the tag argument, and key is
-            // not used; the same ticks value is stored on the local record below so a failed send
+            // The key is passed as the second argument and the tag as the tag argument; the same
+            // ticks value is stored on the local record below so a failed send
             // can be found again by ResendReply.
-            await NotificationCommand.Send(packageName, tag, text, phoneNumber, msgId, tag, ticks);
+            await NotificationCommand.Send(packageName, key, text, phoneNumber, msgId, tag, ticks);
 
             NotificationData notification = new NotificationData();
             notification.Group = group;

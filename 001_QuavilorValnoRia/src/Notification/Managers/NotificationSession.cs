@@ -267,9 +267,16 @@ namespace Quavilor.ValnoRia.Notification.Managers
             {
                 // The result file is emptied even when handling fails. This stops the same command
                 // from running again on the next trigger. An empty file is then ignored.
-                using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                try
                 {
-                    fs.SetLength(0);
+                    using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                    {
+                        fs.SetLength(0);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogManager.Instance.Write("Exception : " + ex.Message);
                 }
             }
         }

@@ -28,6 +28,11 @@ namespace Quavilor.ValnoRia.Notification.Managers
             // Reversing turns the big-endian wire order into the little-endian order BitConverter
             // uses on common hosts.
             byte[] length = dr.ReadBytes(4);
+            if (length.Length < 4)
+            {
+                LogManager.Instance.WriteMessage("Parsing failed, UnCosummedBuffer: " + length.Length.ToString());
+                return false;
+            }
             Array.Reverse(length);
             int totalLength = BitConverter.ToInt32(length, 0);
             LogManager.Instance.WriteMessage("  └ Total Length: " + totalLength.ToString());
@@ -79,7 +84,10 @@ namespace Quavilor.ValnoRia.Notification.Managers
 
             byte[] json = dr.ReadBytes(bodyLength);
             // The body is decrypted only after the whole frame is known to be in the buffer.
-            json = NotificationSession.SessionKeyManager.DecryptData(json);
+            if (NotificationSession.SessionKeyManager != null)
+            {
+                json = NotificationSession.SessionKeyManager.DecryptData(json);
+            }
 
             JsonString = Encoding.UTF8.GetString(json);
             LogManager.Instance.WriteMessage("  └ Json: " + JsonString);

@@ -28,6 +28,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
             LogManager.Instance.WriteMessage("==================================================================================");
             LogManager.Instance.WriteMessage("# FromBuffer");
 
+            if (IsParsingFailed(binaryReader, TotalPacketLengthByteCount)) return false;
             int totalLength = GetLengthFromBytes(binaryReader, TotalPacketLengthByteCount);
             LogManager.Instance.WriteMessage("  └ Total Length: " + totalLength);
             if (IsParsingFailed(binaryReader, MinimumDataByteCount)) return false;

@@ -697,9 +697,8 @@ namespace Quavilor.ValnoRia.Notification.Managers
 
             UpdateInProgressFileList(e.ShareId, status);
 
-            // Lookup without a null check. It assumes the share id is present in the in-progress
-            // list.
-            ShareContentsDataContract progressingData = _inProgressFileList.FirstOrDefault(x => x.ShareId == e.ShareId);
+            // The lookup yields null when the list was cleared or the share id is not present.
+            ShareContentsDataContract progressingData = _inProgressFileList?.FirstOrDefault(x => x.ShareId == e.ShareId);
             if (string.IsNullOrEmpty(e.FolderShareId))
             {
                 if (e.NeedToSendStartCommand)
@@ -714,7 +713,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                 // Once an entry has been failed, for example by a cancel, later progress for it is
                 // not written back. The start or complete command is still sent first, so the
                 // phone is kept in sync.
-                if (progressingData.IsFailed)
+                if (progressingData?.IsFailed == true)
                 {
                     LogManager.Instance.Write("Already changed to failed");
                     return;
@@ -745,7 +744,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                     await SendSocketTransferCompleted(status1, e.ShareId.ToString());
                 }
 
-                if (progressingData.IsFailed)
+                if (progressingData?.IsFailed == true)
                 {
                     LogManager.Instance.Write("Already changed to failed");
                     return;

@@ -884,7 +884,10 @@ namespace Quavilor.ValnoRia.Notification.Managers
                         else
                         {
                             _currentFileTransferList = null;
-                            await WaitAndStopFileTransfer(true, false);
+                            if (args.RemoteRemainCount > 0)
+                                await WaitAndStartFileTransfer();
+                            else
+                                await WaitAndStopFileTransfer(true, false);
                         }
                     }
                     else

@@ -238,17 +238,24 @@ namespace CompanionDeviceService
         /// </summary>
         private async void CopyAndLaunchUsbDriver()
         {
-            var storageFolder = await Package.Current.InstalledLocation.GetFolderAsync("DesktopApp");
-            var file = await storageFolder.GetFileAsync("ValnoRiaUsbDriver.zip");
+            try
+            {
+                var storageFolder = await Package.Current.InstalledLocation.GetFolderAsync("DesktopApp");
+                var file = await storageFolder.GetFileAsync("ValnoRiaUsbDriver.zip");
 
-            file = await file.CopyAsync(ApplicationData.Current.LocalFolder, "ValnoRiaUsbDriver.zip", NameCollisionOption.ReplaceExisting);
+                file = await file.CopyAsync(ApplicationData.Current.LocalFolder, "ValnoRiaUsbDriver.zip", NameCollisionOption.ReplaceExisting);
 
-            Compression.ExtractFile(file.Path, ApplicationData.Current.LocalFolder.Path, true);
+                Compression.ExtractFile(file.Path, ApplicationData.Current.LocalFolder.Path, true);
 
-            Process process = new Process();
-            process.StartInfo.WorkingDirectory = ApplicationData.Current.LocalFolder.Path;
-            process.StartInfo.FileName = "ValnoRiaUsbDriver.exe";
-            process.Start();
+                Process process = new Process();
+                process.StartInfo.WorkingDirectory = ApplicationData.Current.LocalFolder.Path;
+                process.StartInfo.FileName = "ValnoRiaUsbDriver.exe";
+                process.Start();
+            }
+            catch (Exception ex)
+            {
+                LogManager.Instance.Write("Exception : " + ex);
+            }
         }
 
         public string GetOpenedUsbPath()

@@ -166,7 +166,7 @@ namespace Quavilor.ApplicationModel.AppService
             var isCompleted = false;
 
             // return type 만큼 강제 형변환
-            defaultReturnValue = Convert.ChangeType(defaultReturnValue, typeof(T));
+            defaultReturnValue = defaultReturnValue == null ? (object)default(T) : Convert.ChangeType(defaultReturnValue, typeof(T));
             var returnValue = (T)defaultReturnValue;
             var messageContainer = new MessageContainer(methodName, parameters);
             var valueSet = messageContainer.ToValueSet();

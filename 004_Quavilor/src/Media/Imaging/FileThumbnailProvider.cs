@@ -136,6 +136,8 @@ namespace Quavilor.Media.Imaging
 
             if (hasAlpha)
             {
+                sourceBitmap.Dispose();
+
                 return resultBitmap;
             }
             else

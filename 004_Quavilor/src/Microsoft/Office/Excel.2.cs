@@ -100,11 +100,19 @@ namespace Quavilor.Microsoft.Office
                 {
                     // The image is opened only to read its pixel size, and disposing it at once
                     // frees the file before Excel opens it. Formats that System.Drawing cannot
-                    // read, such as svg, throw here and get logged by InsertFile.
-                    using (Image img = Image.FromFile(filePath))
+                    // read, such as svg, fall back to -1 so Excel keeps the file's own size.
+                    try
                     {
-                        inserted_width = img.Width;
-                        inserted_height = img.Height;
+                        using (Image img = Image.FromFile(filePath))
+                        {
+                            inserted_width = img.Width;
+                            inserted_height = img.Height;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        inserted_width = -1;
+                        inserted_height = -1;
                     }
 
                     // insert image to active cell

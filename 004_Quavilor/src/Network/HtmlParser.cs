@@ -857,7 +857,7 @@ namespace Quavilor.Network
                     }
                     else
                     {
-                        url = uri.Scheme + "://" + uri.Host + url;
+                        url = uri.Scheme + "://" + uri.Host + (url.StartsWith("/") ? "" : "/") + url;
                     }
                 }
                 Quavilor.Foundation.Diagnostics.LogManager.Instance.Write("Completed Favicon Url : " + url, "SaveFavicon");

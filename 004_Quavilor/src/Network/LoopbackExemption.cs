@@ -160,7 +160,7 @@ namespace Quavilor.Network
                     bool bLoopbackExempted = false;
                     List<SID_AND_ATTRIBUTES> listLoopbackSID = GetNetworkIsolationAppContainerConfig();
 
-                    if (!String.IsNullOrEmpty(sid))
+                    if (!String.IsNullOrEmpty(sid) && listLoopbackSID != null)
                     {
                         foreach (SID_AND_ATTRIBUTES sidInfo in listLoopbackSID)
                         {
@@ -222,7 +222,7 @@ namespace Quavilor.Network
                 LogManager.Instance.Write("In");
                 List<SID_AND_ATTRIBUTES> listLoopbackSID = GetNetworkIsolationAppContainerConfig();
 
-                if (!String.IsNullOrEmpty(sid))
+                if (!String.IsNullOrEmpty(sid) && listLoopbackSID != null)
                 {
                     foreach (SID_AND_ATTRIBUTES sidInfo in listLoopbackSID)
                     {
@@ -335,8 +335,8 @@ namespace Quavilor.Network
                 int iStructSize = Marshal.SizeOf(typeof(SID_AND_ATTRIBUTES));
                 LogManager.Instance.Write("size = " + appCount.ToString() + ", result = " + result.ToString());
 
-                // A nonzero result yields an empty list. SetLoopbackExemption then writes a list
-                // that holds only the new SID.
+                // A nonzero result yields null, so callers can tell a failed read from an empty
+                // list and write nothing.
                 if (result == 0)
                 {
                     for (int i = 0; i < Convert.ToInt32(appCount); i++)
@@ -345,6 +345,10 @@ namespace Quavilor.Network
                         listLoopbackSID.Add(appContainer);
                         ptrLoopbackData = (IntPtr)((IntPtr)ptrLoopbackData + iStructSize);
                     }
+                }
+                else
+                {
+                    listLoopbackSID = null;
                 }
 
                 if (pinnedappCount.IsAllocated)
@@ -360,6 +364,7 @@ namespace Quavilor.Network
             catch (Exception ex)
             {
                 LogManager.Instance.WriteException(ex);
+                listLoopbackSID = null;
             }
 
             return listLoopbackSID;

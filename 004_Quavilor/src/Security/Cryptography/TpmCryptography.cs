@@ -345,11 +345,11 @@ namespace Quavilor.Security.Cryptography
             try
             {
                 // 암호화 할 키 유무 확얼 및 생성
-                if (!IsKeyExists(keyName))
+                if (!IsKeyExists(keyName, isMachineKey))
                 {
                     // A key created here has an empty PIN, so Decrypt must be called with an empty
                     // pattern for such keys.
-                    if (CreateKey(keyName, "") != S_OK)
+                    if (CreateKey(keyName, "", isMachineKey) != S_OK)
                     {
                         // 키 생성 실패
                         return null;
@@ -480,6 +480,10 @@ namespace Quavilor.Security.Cryptography
                                 {
                                     decrypteData = new byte[pbOutput];
                                     LastError = NCryptNative.NCryptDecrypt(hKey, encryptedData, encryptedData.Length, IntPtr.Zero, decrypteData, pbOutput, out pbOutput, AsymmetricPaddingMode.Pkcs1);
+                                    if (LastError == S_OK && pbOutput < decrypteData.Length)
+                                    {
+                                        Array.Resize(ref decrypteData, pbOutput);
+                                    }
                                     if (LastError != S_OK)
                                     {
                                         // A failed decrypt returns null rather than a partly

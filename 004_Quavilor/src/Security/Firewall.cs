@@ -19,10 +19,14 @@ namespace Quavilor.Security
                 Type tNetFwPolicy2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
                 INetFwPolicy2 fwPolicy2 = (INetFwPolicy2)Activator.CreateInstance(tNetFwPolicy2);
                 // Any rule whose name contains the text matches, case-sensitively. With no match
-                // the loop never runs and the result is true.
+                // the result is false.
                 IEnumerable<INetFwRule> rules = fwPolicy2.Rules.OfType<INetFwRule>().Where(x => x.Name.Contains(name));
 
                 LogManager.Instance.Write(string.Format("Total rules : {0}", rules.Count()));
+                if (!rules.Any())
+                {
+                    isAllowed = false;
+                }
                 foreach (INetFwRule rule in rules)
                 {
                     LogManager.Instance.Write(string.Format("{0} | {1} | {2} | {3} | {4} | {5}",

@@ -285,9 +285,9 @@ namespace Quavilor.Storage
 
                 foreach (DriveInfo drive in drives)
                 {
-                    // The comparison is ordinal, so the root's letter case must match the drive
-                    // name.
-                    if (drive.Name == targetDrive)
+                    // The comparison is ordinal and ignores letter case, since drive letters are
+                    // not case-sensitive.
+                    if (string.Equals(drive.Name, targetDrive, StringComparison.OrdinalIgnoreCase))
                         return drive.AvailableFreeSpace;
                 }
             }

@@ -30,7 +30,7 @@ namespace Quavilor.Storage
 
         private Thread _monitorThread;
         private AutoResetEvent _changedEvent;
-        private bool _isStarted;
+        private volatile bool _isStarted;
 
         /// <summary>
         /// Restarting stops any running watcher first, under the same lock.
@@ -109,7 +109,7 @@ namespace Quavilor.Storage
 
         /// <summary>
         /// Sets the flag before signalling, so the woken thread sees the stop and leaves its loop.
-        /// The thread is not joined.
+        /// The thread is joined before the event is released, unless called from the thread itself.
         /// </summary>
         public void StopMonitorRegistry()
         {
@@ -119,13 +119,21 @@ namespace Quavilor.Storage
                 if (_changedEvent != null)
                 {
                     _changedEvent.Set();
-                    _changedEvent.Dispose();
-                    _changedEvent = null;
                 }
 
                 if (_monitorThread != null)
                 {
+                    if (_monitorThread != Thread.CurrentThread)
+                    {
+                        _monitorThread.Join();
+                    }
                     _monitorThread = null;
+                }
+
+                if (_changedEvent != null)
+                {
+                    _changedEvent.Dispose();
+                    _changedEvent = null;
                 }
             }
         }

@@ -68,6 +68,7 @@ namespace Quavilor.Storage
                     Subkey = subkey;
                     // Set before the thread starts so that its loop runs.
                     _isStarted = true;
+                    _changedEvent = new AutoResetEvent(false);
 
 
                     _monitorThread = new Thread(MonitorRegistryThread);
@@ -97,24 +98,24 @@ namespace Quavilor.Storage
                         // If the subkey does not exist, the thread ends without raising any event.
                         if (key != null)
                         {
-                            _changedEvent = new AutoResetEvent(false);
+                            AutoResetEvent changedEvent = _changedEvent;
 
-                            while (_isStarted)
+                            while (_isStarted && _monitorThread == Thread.CurrentThread)
                             {
                                 // The notification fires once per registration, so it is
                                 // registered again on every pass. A nonzero Win32 result ends the
                                 // watch. LAST_SET with watchSubtree reports value changes anywhere
                                 // below the key.
                                 if (RegNotifyChangeKeyValue(key.Handle, true,
-                                    REG_NOTIFY_CHANGE.LAST_SET, _changedEvent.SafeWaitHandle, true) != 0)
+                                    REG_NOTIFY_CHANGE.LAST_SET, changedEvent.SafeWaitHandle, true) != 0)
                                     break;
 
                                 // StopMonitorRegistry sets this event to wake the wait. The
-                                // _isStarted check below keeps that wake-up from being reported as
+                                // checks below keep that wake-up from being reported as
                                 // a change.
-                                _changedEvent.WaitOne();
+                                changedEvent.WaitOne();
 
-                                if (_isStarted)
+                                if (_isStarted && _monitorThread == Thread.CurrentThread)
                                 {
                                     // Handlers run on the monitor thread.
                                     RegistryChanged?.Invoke(this, new EventArgs());

@@ -328,8 +328,15 @@ namespace Quavilor.ValnoRia.Authentication.Connection
             catch (Exception e)
             {
                 LogManager.Instance.Write("Exception : " + e.Message);
-                // Any send failure tears down the whole connection.
+                // Any send failure tears down the whole connection, and raises Disconnected here if
+                // the link was up, because Dispose clears IsConnected and the Receive loop then
+                // stays silent.
+                bool wasConnected = IsConnected;
                 Dispose();
+                if (wasConnected)
+                {
+                    OnDisconnected(DisconnectionReason.NormalDisconnection);
+                }
             }
         }
 

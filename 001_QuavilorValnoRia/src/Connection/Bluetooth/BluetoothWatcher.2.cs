@@ -136,13 +136,12 @@ namespace Quavilor.ValnoRia.Connection.Bluetooth {
     }
 
     /// <summary>
-    /// Removal is reported through OnUpdated, not through a separate removed event, so subscribers
-    /// cannot tell a removal from an update by the event alone.
+    /// Removal is reported through OnRemoved, so subscribers can tell a removal from an update.
     /// </summary>
     private void DeviceWatcher_Removed(DeviceWatcher sender, DeviceInformationUpdate args) {
       LogManager.Instance.Write("ID : " + args.Id, "DeviceWatcher_Removed");
 
-      OnUpdated(
+      OnRemoved(
         this, 
         new ConnectionInformationUpdate(args.Id, ConnectionKind.Bluetooth, args)
         );

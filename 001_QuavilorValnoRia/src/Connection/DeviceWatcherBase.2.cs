@@ -65,7 +65,8 @@ namespace Quavilor.ValnoRia.Connection
         }
 
         /// <summary>
-        /// DeviceWatcher.Stop is only valid in the Started state, hence the status check.
+        /// DeviceWatcher.Stop is only valid in the Started and EnumerationCompleted states, hence the
+        /// status check.
         /// </summary>
         public void StopWatcher()
         {
@@ -74,7 +75,8 @@ namespace Quavilor.ValnoRia.Connection
             {
                 lock (this)
                 {
-                    if (DeviceWatcher != null && DeviceWatcher.Status == DeviceWatcherStatus.Started)
+                    if (DeviceWatcher != null && (DeviceWatcher.Status == DeviceWatcherStatus.Started
+                        || DeviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted))
                     {
                         DeviceWatcher.Stop();
                     }

@@ -404,10 +404,12 @@ namespace Quavilor.ValnoRia.Notification.Connection
 						}
 
 						// The folder total is summed once, at the first item of a folder, and kept
-						// until a non-folder item resets it to zero. Two folders back to back
-						// would share one total.
-						if (currentFolderTotalSize == 0)
+						// until a non-folder item or another folder resets it.
+						if (currentFolderTotalSize == 0 || currentFolderShareId != content.FolderShareId)
 						{
+							currentFolderTotalSize = 0;
+							receivedBytesForTotalProgress = 0;
+							previousReceivedBytesForTotalProgress = -1;
 							var folderList = temporaryShareContents.Where(x => x.FolderShareId == content.FolderShareId);
 							if (folderList.Any())
 							{

@@ -536,11 +536,17 @@ namespace Quavilor.ValnoRia.Notification.Managers
             }
 
             // Runs after the command handler even when it threw, so the result file is always
-            // truncated to zero length; an exception opening the file here escapes the async void
-            // handler.
-            using (FileStream fs = new FileStream(filePath, FileMode.Open))
+            // truncated to zero length; an exception opening the file here is logged.
+            try
             {
-                fs.SetLength(0);
+                using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                {
+                    fs.SetLength(0);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogManager.Instance.Write("Exception : " + ex.Message);
             }
         }
 

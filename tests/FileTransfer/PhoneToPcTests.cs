@@ -82,6 +82,36 @@ namespace Quavilor.Tests.FileTransfer
             }
         }
 
+        /// <summary>
+        /// A phone that still has files to send when a batch ends keeps the share sockets, though the PC has nothing
+        /// queued: its next batch comes over them.
+        /// </summary>
+        [Fact]
+        public async Task APhoneWithFilesLeftToSend_KeepsTheShareSockets_ItsNextBatchComesOverThem()
+        {
+            using (var incoming = await TempFlowFolder.CreateAsync())
+            using (new StoreAppProcess())
+            using (var session = await PhoneSession.StartAsync())
+            using (var phone = new SharePhone(session.Phone))
+            {
+                var first = new Dictionary<string, byte[]> { { "first.txt", Bytes(1000) } };
+                var second = new Dictionary<string, byte[]> { { "second.txt", Bytes(1500) } };
+                var shareIds = new Dictionary<string, string>();
+
+                int launchedBefore = Launcher.LaunchedUris.Count;
+                phone.OfferFiles(first, shareIds);
+                await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
+                phone.ConnectSockets();
+                Assert.True(phone.SendFile(shareIds["first.txt"], first["first.txt"], remainCount: 1).IsSuccess);
+
+                launchedBefore = Launcher.LaunchedUris.Count;
+                phone.OfferFiles(second, shareIds);
+                await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
+                Assert.True(phone.SendFile(shareIds["second.txt"], second["second.txt"]).IsSuccess);
+                Assert.Equal(second["second.txt"], File.ReadAllBytes(Path.Combine(incoming.Path, "second.txt")));
+            }
+        }
+
         [Fact]
         public async Task AFileThatFailsMidTransfer_IsReportedFailed_AndResumesWhereItStoppedWhenSentAgain()
         {

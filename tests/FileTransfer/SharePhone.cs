@@ -112,10 +112,10 @@ namespace Quavilor.Tests.FileTransfer
         /// <summary>
         /// Sends one file to the PC: the phone's start command, the PC's start (with the offset it resumes at), the
         /// encrypted bytes (from that offset; only the first count bytes when count is given, as a phone that fails mid
-        /// transfer: its share socket then goes down and null is given), then the phone's completed command and the PC's.
-        /// Gives the PC's completed command (null when none).
+        /// transfer: its share socket then goes down and null is given), then the phone's completed command (with the
+        /// number of files the phone has left to send) and the PC's. Gives the PC's completed command (null when none).
         /// </summary>
-        public TransferCompletedDataContract SendFile(string shareId, byte[] bytes, int count = -1, bool isSuccess = true, long expectedOffset = 0)
+        public TransferCompletedDataContract SendFile(string shareId, byte[] bytes, int count = -1, bool isSuccess = true, long expectedOffset = 0, int remainCount = 0)
         {
             _phone.Send("RecvSocketTransferStartCommand", new FlowMessageBody { SocketTransferStart = new TransferStartDataContract { ShareId = shareId, Offset = 0, RemainCount = 0 } });
             var start = _phone.WaitFor("RecvSocketTransferStartCommand");
@@ -135,7 +135,7 @@ namespace Quavilor.Tests.FileTransfer
                 _data.Close();
                 return null;
             }
-            _phone.Send("RecvSocketTransferCompletedCommand", new FlowMessageBody { SocketTransferCompleted = new TransferCompletedDataContract { IsSuccess = isSuccess, ShareId = shareId, IsSend = true, RemainCount = 0 } });
+            _phone.Send("RecvSocketTransferCompletedCommand", new FlowMessageBody { SocketTransferCompleted = new TransferCompletedDataContract { IsSuccess = isSuccess, ShareId = shareId, IsSend = true, RemainCount = remainCount } });
             return _phone.WaitFor("RecvSocketTransferCompletedCommand")?.Message.Body.SocketTransferCompleted;
         }
 

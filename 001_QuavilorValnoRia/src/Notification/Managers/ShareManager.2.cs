@@ -916,7 +916,14 @@ namespace Quavilor.ValnoRia.Notification.Managers
                         else
                         {
                             _currentFileTransferList = null;
-                            await WaitAndStopFileTransfer(true, false);
+                            if (args.RemoteRemainCount > 0)
+                            {
+                                await WaitAndStartFileTransfer();
+                            }
+                            else
+                            {
+                                await WaitAndStopFileTransfer(true, false);
+                            }
                         }
                     }
                     else

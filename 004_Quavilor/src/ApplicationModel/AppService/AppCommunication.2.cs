@@ -195,7 +195,7 @@ namespace Quavilor.ApplicationModel.AppService
             // Convert.ChangeType turns the default into T, for example a boxed int 0 into a long
             // 0L when T is long. A default that cannot be converted throws here, outside the try
             // block, and reaches the caller.
-            defaultReturnValue = Convert.ChangeType(defaultReturnValue, typeof(T));
+            defaultReturnValue = defaultReturnValue == null ? (object)default(T) : Convert.ChangeType(defaultReturnValue, typeof(T));
             var returnValue = (T)defaultReturnValue;
 
             var messageContainer = new MessageContainer(methodName, parameters);

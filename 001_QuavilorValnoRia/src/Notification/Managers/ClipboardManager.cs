@@ -1327,8 +1327,8 @@ namespace Quavilor.ValnoRia.Notification.Managers
                                         LogManager.Instance.Write(target ?? "", "SetClipboardData");
 
                                         // Only the first file goes on the clipboard as an image.
-                                        // The IMG list built here is stored only as the previous
-                                        // string.
+                                        // The IMG list built here goes on as HTML and is stored as
+                                        // the previous string.
                                         if (clipboardData.FileList.IndexOf(file) == 0)
                                         {
                                             global::System.Drawing.Image img = global::System.Drawing.Image.FromFile(target);
@@ -1341,6 +1341,7 @@ namespace Quavilor.ValnoRia.Notification.Managers
                                     }
 
                                     var htmlstring = HtmlFormatHelper.CreateHtmlFormat(fileString);
+                                    dataObj.SetData(global::System.Windows.DataFormats.Html, htmlstring);
                                     LogManager.Instance.Write("htmlstring(Image) : " + htmlstring, "SetClipboardData");
                                     _previousClipboardString = htmlstring;
                                 }

@@ -1,4 +1,4 @@
-// Stand-in for the Office core interop types (Microsoft.Office.Core) the code uses that 004's embedded copies lack.using System.Runtime.InteropServices;
+// Stand-in for the Office core interop types (Microsoft.Office.Core) the code uses that Quavilor's embedded copies lack.
 
 namespace Microsoft.Office.Core
 {

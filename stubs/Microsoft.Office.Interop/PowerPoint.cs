@@ -1,4 +1,4 @@
-// Stand-in for the PowerPoint interop assembly (Microsoft.Office.Interop.PowerPoint): the COM interfaces the code uses that 004's embedded copies lack.
+// Stand-in for the PowerPoint interop assembly (Microsoft.Office.Interop.PowerPoint): the COM interfaces the code uses that Quavilor's embedded copies lack.
 using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.PowerPoint

@@ -1,4 +1,4 @@
-// Stand-in for the Word interop assembly (Microsoft.Office.Interop.Word): the COM interfaces the code uses that 004's embedded copies lack.
+// Stand-in for the Word interop assembly (Microsoft.Office.Interop.Word): the COM interfaces the code uses that Quavilor's embedded copies lack.
 using System.Collections;
 using System.Runtime.InteropServices;
 

@@ -105,7 +105,7 @@ namespace Quavilor.Tests.Companion
                     Assert.Equal(opens, thrown is DllNotFoundException);
 
                     storeApp.Call("CloseUsbConnection", 45123);
-                    Assert.True(await log.WaitFor("[CompanionDeviceService.2][CloseUsbConnection]"));
+                    Assert.True(await log.WaitFor("[CompanionDeviceService][CloseUsbConnection]"));
                 }
                 finally
                 {

@@ -101,7 +101,7 @@ namespace Quavilor.Tests.FileTransfer
 
                 Assert.True(await PhoneSession.Until(() => File.Exists(marker)));
                 // The window is brought to the front through user32, which is not here: the failure is logged.
-                Assert.True(await PhoneSession.Until(() => LogLines("[ChildService.2][LaunchFile]").Any(l => l.Contains("Error") && l.Contains("IsIconic"))));
+                Assert.True(await PhoneSession.Until(() => LogLines("[ChildService][LaunchFile]").Any(l => l.Contains("Error") && l.Contains("IsIconic"))));
             }
         }
     }

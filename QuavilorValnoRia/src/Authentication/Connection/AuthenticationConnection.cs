@@ -164,7 +164,7 @@ namespace Quavilor.ValnoRia.Authentication.Connection
                         LogManager.Instance.Write("Exception - *** Pairing ble is failed. (Exception from HRESULT: 0x8007274A)");
                         reason = DisconnectionReason.PairingBleFailed;
                         break;
-                    case 2147943568:
+                    case unchecked((uint)ELEMENT_NOT_FOUND):
                         LogManager.Instance.Write("Exception - *** Please verify that you are running the BluetoothRfcommChat server.");
                         LogManager.Instance.Write("Exception - *** Element not found. (Exception from HRESULT: 0x80070490)");
 
@@ -172,7 +172,7 @@ namespace Quavilor.ValnoRia.Authentication.Connection
                     case 2147942659:
                         LogManager.Instance.Write("Exception - *** No more data is available. (Exception from HRESULT: 0x80070103)");
                         break;
-                    case 2148734267:    // cancel
+                    case unchecked((uint)TASK_CANCELED):    // cancel
                         LogManager.Instance.Write("Exception - *** Task canceled. (Exception from HRESULT: 0x8013153B)");
                         break;
                     default:
@@ -196,7 +196,7 @@ namespace Quavilor.ValnoRia.Authentication.Connection
         }
 
         /// <summary>
-        /// These equal the case values 2147943568 and 2148734267 used in the switch.
+        /// The HRESULTs of an element that is not found and of a canceled task.
         /// </summary>
         private const int ELEMENT_NOT_FOUND = unchecked((int)0x80070490);
         private const int TASK_CANCELED = unchecked((int)0x8013153B);

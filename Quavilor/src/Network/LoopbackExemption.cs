@@ -292,7 +292,7 @@ namespace Quavilor.Network
                 {
                     INET_FIREWALL_APP_CONTAINER appContainer = (INET_FIREWALL_APP_CONTAINER)Marshal.PtrToStructure(ptrPublicAppContainers, typeof(INET_FIREWALL_APP_CONTAINER));
                     listContainer.Add(appContainer);
-                    ptrPublicAppContainers = (IntPtr)((IntPtr)ptrPublicAppContainers + iStructSize);
+                    ptrPublicAppContainers = ptrPublicAppContainers + iStructSize;
                 }
 
                 if (pinnedappCount.IsAllocated)
@@ -343,7 +343,7 @@ namespace Quavilor.Network
                     {
                         SID_AND_ATTRIBUTES appContainer = (SID_AND_ATTRIBUTES)Marshal.PtrToStructure(ptrLoopbackData, typeof(SID_AND_ATTRIBUTES));
                         listLoopbackSID.Add(appContainer);
-                        ptrLoopbackData = (IntPtr)((IntPtr)ptrLoopbackData + iStructSize);
+                        ptrLoopbackData = ptrLoopbackData + iStructSize;
                     }
                 }
                 else

@@ -238,7 +238,7 @@ namespace Quavilor.Network
             IntPtr appContainers = IntPtr.Zero;
             uint cntPublicACs = 0;
             uint netIsoStatus = 0;
-            int test = 0;
+            int structSize = 0;
 
             try
             {
@@ -265,7 +265,7 @@ namespace Quavilor.Network
 
                 _enumAppsPointer = appContainers;
 
-                test = Marshal.SizeOf(typeof(INET_FIREWALL_APP_CONTAINER));
+                structSize = Marshal.SizeOf(typeof(INET_FIREWALL_APP_CONTAINER));
                 // This array is allocated but never filled.
                 SID_AND_ATTRIBUTES[] sid_and_attr = new SID_AND_ATTRIBUTES[cntPublicACs];
                 for (int j = 0; j < cntPublicACs; j++)
@@ -275,7 +275,7 @@ namespace Quavilor.Network
                     appList.Add(container);
                     // Advances by one native struct per step; the pointer copy kept in
                     // _enumAppsPointer still points at the start of the block for freeing.
-                    appContainers = (IntPtr)((IntPtr)appContainers + test);
+                    appContainers = appContainers + structSize;
                 }
 
                 if (pinnedArray.IsAllocated)
@@ -301,7 +301,7 @@ namespace Quavilor.Network
         /// </summary>
         private List<SID_AND_ATTRIBUTES> GetNetworkIsolationAppContainerConfig()
         {
-            List<SID_AND_ATTRIBUTES> test = new List<SID_AND_ATTRIBUTES>();
+            List<SID_AND_ATTRIBUTES> loopbackSids = new List<SID_AND_ATTRIBUTES>();
             IntPtr containerSids = IntPtr.Zero;
             uint size = 0;
             try
@@ -320,8 +320,8 @@ namespace Quavilor.Network
                         // The returned SID pointers are copied into the list without being
                         // converted, so they must remain valid while callers compare them.
                         SID_AND_ATTRIBUTES attribute = (SID_AND_ATTRIBUTES)Marshal.PtrToStructure(containerSids, typeof(SID_AND_ATTRIBUTES));
-                        test.Add(attribute);
-                        containerSids = (IntPtr)((IntPtr)containerSids + sidsz);
+                        loopbackSids.Add(attribute);
+                        containerSids = containerSids + sidsz;
                     }
                 }
 
@@ -338,7 +338,7 @@ namespace Quavilor.Network
             {
                 LogManager.Instance.WriteException(ex);
             }
-            return test;
+            return loopbackSids;
         }
     }
 }

@@ -83,11 +83,11 @@ namespace Quavilor.Tests.FileTransfer
         }
 
         /// <summary>
-        /// A phone that still has files to send when a batch ends keeps the share sockets, though the PC has nothing
-        /// queued: its next batch comes over them.
+        /// A phone that still has files to send when a batch ends keeps the share open, though the PC has nothing
+        /// queued: the PC takes its next batch up by itself, over the same sockets.
         /// </summary>
         [Fact]
-        public async Task APhoneWithFilesLeftToSend_KeepsTheShareSockets_ItsNextBatchComesOverThem()
+        public async Task APhoneWithFilesLeftToSend_KeepsTheShareOpen_ThePcTakesItsNextBatchUp()
         {
             using (var incoming = await TempFlowFolder.CreateAsync())
             using (new StoreAppProcess())
@@ -103,11 +103,11 @@ namespace Quavilor.Tests.FileTransfer
                 await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
                 phone.ConnectSockets();
                 Assert.True(phone.SendFile(shareIds["first.txt"], first["first.txt"], remainCount: 1).IsSuccess);
+                Assert.Null(session.StoreApp.WaitForCallback("OnFileTransferFinished", 1000));
 
-                launchedBefore = Launcher.LaunchedUris.Count;
                 phone.OfferFiles(second, shareIds);
-                await AcceptLaunchedTransfer(session.StoreApp, launchedBefore);
                 Assert.True(phone.SendFile(shareIds["second.txt"], second["second.txt"]).IsSuccess);
+                Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
                 Assert.Equal(second["second.txt"], File.ReadAllBytes(Path.Combine(incoming.Path, "second.txt")));
             }
         }

@@ -306,7 +306,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
                     isDisconnected = true;
                     if (exRP.HResult == -2147023901)
                     {
-                        isDisconnected = true;
                         LogManager.Instance.Write("Client Disconnected Successfully");
                     }
                     break;

@@ -364,7 +364,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
                     // The I/O operation has been aborted because of either a thread exit or an application request.
                     if (ex2.HResult == -2147023901)
                     {
-                        needRetry = true;
                         LogManager.Instance.Write("Client Disconnected Successfully");
                     }
 

@@ -182,6 +182,43 @@ namespace Quavilor.Tests.FileTransfer
             }
         }
 
+        /// <summary>
+        /// A share canceled before the phone connects leaves no connect timeout behind: the next share, still under way
+        /// when the canceled one's 30 seconds run out (the phone takes 15 seconds over each answer), is not ended by it.
+        /// </summary>
+        [Fact]
+        public async Task AShareStartedAfterACanceledOne_OutlastsTheCanceledOnesConnectTimeout()
+        {
+            using (var source = await TempFlowFolder.CreateAsync())
+            using (new StoreAppProcess())
+            using (var session = await PhoneSession.StartAsync())
+            using (var phone = new SharePhone(session.Phone))
+            {
+                var canceled = new Outgoing();
+                canceled.Add(source.Path, "a.txt", 1000);
+                string tag = await canceled.AddFileContents(session.StoreApp);
+                canceled.StartFileSharing(session.StoreApp, tag);
+                Assert.NotNull(phone.WaitForShareStart());
+                phone.WaitForServer("FILE_SHARE");
+                session.StoreApp.Call("CancelFileTransfer", "Defer_" + tag, new List<string> { canceled.ShareIds[0].ToString() }, false);
+                Assert.NotNull(session.Phone.WaitFor("RecvShareStopCommand"));
+                Assert.NotNull(session.StoreApp.WaitForCallback("OnFileTransferFinished"));
+
+                var files = new Outgoing();
+                files.Add(source.Path, "b.txt", 2000);
+                files.StartFileSharing(session.StoreApp, await files.AddFileContents(session.StoreApp));
+                Assert.NotNull(phone.WaitForShareStart());
+                phone.ConnectSockets();
+                Assert.Equal(files.Contents[0], phone.ReceiveFile(files.ShareIds[0].ToString(), files.Contents[0].Length, 15000));
+
+                // The share ends as done, not as a failed connection that the PC tells the phone to stop.
+                Assert.Null(session.Phone.WaitFor("RecvShareStopCommand", 2000));
+                var finished = session.StoreApp.WaitForCallback("OnFileTransferFinished");
+                Assert.NotNull(finished);
+                Assert.Equal((int)FileShareFailedReason.None, StoreApp.Parameter(finished, 0));
+            }
+        }
+
         [Fact]
         public async Task StartFileSharing_OfAFileGoneFromDisk_ReportsItFailedToThePhoneAndTheStoreApp()
         {

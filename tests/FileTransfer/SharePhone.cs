@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Quavilor.Tests.Notification;
 using Quavilor.Tests.Support;
@@ -86,12 +87,14 @@ namespace Quavilor.Tests.FileTransfer
 
         /// <summary>
         /// Receives one file the PC sends: answers its start command, reads and decrypts its bytes, answers its completed
-        /// command. Gives the plain bytes.
+        /// command, each answer after the given delay. Gives the plain bytes.
         /// </summary>
-        public byte[] ReceiveFile(string shareId, long size)
+        public byte[] ReceiveFile(string shareId, long size, int answerDelayMilliseconds = 0)
         {
+            Thread.Sleep(answerDelayMilliseconds);
             AnswerStart(shareId);
             var encrypted = Read(_data.GetStream(), size);
+            Thread.Sleep(answerDelayMilliseconds);
             Assert(AnswerCompleted(shareId, true).IsSuccess, "completed with success for " + shareId);
             return _cipher.DecryptData(encrypted);
         }

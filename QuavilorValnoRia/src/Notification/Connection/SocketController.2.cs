@@ -1185,6 +1185,8 @@ namespace Quavilor.ValnoRia.Notification.Connection
 		public async Task CloseConnection()
 		{
 			LogManager.Instance.Write(String.Empty);
+			StopSocketConnectionTimer();
+
 
 			if (_socket != null)
 			{

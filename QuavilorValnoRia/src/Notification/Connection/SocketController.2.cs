@@ -1187,7 +1187,6 @@ namespace Quavilor.ValnoRia.Notification.Connection
 			LogManager.Instance.Write(String.Empty);
 			StopSocketConnectionTimer();
 
-
 			if (_socket != null)
 			{
 				_socketStatus = SocketStatus.Closing;

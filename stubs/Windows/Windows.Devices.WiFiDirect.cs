@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
@@ -61,10 +62,13 @@ namespace Windows.Devices.WiFiDirect
         public static string GetDeviceSelector(WiFiDirectDeviceSelectorType type)
             => "System.Devices.WiFiDirect.SelectorType:=" + type;
 
-        /// <summary>Adds a Wi-Fi Direct device; connecting to it gives a link from the local to the remote address.</summary>
+        /// <summary>
+        /// Adds a Wi-Fi Direct device; connecting to it gives a link from the local to the remote address. A device
+        /// added without addresses is seen but never answers a connect, as a phone out of reach.
+        /// </summary>
         public static DeviceInformation Add(string id, string name, string localAddress, string remoteAddress, bool isPaired = true)
         {
-            lock (Links) Links[id] = new EndpointPair(new HostName(localAddress), new HostName(remoteAddress));
+            lock (Links) Links[id] = localAddress == null ? null : new EndpointPair(new HostName(localAddress), new HostName(remoteAddress));
             return DeviceInformation.Add(GetDeviceSelector(WiFiDirectDeviceSelectorType.AssociationEndpoint), id, name, null, isPaired, true, DeviceInformationKind.AssociationEndpoint);
         }
 
@@ -81,12 +85,16 @@ namespace Windows.Devices.WiFiDirect
         /// <summary>Connects to the device of this id; null when there is no such device.</summary>
         public static IAsyncOperation<WiFiDirectDevice> FromIdAsync(string deviceId, WiFiDirectConnectionParameters connectionParameters)
         {
-            return AsyncInfo.Run(ct => Task.Run(() =>
+            return AsyncInfo.Run(ct => Task.Run(async () =>
             {
+                EndpointPair link;
                 lock (Links)
                 {
-                    EndpointPair link;
                     if (deviceId == null || !Links.TryGetValue(deviceId, out link)) return null;
+                }
+                if (link == null) await Task.Delay(Timeout.Infinite, ct);
+                lock (Links)
+                {
                     var device = new WiFiDirectDevice(deviceId, link);
                     Connected.Add(device);
                     return device;

@@ -150,5 +150,28 @@ namespace Quavilor.Tests.Devices
                 Assert.NotNull(session.Phone.WaitFor("RecvWidiStopMemberCommand"));
             }
         }
+
+        /// <summary>A phone that never answers the connect is given up after 30 s: the store app hears it failed, and the phone is told to stop.</summary>
+        [Fact]
+        public async Task WiFiDirect_PhoneThatNeverAnswersTheConnect_IsGivenUpAsFailedAfter30Seconds()
+        {
+            using (var session = await PhoneSession.StartAsync())
+            {
+                var callbacks = new Callbacks(session.StoreApp);
+                var id = "WiFiDirect#" + Guid.NewGuid().ToString("N");
+                WiFiDirectDevice.Add(id, Phone.DefaultName, null, null);
+                try
+                {
+                    session.StoreApp.Call("ConnectWiFiDirect", Phone.DefaultName, id);
+                    Assert.NotNull(callbacks.WaitFor("OnWiFiDirectDisconnected", p => (int)p[0] == (int)WiFiDirectDisconnectReason.ConnectionFailed, 35000));
+                    Assert.False(session.StoreApp.Call<bool>("IsWiFiDirectConnecting"));
+                    Assert.NotNull(session.Phone.WaitFor("RecvWidiStopMemberCommand"));
+                }
+                finally
+                {
+                    DeviceInformation.Remove(id);
+                }
+            }
+        }
     }
 }

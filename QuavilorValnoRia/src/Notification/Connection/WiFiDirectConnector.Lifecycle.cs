@@ -372,7 +372,7 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 {
                     // The connect attempt gives up after 30 s, or sooner when CancelConnect is
                     // called; either way it lands in the TaskCanceledException branch, which does
-                    // not retry.
+                    // not retry and ends the connection as failed after the 30 s limit.
                     _connectCancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                     _connectCancellationTokenSource.Token.ThrowIfCancellationRequested();
 
@@ -417,6 +417,10 @@ namespace Quavilor.ValnoRia.Notification.Connection
                         _wifiDirectDevice = null;
 
                     _isWiFiDirectConnecting = false;
+                    if (!CheckCanceledForConnecting())
+                    {
+                        await Deinitialize(WiFiDirectDisconnectReason.ConnectionFailed);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -447,9 +451,11 @@ namespace Quavilor.ValnoRia.Notification.Connection
         {
             try
             {
-                if (_connectCancellationTokenSource != null)
+                // Marks the attempt as canceled, so its end is not taken for the 30 s limit.
+                if (_connectCancellationTokenSource != null && !_connectCancellationTokenSource.IsCancellationRequested)
                 {
                     LogManager.Instance.Write("Try Cancel");
+                    _canceledForConnecting = true;
                     _connectCancellationTokenSource.Cancel();
                 }
             }

@@ -254,7 +254,8 @@ namespace Quavilor.ValnoRia.Notification.Connection
                 catch(TaskCanceledException ex)
                 {
                     // A cancellation, from the 30 s limit or from CancelConnect, unpairs but
-                    // schedules no retry, so the attempt ends here.
+                    // schedules no retry, so the attempt ends here. The 30 s limit also ends the
+                    // connection as failed; a cancel is ended by the CancelConnect caller.
                     LogManager.Instance.Write("Task Canceled");
                     if (null != _wifiDirectDevice)
                     {
@@ -262,6 +263,10 @@ namespace Quavilor.ValnoRia.Notification.Connection
                     }
                     _isWiFiDirectConnecting = false;
                     await UnpairWiFiDirectDevice(_currentDeviceInformation);
+                    if (!CheckCanceledForConnecting())
+                    {
+                        await Deinitialize(WiFiDirectDisconnectReason.ConnectionFailed);
+                    }
                 }
                 catch(Exception ex)
                 {

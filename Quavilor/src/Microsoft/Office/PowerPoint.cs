@@ -67,13 +67,13 @@ namespace Quavilor.Microsoft.Office
                 {
                     // The slide currently shown in that window's view receives the new shape.
                     Slide powerSlide = PPX.View.Slide;
+                    // Runs before the shape is added, because the new shape is itself a Package
+                    // object and would be the one deleted.
+                    DeleteTempFile(powerSlide.Shapes);
                     // Places the object at the slide's top-left corner, and -1 for width and
                     // height leaves the size to PowerPoint. The file is embedded rather than
                     // linked, and it is not shown as an icon.
                     powerSlide.Shapes.AddOLEObject(0, 0, -1, -1, "", filePath, MsoTriState.msoFalse, "", 0, "", MsoTriState.msoFalse);
-                    // Runs after the shape is added, so the new shape is already in the collection
-                    // being scanned.
-                    DeleteTempFile(powerSlide.Shapes);
                     ReleaseObject(powerSlide);
                     break;
                 }
